@@ -1124,7 +1124,7 @@ namespace HorizonCar
             if (_gsm == null) { try { _gsm = ServiceLocator.GetService<Landfall.TABS.GameState.GameStateManager>(); } catch { } }
             // Outside battle the mech holds an idle pose on unscaled time and runs no movement or
             // combat.
-            if (_gsm == null || _gsm.GameState != Landfall.TABS.GameState.GameState.Battle) { PlacementPose(Time.unscaledDeltaTime); return; }
+            if (_gsm == null || _gsm.GameState != Landfall.TABS.GameState.GameState.BattleState) { PlacementPose(Time.unscaledDeltaTime); return; }
             // First battle frame: freeze components are removed again, the body snaps to the
             // ground and the feet reset.
             if (!_battleArmed)

@@ -165,7 +165,7 @@ namespace HorizonCar
             }
 
             // The game left battle while the war was running: drop the war state.
-            if (_active && _battleSeen && _gsm != null && _gsm.GameState != GameState.Battle)
+            if (_active && _battleSeen && _gsm != null && _gsm.GameState != GameState.BattleState)
                 ResetWarState();
         }
 
@@ -344,7 +344,7 @@ namespace HorizonCar
             GameStateManager gsm = GetGsm();
             if (gsm == null)
                 return;
-            if (gsm.GameState != GameState.Placement)
+            if (gsm.GameState != GameState.PlacementState)
             {
                 ShowBanner("请在布阵阶段按 F2 开始高达战", 2.5f);
                 return;
@@ -448,7 +448,7 @@ namespace HorizonCar
 
             // Clear the placement UI and enter battle through the game state manager.
             GameStateManager gsm = GetGsm();
-            if (gsm != null && gsm.GameState != GameState.Battle)
+            if (gsm != null && gsm.GameState != GameState.BattleState)
             {
                 if (_placementUI != null)
                 {
@@ -466,14 +466,14 @@ namespace HorizonCar
             // The wait is capped at 2 real seconds. If battle never starts, the war runs on with
             // _battleSeen false.
             float waited = 0f;
-            while (waited < 2f && gsm != null && gsm.GameState != GameState.Battle)
+            while (waited < 2f && gsm != null && gsm.GameState != GameState.BattleState)
             {
                 waited += Time.unscaledDeltaTime;
                 yield return null;
             }
             // _battleSeen is true only once battle was actually reached. Update's "left battle"
             // check relies on it so it does not reset the war during the start-up wait.
-            _battleSeen = gsm != null && gsm.GameState == GameState.Battle;
+            _battleSeen = gsm != null && gsm.GameState == GameState.BattleState;
 
             ShowBanner("正在进入高达……", 3f);
 
@@ -1165,7 +1165,7 @@ namespace HorizonCar
             if (gsm == null)
                 return false;
             GameState s = gsm.GameState;
-            return s == GameState.Placement || s == GameState.Battle;
+            return s == GameState.PlacementState || s == GameState.BattleState;
         }
 
         void DrawScorePanel()

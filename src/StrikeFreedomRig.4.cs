@@ -70,7 +70,7 @@ namespace HorizonCar
 			if (!CarManager.FirstPersonView)
 			{
 				// Sight scale follows screen height relative to 1080, but never goes below 0.55.
-				this.DrawSight(num6, num7, Mathf.Max(0.55f, num2 / 1080f), color2);
+				DrawSight(num6, num7, Mathf.Max(0.55f, num2 / 1080f), color2);
 			}
 			if (this._hitMarkerT > 0f)
 			{
@@ -445,7 +445,7 @@ namespace HorizonCar
 			{
 				this._aiEngageAt = time;
 			}
-			if (!this._aiAirPhase && time - this._aiEngageAt > (this.IsMech(aiTarget) ? 6f : 9f))
+			if (!this._aiAirPhase && time - this._aiEngageAt > (IsMech(aiTarget) ? 6f : 9f))
 			{
 				this._aiAirPhase = true;
 			}

@@ -1,0 +1,156 @@
+// Stand-in for the game's possess camera (game not available here): CameraAbilityPossess (enter/exit a unit,
+// callbacks, camera follow, plain W/A/S/D walking), MouseLook (yaw/pitch), PossesionCamera, the possess UI and
+// CodeAnimation.
+using System;
+using UnityEngine;
+using Landfall.TABS.GameState;
+
+namespace Landfall.TABS
+{
+    public class PossesionCamera : MonoBehaviour
+    {
+        public Vector3 thirdPersonOffset = new Vector3(0.6f, 1.6f, -4f);
+    }
+
+    // Camera yaw (m_currentY) and pitch (m_currentX) in degrees; the mod writes them by reflection.
+    public class MouseLook : MonoBehaviour
+    {
+        float m_currentX;
+        float m_currentY;
+
+        internal float Pitch => m_currentX;
+        internal float Yaw => m_currentY;
+    }
+
+    public class CodeAnimation : MonoBehaviour
+    {
+        internal bool IsIn;
+
+        public void PlayIn()
+        {
+            IsIn = true;
+        }
+
+        public void PlayOut()
+        {
+            IsIn = false;
+        }
+    }
+
+    public class CameraAbilityPossessUI : MonoBehaviour
+    {
+        public GameObject UI;
+        public bool UIActive;
+
+        internal void SetShown(bool shown)
+        {
+            UIActive = shown;
+            CodeAnimation anim = UI != null ? UI.GetComponent<CodeAnimation>() : null;
+            if (anim == null) return;
+            if (shown) anim.PlayIn();
+            else anim.PlayOut();
+        }
+
+        void OnGUI()
+        {
+            if (!UIActive || UI == null || !UI.activeSelf) return;
+            CameraAbilityPossess cap = GetComponent<CameraAbilityPossess>();
+            if (cap == null || cap.currentUnit == null) return;
+            GUI.Label(new Rect(20f, Screen.height - 40f, 400f, 24f), "Possessing " + cap.currentUnit.name);
+        }
+    }
+
+    // Runs before the mod's rigs so that their camera writes in Update/LateUpdate win.
+    [DefaultExecutionOrder(-1000)]
+    public class CameraAbilityPossess : MonoBehaviour
+    {
+        public enum CameraMode
+        {
+            FirstPerson,
+            ThirdPerson
+        }
+
+        const float WalkSpeed = 4f;
+
+        public CameraMode cameraMode = CameraMode.ThirdPerson;
+        public Unit currentUnit;
+        Action _onEnter;
+        Action _onExit;
+
+        public void AddOnPossessEnterAction(Action action)
+        {
+            _onEnter += action;
+        }
+
+        public void AddOnPossessExitAction(Action action)
+        {
+            _onExit += action;
+        }
+
+        public void EnterUnit(Unit unit)
+        {
+            if (unit == null) return;
+            if (!ReferenceEquals(currentUnit, null)) ExitUnit();
+            currentUnit = unit;
+            CameraAbilityPossessUI ui = GetComponent<CameraAbilityPossessUI>();
+            if (ui != null) ui.SetShown(true);
+            if (_onEnter != null) _onEnter();
+        }
+
+        public void ExitUnit()
+        {
+            if (ReferenceEquals(currentUnit, null)) return;
+            currentUnit = null;
+            CameraAbilityPossessUI ui = GetComponent<CameraAbilityPossessUI>();
+            if (ui != null) ui.SetShown(false);
+            if (_onExit != null) _onExit();
+        }
+
+        void Update()
+        {
+            if (!ReferenceEquals(currentUnit, null) && currentUnit == null) ExitUnit();
+            Unit u = currentUnit;
+            if (u == null || u.data == null || u.data.Dead || u.data.mainRig == null) return;
+            if (ModdingForDummies.TABSSimp.ModFaction.IsModBlueprint(u.unitBlueprint)) return;
+            GameStateManager gsm = ServiceLocator.GetService<GameStateManager>();
+            if (gsm == null || gsm.GameState != Landfall.TABS.GameState.GameState.BattleState) return;
+            Vector3 input = Vector3.zero;
+            if (Input.GetKey(KeyCode.W)) input.z += 1f;
+            if (Input.GetKey(KeyCode.S)) input.z -= 1f;
+            if (Input.GetKey(KeyCode.D)) input.x += 1f;
+            if (Input.GetKey(KeyCode.A)) input.x -= 1f;
+            if (input == Vector3.zero) return;
+            Vector3 move = Quaternion.Euler(0f, ViewYaw(), 0f) * input.normalized * (WalkSpeed * Time.deltaTime);
+            u.data.mainRig.position += move;
+        }
+
+        void LateUpdate()
+        {
+            Unit u = currentUnit;
+            if (u == null) return;
+            PossesionCamera own = GetComponent<PossesionCamera>();
+            PossesionCamera unitCam = u.GetComponentInChildren<PossesionCamera>();
+            Vector3 anchor = u.data != null && u.data.mainRig != null ? u.data.mainRig.position : u.transform.position;
+            float yaw = ViewYaw();
+            MouseLook look = GetComponent<MouseLook>();
+            float pitch = look != null ? look.Pitch : 0f;
+            Vector3 pos;
+            if (cameraMode == CameraMode.FirstPerson)
+            {
+                pos = unitCam != null ? unitCam.transform.position : anchor + Vector3.up * 0.8f;
+            }
+            else
+            {
+                Vector3 offset = unitCam != null ? unitCam.thirdPersonOffset : own != null ? own.thirdPersonOffset : new Vector3(0f, 2f, -5f);
+                pos = anchor + Quaternion.Euler(0f, yaw, 0f) * offset;
+            }
+            transform.SetPositionAndRotation(pos, Quaternion.Euler(pitch, yaw, 0f));
+        }
+
+        float ViewYaw()
+        {
+            MouseLook look = GetComponent<MouseLook>();
+            return look != null ? look.Yaw : transform.eulerAngles.y;
+        }
+    }
+}

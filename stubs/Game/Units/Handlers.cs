@@ -1,0 +1,324 @@
+// Stand-in for the game's per-unit handlers (global namespace as in the game; game not available here):
+// DataHandler, HealthHandler, RigidbodyHolder, MovementHandler, Balance, DamageType, and the driver that
+// calls their batched updates each frame. Plain versions of the game's work: stand, stay upright, walk to
+// the nearest enemy in battle and hit it about once a second, take damage and die.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Landfall.TABS;
+using Landfall.TABS.GameState;
+using UnityEngine;
+
+public enum DamageType
+{
+    Default,
+    Normal,
+    Impact,
+    Explosion,
+    SelfDamage
+}
+
+public class DataHandler : MonoBehaviour
+{
+    public Unit unit;
+    public Team team;
+    public Rigidbody mainRig;
+    public HealthHandler healthHandler;
+    public RigidbodyHolder allRigs;
+    public Transform characterForwardObject;
+    public Transform groundedMovementDirectionObject;
+    public Vector3 groundPosition;
+    public Vector3 groundNormal = Vector3.up;
+    public bool isGrounded;
+    public bool Dead;
+    public float standHeight = 1.25f;
+
+    bool m_hasGround;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BatchedUpdate()
+    {
+        if (mainRig == null) return;
+        ProbeGround();
+        Vector3 p = mainRig.position;
+        if (characterForwardObject != null) characterForwardObject.position = p;
+        if (groundedMovementDirectionObject != null) groundedMovementDirectionObject.position = p;
+    }
+
+    // Legs: a living, non-kinematic body is held at its standing height above the ground below it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BatchedFixedUpdate()
+    {
+        if (mainRig == null || Dead || mainRig.isKinematic) return;
+        ProbeGround();
+        if (!m_hasGround) return;
+        float target = groundPosition.y + standHeight;
+        Vector3 p = mainRig.position;
+        if (p.y > target) return;
+        p.y = Mathf.MoveTowards(p.y, target, 6f * Time.fixedDeltaTime + 0.01f);
+        mainRig.position = p;
+        Vector3 v = mainRig.velocity;
+        if (v.y < 0f) mainRig.velocity = new Vector3(v.x, 0f, v.z);
+    }
+
+    void ProbeGround()
+    {
+        Vector3 origin = mainRig.position;
+        float reach = standHeight + 1.5f;
+        RaycastHit[] hits = Physics.RaycastAll(origin, Vector3.down, reach, ~0, QueryTriggerInteraction.Ignore);
+        float best = float.MaxValue;
+        Transform root = transform.root;
+        m_hasGround = false;
+        foreach (RaycastHit h in hits)
+        {
+            if (h.collider == null || h.collider.transform.root == root || h.distance >= best) continue;
+            best = h.distance;
+            groundPosition = h.point;
+            groundNormal = h.normal;
+            m_hasGround = true;
+        }
+        isGrounded = m_hasGround && best <= standHeight + 0.3f;
+    }
+}
+
+public class HealthHandler : MonoBehaviour
+{
+    public DataHandler data;
+    public float health = 100f;
+    public float maxHealth = 100f;
+    readonly List<Action> m_dieActions = new List<Action>();
+    readonly List<Action> m_damageActions = new List<Action>();
+    Vector3 m_lastHit;
+
+    public void AddDieAction(Action action) { if (action != null) m_dieActions.Add(action); }
+
+    // Additive here: a second callback does not replace the first.
+    public void AssignDamageAction(Action action) { if (action != null) m_damageActions.Add(action); }
+
+    public void TakeDamage(float damage, Vector3 direction, Unit damager = null, DamageType damageType = DamageType.Default)
+    {
+        if (data != null && data.Dead) return;
+        health -= damage;
+        m_lastHit = direction;
+        Invoke(m_damageActions);
+        if (health <= 0f) Die(damager);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Die(Unit damager = null)
+    {
+        if (data == null || data.Dead) return;
+        data.Dead = true;
+        if (health > 0f) health = 0f;
+        Invoke(m_dieActions);
+        Rigidbody torso = data.mainRig;
+        if (torso == null || torso.isKinematic || data.allRigs == null) return;
+        // Ragdoll: the limbs are let go from the torso and the body falls.
+        Vector3 push = m_lastHit.sqrMagnitude > 0.0001f ? m_lastHit.normalized : torso.transform.forward;
+        torso.velocity += new Vector3(push.x, 0f, push.z) * 1.5f;
+        foreach (Rigidbody rb in data.allRigs.AllRigs)
+        {
+            if (rb == null || rb == torso) continue;
+            rb.transform.SetParent(transform, true);
+            rb.isKinematic = false;
+            rb.velocity = torso.velocity;
+        }
+    }
+
+    static void Invoke(List<Action> actions)
+    {
+        foreach (Action a in actions.ToArray())
+        {
+            try { a(); }
+            catch (Exception e) { Debug.LogError(e.ToString()); }
+        }
+    }
+}
+
+public class RigidbodyHolder : MonoBehaviour
+{
+    public DataHandler data;
+    public bool randomizeRigidbodySizes = true;
+    Rigidbody[] m_allRigs = new Rigidbody[0];
+
+    public Rigidbody[] AllRigs { get { return m_allRigs; } }
+
+    internal void SetRigs(Rigidbody[] rigs) { m_allRigs = rigs; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start()
+    {
+        if (m_allRigs.Length == 0) m_allRigs = GetComponentsInChildren<Rigidbody>();
+        if (!randomizeRigidbodySizes) return;
+        foreach (Rigidbody rb in m_allRigs)
+            if (rb != null) rb.mass *= UnityEngine.Random.Range(0.9f, 1.1f);
+    }
+}
+
+public class MovementHandler : MonoBehaviour
+{
+    public DataHandler data;
+    public float speed = 3.5f;
+    public float attackDamage = 50f;
+    public float attackRange = 1.3f;
+    float m_nextScan;
+    float m_nextHit;
+    bool m_inReach;
+
+    // In battle a living unit walks toward the nearest living enemy and hits what is in reach about once a second.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BatchedFixedUpdate()
+    {
+        if (data == null || data.Dead || data.mainRig == null || data.mainRig.isKinematic) return;
+        Rigidbody rb = data.mainRig;
+        Vector3 want = Vector3.zero;
+        bool ai = UnitBatchDriver.InBattle && data.unit != UnitBatchDriver.Possessed;
+        DataHandler target = ai ? UnitBatchDriver.NearestEnemy(data) : null;
+        if (target != null)
+        {
+            Vector3 to = target.mainRig.position - rb.position;
+            to.y = 0f;
+            if (Time.time >= m_nextScan)
+            {
+                m_nextScan = Time.time + 0.25f;
+                m_inReach = to.magnitude < attackRange + 12f && TryHit();
+            }
+            if (to.sqrMagnitude > 0.0001f)
+            {
+                Vector3 dir = to.normalized;
+                if (data.characterForwardObject != null) data.characterForwardObject.rotation = Quaternion.LookRotation(dir);
+                if (!m_inReach && data.isGrounded && speed > 0f) want = dir * speed;
+            }
+        }
+        if (data.groundedMovementDirectionObject != null && want.sqrMagnitude > 0f)
+            data.groundedMovementDirectionObject.rotation = Quaternion.LookRotation(want);
+        Vector3 v = rb.velocity;
+        Vector3 flat = Vector3.MoveTowards(new Vector3(v.x, 0f, v.z), want, 20f * Time.fixedDeltaTime);
+        rb.velocity = new Vector3(flat.x, v.y, flat.z);
+    }
+
+    bool TryHit()
+    {
+        Transform root = transform.root;
+        Vector3 at = data.mainRig.position;
+        foreach (Collider c in Physics.OverlapSphere(at, attackRange + 0.3f, ~0, QueryTriggerInteraction.Ignore))
+        {
+            if (c == null || c.transform.root == root) continue;
+            DataHandler other = c.GetComponentInParent<DataHandler>();
+            if (other == null || other.Dead || other.team == data.team || other.healthHandler == null) continue;
+            if (Time.time >= m_nextHit)
+            {
+                m_nextHit = Time.time + 1f;
+                Vector3 dir = c.transform.position - at;
+                other.healthHandler.TakeDamage(attackDamage, dir.sqrMagnitude > 0f ? dir.normalized : transform.forward, data.unit, DamageType.Normal);
+            }
+            return true;
+        }
+        return false;
+    }
+}
+
+public class Balance : MonoBehaviour
+{
+    public DataHandler data;
+    public float turnSpeed = 1f;
+
+    // Keeps the living torso upright, turning it toward the character's forward direction.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BatchedUpdate()
+    {
+        if (data == null || data.Dead || data.mainRig == null || data.mainRig.isKinematic) return;
+        Rigidbody rb = data.mainRig;
+        Vector3 fwd = data.characterForwardObject != null ? data.characterForwardObject.forward : rb.transform.forward;
+        fwd.y = 0f;
+        if (fwd.sqrMagnitude < 0.0001f) fwd = Vector3.forward;
+        Quaternion upright = Quaternion.LookRotation(fwd.normalized, Vector3.up);
+        float k = 1f - Mathf.Exp(-6f * Mathf.Max(0.2f, turnSpeed) * Time.deltaTime);
+        rb.rotation = Quaternion.Slerp(rb.rotation, upright, k);
+        rb.angularVelocity = Vector3.zero;
+    }
+}
+
+// Calls the game's batched updates of every registered unit: DataHandler and Balance in Update, DataHandler and
+// MovementHandler in FixedUpdate. Lives on a kept GameObject made the first time it is needed.
+internal sealed class UnitBatchDriver : MonoBehaviour
+{
+    static UnitBatchDriver s_instance;
+    static readonly List<DataHandler> s_units = new List<DataHandler>();
+
+    static CameraAbilityPossess s_possess;
+
+    internal static bool InBattle { get; private set; }
+    internal static Unit Possessed { get; private set; }
+
+    internal static void Ensure()
+    {
+        if (s_instance != null) return;
+        GameObject go = new GameObject("GameBatchedUpdates");
+        DontDestroyOnLoad(go);
+        s_instance = go.AddComponent<UnitBatchDriver>();
+    }
+
+    internal static void Register(DataHandler data)
+    {
+        Ensure();
+        if (!s_units.Contains(data)) s_units.Add(data);
+    }
+
+    internal static DataHandler NearestEnemy(DataHandler self)
+    {
+        DataHandler best = null;
+        float bestD = float.MaxValue;
+        Vector3 p = self.mainRig.position;
+        foreach (DataHandler d in s_units)
+        {
+            if (d == null || d.Dead || d.team == self.team || d.mainRig == null || !d.gameObject.activeInHierarchy) continue;
+            float dist = (d.mainRig.position - p).sqrMagnitude;
+            if (dist < bestD) { bestD = dist; best = d; }
+        }
+        return best;
+    }
+
+    static bool ReadBattle()
+    {
+        try
+        {
+            GameStateManager m = ServiceLocator.GetService<GameStateManager>();
+            return m != null && m.GameState == GameState.BattleState;
+        }
+        catch (Exception) { return false; }
+    }
+
+    static DataHandler[] Live()
+    {
+        s_units.RemoveAll(d => d == null);
+        return s_units.ToArray();
+    }
+
+    void Update()
+    {
+        InBattle = ReadBattle();
+        // The possessed unit is walked by the player, not by its MovementHandler.
+        if (s_possess == null) s_possess = FindObjectOfType<CameraAbilityPossess>();
+        Possessed = s_possess != null ? s_possess.currentUnit : null;
+        foreach (DataHandler d in Live())
+        {
+            if (d == null || !d.isActiveAndEnabled) continue;
+            d.BatchedUpdate();
+            Balance b = d.GetComponent<Balance>();
+            if (b != null && b.enabled) b.BatchedUpdate();
+        }
+    }
+
+    void FixedUpdate()
+    {
+        InBattle = ReadBattle();
+        foreach (DataHandler d in Live())
+        {
+            if (d == null || !d.isActiveAndEnabled) continue;
+            d.BatchedFixedUpdate();
+            MovementHandler m = d.GetComponent<MovementHandler>();
+            if (m != null && m.enabled) m.BatchedFixedUpdate();
+        }
+    }
+}

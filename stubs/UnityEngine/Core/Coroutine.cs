@@ -1,0 +1,155 @@
+// Stand-in for UnityEngine's coroutine types and yield instructions (engine not available here); resumed by UnityEngine.Host.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class YieldInstruction { }
+
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal enum Wait { None, Frame, Seconds, EndOfFrame, FixedUpdate, Routine, Async }
+        internal readonly MonoBehaviour m_owner;
+        internal readonly IEnumerator m_root;
+        internal string m_methodName;
+        readonly List<IEnumerator> m_stack = new List<IEnumerator>(2);
+        internal Wait m_wait;
+        internal float m_until;
+        internal int m_frame;
+        internal Coroutine m_waitRoutine;
+        internal AsyncOperation m_waitAsync;
+        internal bool m_done, m_running;
+
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_owner = owner; m_root = routine; m_stack.Add(routine); }
+
+        internal void Stop() { m_done = true; m_stack.Clear(); }
+
+        internal bool Ready(Wait phase)
+        {
+            if (m_done || m_running) return false;
+            switch (m_wait)
+            {
+                case Wait.Frame: return phase == Wait.Frame && m_frame != Time.frameCount;
+                case Wait.Seconds: return phase == Wait.Frame && Time.time >= m_until && m_frame != Time.frameCount;
+                case Wait.EndOfFrame: return phase == Wait.EndOfFrame;
+                case Wait.FixedUpdate: return phase == Wait.FixedUpdate;
+                case Wait.Routine: return phase == Wait.Frame && (m_waitRoutine.m_done);
+                case Wait.Async: return phase == Wait.Frame && m_waitAsync.isDone;
+            }
+            return false;
+        }
+
+        // Runs the routine up to its next waiting yield.
+        internal void Advance()
+        {
+            m_running = true;
+            try
+            {
+                while (!m_done)
+                {
+                    if (m_owner.m_destroyed) { Stop(); break; }
+                    var top = m_stack[m_stack.Count - 1];
+                    bool more;
+                    try { more = top.MoveNext(); }
+                    catch (Exception e) { Host.Report(e); Stop(); break; }
+                    if (m_done) break;
+                    if (!more)
+                    {
+                        m_stack.RemoveAt(m_stack.Count - 1);
+                        if (m_stack.Count == 0) { m_done = true; break; }
+                        continue;
+                    }
+                    object y = top.Current;
+                    m_frame = Time.frameCount;
+                    if (y == null) { m_wait = Wait.Frame; break; }
+                    if (y is IEnumerator nested) { m_stack.Add(nested); continue; }
+                    if (y is WaitForSeconds ws) { m_wait = Wait.Seconds; m_until = Time.time + ws.m_seconds; break; }
+                    if (y is WaitForEndOfFrame) { m_wait = Wait.EndOfFrame; break; }
+                    if (y is WaitForFixedUpdate) { m_wait = Wait.FixedUpdate; break; }
+                    if (y is Coroutine c)
+                    {
+                        if (c.m_done) continue;
+                        m_wait = Wait.Routine; m_waitRoutine = c; break;
+                    }
+                    if (y is AsyncOperation op)
+                    {
+                        if (op.isDone) continue;
+                        m_wait = Wait.Async; m_waitAsync = op; break;
+                    }
+                    m_wait = Wait.Frame; break;
+                }
+            }
+            finally { m_running = false; }
+        }
+    }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal float m_seconds;
+        public WaitForSeconds(float seconds) { m_seconds = seconds; }
+    }
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public sealed class WaitForFixedUpdate : YieldInstruction { }
+
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current { get { return null; } }
+        public bool MoveNext() { return keepWaiting; }
+        public virtual void Reset() { }
+    }
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        float m_until = -1f;
+        public float waitTime { get; set; }
+        public WaitForSecondsRealtime(float time) { waitTime = time; }
+        public override bool keepWaiting
+        {
+            get
+            {
+                if (m_until < 0f) m_until = Time.realtimeSinceStartup + waitTime;
+                bool wait = Time.realtimeSinceStartup < m_until;
+                if (!wait) m_until = -1f;
+                return wait;
+            }
+        }
+        public override void Reset() { m_until = -1f; }
+    }
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        readonly Func<bool> m_pred;
+        public WaitUntil(Func<bool> predicate) { m_pred = predicate; }
+        public override bool keepWaiting { get { return !m_pred(); } }
+    }
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        readonly Func<bool> m_pred;
+        public WaitWhile(Func<bool> predicate) { m_pred = predicate; }
+        public override bool keepWaiting { get { return m_pred(); } }
+    }
+
+    public class AsyncOperation : YieldInstruction
+    {
+        // Areas that derive from it set m_isDone/m_progress, or call Finish() once done.
+        internal bool m_isDone;
+        internal float m_progress;
+        public bool isDone { get { return m_isDone; } }
+        public float progress { get { return m_isDone ? 1f : m_progress; } }
+        public int priority { get; set; }
+        public bool allowSceneActivation { get; set; } = true;
+        Action<AsyncOperation> m_completed;
+        public event Action<AsyncOperation> completed
+        {
+            add { if (m_isDone) value(this); else m_completed += value; }
+            remove { m_completed -= value; }
+        }
+        internal void Finish()
+        {
+            if (m_isDone) return;
+            m_isDone = true; m_progress = 1f;
+            var c = m_completed; m_completed = null;
+            if (c != null) c(this);
+        }
+    }
+}

@@ -1,0 +1,149 @@
+// Stand-in for UnityEngine.MonoBehaviour (engine not available here): script messages, coroutines and Invoke run by UnityEngine.Host.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class MonoBehaviour : Behaviour
+    {
+        internal sealed class Messages
+        {
+            public MethodInfo Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy;
+            public int Order;
+        }
+        static readonly Dictionary<Type, Messages> s_tables = new Dictionary<Type, Messages>();
+        const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+        internal static MethodInfo FindMethod(Type t, string name, Type arg)
+        {
+            for (; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (var m in t.GetMethods(Flags))
+                {
+                    if (m.Name != name || m.IsGenericMethodDefinition) continue;
+                    var ps = m.GetParameters();
+                    if (arg == null ? ps.Length == 0 : (ps.Length == 1 && (ps[0].ParameterType.IsAssignableFrom(arg)))) return m;
+                }
+            return null;
+        }
+        internal static Messages TableOf(Type t)
+        {
+            Messages m;
+            if (s_tables.TryGetValue(t, out m)) return m;
+            m = new Messages
+            {
+                Awake = FindMethod(t, "Awake", null), OnEnable = FindMethod(t, "OnEnable", null), Start = FindMethod(t, "Start", null),
+                FixedUpdate = FindMethod(t, "FixedUpdate", null), Update = FindMethod(t, "Update", null), LateUpdate = FindMethod(t, "LateUpdate", null),
+                OnGUI = FindMethod(t, "OnGUI", null), OnDisable = FindMethod(t, "OnDisable", null), OnDestroy = FindMethod(t, "OnDestroy", null),
+            };
+            var order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(t, typeof(DefaultExecutionOrder), true);
+            m.Order = order != null ? order.order : 0;
+            s_tables[t] = m;
+            return m;
+        }
+        static Action Bind(object target, MethodInfo mi)
+        {
+            if (mi == null) return null;
+            if (mi.ReturnType == typeof(void)) return (Action)Delegate.CreateDelegate(typeof(Action), target, mi);
+            return () => mi.Invoke(target, null);
+        }
+
+        internal Messages m_msgs;
+        internal bool m_awoken, m_started, m_enableCalled, m_startQueued, m_registered;
+        internal Action m_fixedUpdate, m_update, m_lateUpdate, m_onGUI;
+        internal int m_seq;
+
+        public bool useGUILayout { get; set; } = true;
+
+        internal void Bind()
+        {
+            m_msgs = TableOf(GetType());
+            m_awoken = m_started = m_enableCalled = m_startQueued = false;
+            m_fixedUpdate = Bind(this, m_msgs.FixedUpdate);
+            m_update = Bind(this, m_msgs.Update);
+            m_lateUpdate = Bind(this, m_msgs.LateUpdate);
+            m_onGUI = Bind(this, m_msgs.OnGUI);
+        }
+
+        internal object Call(MethodInfo mi)
+        {
+            if (mi == null) return null;
+            try { return mi.Invoke(this, null); }
+            catch (TargetInvocationException e) { Host.Report(e.InnerException ?? e); }
+            catch (Exception e) { Host.Report(e); }
+            return null;
+        }
+
+        // Lifecycle steps (Host drives them).
+        internal void DoAwake()
+        {
+            if (m_awoken) return;
+            m_awoken = true;
+            Call(m_msgs.Awake);
+            if (!m_destroyed && !m_startQueued) { m_startQueued = true; Host.QueueStart(this); }
+        }
+        internal void DoEnable()
+        {
+            if (m_enableCalled || m_destroyed) return;
+            m_enableCalled = true;
+            Call(m_msgs.OnEnable);
+        }
+        internal void DoDisable()
+        {
+            if (!m_enableCalled) return;
+            m_enableCalled = false;
+            Call(m_msgs.OnDisable);
+        }
+        internal void DoStart()
+        {
+            m_started = true;
+            var r = Call(m_msgs.Start) as IEnumerator;
+            if (r != null && !m_destroyed) StartCoroutine(r);
+        }
+        internal override void OnEnabledChanged()
+        {
+            if (m_go == null || !m_go.m_activeInHierarchy || !m_awoken || m_destroyed) return;
+            if (m_enabled) DoEnable(); else DoDisable();
+        }
+
+        // ---- coroutines ----
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (m_go == null || !m_go.m_activeInHierarchy || m_destroyed)
+            {
+                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+                return null;
+            }
+            var c = new Coroutine(this, routine);
+            Host.AddCoroutine(c);
+            c.Advance();
+            return c;
+        }
+        public Coroutine StartCoroutine(string methodName) { return StartCoroutine(methodName, null); }
+        public Coroutine StartCoroutine(string methodName, object value)
+        {
+            var mi = FindMethod(GetType(), methodName, value == null ? null : value.GetType()) ?? FindMethod(GetType(), methodName, typeof(object));
+            if (mi == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
+            var r = (IEnumerator)mi.Invoke(this, mi.GetParameters().Length == 0 ? null : new[] { value });
+            var c = StartCoroutine(r);
+            if (c != null) c.m_methodName = methodName;
+            return c;
+        }
+        public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) routine.Stop(); }
+        public void StopCoroutine(IEnumerator routine) { Host.StopCoroutines(this, routine, null); }
+        public void StopCoroutine(string methodName) { Host.StopCoroutines(this, null, methodName); }
+        public void StopAllCoroutines() { Host.StopCoroutines(this, null, null); }
+
+        // ---- Invoke ----
+        public void Invoke(string methodName, float time) { Host.AddInvoke(this, methodName, time, -1f); }
+        public void InvokeRepeating(string methodName, float time, float repeatRate) { Host.AddInvoke(this, methodName, time, repeatRate); }
+        public void CancelInvoke() { Host.CancelInvoke(this, null); }
+        public void CancelInvoke(string methodName) { Host.CancelInvoke(this, methodName); }
+        public bool IsInvoking(string methodName) { return Host.IsInvoking(this, methodName); }
+        public bool IsInvoking() { return Host.IsInvoking(this, null); }
+
+        public static void print(object message) { Debug.Log(message); }
+    }
+}

@@ -1,0 +1,105 @@
+// Stand-in for UnityEngine.Object (engine not available here): identity, name, destroyed-equals-null, Destroy, Instantiate, Find.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+
+    public class Object
+    {
+        static int s_nextId;
+        internal int m_id;
+        internal bool m_destroyed;
+        string m_name = "";
+
+        public Object() { m_id = ++s_nextId; }
+
+        public virtual string name { get { return m_name; } set { m_name = value ?? ""; } }
+        public HideFlags hideFlags { get; set; }
+        public int GetInstanceID() { return m_id; }
+        public override int GetHashCode() { return m_id; }
+        public override bool Equals(object other) { return this == (other as Object) && (other == null || other is Object); }
+        public override string ToString() { return name + " (" + GetType().FullName + ")"; }
+
+        internal static bool IsDead(Object o) { return (object)o == null || o.m_destroyed; }
+        public static implicit operator bool(Object o) { return !IsDead(o); }
+        public static bool operator ==(Object a, Object b)
+        {
+            if (ReferenceEquals(a, b)) return true;
+            bool an = IsDead(a), bn = IsDead(b);
+            return an && bn;
+        }
+        public static bool operator !=(Object a, Object b) { return !(a == b); }
+
+        // Called on the copy right after MemberwiseClone (Instantiate); override to deep-copy fields.
+        internal virtual void OnCloned() { }
+        internal Object CloneRaw()
+        {
+            var c = (Object)MemberwiseClone();
+            c.m_id = ++s_nextId; c.m_destroyed = false;
+            return c;
+        }
+
+        // ---- destruction ----
+        public static void Destroy(Object obj) { Destroy(obj, 0f); }
+        public static void Destroy(Object obj, float t)
+        {
+            if (IsDead(obj)) return;
+            Host.QueueDestroy(obj, t);
+        }
+        public static void DestroyImmediate(Object obj) { DestroyImmediate(obj, false); }
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        {
+            if (IsDead(obj)) return;
+            Host.DestroyNow(obj);
+        }
+        public static void DontDestroyOnLoad(Object target) { }
+
+        // ---- instantiate ----
+        public static Object Instantiate(Object original) { return Host.Clone(original, null, false, default(Vector3), default(Quaternion), false); }
+        public static Object Instantiate(Object original, Transform parent) { return Host.Clone(original, parent, true, default(Vector3), default(Quaternion), false); }
+        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) { return Host.Clone(original, parent, true, default(Vector3), default(Quaternion), false, instantiateInWorldSpace); }
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return Host.Clone(original, null, false, position, rotation, true); }
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) { return Host.Clone(original, parent, true, position, rotation, true); }
+        public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original); }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Instantiate((Object)original, parent); }
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Instantiate((Object)original, parent, worldPositionStays); }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Instantiate((Object)original, position, rotation); }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return (T)Instantiate((Object)original, position, rotation, parent); }
+
+        // ---- find ----
+        public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T)); }
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return (T)FindObjectOfType(typeof(T), includeInactive); }
+        public static Object FindObjectOfType(Type type) { return FindObjectOfType(type, false); }
+        public static Object FindObjectOfType(Type type, bool includeInactive)
+        {
+            var list = Host.FindAll(type, includeInactive, true);
+            return list.Count > 0 ? list[0] : null;
+        }
+        public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType<T>(false); }
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
+        {
+            var list = Host.FindAll(typeof(T), includeInactive, false);
+            var arr = new T[list.Count];
+            for (int i = 0; i < arr.Length; i++) arr[i] = (T)list[i];
+            return arr;
+        }
+        public static Object[] FindObjectsOfType(Type type) { return Host.FindAll(type, false, false).ToArray(); }
+        public static Object[] FindObjectsOfType(Type type, bool includeInactive) { return Host.FindAll(type, includeInactive, false).ToArray(); }
+    }
+
+    public static class Resources
+    {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+        {
+            var list = Host.FindAll(typeof(T), true, false);
+            var arr = new T[list.Count];
+            for (int i = 0; i < arr.Length; i++) arr[i] = (T)list[i];
+            return arr;
+        }
+        public static Object[] FindObjectsOfTypeAll(Type type) { return Host.FindAll(type, true, false).ToArray(); }
+    }
+}

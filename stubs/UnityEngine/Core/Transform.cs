@@ -1,0 +1,261 @@
+// Stand-in for UnityEngine.Transform (engine not available here): local pose stored, world pose computed through cached TRS matrices.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum Space { World = 0, Self = 1 }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal Vector3 m_lp;
+        internal Quaternion m_lr = Quaternion.identity;
+        internal Vector3 m_ls = Vector3.one;
+        internal Transform m_parent;
+        internal List<Transform> m_children = new List<Transform>();
+        // World cache: valid while !m_dirty; a dirty transform has only dirty descendants.
+        bool m_dirty = true, m_invDirty = true;
+        Matrix4x4 m_l2w, m_w2l;
+        Quaternion m_wr;
+
+        public bool hasChanged { get; set; }
+        internal void ResetCache() { m_dirty = true; m_invDirty = true; }
+
+        void Invalidate()
+        {
+            hasChanged = true;
+            if (m_dirty) return;
+            m_dirty = true; m_invDirty = true;
+            var ch = m_children;
+            for (int i = 0; i < ch.Count; i++) ch[i].Invalidate();
+        }
+        void Refresh()
+        {
+            if (!m_dirty) return;
+            var local = Matrix4x4.TRS(m_lp, m_lr, m_ls);
+            if (m_parent == null) { m_l2w = local; m_wr = m_lr; }
+            else
+            {
+                m_parent.Refresh();
+                m_l2w = MulAffine(ref m_parent.m_l2w, ref local);
+                m_wr = m_parent.m_wr * m_lr;
+            }
+            m_dirty = false; m_invDirty = true;
+        }
+
+        public Matrix4x4 localToWorldMatrix { get { Refresh(); return m_l2w; } }
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                Refresh();
+                if (m_invDirty) { m_w2l = InverseAffine(ref m_l2w); m_invDirty = false; }
+                return m_w2l;
+            }
+        }
+
+        public Vector3 localPosition { get { return m_lp; } set { m_lp = value; Invalidate(); } }
+        public Quaternion localRotation { get { return m_lr; } set { m_lr = Norm(value); Invalidate(); } }
+        public Vector3 localScale { get { return m_ls; } set { m_ls = value; Invalidate(); } }
+        public Vector3 localEulerAngles { get { return m_lr.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
+
+        public Vector3 position
+        {
+            get { Refresh(); return new Vector3(m_l2w.m03, m_l2w.m13, m_l2w.m23); }
+            set { m_lp = m_parent == null ? value : m_parent.InverseTransformPoint(value); Invalidate(); }
+        }
+        public Quaternion rotation
+        {
+            get { Refresh(); return m_wr; }
+            set { m_lr = Norm(m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value); Invalidate(); }
+        }
+        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
+        public Vector3 lossyScale
+        {
+            get
+            {
+                Refresh();
+                var inv = Quaternion.Inverse(m_wr);
+                return new Vector3((inv * m_l2w.MultiplyVector(Vector3.right)).x,
+                                   (inv * m_l2w.MultiplyVector(Vector3.up)).y,
+                                   (inv * m_l2w.MultiplyVector(Vector3.forward)).z);
+            }
+        }
+
+        public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
+        public Vector3 right { get { return rotation * Vector3.right; } set { rotation = Quaternion.FromToRotation(Vector3.right, value); } }
+        public Vector3 up { get { return rotation * Vector3.up; } set { rotation = Quaternion.FromToRotation(Vector3.up, value); } }
+
+        // Affine (last row 0 0 0 1) product and inverse, written out for speed.
+        static Matrix4x4 MulAffine(ref Matrix4x4 a, ref Matrix4x4 b)
+        {
+            Matrix4x4 r;
+            r.m00 = a.m00 * b.m00 + a.m01 * b.m10 + a.m02 * b.m20; r.m01 = a.m00 * b.m01 + a.m01 * b.m11 + a.m02 * b.m21;
+            r.m02 = a.m00 * b.m02 + a.m01 * b.m12 + a.m02 * b.m22; r.m03 = a.m00 * b.m03 + a.m01 * b.m13 + a.m02 * b.m23 + a.m03;
+            r.m10 = a.m10 * b.m00 + a.m11 * b.m10 + a.m12 * b.m20; r.m11 = a.m10 * b.m01 + a.m11 * b.m11 + a.m12 * b.m21;
+            r.m12 = a.m10 * b.m02 + a.m11 * b.m12 + a.m12 * b.m22; r.m13 = a.m10 * b.m03 + a.m11 * b.m13 + a.m12 * b.m23 + a.m13;
+            r.m20 = a.m20 * b.m00 + a.m21 * b.m10 + a.m22 * b.m20; r.m21 = a.m20 * b.m01 + a.m21 * b.m11 + a.m22 * b.m21;
+            r.m22 = a.m20 * b.m02 + a.m21 * b.m12 + a.m22 * b.m22; r.m23 = a.m20 * b.m03 + a.m21 * b.m13 + a.m22 * b.m23 + a.m23;
+            r.m30 = 0f; r.m31 = 0f; r.m32 = 0f; r.m33 = 1f;
+            return r;
+        }
+        static Matrix4x4 InverseAffine(ref Matrix4x4 m)
+        {
+            float c00 = m.m11 * m.m22 - m.m12 * m.m21, c01 = m.m02 * m.m21 - m.m01 * m.m22, c02 = m.m01 * m.m12 - m.m02 * m.m11;
+            float c10 = m.m12 * m.m20 - m.m10 * m.m22, c11 = m.m00 * m.m22 - m.m02 * m.m20, c12 = m.m02 * m.m10 - m.m00 * m.m12;
+            float c20 = m.m10 * m.m21 - m.m11 * m.m20, c21 = m.m01 * m.m20 - m.m00 * m.m21, c22 = m.m00 * m.m11 - m.m01 * m.m10;
+            float det = m.m00 * c00 + m.m01 * c10 + m.m02 * c20;
+            Matrix4x4 r;
+            if (Math.Abs(det) < 1e-30f) { r = Matrix4x4.zero; return r; }
+            float k = 1f / det;
+            r.m00 = c00 * k; r.m01 = c01 * k; r.m02 = c02 * k;
+            r.m10 = c10 * k; r.m11 = c11 * k; r.m12 = c12 * k;
+            r.m20 = c20 * k; r.m21 = c21 * k; r.m22 = c22 * k;
+            r.m03 = -(r.m00 * m.m03 + r.m01 * m.m13 + r.m02 * m.m23);
+            r.m13 = -(r.m10 * m.m03 + r.m11 * m.m13 + r.m12 * m.m23);
+            r.m23 = -(r.m20 * m.m03 + r.m21 * m.m13 + r.m22 * m.m23);
+            r.m30 = 0f; r.m31 = 0f; r.m32 = 0f; r.m33 = 1f;
+            return r;
+        }
+
+        static Quaternion Norm(Quaternion q)
+        {
+            float m = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
+            if (m < 1e-12f) return Quaternion.identity;
+            if (Math.Abs(m - 1f) < 1e-5f) return q;
+            float s = 1f / (float)Math.Sqrt(m);
+            return new Quaternion(q.x * s, q.y * s, q.z * s, q.w * s);
+        }
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.rotation = rotation;
+            this.position = position;
+        }
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
+        {
+            m_lp = localPosition; m_lr = Norm(localRotation); Invalidate();
+        }
+
+        // ---- hierarchy ----
+        public Transform parent { get { return m_parent; } set { SetParent(value, true); } }
+        public void SetParent(Transform p) { SetParent(p, true); }
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (p == m_parent) return;
+            if (p != null && p.IsChildOf(this)) { Debug.LogError("SetParent: cannot parent a transform to its own child."); return; }
+            Vector3 wp = default(Vector3), ws = default(Vector3); Quaternion wr = default(Quaternion);
+            if (worldPositionStays) { wp = position; wr = rotation; ws = lossyScale; }
+            if (m_parent != null) m_parent.m_children.Remove(this);
+            m_parent = p;
+            if (p != null) p.m_children.Add(this);
+            m_dirty = false; Invalidate();
+            if (worldPositionStays)
+            {
+                rotation = wr; position = wp;
+                if (p == null) m_ls = ws;
+                else
+                {
+                    var ps = p.lossyScale;
+                    m_ls = new Vector3(ps.x != 0 ? ws.x / ps.x : 0, ps.y != 0 ? ws.y / ps.y : 0, ps.z != 0 ? ws.z / ps.z : 0);
+                }
+                Invalidate();
+            }
+            if (m_go != null) Host.RefreshActive(m_go);
+        }
+        public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
+        public int childCount { get { return m_children.Count; } }
+        public Transform GetChild(int index) { return m_children[index]; }
+        public bool IsChildOf(Transform p)
+        {
+            if ((object)p == null) return false;
+            for (var t = this; t != null; t = t.m_parent) if ((object)t == (object)p) return true;
+            return false;
+        }
+        public Transform Find(string n)
+        {
+            if (n == null) return null;
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                if (part.Length == 0) continue;
+                Transform hit = null;
+                if (part == "..") hit = t.m_parent;
+                else foreach (var c in t.m_children) if (c.m_go.name == part) { hit = c; break; }
+                if (hit == null) return null;
+                t = hit;
+            }
+            return t;
+        }
+        public Transform FindChild(string n) { return Find(n); }
+        public void DetachChildren() { foreach (var c in m_children.ToArray()) c.SetParent(null, true); }
+        public int GetSiblingIndex() { return m_parent == null ? 0 : m_parent.m_children.IndexOf(this); }
+        public void SetSiblingIndex(int index)
+        {
+            if (m_parent == null) return;
+            var l = m_parent.m_children; l.Remove(this);
+            l.Insert(Math.Max(0, Math.Min(index, l.Count)), this);
+        }
+        public void SetAsFirstSibling() { SetSiblingIndex(0); }
+        public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
+        public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
+
+        // ---- space conversion ----
+        public Vector3 TransformPoint(Vector3 p) { Refresh(); return m_l2w.MultiplyPoint3x4(p); }
+        public Vector3 TransformPoint(float x, float y, float z) { return TransformPoint(new Vector3(x, y, z)); }
+        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
+        public Vector3 TransformDirection(float x, float y, float z) { return rotation * new Vector3(x, y, z); }
+        public Vector3 TransformVector(Vector3 v) { Refresh(); return m_l2w.MultiplyVector(v); }
+        public Vector3 TransformVector(float x, float y, float z) { return TransformVector(new Vector3(x, y, z)); }
+        public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
+        public Vector3 InverseTransformPoint(float x, float y, float z) { return InverseTransformPoint(new Vector3(x, y, z)); }
+        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
+        public Vector3 InverseTransformDirection(float x, float y, float z) { return InverseTransformDirection(new Vector3(x, y, z)); }
+        public Vector3 InverseTransformVector(Vector3 v) { return worldToLocalMatrix.MultiplyVector(v); }
+        public Vector3 InverseTransformVector(float x, float y, float z) { return InverseTransformVector(new Vector3(x, y, z)); }
+
+        // ---- motion ----
+        public void Translate(Vector3 translation) { Translate(translation, Space.Self); }
+        public void Translate(Vector3 translation, Space relativeTo)
+        {
+            position = position + (relativeTo == Space.World ? translation : TransformDirection(translation));
+        }
+        public void Translate(float x, float y, float z) { Translate(new Vector3(x, y, z), Space.Self); }
+        public void Translate(float x, float y, float z, Space relativeTo) { Translate(new Vector3(x, y, z), relativeTo); }
+        public void Translate(Vector3 translation, Transform relativeTo)
+        {
+            position = position + (relativeTo != null ? relativeTo.TransformDirection(translation) : translation);
+        }
+        public void Rotate(Vector3 eulers) { Rotate(eulers, Space.Self); }
+        public void Rotate(Vector3 eulers, Space relativeTo)
+        {
+            var q = Quaternion.Euler(eulers);
+            if (relativeTo == Space.Self) localRotation = m_lr * q;
+            else rotation = q * rotation;
+        }
+        public void Rotate(float x, float y, float z) { Rotate(new Vector3(x, y, z), Space.Self); }
+        public void Rotate(float x, float y, float z, Space relativeTo) { Rotate(new Vector3(x, y, z), relativeTo); }
+        public void Rotate(Vector3 axis, float angle) { Rotate(axis, angle, Space.Self); }
+        public void Rotate(Vector3 axis, float angle, Space relativeTo)
+        {
+            if (relativeTo == Space.Self) rotation = rotation * Quaternion.AngleAxis(angle, axis);
+            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+        }
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            var q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+        public void LookAt(Transform target) { if (target != null) LookAt(target.position, Vector3.up); }
+        public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
+        public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            var d = worldPosition - position;
+            if (d.sqrMagnitude < 1e-12f) return;
+            rotation = Quaternion.LookRotation(d, worldUp);
+        }
+    }
+}

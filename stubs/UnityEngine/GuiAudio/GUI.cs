@@ -1,0 +1,169 @@
+// Stand-in for UnityEngine's immediate-mode GUI (engine not available here): the calls draw nothing; the text
+// shown in the Repaint pass is recorded one line a call, and typed text reaches the focused text field.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class GUI
+    {
+        static GUISkin s_Skin;
+        static List<string> s_Lines;                      // non-null only during the Repaint pass
+        static readonly Queue<Event> s_Queued = new Queue<Event>();
+        static readonly Dictionary<string, string> s_Typed = new Dictionary<string, string>();
+        static string s_NextName, s_Focus, s_LastField;
+        static int s_ControlIndex;
+
+        internal static List<string> LastFrameLines = new List<string>();
+
+        public static GUISkin skin { get { return s_Skin ?? (s_Skin = new GUISkin()); } set { s_Skin = value; } }
+        public static Color color { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+
+        public static void Label(Rect position, string text) { Show(text); }
+        public static void Label(Rect position, string text, GUIStyle style) { Show(text); }
+        public static void DrawTexture(Rect position, Texture image) { }
+
+        public static bool Button(Rect position, string text, GUIStyle style)
+        {
+            NextKey();
+            Show(text);
+            return false;
+        }
+
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
+        {
+            string key = NextKey();
+            s_LastField = key;
+            if (s_Typed.TryGetValue(key, out string typed))
+            {
+                s_Typed.Remove(key);
+                text = (text ?? "") + typed;
+                if (maxLength > 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
+            }
+            Show(text);
+            return text;
+        }
+
+        public static void SetNextControlName(string name) { s_NextName = name; }
+        public static void FocusControl(string name) { s_Focus = string.IsNullOrEmpty(name) ? null : name; }
+
+        // A keyboard control is known by its SetNextControlName name, or else by its order in the pass.
+        static string NextKey()
+        {
+            string key = s_NextName ?? "#" + s_ControlIndex;
+            s_NextName = null;
+            s_ControlIndex++;
+            return key;
+        }
+
+        static void Show(string text)
+        {
+            if (s_Lines != null && !string.IsNullOrEmpty(text)) s_Lines.Add(text);
+        }
+
+        static void BeginPass(Event e)
+        {
+            Event.current = e;
+            s_ControlIndex = 0;
+            s_NextName = null;
+            color = Color.white;
+            matrix = Matrix4x4.identity;
+        }
+
+        internal static void RunFrame(Action callAllOnGUI)
+        {
+            try
+            {
+                while (s_Queued.Count > 0)
+                {
+                    BeginPass(s_Queued.Dequeue());
+                    callAllOnGUI();
+                }
+                var lines = new List<string>();
+                BeginPass(new Event(EventType.Repaint));
+                s_Lines = lines;
+                callAllOnGUI();
+                LastFrameLines = lines;
+            }
+            finally
+            {
+                s_Lines = null;
+                Event.current = new Event(EventType.Repaint);
+            }
+        }
+
+        // The text goes to the focused field (or the last one drawn) on the next pass, then Return is pressed.
+        internal static void TypeText(string text)
+        {
+            string key = s_Focus ?? s_LastField ?? "#0";
+            s_Typed[key] = (s_Typed.TryGetValue(key, out string had) ? had : "") + text;
+            s_Queued.Enqueue(new Event(EventType.KeyDown) { keyCode = KeyCode.Return, character = '\n' });
+        }
+    }
+
+    public sealed class GUISkin
+    {
+        public GUIStyle label { get; set; } = new GUIStyle { normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
+        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3) };
+        public GUIStyle textField { get; set; } = new GUIStyle { padding = new RectOffset(3, 3, 3, 3) };
+    }
+
+    public class GUIStyle
+    {
+        public GUIStyle() { }
+
+        public GUIStyle(GUIStyle other)
+        {
+            if (other == null) return;
+            fontSize = other.fontSize;
+            fontStyle = other.fontStyle;
+            alignment = other.alignment;
+            font = other.font;
+            normal = new GUIStyleState { textColor = other.normal.textColor };
+            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
+        }
+
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public Font font { get; set; }
+        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public RectOffset padding { get; set; } = new RectOffset();
+    }
+
+    public class GUIStyleState
+    {
+        public Color textColor { get; set; } = Color.black;
+    }
+
+    public class RectOffset
+    {
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int left { get; set; }
+        public int right { get; set; }
+        public int top { get; set; }
+        public int bottom { get; set; }
+    }
+
+    public sealed class Font : Object
+    {
+        public int fontSize { get; private set; }
+
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
+        {
+            return new Font { name = fontnames != null && fontnames.Length > 0 ? fontnames[0] : "", fontSize = size };
+        }
+    }
+
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+
+    public sealed class Screen
+    {
+        public static int width => 1920;
+        public static int height => 1080;
+    }
+}

@@ -1,0 +1,243 @@
+// Stand-in for UnityEngine's Collider family (engine not available here): Collider, BoxCollider, SphereCollider,
+// CapsuleCollider, MeshCollider. Each registers with Physics while attached and gives its world shape to queries.
+namespace UnityEngine
+{
+    public class Collider : Component
+    {
+        internal int physIndex = -1;
+        internal int physId;
+        PhysicMaterial m_Material;
+
+        internal bool m_Enabled = true, m_IsTrigger;
+        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+        public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
+        public float contactOffset { get; set; } = 0.01f;
+        public PhysicMaterial sharedMaterial { get => m_Material; set => m_Material = value; }
+        public PhysicMaterial material
+        {
+            get { if (m_Material == null) m_Material = new PhysicMaterial("Default"); return m_Material; }
+            set => m_Material = value;
+        }
+
+        public Rigidbody attachedRigidbody
+        {
+            get
+            {
+                for (Transform t = transform; t != null; t = t.parent)
+                {
+                    Rigidbody rb = t.GetComponent<Rigidbody>();
+                    if (!ReferenceEquals(rb, null) && rb != null) return rb;
+                }
+                return null;
+            }
+        }
+
+        public Bounds bounds
+        {
+            get
+            {
+                if (!GetShape(out PhysShape s)) return new Bounds(transform.position, Vector3.zero);
+                return new Bounds((s.min + s.max) * 0.5f, s.max - s.min);
+            }
+        }
+
+        public Vector3 ClosestPoint(Vector3 position)
+        {
+            if (!GetShape(out PhysShape s)) return position;
+            if (s.kind == PhysShape.Box) return s.BoxClosest(position);
+            Vector3 c = PhysGeo.SegClosest(position, s.a, s.b);
+            Vector3 d = position - c;
+            return d.sqrMagnitude <= s.r * s.r ? position : c + d.normalized * s.r;
+        }
+
+        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
+
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default(RaycastHit);
+            if (!GetShape(out PhysShape s)) return false;
+            Vector3 d = ray.direction.normalized;
+            if (!RaycastShape(s, ray.origin, d, maxDistance, out float t, out Vector3 n, out int tri)) return false;
+            hitInfo.m_Collider = this; hitInfo.distance = t; hitInfo.point = ray.origin + d * t; hitInfo.normal = n; hitInfo.triangleIndex = tri;
+            return true;
+        }
+
+        // World shape, cached while the transform matrix and the shape parameters stay the same.
+        internal PhysShape m_Shape;
+        Matrix4x4 m_ShapeMatrix;
+        bool m_ShapeValid;
+        internal void ShapeChanged() { m_ShapeValid = false; }
+
+        internal bool GetShape(out PhysShape s)
+        {
+            if (!UpdateShape()) { s = default(PhysShape); return false; }
+            s = m_Shape;
+            return true;
+        }
+
+        // Refreshes m_Shape (world shape) if the transform or the parameters changed.
+        internal bool UpdateShape()
+        {
+            Matrix4x4 m = m_go.m_transform.localToWorldMatrix;
+            if (m_ShapeValid && m.m03 == m_ShapeMatrix.m03 && m.m13 == m_ShapeMatrix.m13 && m.m23 == m_ShapeMatrix.m23
+                && SameMatrix(ref m, ref m_ShapeMatrix)) return true;
+            if (!BuildShape(ref m, out m_Shape)) { m_ShapeValid = false; return false; }
+            m_ShapeMatrix = m; m_ShapeValid = CacheShape;
+            return true;
+        }
+
+        internal virtual bool CacheShape => true;
+        internal virtual bool BuildShape(ref Matrix4x4 m, out PhysShape s) { s = default(PhysShape); return false; }
+
+        static bool SameMatrix(ref Matrix4x4 a, ref Matrix4x4 b)
+        {
+            return a.m03 == b.m03 && a.m13 == b.m13 && a.m23 == b.m23 && a.m00 == b.m00 && a.m10 == b.m10 && a.m20 == b.m20
+                && a.m01 == b.m01 && a.m11 == b.m11 && a.m21 == b.m21 && a.m02 == b.m02 && a.m12 == b.m12 && a.m22 == b.m22;
+        }
+
+        internal static Vector3 MulPoint(ref Matrix4x4 m, Vector3 p)
+            => new Vector3(m.m00 * p.x + m.m01 * p.y + m.m02 * p.z + m.m03, m.m10 * p.x + m.m11 * p.y + m.m12 * p.z + m.m13, m.m20 * p.x + m.m21 * p.y + m.m22 * p.z + m.m23);
+
+        // Unit axes and scales from the matrix columns.
+        internal static void Axes(ref Matrix4x4 m, out Vector3 ax, out Vector3 ay, out Vector3 az, out Vector3 scale)
+        {
+            ax = new Vector3(m.m00, m.m10, m.m20); ay = new Vector3(m.m01, m.m11, m.m21); az = new Vector3(m.m02, m.m12, m.m22);
+            float sx = ax.magnitude, sy = ay.magnitude, sz = az.magnitude;
+            ax = sx > 1e-9f ? ax / sx : Vector3.right; ay = sy > 1e-9f ? ay / sy : Vector3.up; az = sz > 1e-9f ? az / sz : Vector3.forward;
+            scale = new Vector3(sx, sy, sz);
+        }
+
+        internal static PhysShape BoxFrom(ref Matrix4x4 m, Vector3 localCenter, Vector3 localHalf)
+        {
+            Axes(ref m, out Vector3 ax, out Vector3 ay, out Vector3 az, out Vector3 sc);
+            var s = new PhysShape { kind = PhysShape.Box, a = MulPoint(ref m, localCenter), ax = ax, ay = ay, az = az,
+                h = new Vector3(Mathf.Abs(localHalf.x * sc.x), Mathf.Abs(localHalf.y * sc.y), Mathf.Abs(localHalf.z * sc.z)) };
+            s.b = s.a;
+            s.FinishAabb();
+            return s;
+        }
+
+        internal virtual bool RaycastShape(in PhysShape s, Vector3 o, Vector3 d, float maxDist, out float t, out Vector3 n, out int tri)
+        {
+            tri = -1;
+            return PhysGeo.Ray(s, o, d, maxDist, out t, out n);
+        }
+
+        internal static float MaxAbs(Vector3 v) => Mathf.Max(Mathf.Abs(v.x), Mathf.Max(Mathf.Abs(v.y), Mathf.Abs(v.z)));
+
+        internal override void OnAttach() { base.OnAttach(); Physics.Register(this); }
+        internal override void OnDetach() { Physics.Unregister(this); base.OnDetach(); }
+    }
+
+    public class BoxCollider : Collider
+    {
+        Vector3 m_Center, m_Size = Vector3.one;
+        public Vector3 center { get => m_Center; set { m_Center = value; ShapeChanged(); } }
+        public Vector3 size { get => m_Size; set { m_Size = value; ShapeChanged(); } }
+
+        internal override bool BuildShape(ref Matrix4x4 m, out PhysShape s)
+        {
+            s = BoxFrom(ref m, m_Center, m_Size * 0.5f);
+            return true;
+        }
+    }
+
+    public class SphereCollider : Collider
+    {
+        Vector3 m_Center;
+        float m_Radius = 0.5f;
+        public Vector3 center { get => m_Center; set { m_Center = value; ShapeChanged(); } }
+        public float radius { get => m_Radius; set { m_Radius = value; ShapeChanged(); } }
+
+        internal override bool BuildShape(ref Matrix4x4 m, out PhysShape s)
+        {
+            Axes(ref m, out _, out _, out _, out Vector3 sc);
+            s = PhysShape.MakeSphere(MulPoint(ref m, m_Center), Mathf.Abs(m_Radius) * MaxAbs(sc));
+            return true;
+        }
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        Vector3 m_Center;
+        float m_Radius = 0.5f, m_Height = 2f;
+        int m_Direction = 1;
+        public Vector3 center { get => m_Center; set { m_Center = value; ShapeChanged(); } }
+        public float radius { get => m_Radius; set { m_Radius = value; ShapeChanged(); } }
+        public float height { get => m_Height; set { m_Height = value; ShapeChanged(); } }
+        public int direction { get => m_Direction; set { m_Direction = value; ShapeChanged(); } }
+
+        internal override bool BuildShape(ref Matrix4x4 m, out PhysShape s)
+        {
+            Axes(ref m, out Vector3 ux, out Vector3 uy, out Vector3 uz, out Vector3 sc);
+            float ax, r1, r2;
+            Vector3 u;
+            if (m_Direction == 0) { ax = sc.x; r1 = sc.y; r2 = sc.z; u = ux; }
+            else if (m_Direction == 2) { ax = sc.z; r1 = sc.x; r2 = sc.y; u = uz; }
+            else { ax = sc.y; r1 = sc.x; r2 = sc.z; u = uy; }
+            float r = Mathf.Abs(m_Radius) * Mathf.Max(r1, r2);
+            float half = Mathf.Max(0f, Mathf.Abs(m_Height * ax) * 0.5f - r);
+            Vector3 c = MulPoint(ref m, m_Center);
+            s = PhysShape.MakeCapsule(c - u * half, c + u * half, r);
+            return true;
+        }
+    }
+
+    public class MeshCollider : Collider
+    {
+        Mesh m_Mesh, m_CachedMesh;
+        Vector3[] m_Verts;
+        int[] m_Tris;
+
+        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_CachedMesh = null; ShapeChanged(); } }
+        public bool convex { get; set; }
+
+        // Overlaps, casts and contacts use the mesh's bounds as an oriented box; rays test the triangles.
+        internal override bool CacheShape => false;
+
+        internal override bool BuildShape(ref Matrix4x4 m, out PhysShape s)
+        {
+            s = default(PhysShape);
+            if (m_Mesh == null) return false;
+            Bounds b = m_Mesh.bounds;
+            s = BoxFrom(ref m, b.center, b.extents);
+            return true;
+        }
+
+        internal override void OnCloned() { base.OnCloned(); m_CachedMesh = null; }
+
+        internal override void OnAttach()
+        {
+            if (m_Mesh == null) { MeshFilter mf = GetComponent<MeshFilter>(); if (mf != null) m_Mesh = mf.sharedMesh; }
+            base.OnAttach();
+        }
+
+        internal override bool RaycastShape(in PhysShape s, Vector3 o, Vector3 d, float maxDist, out float t, out Vector3 n, out int tri)
+        {
+            tri = -1; t = 0f; n = Vector3.up;
+            if (!ReferenceEquals(m_CachedMesh, m_Mesh)) { m_CachedMesh = m_Mesh; m_Verts = m_Mesh.vertices; m_Tris = m_Mesh.triangles; }
+            if (m_Verts == null || m_Tris == null || m_Tris.Length < 3)
+                return PhysGeo.Ray(s, o, d, maxDist, out t, out n);
+            // quick reject against the bounds box (the origin may lie inside it)
+            if (!s.BoxContains(o, 0.001f) && !PhysGeo.Ray(s, o, d, maxDist, out _, out _)) return false;
+            Matrix4x4 w = transform.worldToLocalMatrix;
+            Vector3 lo = MulPoint(ref w, o);
+            Vector3 ld = new Vector3(w.m00 * d.x + w.m01 * d.y + w.m02 * d.z, w.m10 * d.x + w.m11 * d.y + w.m12 * d.z, w.m20 * d.x + w.m21 * d.y + w.m22 * d.z);
+            float best = float.MaxValue; int bestTri = -1;
+            Vector3[] v = m_Verts; int[] tr3 = m_Tris;
+            for (int i = 0; i + 2 < tr3.Length; i += 3)
+            {
+                if (PhysGeo.RayTriangle(lo, ld, v[tr3[i]], v[tr3[i + 1]], v[tr3[i + 2]], out float tt) && tt < best && tt <= maxDist)
+                { best = tt; bestTri = i / 3; }
+            }
+            if (bestTri < 0) return false;
+            Vector3 a = v[tr3[bestTri * 3]], b = v[tr3[bestTri * 3 + 1]], c = v[tr3[bestTri * 3 + 2]];
+            Vector3 ln = Vector3.Cross(b - a, c - a);
+            n = new Vector3(w.m00 * ln.x + w.m10 * ln.y + w.m20 * ln.z, w.m01 * ln.x + w.m11 * ln.y + w.m21 * ln.z, w.m02 * ln.x + w.m12 * ln.y + w.m22 * ln.z).normalized;
+            if (Vector3.Dot(n, d) > 0f) n = -n;
+            t = best; tri = bestTri;
+            return true;
+        }
+
+    }
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Landfall.TABS;
+using UnityEngine;
+using Xunit;
+
+// One started game for all tests (the plug-in keeps static state): the same start as the example.
+public class GameFixture
+{
+    public readonly List<string> Log = new List<string>();
+    public readonly StringWriter Output = new StringWriter();
+    public readonly Script Script;
+    public readonly string GameDir = Path.Combine(Path.GetTempPath(), "horizoncar-tests-" + Guid.NewGuid().ToString("N"));
+
+    public GameFixture()
+    {
+        Directory.CreateDirectory(GameDir);
+        Environment.SetEnvironmentVariable("HORIZONCAR_GAME_DIR", GameDir);
+        Application.logMessageReceived += (msg, trace, type) => { lock (Log) Log.Add(msg); };
+        Script = new Script(Output);
+        Script.Start();
+        Host.Run(1f);
+    }
+}
+
+[CollectionDefinition("game")]
+public class GameCollection : ICollectionFixture<GameFixture> { }
+
+[Collection("game")]
+public abstract class GameTest
+{
+    protected readonly GameFixture Game;
+    int _logStart, _outStart;
+
+    protected GameTest(GameFixture game)
+    {
+        Game = game;
+        GameWorld.ClearUnits();
+        foreach (KeyCode k in Enum.GetValues(typeof(KeyCode))) Host.SetKey(k, false);
+        Host.Run(0.1f);
+        lock (game.Log) _logStart = game.Log.Count;
+        _outStart = game.Output.GetStringBuilder().Length;
+    }
+
+    // Runs script lines as the example does and returns what they printed.
+    protected string Run(params string[] lines)
+    {
+        int start = Game.Output.GetStringBuilder().Length;
+        foreach (string l in lines) Game.Script.Run(l);
+        return Game.Output.GetStringBuilder().ToString(start, Game.Output.GetStringBuilder().Length - start);
+    }
+
+    // The log lines since this test started.
+    protected List<string> Logged() { lock (Game.Log) return Game.Log.Skip(_logStart).ToList(); }
+
+    protected bool Logged(string part) => Logged().Any(l => l.Contains(part));
+
+    protected static Unit UnitAt(int n) => Script.Units()[n];
+}
