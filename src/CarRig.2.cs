@@ -2070,10 +2070,10 @@ namespace HorizonCar
             float impulseA = closing * angleBite * (mMine / mSum);
 
             // Mass this far out of balance is a wall, not a car, the punt stops.
-            if (mTheirs >= mMine * 5f) impulseB = 0f;
+            if (mTheirs >= mMine * 5f) impulseA = 0f;
             // At a 5:1 mass ratio or more, the heavier car's change is dropped entirely, so it
             // keeps its line.
-            if (mMine >= mTheirs * 5f) impulseA = 0f;
+            if (mMine >= mTheirs * 5f) impulseB = 0f;
 
             Vector3 kickB = dir * impulseB;
             Vector3 kickA = dir * impulseA;
