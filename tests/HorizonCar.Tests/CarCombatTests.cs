@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using HorizonCar;
+using Landfall.TABS;
+using UnityEngine;
+using Xunit;
+
+// Cars in battle: ramming and the car-versus-car knockout, the AI autopilot, death, audio, icons.
+public class CarCombatTests : GameTest
+{
+    public CarCombatTests(GameFixture game) : base(game) { }
+
+    static CarRig Rig(int n) => CarRig.Of(UnitAt(n));
+
+    static float Health(int n) => UnitAt(n).data.healthHandler.health;
+
+    static Vector3 Pos(int n) => UnitAt(n).data.mainRig.position;
+
+    // The playing sources on unit n's car, by clip name.
+    static List<AudioSource> Playing(int n) =>
+        UnitAt(n).GetComponentsInChildren<AudioSource>(true).Where(s => s.isPlaying && s.clip != null).ToList();
+
+    static AudioSource PlayingClip(int n, string clip) => Playing(n).FirstOrDefault(s => s.clip.name == clip);
+
+    // Steps the frames of `seconds` and returns the highest speed any body of unit n reached.
+    static float TopBodySpeed(int n, float seconds)
+    {
+        Unit u = UnitAt(n);
+        float top = 0f;
+        for (float t = 0f; t < seconds; t += 1f / 60f)
+        {
+            Host.Step(1f / 60f);
+            foreach (Rigidbody r in u.GetComponentsInChildren<Rigidbody>())
+                if (!r.isKinematic) top = Mathf.Max(top, r.velocity.magnitude);
+        }
+        return top;
+    }
+
+    [Fact]
+    public void RammingAnEnemyAboveTheRamSpeedHurtsAndLaunchesIt()
+    {
+        Run("place 迈凯伦 0 0", "place Knight 0 30 blue", "wait 1.5", "battle", "possess 0");
+        Host.SetKey(KeyCode.W, true);
+        float launch = TopBodySpeed(1, 3f);
+        Host.SetKey(KeyCode.W, false);
+
+        Assert.True(Rig(0).Driving);
+        Assert.True(Health(1) <= 400f - 80f, "the knight took no ram damage: " + Health(1));
+        Assert.True(UnitAt(1).data.Dead);
+        Assert.True(launch > 8f, "the knight was not thrown: " + launch);
+        Assert.Contains("HZD_Crash", Run("audio"));
+    }
+
+    [Fact]
+    public void ASlowTouchOrATeammateInThePathIsNotRammed()
+    {
+        // A red knight straight ahead, then a blue one just ahead touched at a crawl.
+        Run("place 迈凯伦 0 0", "place Knight 0 12", "wait 1.5", "battle", "possess 0", "hold W 3");
+        Assert.True(Pos(0).z > 16f, "the car did not pass the teammate: " + Pos(0));
+        Assert.Equal(400f, Health(1));
+
+        Run("placement");
+        GameWorld.ClearUnits();
+        Run("place 迈凯伦 0 0", "place Knight 0 3.2 blue", "wait 1.5", "battle", "possess 0", "hold W 0.25", "wait 0.5");
+        Assert.True(Mathf.Abs(Rig(0).CurrentSpeed) < 5f);
+        Assert.Equal(400f, Health(1));
+    }
+
+    [Fact]
+    public void ALightCarDrivenIntoAHeavyTruckIsKnockedBackAndBothAreHurt()
+    {
+        Run("place 迈凯伦 0 0", "place 大运 0 30 blue", "wait 1.5", "battle", "possess 0", "hold W 2.5");
+
+        // The 10 t truck keeps its line (forward, towards where the car came from); the 900 kg car is thrown back.
+        Assert.True(Rig(0).CurrentSpeed < -5f, "the car was not knocked back: " + Rig(0).CurrentSpeed);
+        Assert.True(Rig(1).CurrentSpeed > 5f, "the truck lost its line: " + Rig(1).CurrentSpeed);
+        Assert.True(Pos(0).z < 10f, "the car pushed through the truck: " + Pos(0));
+        Assert.True(Health(0) < 2600f && Health(1) < 6400f);
+        // The striker takes 55% of what it deals.
+        Assert.True(6400f - Health(1) < 2600f - Health(0));
+    }
+
+    [Fact]
+    public void AnUndrivenCarInBattleDrivesAtTheNearestEnemy()
+    {
+        // A blue car with red knights at 18 m to its right and 40 m to its left.
+        Run("place 迈凯伦 0 0 blue", "place Knight 18 0", "place Knight -40 0", "wait 1.5", "battle", "wait 1");
+        Assert.False(Rig(0).Driving);
+        Assert.True(Rig(0).AutoDriving);
+        Assert.Contains("HZD_EngineLoop", Run("audio"));
+        Run("wait 2");
+        Assert.True(Pos(0).x > 5f, "the car did not head for the near knight: " + Pos(0));
+        Assert.True(Health(1) < 400f, "the near knight was not hit: " + Health(1));
+        Assert.Equal(400f, Health(2));
+    }
+
+    [Fact]
+    public void AnArmedCarWithNoEnemyStaysPutAndNoCarMovesBeforeTheBattle()
+    {
+        Run("place 迈凯伦 0 0", "place Knight 0 20 blue", "wait 2");
+        Assert.True(Pos(0).z < 0.2f && Mathf.Abs(Rig(0).CurrentSpeed) < 0.01f);
+
+        Run("placement");
+        GameWorld.ClearUnits();
+        Run("place 迈凯伦 0 0", "wait 1.5", "battle", "wait 1.5");
+        Assert.True(Pos(0).magnitude < 1f && Mathf.Abs(Rig(0).CurrentSpeed) < 0.01f, "the car moved with no target: " + Pos(0));
+    }
+
+    [Fact]
+    public void TheAiTruckHonksAtATargetAhead()
+    {
+        Run("place 大运 0 0", "place Knight 0 45 blue", "wait 1.5", "battle", "wait 1.2");
+        AudioSource horn = PlayingClip(0, "HZD_TruckHornSynth");
+        Assert.NotNull(horn);
+        Assert.True(horn.volume > 0.3f);
+        Assert.True(Rig(0).CurrentSpeed > 4f);
+    }
+
+    [Fact]
+    public void ADestroyedCarBlastsAndBreaksIntoPieces()
+    {
+        Run("place 迈凯伦 0 0", "wait 1.5", "battle");
+        var before = new HashSet<Explosion>(UnityEngine.Object.FindObjectsOfType<Explosion>());
+        Run("damage 0 99999", "wait 0.3");
+
+        Assert.True(Logged("Car destroyed"));
+        Assert.True(Logged("Wreck torn apart into 5 pieces"));
+        Explosion blast = UnityEngine.Object.FindObjectsOfType<Explosion>().FirstOrDefault(e => !before.Contains(e));
+        Assert.NotNull(blast);
+        Assert.EndsWith("(Clone)", blast.gameObject.name);
+        Assert.True(Vector3.Distance(blast.transform.position, new Vector3(0f, 1f, 0f)) < 1.5f);
+
+        // Four wheels and a body panel fly free; the body mesh is hidden.
+        List<Rigidbody> debris = UnityEngine.Object.FindObjectsOfType<Rigidbody>()
+            .Where(r => (r.name == "HZD_Panel" || r.name == "HZD_WheelPivot") && r.transform.parent == null).ToList();
+        Assert.Equal(5, debris.Count);
+        Assert.All(debris, r => Assert.True(!r.isKinematic && Vector3.Distance(r.position, Pos(0)) > 0.5f));
+        Transform visual = UnitAt(0).GetComponentsInChildren<Transform>(true).First(t => t.name == "HZD_CarVisual");
+        Assert.False(visual.gameObject.activeSelf);
+        Assert.False(Rig(0).AutoDriving);
+    }
+
+    [Fact]
+    public void ADrivenCarThatDiesPutsItsDriverOut()
+    {
+        Run("place 迈凯伦 0 0", "place Knight 2.5 0", "wait 1.5", "battle", "possess 1", "press E");
+        Assert.True(Logged("Drive begin with driver"));
+        Unit knight = UnitAt(1);
+        Assert.NotNull(knight.transform.parent);
+
+        Run("damage 0 99999", "wait 0.5");
+        CameraAbilityPossess cap = UnityEngine.Object.FindObjectOfType<CameraAbilityPossess>();
+        Assert.True(Logged("Drive end"));
+        Assert.False(Rig(0).Driving);
+        Assert.NotEqual(UnitAt(0), cap.currentUnit);
+        Assert.Null(knight.transform.parent);
+        Assert.All(knight.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.enabled));
+        Assert.True(Vector3.Distance(knight.data.mainRig.position, Pos(0)) > 1f);
+    }
+
+    [Fact]
+    public void EnginePitchFollowsTheRevsAndEHoldsTheTruckHorn()
+    {
+        Run("place 迈凯伦 0 0", "place 大运 12 0", "wait 1.5", "battle", "possess 0", "wait 0.5");
+        AudioSource engine = PlayingClip(0, "HZD_EngineLoop");
+        Assert.NotNull(engine);
+        float idle = engine.pitch;
+        Assert.Equal(0f, engine.spatialBlend);   // the driven car is heard flat
+        Run("hold W 1.5");
+        Assert.True(engine.pitch > idle + 0.4f, "pitch " + idle + " -> " + engine.pitch);
+        Assert.True(engine.volume > 0.2f);
+
+        Run("possess 1", "wait 0.3");
+        Assert.Equal(1f, engine.spatialBlend);   // left alone it is placed in 3D
+        Assert.Null(PlayingClip(1, "HZD_TruckHornSynth"));
+        Host.SetKey(KeyCode.E, true);
+        Run("wait 0.4");
+        AudioSource horn = PlayingClip(1, "HZD_TruckHornSynth");
+        Assert.NotNull(horn);
+        Assert.True(horn.volume > 0.9f);
+        Assert.True(Rig(1).Driving);              // E in a car is the horn, not a way out
+        Host.SetKey(KeyCode.E, false);
+        Run("wait 0.4");
+        Assert.False(horn.isPlaying);
+        Assert.NotNull(PlayingClip(1, "HZD_OffroadLoop"));
+    }
+
+    // A silent MPEG-1 Layer III stream: 44.1 kHz mono 128 kbit/s frames (417 bytes: header, zero side info, no data).
+    static byte[] SilentMp3(int frames)
+    {
+        var bytes = new byte[417 * frames];
+        for (int f = 0; f < frames; f++)
+        {
+            bytes[f * 417] = 0xFF; bytes[f * 417 + 1] = 0xFB; bytes[f * 417 + 2] = 0x90; bytes[f * 417 + 3] = 0xC0;
+        }
+        return bytes;
+    }
+
+    // The recordings are read once, when the plug-in starts, so this runs the example itself on a game folder
+    // holding them (and on a copy of the plug-in folder, whose log file the shared game is writing).
+    [Fact]
+    public void RecordedEngineAndHornFilesInTheGameFolderReplaceTheSynthesisedClips()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "horizoncar-carsb-" + Guid.NewGuid().ToString("N"));
+        string bin = Path.Combine(root, "bin"), game = Path.Combine(root, "game");
+        Directory.CreateDirectory(bin);
+        Directory.CreateDirectory(game);
+        try
+        {
+            foreach (string f in Directory.GetFiles(AppContext.BaseDirectory))
+                File.Copy(f, Path.Combine(bin, Path.GetFileName(f)));
+            File.WriteAllBytes(Path.Combine(game, "mclaren_engine.mp3"), SilentMp3(40));
+            File.WriteAllBytes(Path.Combine(game, "dayun_horn.mp3"), SilentMp3(20));
+
+            var psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(bin, "example.dll") + "\"")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                UseShellExecute = false, WorkingDirectory = game
+            };
+            psi.Environment["HORIZONCAR_GAME_DIR"] = game;
+            using (Process p = Process.Start(psi))
+            {
+                p.StandardInput.Write("place 迈凯伦 0 0\nplace 大运 10 0\nwait 1.5\nbattle\npossess 1\nhold E 0.5\naudio\npossess 0\nwait 0.2\naudio\n");
+                p.StandardInput.Close();
+                var err = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(60000));
+                Assert.True(p.ExitCode == 0, output + err.Result);
+
+                Assert.Contains("Real engine clip loaded: 1.0s", output);
+                Assert.Contains("Truck horn clip loaded: 0.52s", output);
+                Assert.DoesNotContain("sound not found, using synth: " + Path.Combine(game, "mclaren_engine.mp3"), output);
+                string afterHorn = output.Substring(output.IndexOf("> hold E 0.5"));
+                Assert.Contains("HZD_TruckHorn vol=", afterHorn);
+                Assert.DoesNotContain("HZD_TruckHornSynth", afterHorn);
+                Assert.Contains("HZD_RealEngine vol=", output.Substring(output.LastIndexOf("> audio")));
+                Assert.DoesNotContain("HZD_EngineLoop", afterHorn);
+            }
+        }
+        finally { try { Directory.Delete(root, true); } catch { } }
+    }
+
+    [Fact]
+    public void EachCarIconIsAPixelDrawingInItsPaint()
+    {
+        var blueprints = ModdingForDummies.Utilities.database.GetUnitBlueprints().ToList();
+        var masks = new Dictionary<string, bool[]>();
+        foreach (CarProfile p in CarContent.Profiles)
+        {
+            Sprite icon = blueprints.First(b => b.Entity.Name == p.UnitName).Entity.SpriteIcon;
+            Assert.Equal("HZD_Icon_" + p.Key, icon.name);
+            Texture2D tex = icon.texture;
+            Assert.Equal(128, tex.width);
+            Color[] px = tex.GetPixels();
+            masks[p.Key] = px.Select(c => c.a > 0.85f).ToArray();
+
+            // The paint shows (the 大运 paints only its cab), and the wheels sit in the lower half (row 0 is the bottom).
+            Color paint = p.BodyColor.r + p.BodyColor.g + p.BodyColor.b < 0.42f ? new Color(0.17f, 0.18f, 0.22f) : p.BodyColor;
+            int painted = px.Count(c => Mathf.Abs(c.r - paint.r) < 0.01f && Mathf.Abs(c.g - paint.g) < 0.01f && Mathf.Abs(c.b - paint.b) < 0.01f);
+            Assert.True(painted > 400, p.Key + " paint pixels: " + painted);
+            int tyreLow = 0, tyreHigh = 0;
+            for (int i = 0; i < px.Length; i++)
+                if (px[i].a > 0.99f && px[i].r < 0.06f && px[i].g < 0.06f && px[i].b < 0.07f) { if (i / 128 < 64) tyreLow++; else tyreHigh++; }
+            Assert.True(tyreLow > 100 && tyreHigh == 0, p.Key + " tyres low/high: " + tyreLow + "/" + tyreHigh);
+        }
+        // Shapes by body style: the three generic supercars share a silhouette, the truck, G63 and AMG differ from it.
+        Assert.Equal(masks["mclaren"], masks["f8"]);
+        Assert.NotEqual(masks["mclaren"], masks["dayun"]);
+        Assert.NotEqual(masks["mclaren"], masks["g63"]);
+        Assert.NotEqual(masks["dayun"], masks["g63"]);
+
+        Sprite faction = CarContent.Faction.internalObject.Entity.SpriteIcon;
+        Assert.Equal("HZD_CarIcon", faction.name);
+        Assert.True(faction.texture.GetPixels().Count(c => c.a > 0.5f) > 1000);
+    }
+}
