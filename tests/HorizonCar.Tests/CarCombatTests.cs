@@ -64,8 +64,8 @@ public class CarCombatTests : GameTest
 
         Run("placement");
         GameWorld.ClearUnits();
-        Run("place 迈凯伦 0 0", "place Knight 0 3.2 blue", "wait 1.5", "battle", "possess 0", "hold W 0.25", "wait 0.5");
-        Assert.True(Mathf.Abs(Rig(0).CurrentSpeed) < 5f);
+        Run("place 迈凯伦 0 0", "place Knight 0 3.4 blue", "wait 1.5", "battle", "possess 0", "hold W 0.6", "wait 0.5");
+        Assert.True(Pos(0).z > 1.2f && Rig(0).CurrentSpeed < 5f, "the car did not creep into the knight: " + Pos(0));
         Assert.Equal(400f, Health(1));
     }
 
