@@ -98,15 +98,15 @@ public class CarCombatTests : GameTest
     }
 
     [Fact]
-    public void AnArmedCarWithNoEnemyStaysPutAndNoCarMovesBeforeTheBattle()
+    public void NoCarMovesBeforeTheBattleNorWithOnlyTeammatesAround()
     {
         Run("place 迈凯伦 0 0", "place Knight 0 20 blue", "wait 2");
         Assert.True(Pos(0).z < 0.2f && Mathf.Abs(Rig(0).CurrentSpeed) < 0.01f);
 
         Run("placement");
         GameWorld.ClearUnits();
-        Run("place 迈凯伦 0 0", "wait 1.5", "battle", "wait 1.5");
-        Assert.True(Pos(0).magnitude < 1f && Mathf.Abs(Rig(0).CurrentSpeed) < 0.01f, "the car moved with no target: " + Pos(0));
+        Run("place 迈凯伦 0 0", "place Knight 10 0", "wait 1.5", "battle", "wait 1.5");
+        Assert.True(Pos(0).magnitude < 1f && Mathf.Abs(Rig(0).CurrentSpeed) < 0.01f, "the car moved with no enemy: " + Pos(0));
     }
 
     [Fact]
