@@ -25,18 +25,15 @@ public class CarCombatTests : GameTest
 
     static AudioSource PlayingClip(int n, string clip) => Playing(n).FirstOrDefault(s => s.clip.name == clip);
 
-    // Steps the frames of `seconds` and returns the highest speed any body of unit n reached.
-    static float TopBodySpeed(int n, float seconds)
+    // Steps frames (at most `seconds`) until unit n is first hurt, then three more (physics steps apply the pushes);
+    // returns the velocities of its free bodies.
+    static List<Vector3> VelocitiesAfterHit(int n, float seconds)
     {
         Unit u = UnitAt(n);
-        float top = 0f;
-        for (float t = 0f; t < seconds; t += 1f / 60f)
-        {
-            Host.Step(1f / 60f);
-            foreach (Rigidbody r in u.GetComponentsInChildren<Rigidbody>())
-                if (!r.isKinematic) top = Mathf.Max(top, r.velocity.magnitude);
-        }
-        return top;
+        float health = u.data.healthHandler.health;
+        for (float t = 0f; t < seconds && u.data.healthHandler.health >= health; t += 1f / 60f) Host.Step(1f / 60f);
+        Host.Run(0.05f);
+        return u.GetComponentsInChildren<Rigidbody>().Where(r => !r.isKinematic).Select(r => r.velocity).ToList();
     }
 
     [Fact]
@@ -44,13 +41,14 @@ public class CarCombatTests : GameTest
     {
         Run("place 迈凯伦 0 0", "place Knight 0 30 blue", "wait 1.5", "battle", "possess 0");
         Host.SetKey(KeyCode.W, true);
-        float launch = TopBodySpeed(1, 3f);
-        Host.SetKey(KeyCode.W, false);
+        List<Vector3> launch = VelocitiesAfterHit(1, 3f);
+        Run("hold W 0.5");
 
         Assert.True(Rig(0).Driving);
         Assert.True(Health(1) <= 400f - 80f, "the knight took no ram damage: " + Health(1));
         Assert.True(UnitAt(1).data.Dead);
-        Assert.True(launch > 8f, "the knight was not thrown: " + launch);
+        // Thrown ahead and up at the hit: 0.55 of the impact speed plus 3 m/s, and 0.12 of it plus 1.5 m/s.
+        Assert.True(launch.Count(v => v.z > 8f && v.y > 2f) >= 3, "the knight was not thrown: " + string.Join(" ", launch));
         Assert.Contains("HZD_Crash", Run("audio"));
     }
 
