@@ -15,6 +15,14 @@ public class CarCombatTests : GameTest
 
     static CarRig Rig(int n) => CarRig.Of(UnitAt(n));
 
+    // Places the units, then runs frames until every car has converted (models may still be building), 1.5 s at least.
+    void Placed(params string[] places)
+    {
+        Run(places);
+        Host.Run(1.5f);
+        for (int i = 0; i < 300 && Script.Units().Any(u => u.GetComponentInChildren<CarRig>() != null && !u.GetComponentInChildren<CarRig>().Converted); i++) Host.Step(1f / 60f);
+    }
+
     static float Health(int n) => UnitAt(n).data.healthHandler.health;
 
     static Vector3 Pos(int n) => UnitAt(n).data.mainRig.position;
@@ -39,30 +47,30 @@ public class CarCombatTests : GameTest
     [Fact]
     public void RammingAnEnemyAboveTheRamSpeedHurtsAndLaunchesIt()
     {
-        Run("place 迈凯伦 0 0", "place Knight 0 30 blue", "wait 1.5", "battle", "possess 0");
+        Placed("place 迈凯伦 0 0", "place Knight 0 40 blue"); Run("battle", "possess 0");
         Host.SetKey(KeyCode.W, true);
-        List<Vector3> launch = VelocitiesAfterHit(1, 3f);
-        Run("hold W 0.5");
+        List<Vector3> launch = VelocitiesAfterHit(1, 4f);
+        string audio = Run("audio");
+        Host.SetKey(KeyCode.W, false);
 
         Assert.True(Rig(0).Driving);
-        Assert.True(Health(1) <= 400f - 80f, "the knight took no ram damage: " + Health(1));
-        Assert.True(UnitAt(1).data.Dead);
+        Assert.True(UnitAt(1).data.Dead, "the knight survived: " + Health(1) + Run("status"));
         // Thrown ahead and up at the hit: 0.55 of the impact speed plus 3 m/s, and 0.12 of it plus 1.5 m/s.
         Assert.True(launch.Count(v => v.z > 8f && v.y > 2f) >= 3, "the knight was not thrown: " + string.Join(" ", launch));
-        Assert.Contains("HZD_Crash", Run("audio"));
+        Assert.Contains("HZD_Crash", audio);
     }
 
     [Fact]
     public void ASlowTouchOrATeammateInThePathIsNotRammed()
     {
         // A red knight straight ahead, then a blue one just ahead touched at a crawl.
-        Run("place 迈凯伦 0 0", "place Knight 0 12", "wait 1.5", "battle", "possess 0", "hold W 3");
+        Placed("place 迈凯伦 0 0", "place Knight 0 12"); Run("battle", "possess 0", "hold W 3");
         Assert.True(Pos(0).z > 16f, "the car did not pass the teammate: " + Pos(0));
         Assert.Equal(400f, Health(1));
 
         Run("placement");
         GameWorld.ClearUnits();
-        Run("place 迈凯伦 0 0", "place Knight 0 3.4 blue", "wait 1.5", "battle", "possess 0", "hold W 0.6", "wait 0.5");
+        Placed("place 迈凯伦 0 0", "place Knight 0 3.4 blue"); Run("battle", "possess 0", "hold W 0.6", "wait 0.5");
         Assert.True(Pos(0).z > 1.2f && Rig(0).CurrentSpeed < 5f, "the car did not creep into the knight: " + Pos(0));
         Assert.Equal(400f, Health(1));
     }
@@ -70,7 +78,7 @@ public class CarCombatTests : GameTest
     [Fact]
     public void ALightCarDrivenIntoAHeavyTruckIsKnockedBackAndBothAreHurt()
     {
-        Run("place 迈凯伦 0 0", "place 大运 0 30 blue", "wait 1.5", "battle", "possess 0", "hold W 2.5");
+        Placed("place 迈凯伦 0 0", "place 大运 0 30 blue"); Run("battle", "possess 0", "hold W 2.5");
 
         // The 10 t truck keeps its line (forward, towards where the car came from); the 900 kg car is thrown back.
         Assert.True(Rig(0).CurrentSpeed < -5f, "the car was not knocked back: " + Rig(0).CurrentSpeed);
@@ -85,7 +93,7 @@ public class CarCombatTests : GameTest
     public void AnUndrivenCarInBattleDrivesAtTheNearestEnemy()
     {
         // A blue car with red knights at 18 m to its right and 40 m to its left.
-        Run("place 迈凯伦 0 0 blue", "place Knight 18 0", "place Knight -40 0", "wait 1.5", "battle", "wait 1");
+        Placed("place 迈凯伦 0 0 blue", "place Knight 18 0", "place Knight -40 0"); Run("battle", "wait 1");
         Assert.False(Rig(0).Driving);
         Assert.True(Rig(0).AutoDriving);
         Assert.Contains("HZD_EngineLoop", Run("audio"));
@@ -103,14 +111,14 @@ public class CarCombatTests : GameTest
 
         Run("placement");
         GameWorld.ClearUnits();
-        Run("place 迈凯伦 0 0", "place Knight 10 0", "wait 1.5", "battle", "wait 1.5");
+        Placed("place 迈凯伦 0 0", "place Knight 10 0"); Run("battle", "wait 1.5");
         Assert.True(Pos(0).magnitude < 1f && Mathf.Abs(Rig(0).CurrentSpeed) < 0.01f, "the car moved with no enemy: " + Pos(0));
     }
 
     [Fact]
     public void TheAiTruckHonksAtATargetAhead()
     {
-        Run("place 大运 0 0", "place Knight 0 45 blue", "wait 1.5", "battle", "wait 1.2");
+        Placed("place 大运 0 0", "place Knight 0 45 blue"); Run("battle", "wait 1.2");
         AudioSource horn = PlayingClip(0, "HZD_TruckHornSynth");
         Assert.NotNull(horn);
         Assert.True(horn.volume > 0.3f);
@@ -120,7 +128,7 @@ public class CarCombatTests : GameTest
     [Fact]
     public void ADestroyedCarBlastsAndBreaksIntoPieces()
     {
-        Run("place 迈凯伦 0 0", "wait 1.5", "battle");
+        Placed("place 迈凯伦 0 0"); Run("battle");
         var before = new HashSet<Explosion>(UnityEngine.Object.FindObjectsOfType<Explosion>());
         Run("damage 0 99999", "wait 0.3");
 
@@ -144,7 +152,7 @@ public class CarCombatTests : GameTest
     [Fact]
     public void ADrivenCarThatDiesPutsItsDriverOut()
     {
-        Run("place 迈凯伦 0 0", "place Knight 2.5 0", "wait 1.5", "battle", "possess 1", "press E");
+        Placed("place 迈凯伦 0 0", "place Knight 2.5 0"); Run("battle", "possess 1", "press E");
         Assert.True(Logged("Drive begin with driver"));
         Unit knight = UnitAt(1);
         Assert.NotNull(knight.transform.parent);
@@ -162,7 +170,7 @@ public class CarCombatTests : GameTest
     [Fact]
     public void EnginePitchFollowsTheRevsAndEHoldsTheTruckHorn()
     {
-        Run("place 迈凯伦 0 0", "place 大运 12 0", "wait 1.5", "battle", "possess 0", "wait 0.5");
+        Placed("place 迈凯伦 0 0", "place 大运 12 0"); Run("battle", "possess 0", "wait 0.5");
         AudioSource engine = PlayingClip(0, "HZD_EngineLoop");
         Assert.NotNull(engine);
         float idle = engine.pitch;
