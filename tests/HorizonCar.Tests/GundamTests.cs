@@ -218,7 +218,9 @@ public class GundamTests : GameTest
         Run("press P");
         Assert.True(Rig(0).LightsOn && Rig(4).LightsOn);
         Run("press P");
+        float level = Part(0, "G_part_head").localEulerAngles.x;
         Run("hold N 1");
+        Assert.Equal(29f, Mathf.DeltaAngle(level, Part(0, "G_part_head").localEulerAngles.x), 0);
         // 30° at most; the frame after the release it eases back by 0.75°.
         Assert.Contains("HEAD DOWN 29°  [N]/[M]", Host.GuiLines);
         Run("hold M 1.2");
