@@ -17,9 +17,11 @@ public class WarModeTests : GameTest, IDisposable
 
     public WarModeTests(GameFixture game) : base(game) { }
 
+    // Ends a war still running and leaves a fresh mode (no name, panels hidden), as after a start.
     public void Dispose()
     {
         if (GundamWarMode.BlockWinner) Run("press F3", "wait 0.1");
+        StartMode(null);
     }
 
     // "The next start": the plug-in's manager object gets a fresh GundamWarMode, as HorizonCarPlugin adds it.
