@@ -22,7 +22,7 @@ public class Script
         string root = Environment.GetEnvironmentVariable("HORIZONCAR_GAME_DIR");
         GameWorld.Start(string.IsNullOrEmpty(root) ? Directory.GetCurrentDirectory() : root);
         Chainloader.LoadPlugins(AppContext.BaseDirectory);
-        Host.Run(0.1f);
+        Host.Run(1f);
     }
 
     public void RunAll(TextReader input)

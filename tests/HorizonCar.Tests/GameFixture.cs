@@ -21,7 +21,6 @@ public class GameFixture
         Application.logMessageReceived += (msg, trace, type) => { lock (Log) Log.Add(msg); };
         Script = new Script(Output);
         Script.Start();
-        Host.Run(1f);
     }
 }
 

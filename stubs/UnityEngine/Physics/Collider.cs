@@ -11,7 +11,6 @@ namespace UnityEngine
         internal bool m_Enabled = true, m_IsTrigger;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
-        public float contactOffset { get; set; } = 0.01f;
         public PhysicMaterial sharedMaterial { get => m_Material; set => m_Material = value; }
         public PhysicMaterial material
         {
@@ -48,18 +47,6 @@ namespace UnityEngine
             Vector3 c = PhysGeo.SegClosest(position, s.a, s.b);
             Vector3 d = position - c;
             return d.sqrMagnitude <= s.r * s.r ? position : c + d.normalized * s.r;
-        }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default(RaycastHit);
-            if (!GetShape(out PhysShape s)) return false;
-            Vector3 d = ray.direction.normalized;
-            if (!RaycastShape(s, ray.origin, d, maxDistance, out float t, out Vector3 n, out int tri)) return false;
-            hitInfo.m_Collider = this; hitInfo.distance = t; hitInfo.point = ray.origin + d * t; hitInfo.normal = n; hitInfo.triangleIndex = tri;
-            return true;
         }
 
         // World shape, cached while the transform matrix and the shape parameters stay the same.

@@ -13,20 +13,11 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; } = true;
-        public static bool autoSimulation { get; set; } = true;
-        public static float bounceThreshold { get; set; } = 2f;
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static int defaultSolverIterations { get; set; } = 6;
-        public static int defaultSolverVelocityIterations { get; set; } = 1;
-        public static float sleepThreshold { get; set; } = 0.005f;
 
         static readonly List<Collider> s_Colliders = new List<Collider>();
         static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
         static readonly List<Joint> s_Joints = new List<Joint>();
         static readonly HashSet<long> s_IgnoredPairs = new HashSet<long>();
-        static readonly bool[] s_LayerIgnore = new bool[32 * 32];
         static int s_NextId;
 
         // ---------------- registry
@@ -104,18 +95,6 @@ namespace UnityEngine
             if (ignore) s_IgnoredPairs.Add(k); else s_IgnoredPairs.Remove(k);
         }
 
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
-            => collider1 != null && collider2 != null && s_IgnoredPairs.Contains(PairKey(collider1.physId, collider2.physId));
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            s_LayerIgnore[(layer1 & 31) * 32 + (layer2 & 31)] = ignore;
-            s_LayerIgnore[(layer2 & 31) * 32 + (layer1 & 31)] = ignore;
-        }
-
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_LayerIgnore[(layer1 & 31) * 32 + (layer2 & 31)];
-
-        public static void SyncTransforms() { }
 
         // ---------------- query plumbing
         static bool Passes(Collider c, int mask, QueryTriggerInteraction qti)
@@ -163,7 +142,7 @@ namespace UnityEngine
                 if (!Passes(c, mask, qti) || !c.UpdateShape() || !RayAabb(origin, d, maxD, c.m_Shape)) continue;
                 ref PhysShape s = ref c.m_Shape;
                 if (!c.RaycastShape(s, origin, d, maxD, out float t, out Vector3 n, out int tri)) continue;
-                var h = new RaycastHit { point = origin + d * t, normal = n, distance = t, triangleIndex = tri };
+                var h = new RaycastHit { point = origin + d * t, normal = n, distance = t };
                 h.m_Collider = c;
                 if (t < bestT) { bestT = t; best = s_Hits.Count; }
                 s_Hits.Add(h);
@@ -226,14 +205,6 @@ namespace UnityEngine
             return n;
         }
 
-        static int CopyFound(Collider[] results)
-        {
-            int n = results == null ? 0 : System.Math.Min(results.Length, s_Found.Count);
-            for (int i = 0; i < n; i++) results[i] = s_Found[i];
-            s_Found.Clear();
-            return n;
-        }
-
         static Collider[] AllFound() { Collider[] a = s_Found.ToArray(); s_Found.Clear(); return a; }
 
         static PhysShape CapsuleQuery(Vector3 p0, Vector3 p1, float r) => PhysShape.MakeCapsule(p0, p1, Mathf.Abs(r));
@@ -251,12 +222,6 @@ namespace UnityEngine
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Single(RayQuery(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         { RayQuery(origin, direction, maxDistance, layerMask, queryTriggerInteraction); return AllHits(); }
@@ -286,9 +251,6 @@ namespace UnityEngine
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { SweepQuery(PhysShape.MakeSphere(origin, Mathf.Abs(radius)), direction, maxDistance, layerMask, queryTriggerInteraction); return CopyHits(results); }
-
         // ---------------- BoxCast
         public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Single(SweepQuery(BoxQuery(center, halfExtents, orientation), direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
@@ -301,12 +263,6 @@ namespace UnityEngine
 
         public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction)
             => BoxCast(center, halfExtents, direction, out _, Quaternion.identity);
-
-        public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { SweepQuery(BoxQuery(center, halfExtents, orientation), direction, maxDistance, layerMask, queryTriggerInteraction); return AllHits(); }
-
-        public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction)
-            => BoxCastAll(center, halfExtents, direction, Quaternion.identity);
 
         public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         { SweepQuery(BoxQuery(center, halfExtents, orientation), direction, maxDistance, layerMask, queryTriggerInteraction); return CopyHits(results); }
@@ -324,44 +280,14 @@ namespace UnityEngine
         public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         { SweepQuery(CapsuleQuery(point1, point2, radius), direction, maxDistance, layerMask, queryTriggerInteraction); return AllHits(); }
 
-        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { SweepQuery(CapsuleQuery(point1, point2, radius), direction, maxDistance, layerMask, queryTriggerInteraction); return CopyHits(results); }
-
-        // ---------------- Overlaps and checks
+        // ---------------- Overlaps
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         { OverlapQuery(PhysShape.MakeSphere(position, Mathf.Abs(radius)), layerMask, queryTriggerInteraction); return AllFound(); }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { OverlapQuery(PhysShape.MakeSphere(position, Mathf.Abs(radius)), layerMask, queryTriggerInteraction); return CopyFound(results); }
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         { OverlapQuery(BoxQuery(center, halfExtents, orientation), layerMask, queryTriggerInteraction); return AllFound(); }
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
 
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { OverlapQuery(BoxQuery(center, halfExtents, orientation), layerMask, queryTriggerInteraction); return CopyFound(results); }
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results) => OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity);
-
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { OverlapQuery(CapsuleQuery(point0, point1, radius), layerMask, queryTriggerInteraction); return AllFound(); }
-
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { OverlapQuery(CapsuleQuery(point0, point1, radius), layerMask, queryTriggerInteraction); return CopyFound(results); }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { OverlapQuery(PhysShape.MakeSphere(position, Mathf.Abs(radius)), layerMask, queryTriggerInteraction); bool any = s_Found.Count > 0; s_Found.Clear(); return any; }
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { OverlapQuery(BoxQuery(center, halfExtents, orientation), layerMask, queryTriggerInteraction); bool any = s_Found.Count > 0; s_Found.Clear(); return any; }
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents) => CheckBox(center, halfExtents, Quaternion.identity);
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { OverlapQuery(CapsuleQuery(start, end, radius), layerMask, queryTriggerInteraction); bool any = s_Found.Count > 0; s_Found.Clear(); return any; }
-
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
-            => collider != null ? collider.ClosestPoint(point) : point;
     }
 }

@@ -210,7 +210,6 @@ namespace UnityEngine
             if (A.rb == null && B.rb == null) return;
             if (A.rb != null && ReferenceEquals(A.rb, B.rb)) return;
             if (!A.s.AabbOverlaps(B.s, ContactMargin)) return;
-            if (s_LayerIgnore[(A.c.gameObject.layer & 31) * 32 + (B.c.gameObject.layer & 31)]) return;
             long key = PairKey(A.c.physId, B.c.physId);
             if (s_IgnoredPairs.Count > 0 && s_IgnoredPairs.Contains(key)) return;
             if (A.rb != null && B.rb != null && s_JointPairs.Count > 0 && s_JointPairs.Contains(PairKey(A.rb.physId, B.rb.physId))) return;
@@ -334,9 +333,7 @@ namespace UnityEngine
                         if (aDyn) { ta.rotation = Normalize(rb * j.relRotation); a.m_AngularVelocity = bDyn ? b.m_AngularVelocity : Vector3.zero; }
                         else if (bDyn) tb.rotation = Normalize(ta.rotation * Quaternion.Inverse(j.relRotation));
                     }
-                    var cj = j as ConfigurableJoint;
-                    if (cj != null && cj.xMotion == ConfigurableJointMotion.Free && cj.yMotion == ConfigurableJointMotion.Free
-                        && cj.zMotion == ConfigurableJointMotion.Free) continue;
+                    if (j.FreePosition) continue;
                     Vector3 pa = ta.TransformPoint(j.anchor);
                     Vector3 pb = hasB ? tb.TransformPoint(j.connectedAnchor) : j.connectedAnchor;
                     Vector3 err = pb - pa;

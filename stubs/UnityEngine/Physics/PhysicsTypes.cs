@@ -19,12 +19,11 @@ namespace UnityEngine
         FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
     }
 
-    public enum PhysicMaterialCombine { Average = 0, Multiply = 1, Minimum = 2, Maximum = 3 }
-
     public class PhysicMaterial : Object
     {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
-        public PhysicMaterialCombine frictionCombine, bounceCombine;
+        public float dynamicFriction { get; set; } = 0.6f;
+        public float staticFriction { get; set; } = 0.6f;
+        public float bounciness { get; set; }
         public PhysicMaterial() { }
         public PhysicMaterial(string name) { this.name = name; }
     }
@@ -35,7 +34,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public int triangleIndex { get; internal set; }
         public Collider collider => m_Collider;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
         public Transform transform
@@ -53,36 +51,26 @@ namespace UnityEngine
     {
         internal Vector3 m_Point, m_Normal;
         internal Collider m_This, m_Other;
-        internal float m_Separation;
         public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
         public Collider thisCollider => m_This;
         public Collider otherCollider => m_Other;
-        public float separation => m_Separation;
     }
 
     public class Collision
     {
         internal Collider m_Collider;
         internal Rigidbody m_Rigidbody;
-        internal Vector3 m_RelativeVelocity, m_Impulse;
+        internal Vector3 m_RelativeVelocity;
         internal ContactPoint[] m_Contacts = new ContactPoint[0];
 
         public Vector3 relativeVelocity => m_RelativeVelocity;
-        public Vector3 impulse => m_Impulse;
         public Collider collider => m_Collider;
         public Rigidbody rigidbody => m_Rigidbody;
-        public Rigidbody body => m_Rigidbody;
         public GameObject gameObject => m_Collider != null ? m_Collider.gameObject : null;
         public Transform transform => m_Rigidbody != null ? m_Rigidbody.transform : (m_Collider != null ? m_Collider.transform : null);
         public ContactPoint[] contacts => m_Contacts;
         public int contactCount => m_Contacts.Length;
         public ContactPoint GetContact(int index) => m_Contacts[index];
-        public int GetContacts(ContactPoint[] contacts)
-        {
-            int n = System.Math.Min(contacts.Length, m_Contacts.Length);
-            for (int i = 0; i < n; i++) contacts[i] = m_Contacts[i];
-            return n;
-        }
     }
 }
