@@ -154,7 +154,7 @@ namespace HorizonCar
         const float LaunchMaxVy = 8.5f;
         const float RampWindow = 0.25f;
         const float WallMaxNormalY = 0.25f;
-        const float WallMinHeight = 12f;
+        const float WallMinHeight = 1.2f;
         const float WallProbeRange = 2.6f;
         const float WallDigMargin = 0.35f;
         const float SuspStiffness = 250f;
@@ -1834,7 +1834,7 @@ namespace HorizonCar
                 hFlat.Normalize();
                 // Faces the car is moving away from, or grazing along, are skipped.
                 if (Vector3.Dot(dir, hFlat) > -0.01f) continue;
-                // A wall blocks only if a ray cast 12 m above ground level, 0.6 m out from the
+                // A wall blocks only if a ray cast 1.2 m above ground level, 0.6 m out from the
                 // face and pointing back into it, hits something other than this car within 2.6 m.
                 // Anything lower than that is driven over by the suspension instead.
                 bool realWall = Physics.Raycast(new Vector3(h.point.x, groundY + WallMinHeight, h.point.z) + hFlat * 0.6f, -hFlat, out RaycastHit confirm, WallProbeRange, ~0, QueryTriggerInteraction.Ignore)
