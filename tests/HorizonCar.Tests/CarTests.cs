@@ -75,14 +75,17 @@ public class CarTests : GameTest, System.IDisposable
     {
         Run("place 迈凯伦600LT 3 5", "place Knight 0 300 blue", "wait 2.5");
         Assert.Equal(0.62f, Pos(0).y, 2);
-        DataHandler data = UnitAt(0).data;
-        Assert.Equal(new Vector3(3f, 0f, 5f), data.groundPosition);
-        Assert.True(data.isGrounded);
         Assert.False(Logged("Car armed for battle"));
+        // ground raised under the idle car: it settles onto it and publishes it for the game's AI
+        Run("block 3 5 8 0.3 8", "wait 1");
+        Assert.Equal(0.92f, Pos(0).y, 2);
+        DataHandler data = UnitAt(0).data;
+        Assert.True((data.groundPosition - new Vector3(3f, 0.3f, 5f)).magnitude < 0.01f, "nav ground " + data.groundPosition);
+        Assert.True(data.isGrounded);
 
         Run("battle", "wait 0.5");
         Assert.True(Logged("Car armed for battle"));
-        Assert.Equal(0.62f, Pos(0).y, 2);
+        Assert.Equal(0.92f, Pos(0).y, 2);
     }
 
     [Fact]
