@@ -149,7 +149,6 @@ public class CarTests : GameTest, System.IDisposable
         Host.SetKey(KeyCode.Space, true);
         Run("hold D 0.6");
         Host.SetKey(KeyCode.Space, false);
-        Assert.True(Rig(0).Handbraking || Rig(0).SlideAmount > 2.5f);
         Assert.True(Rig(0).SlideAmount > 2.5f, "slide " + Rig(0).SlideAmount);
     }
 
