@@ -1,6 +1,6 @@
 // Stand-in only (no counterpart in the game): the start of the game stand-in used by the example and the tests
-// (flat ground, main camera with the possess camera, sandbox mode in placement, services, vanilla database),
-// unit placement into the sandbox layout, and the clearing of units.
+// (flat ground, main camera with the possess camera, sandbox mode in placement, services, the sound player,
+// vanilla database), unit placement into the sandbox layout, and the clearing of units.
 using UnityEngine;
 using Landfall.TABS.GameMode;
 using Landfall.TABS.GameState;
@@ -39,6 +39,7 @@ namespace Landfall.TABS
             ServiceLocator.RegisterService(new GameModeService { CurrentGameMode = mode });
             ServiceLocator.RegisterService(new RuntimeReferenceService());
             new GameObject("PlacementUI").AddComponent<PlacementUI>();
+            new GameObject("SoundPlayer").AddComponent<SoundPlayer>();
 
             VanillaContent.Install();
         }

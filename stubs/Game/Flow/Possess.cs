@@ -1,5 +1,5 @@
 // Stand-in for the game's possess camera (game not available here): CameraAbilityPossess (enter/exit a unit,
-// callbacks, camera follow, plain W/A/S/D walking), MouseLook (yaw/pitch), PossesionCamera, the possess UI and
+// callbacks, camera follow orbiting with the pitch, plain W/A/S/D walking), MouseLook (yaw/pitch), PossesionCamera, the possess UI and
 // CodeAnimation.
 using System;
 using UnityEngine;
@@ -142,7 +142,8 @@ namespace Landfall.TABS
             else
             {
                 Vector3 offset = unitCam != null ? unitCam.thirdPersonOffset : own != null ? own.thirdPersonOffset : new Vector3(0f, 2f, -5f);
-                pos = anchor + Quaternion.Euler(0f, yaw, 0f) * offset;
+                // The third-person camera orbits the unit: looking down raises it behind the unit.
+                pos = anchor + Quaternion.Euler(pitch, yaw, 0f) * offset;
             }
             transform.SetPositionAndRotation(pos, Quaternion.Euler(pitch, yaw, 0f));
         }
