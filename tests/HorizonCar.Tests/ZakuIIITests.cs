@@ -319,4 +319,45 @@ public class ZakuIIITests : GameTest
         Assert.Contains("SoundPlayerShot", PlayingClips());
         Assert.False(Logged("SoundPlayer service not found"));
     }
+
+    [Fact]
+    public void ARecordingFromTheSoundBankReplacesTheSynthLoopWhileDriving()
+    {
+        Board();
+        AudioClip rec = AudioClip.Create("gnd_servo_recording", 44100, 1, 44100, false);
+        var loaded = (System.Action<string, AudioClip>)typeof(GundamSoundBank)
+            .GetField("ClipLoaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+        loaded("servo", rec);
+        Run("hold W 1");
+        Assert.Contains("gnd_servo_recording", PlayingClips());
+        Assert.DoesNotContain("ZAK_servo", PlayingClips());
+    }
+
+    // --- the rules the jobs rest on ---
+
+    [Fact]
+    public void EDoesNotBoardAZakuOutOfReachOrDestroyed()
+    {
+        Run("place " + Zaku3 + " 0 5", "place Knight 14 0", "wait 1.5", "possess 1", "battle", "press E");
+        Assert.False(Rig(0).Driving);
+        Assert.False(Logged("[Zaku3] drive begin"));
+        Run("damage 0 40000", "wait 0.5", "place Knight 3 0", "unpossess", "possess 2", "press E");
+        Assert.False(Logged("[Zaku3] drive begin"));
+        Assert.Same(UnitAt(2), CarManager.Instance.CurrentPossessedUnit);
+    }
+
+    [Fact]
+    public void MeleeSparesTeammatesAndTLandsOrAbortsTheLanding()
+    {
+        Board("place Knight 0 10");
+        Run("press X", "wait 1");
+        Assert.Equal(400f, Health(2));
+
+        Run("press T", "wait 1.5", "press T", "wait 0.3", "press T", "wait 1");
+        Assert.True(Logged("[Zaku3] flight landing aborted"));
+        Assert.False(Logged("[Zaku3] flight landed"));
+        Assert.True(Pos(0).y > 4f);
+        Run("press T", "wait 4");
+        Assert.True(Logged("[Zaku3] flight landed"));
+    }
 }
