@@ -127,19 +127,20 @@ public class GundamTests : GameTest, IDisposable
     [Fact]
     public void SpaceBoostJumpsThrustHoldsItUpAndTheLandingHurtsWhatIsBelow()
     {
-        Board("place Tank 0 6 blue");
+        // The tank stands beside the mech, clear of its body, inside the landing's shock box.
+        Board("place Tank -5 5 blue");
         Run("press Space");
         Assert.True(Logged("[Gundam] boost jump"));
         Assert.False(Rig(0).Grounded);
         Run("hold Space 1");
-        float boost = Rig(0).Boost01;
         Assert.True(Pos(0).y > 5f);
-        Assert.InRange(boost, 0.4f, 0.65f);
-        float tank = Health(2);
-        Run("wait 2");
-        Assert.True(Rig(0).Grounded);
-        Assert.Contains(Logged(), l => l.StartsWith("[Gundam] landing impact=") || l.Contains("] [Gundam] landing impact="));
-        Assert.True(Health(2) < tank - 150f);
+        Assert.InRange(Rig(0).Boost01, 0.4f, 0.65f);
+        Assert.Equal(2500f, Health(2));
+        Assert.True(WaitFor(() => Rig(0).Grounded, 3f));
+        string line = Logged().First(l => l.Contains("[Gundam] landing impact="));
+        float impact = float.Parse(line.Substring(line.IndexOf('=') + 1), System.Globalization.CultureInfo.InvariantCulture);
+        Run("wait 0.1");
+        Assert.Equal(2500f - (220f + 500f * Mathf.Clamp01(impact / GundamProfile.JumpVel)) * 0.8f, Health(2), 0);
     }
 
     [Fact]
@@ -177,9 +178,11 @@ public class GundamTests : GameTest, IDisposable
     {
         // A tank low in front for the kick, Cthulhu (tall) for the punches, knights at the feet for the stomp.
         Board("place Tank 0 10 blue");
-        Run("press Z", "wait 0.6");
-        Assert.Equal(2500f - 520f * 0.8f, Health(2), 1);
+        Run("press Z");
+        Assert.True(WaitFor(() => Health(2) < 2500f, 1f));
         Assert.True(Playing("GND_V_shot"));
+        Run("wait 0.5");
+        Assert.Equal(2500f - 520f * 0.8f, Health(2), 1);
         GameWorld.ClearUnits();
         Board("place Cthulhu 0 10.5 blue");
         Run("press Mouse0", "wait 0.6");
@@ -359,9 +362,11 @@ public class GundamTests : GameTest, IDisposable
     [Fact]
     public void MeleeKeysDoNothingInFlight()
     {
-        Board("place Tank 0 10 blue");
-        Run("press T", "wait 1.5", "press Z", "press X", "press Mouse0", "press Mouse1", "wait 1");
-        Assert.Equal(2500f, Health(2));
+        // Hovering low, its fists would reach the tall Cthulhu.
+        Board("place Cthulhu 0 10.5 blue");
+        Run("press T", "hold LeftControl 1", "press Z", "press X", "press Mouse0", "press Mouse1", "wait 1");
+        Assert.False(Rig(0).Grounded);
+        Assert.Equal(60000f, Health(2));
     }
 
     [Fact]
