@@ -1,5 +1,6 @@
 // Stand-in only (no counterpart in the game): the start of the game stand-in used by the example and the tests
-// (flat ground, main camera with the possess camera, sandbox mode in placement, services, vanilla database),
+// (flat ground, main camera with the possess camera, sandbox mode in placement, services, the scene's sound
+// player, vanilla database),
 // unit placement into the sandbox layout, and the clearing of units.
 using UnityEngine;
 using Landfall.TABS.GameMode;
@@ -39,6 +40,7 @@ namespace Landfall.TABS
             ServiceLocator.RegisterService(new GameModeService { CurrentGameMode = mode });
             ServiceLocator.RegisterService(new RuntimeReferenceService());
             new GameObject("PlacementUI").AddComponent<PlacementUI>();
+            new GameObject("SoundPlayer").AddComponent<SoundPlayer>();
 
             VanillaContent.Install();
         }
