@@ -2681,8 +2681,10 @@ namespace HorizonCar
         public void Shake(float duration, float magnitude)
         {
             // Only a driving player's camera shakes. A new shake extends the end time if it
-            // outlasts the rest of the current one, and the stronger magnitude is kept.
+            // outlasts the rest of the current one, and the stronger magnitude is kept. A shake
+            // that starts with none running starts its clock from zero.
             if (!Driving) return;
+            if (_shakeDur <= 0f) _shakeT = 0f;
             if (duration > _shakeDur - _shakeT) _shakeDur = _shakeT + duration;
             _shakeMag = Mathf.Max(_shakeMag, magnitude);
         }
