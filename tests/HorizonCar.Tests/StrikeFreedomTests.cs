@@ -279,7 +279,8 @@ public class StrikeFreedomTests : GameTest
     [Fact]
     public void RammingAFriendDoesNotHurtIt()
     {
-        Board("place Knight 0 30 red", "hold W 0.1", "wait 0.1", "press W", "hold W 2.2");
+        Board("place Knight 0 18 red", "hold W 0.1", "wait 0.1", "press W", "hold W 2.2");
+        Assert.True(Pos(0).z > 13f);                       // it ran up to the friend
         Assert.Equal(400f, Health(2));
     }
 
