@@ -233,13 +233,14 @@ public class StrikeFreedomTests : GameTest
         Assert.NotEqual(home, Camera.main.transform.localPosition);   // recoil shake
 
         var cap = Object.FindObjectOfType<CameraAbilityPossess>();
+        Assert.True(Camera.main.transform.position.z < Pos(0).z - 10f);   // third person: behind it
         try
         {
             cap.cameraMode = CameraAbilityPossess.CameraMode.FirstPerson;
             Run("wait 0.2");
             Transform cockpit = UnitAt(0).GetComponentsInChildren<Transform>(true).First(t => t.name == "MechCockpit");
             Assert.True(cockpit.gameObject.activeInHierarchy);
-            Assert.True(Camera.main.transform.position.y > 8f);          // from the seat in the chest
+            Assert.True(Vector3.Distance(Camera.main.transform.position, cockpit.position) < 0.5f);   // from the seat
         }
         finally { cap.cameraMode = CameraAbilityPossess.CameraMode.ThirdPerson; }
         Run("wait 0.2");
@@ -295,10 +296,9 @@ public class StrikeFreedomTests : GameTest
         Run("wait 4");
         Assert.True(Logged("[StrikeFreedom] wreck hit the deck at"));
         Assert.True(Logged("[StrikeFreedom] wreck parked face-down on the deck"));
-        Vector3 fwd = Find("HZD_StrikeFreedomRoot").forward;
-        Assert.True(fwd.y < -0.7f);                        // pitched 90° nose down
-        Run("press E");
-        Assert.False(Logged("drive begin") && Logged().Count(l => l.Contains("drive begin")) > 1);
+        Assert.True(Find("HZD_StrikeFreedomRoot").forward.y < -0.7f);   // pitched 90° nose down
+        Run("press E");                                    // a wreck cannot be boarded again
+        Assert.Single(Logged(), l => l.Contains("drive begin"));
     }
 
     [Fact]
