@@ -7,19 +7,9 @@ using Xunit;
 
 // Issue #4 (cars), jobs 1-5, 8 and 11: conversion, grounding and arming, boarding and leaving, player driving,
 // walls, the 大运 trailer and the HUD, driven as the example drives them.
-public class CarTests : GameTest, System.IDisposable
+public class CarTests : GameTest
 {
-    public CarTests(GameFixture game) : base(game) { RemoveBlocks(); }
-
-    // The blocks (walls, steps) a test put down go with it.
-    public void Dispose() => RemoveBlocks();
-
-    static void RemoveBlocks()
-    {
-        foreach (BoxCollider b in Object.FindObjectsOfType<BoxCollider>())
-            if (b.gameObject.name == "Block" && b.transform.parent == null) Object.Destroy(b.gameObject);
-        Host.Step(1f / 60f);
-    }
+    public CarTests(GameFixture game) : base(game) { }
 
     static readonly string[] CarNames =
     {

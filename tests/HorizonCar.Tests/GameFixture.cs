@@ -37,6 +37,8 @@ public abstract class GameTest
     {
         Game = game;
         GameWorld.ClearUnits();
+        foreach (BoxCollider b in UnityEngine.Object.FindObjectsOfType<BoxCollider>())
+            if (b.gameObject.name == "Block") UnityEngine.Object.DestroyImmediate(b.gameObject);
         foreach (KeyCode k in Enum.GetValues(typeof(KeyCode))) Host.SetKey(k, false);
         Host.Run(0.1f);
         lock (game.Log) _logStart = game.Log.Count;

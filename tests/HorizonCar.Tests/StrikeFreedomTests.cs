@@ -5,20 +5,11 @@ using UnityEngine;
 using Xunit;
 
 // Strike Freedom (issue #6): each job driven as example/strikefreedom.txt drives it.
-public class StrikeFreedomTests : GameTest, System.IDisposable
+public class StrikeFreedomTests : GameTest
 {
     const string Sf = "强袭自由高达（可驾驶）";
 
-    // Walls left by other tests (or by this one) would lift or block the suit: they go first and last.
-    public StrikeFreedomTests(GameFixture game) : base(game) { RemoveBlocks(); }
-
-    public void Dispose() => RemoveBlocks();
-
-    static void RemoveBlocks()
-    {
-        foreach (BoxCollider b in Object.FindObjectsOfType<BoxCollider>())
-            if (b.gameObject.name == "Block" && b.transform.parent == null) Object.DestroyImmediate(b.gameObject);
-    }
+    public StrikeFreedomTests(GameFixture game) : base(game) { }
 
     static StrikeFreedomRig Rig() => StrikeFreedomRig.Of(UnitAt(0));
     static Vector3 Pos(int n) => UnitAt(n).data.mainRig.position;
