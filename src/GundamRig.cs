@@ -2287,6 +2287,7 @@ namespace HorizonCar
         {
             // Shake applies only while driven.
             if (!Driving) return;
+            if (_shakeDur <= 0f) _shakeT = 0f;
             // A new shake moves the end only if it outlasts what is left; magnitude keeps the
             // larger. Example: with 0.1 s left, a 0.3 s request ends 0.3 s from now.
             if (duration > (_shakeDur - _shakeT)) _shakeDur = _shakeT + duration;

@@ -179,6 +179,7 @@ namespace HorizonCar
         public void Shake(float duration, float magnitude)
         {
             if (!Driving) return;
+            if (_shakeDur <= 0f) _shakeT = 0f;
             // Extends the shake only if the new one outlasts what remains. For example, with 0.1 s
             // left of a 0.3 s shake, a 0.25 s request moves the end to 0.45 s.
             if (duration > (_shakeDur - _shakeT)) _shakeDur = _shakeT + duration;

@@ -16,6 +16,7 @@ namespace HorizonCar
             {
                 return;
             }
+            if (_shakeDur <= 0f) _shakeT = 0f;
             if (duration > _shakeDur - _shakeT)
             {
                 _shakeDur = _shakeT + duration;
