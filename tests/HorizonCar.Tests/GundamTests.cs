@@ -6,20 +6,11 @@ using UnityEngine;
 using Xunit;
 
 // Unicorn Gundam (独角兽高达（可驾驶）): every job driven as the example drives it.
-public class GundamTests : GameTest, IDisposable
+public class GundamTests : GameTest
 {
     const string G = "place 独角兽高达（可驾驶） 0 5";
 
-    public GundamTests(GameFixture game) : base(game) { RemoveBlocks(); }
-
-    public void Dispose() => RemoveBlocks();
-
-    // Walls left by "block" (here or in other tests) would stand under the mech.
-    static void RemoveBlocks()
-    {
-        foreach (BoxCollider b in UnityEngine.Object.FindObjectsOfType<BoxCollider>())
-            if (b.gameObject.name == "Block" && b.transform.parent == null) UnityEngine.Object.DestroyImmediate(b.gameObject);
-    }
+    public GundamTests(GameFixture game) : base(game) { }
 
     static GundamRig Rig(int n) => GundamRig.Of(UnitAt(n));
 
