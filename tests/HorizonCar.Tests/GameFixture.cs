@@ -21,7 +21,6 @@ public class GameFixture
         Application.logMessageReceived += (msg, trace, type) => { lock (Log) Log.Add(msg); };
         Script = new Script(Output);
         Script.Start();
-        Host.Run(1f);
     }
 }
 
@@ -38,6 +37,8 @@ public abstract class GameTest
     {
         Game = game;
         GameWorld.ClearUnits();
+        foreach (BoxCollider b in UnityEngine.Object.FindObjectsOfType<BoxCollider>())
+            if (b.gameObject.name == "Block") UnityEngine.Object.DestroyImmediate(b.gameObject);
         foreach (KeyCode k in Enum.GetValues(typeof(KeyCode))) Host.SetKey(k, false);
         Host.Run(0.1f);
         lock (game.Log) _logStart = game.Log.Count;
