@@ -343,7 +343,7 @@ namespace UnityEngine
                         if (bDyn) tb.position = tb.position - err * (wB / sum);
                     }
                     // no relative drift of the linked points: mass-weighted common velocity
-                    Vector3 va = a.m_Velocity, vb = hasB ? (bDyn ? b.m_Velocity : b.simVel) : Vector3.zero;
+                    Vector3 va = aDyn ? a.m_Velocity : a.simVel, vb = hasB ? (bDyn ? b.m_Velocity : b.simVel) : Vector3.zero;
                     Vector3 common = bDyn && aDyn ? (va * (1f / wA) + vb * (1f / wB)) / (1f / wA + 1f / wB) : (aDyn ? vb : va);
                     if (aDyn) { a.m_Velocity = common; a.simVel = common; }
                     if (bDyn) { b.m_Velocity = common; b.simVel = common; }
