@@ -14,6 +14,15 @@ public class GameFixture
     public readonly Script Script;
     public readonly string GameDir = Path.Combine(Path.GetTempPath(), "horizoncar-tests-" + Guid.NewGuid().ToString("N"));
 
+    // The log lines of every model build; the models parse on worker threads, so the start waits for them.
+    public static readonly string[] ModelsBuilt =
+    {
+        "[mclaren] mesh built", "[taycan] mesh built", "[amg] mesh built", "[f8] mesh built", "[tesla] mesh built",
+        "[g63] mesh built", "[huracan] mesh built", "[dayun] mesh built", "[dayun_trailer] OBJ parse finished",
+        "[Gundam] meshes built", "[StrikeFreedom] meshes built", "[Zaku] meshes built", "[Zaku3] meshes built",
+        "expanded wing parsed", "funnel wing parsed", "Bound possession controller",
+    };
+
     public GameFixture()
     {
         Directory.CreateDirectory(GameDir);
@@ -21,6 +30,12 @@ public class GameFixture
         Application.logMessageReceived += (msg, trace, type) => { lock (Log) Log.Add(msg); };
         Script = new Script(Output);
         Script.Start();
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (clock.Elapsed.TotalSeconds < 60 && !ModelsBuilt.All(m => { lock (Log) return Log.Any(l => l.Contains(m)); }))
+        {
+            Host.Step(1f / 60f);
+            System.Threading.Thread.Sleep(2);
+        }
     }
 }
 

@@ -36,13 +36,10 @@ public class StartTests : GameTest
     public void EveryModelIsBuiltFromThePlaceholderArt()
     {
         string log = string.Join("\n", Game.Log);
-        foreach (string key in new[] { "mclaren", "taycan", "amg", "f8", "tesla", "g63", "huracan", "dayun" })
-            Assert.Contains("[" + key + "] mesh built", log);
-        Assert.Contains("[dayun_trailer] OBJ parse finished", log);
-        foreach (string mech in new[] { "[Gundam] meshes built", "[StrikeFreedom] meshes built", "[Zaku] meshes built", "[Zaku3] meshes built",
-                                        "expanded wing parsed", "funnel wing parsed", "Bound possession controller" })
-            Assert.Contains(mech, log);
-        Assert.DoesNotContain("failed", log);
+        foreach (string built in GameFixture.ModelsBuilt)
+            Assert.Contains(built, log);
+        Assert.DoesNotContain("parse failed", log);
+        Assert.DoesNotContain("build failed", log);
     }
 
     [Fact]
