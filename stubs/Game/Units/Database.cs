@@ -43,19 +43,6 @@ namespace Landfall.TABS
         Dictionary<DatabaseID, Faction> m_factions = new Dictionary<DatabaseID, Faction>();
 
         public IEnumerable<UnitBlueprint> GetUnitBlueprints() { return new List<UnitBlueprint>(m_unitBlueprints.Values); }
-        public IEnumerable<Faction> GetFactions() { return new List<Faction>(m_factions.Values); }
-
-        public UnitBlueprint GetUnitBlueprint(DatabaseID id)
-        {
-            UnitBlueprint bp;
-            return m_unitBlueprints.TryGetValue(id, out bp) ? bp : null;
-        }
-
-        public Faction GetFaction(DatabaseID id)
-        {
-            Faction f;
-            return m_factions.TryGetValue(id, out f) ? f : null;
-        }
 
         internal void Add(UnitBlueprint bp) { m_unitBlueprints[bp.Entity.GUID] = bp; }
         internal void Add(Faction f) { m_factions[f.Entity.GUID] = f; }

@@ -34,14 +34,6 @@ namespace Unity.Entities
             if (!m_data.TryGetValue(entity, out d)) m_data[entity] = d = new Dictionary<Type, object>();
             d[typeof(T)] = componentData;
         }
-
-        public T GetComponentData<T>(Entity entity) where T : struct
-        {
-            Dictionary<Type, object> d;
-            object v;
-            if (m_data.TryGetValue(entity, out d) && d.TryGetValue(typeof(T), out v)) return (T)v;
-            throw new ArgumentException("Entity has no component " + typeof(T).Name);
-        }
     }
 
     public class World

@@ -11,8 +11,6 @@ namespace UnityEngine
     {
         internal enum Wait { None, Frame, Seconds, EndOfFrame, FixedUpdate, Routine, Async }
         internal readonly MonoBehaviour m_owner;
-        internal readonly IEnumerator m_root;
-        internal string m_methodName;
         readonly List<IEnumerator> m_stack = new List<IEnumerator>(2);
         internal Wait m_wait;
         internal float m_until;
@@ -21,7 +19,7 @@ namespace UnityEngine
         internal AsyncOperation m_waitAsync;
         internal bool m_done, m_running;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_owner = owner; m_root = routine; m_stack.Add(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_owner = owner; m_stack.Add(routine); }
 
         internal void Stop() { m_done = true; m_stack.Clear(); }
 
@@ -116,18 +114,6 @@ namespace UnityEngine
         }
         public override void Reset() { m_until = -1f; }
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_pred;
-        public WaitUntil(Func<bool> predicate) { m_pred = predicate; }
-        public override bool keepWaiting { get { return !m_pred(); } }
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_pred;
-        public WaitWhile(Func<bool> predicate) { m_pred = predicate; }
-        public override bool keepWaiting { get { return m_pred(); } }
-    }
 
     public class AsyncOperation : YieldInstruction
     {
@@ -136,20 +122,10 @@ namespace UnityEngine
         internal float m_progress;
         public bool isDone { get { return m_isDone; } }
         public float progress { get { return m_isDone ? 1f : m_progress; } }
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-        Action<AsyncOperation> m_completed;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_isDone) value(this); else m_completed += value; }
-            remove { m_completed -= value; }
-        }
         internal void Finish()
         {
             if (m_isDone) return;
             m_isDone = true; m_progress = 1f;
-            var c = m_completed; m_completed = null;
-            if (c != null) c(this);
         }
     }
 }

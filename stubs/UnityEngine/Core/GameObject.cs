@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -38,8 +37,6 @@ namespace UnityEngine
         public bool CompareTag(string tag) { return m_tag == tag; }
         public bool activeSelf { get { return m_activeSelf; } }
         public bool activeInHierarchy { get { return m_activeInHierarchy; } }
-        public bool isStatic { get; set; }
-        public Scene scene { get { return SceneManager.GetActiveScene(); } }
 
         public void SetActive(bool value)
         {
@@ -231,18 +228,6 @@ namespace UnityEngine
             }
             foreach (var go in Host.s_gameObjects) if (go.m_activeInHierarchy && !go.m_destroyed && go.name == name) return go;
             return null;
-        }
-        public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (var go in Host.s_gameObjects) if (go.m_activeInHierarchy && !go.m_destroyed && go.m_tag == tag) return go;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var l = new List<GameObject>();
-            foreach (var go in Host.s_gameObjects) if (go.m_activeInHierarchy && !go.m_destroyed && go.m_tag == tag) l.Add(go);
-            return l.ToArray();
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type) { return Primitives.Create(type); }

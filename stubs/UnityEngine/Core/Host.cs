@@ -13,8 +13,6 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> s_pendingStart = new List<MonoBehaviour>();
         static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         static readonly List<(Object obj, float due)> s_destroyQueue = new List<(Object, float)>();
-        sealed class InvokeEntry { public MonoBehaviour Owner; public string Method; public float Due, Repeat; public bool Dead; }
-        static readonly List<InvokeEntry> s_invokes = new List<InvokeEntry>();
         static MonoBehaviour[] s_iter = new MonoBehaviour[64];
         static Coroutine[] s_coIter = new Coroutine[64];
         static int s_seq;
@@ -34,7 +32,6 @@ namespace UnityEngine
             RunStarts();
             Call(b => b.m_update);
             RunCoroutines(Coroutine.Wait.Frame);
-            RunInvokes();
             Call(b => b.m_lateUpdate);
             GUI.RunFrame(CallAllOnGUI);
             RunCoroutines(Coroutine.Wait.EndOfFrame);
@@ -54,7 +51,7 @@ namespace UnityEngine
                 if (!go.m_destroyed && go.m_transform.m_parent == null) DestroyNow(go);
             foreach (var go in s_gameObjects.ToArray()) if (!go.m_destroyed) DestroyNow(go);
             s_gameObjects.Clear(); s_behaviours.Clear(); s_pendingStart.Clear(); s_coroutines.Clear();
-            s_destroyQueue.Clear(); s_invokes.Clear(); Exceptions.Clear();
+            s_destroyQueue.Clear(); Exceptions.Clear();
             Time.ResetAll(); Input.ResetAll();
             s_fixedAccumTime = 0f;
         }
@@ -111,7 +108,7 @@ namespace UnityEngine
                 else
                 {
                     mb.DoDisable();
-                    StopCoroutines(mb, null, null);
+                    StopCoroutines(mb);
                 }
             }
             foreach (var ch in go.m_transform.m_children.ToArray()) RefreshActive(ch.m_go);
@@ -203,41 +200,10 @@ namespace UnityEngine
             }
             s_coroutines.RemoveAll(x => x.m_done);
         }
-        internal static void StopCoroutines(MonoBehaviour owner, IEnumerator routine, string method)
+        internal static void StopCoroutines(MonoBehaviour owner)
         {
             foreach (var c in s_coroutines)
-                if (c.m_owner == (object)owner && (routine == null || c.m_root == routine) && (method == null || c.m_methodName == method)) c.Stop();
-        }
-
-        // ---------------- Invoke ----------------
-        internal static void AddInvoke(MonoBehaviour owner, string method, float delay, float repeat)
-        {
-            s_invokes.Add(new InvokeEntry { Owner = owner, Method = method, Due = Time.time + delay, Repeat = repeat });
-        }
-        internal static void CancelInvoke(MonoBehaviour owner, string method)
-        {
-            foreach (var e in s_invokes) if (e.Owner == (object)owner && (method == null || e.Method == method)) e.Dead = true;
-        }
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            foreach (var e in s_invokes) if (!e.Dead && e.Owner == (object)owner && (method == null || e.Method == method)) return true;
-            return false;
-        }
-        static void RunInvokes()
-        {
-            if (s_invokes.Count == 0) return;
-            foreach (var e in s_invokes.ToArray())
-            {
-                if (e.Dead) continue;
-                if (e.Owner.m_destroyed) { e.Dead = true; continue; }
-                if (Time.time < e.Due) continue;
-                if (!e.Owner.isActiveAndEnabled && e.Repeat < 0) { e.Dead = true; continue; }
-                if (e.Repeat > 0f) e.Due += e.Repeat; else e.Dead = true;
-                var mi = MonoBehaviour.FindMethod(e.Owner.GetType(), e.Method, null);
-                if (mi == null) { Debug.LogError("Trying to Invoke method: " + e.Method + " couldn't be called."); e.Dead = true; continue; }
-                e.Owner.Call(mi);
-            }
-            s_invokes.RemoveAll(x => x.Dead);
+                if (c.m_owner == (object)owner) c.Stop();
         }
 
         // ---------------- destruction ----------------
@@ -277,7 +243,7 @@ namespace UnityEngine
                 try { c.OnDetach(); } catch (Exception e) { Report(e); }
                 c.m_destroyed = true;
                 if (c.m_go != null) c.m_go.m_components.Remove(c);
-                if (mb != null) { StopCoroutines(mb, null, null); s_behavioursDirty = true; }
+                if (mb != null) { StopCoroutines(mb); s_behavioursDirty = true; }
                 return;
             }
             obj.m_destroyed = true;
@@ -300,7 +266,7 @@ namespace UnityEngine
                     if (c.m_destroyed) continue;
                     try { c.OnDetach(); } catch (Exception e) { Report(e); }
                     c.m_destroyed = true;
-                    if (c is MonoBehaviour mb) StopCoroutines(mb, null, null);
+                    if (c is MonoBehaviour mb) StopCoroutines(mb);
                 }
                 go.m_destroyed = true;
                 go.m_activeInHierarchy = false;

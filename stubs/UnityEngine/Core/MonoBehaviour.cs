@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.MonoBehaviour (engine not available here): script messages, coroutines and Invoke run by UnityEngine.Host.
+// Stand-in for UnityEngine.MonoBehaviour (engine not available here): script messages and coroutines run by UnityEngine.Host.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -53,8 +53,6 @@ namespace UnityEngine
         internal bool m_awoken, m_started, m_enableCalled, m_startQueued, m_registered;
         internal Action m_fixedUpdate, m_update, m_lateUpdate, m_onGUI;
         internal int m_seq;
-
-        public bool useGUILayout { get; set; } = true;
 
         internal void Bind()
         {
@@ -121,29 +119,6 @@ namespace UnityEngine
             c.Advance();
             return c;
         }
-        public Coroutine StartCoroutine(string methodName) { return StartCoroutine(methodName, null); }
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var mi = FindMethod(GetType(), methodName, value == null ? null : value.GetType()) ?? FindMethod(GetType(), methodName, typeof(object));
-            if (mi == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
-            var r = (IEnumerator)mi.Invoke(this, mi.GetParameters().Length == 0 ? null : new[] { value });
-            var c = StartCoroutine(r);
-            if (c != null) c.m_methodName = methodName;
-            return c;
-        }
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine) { Host.StopCoroutines(this, routine, null); }
-        public void StopCoroutine(string methodName) { Host.StopCoroutines(this, null, methodName); }
-        public void StopAllCoroutines() { Host.StopCoroutines(this, null, null); }
-
-        // ---- Invoke ----
-        public void Invoke(string methodName, float time) { Host.AddInvoke(this, methodName, time, -1f); }
-        public void InvokeRepeating(string methodName, float time, float repeatRate) { Host.AddInvoke(this, methodName, time, repeatRate); }
-        public void CancelInvoke() { Host.CancelInvoke(this, null); }
-        public void CancelInvoke(string methodName) { Host.CancelInvoke(this, methodName); }
-        public bool IsInvoking(string methodName) { return Host.IsInvoking(this, methodName); }
-        public bool IsInvoking() { return Host.IsInvoking(this, null); }
-
-        public static void print(object message) { Debug.Log(message); }
     }
 }

@@ -3,29 +3,18 @@ namespace UnityEngine
 {
     public static class Time
     {
-        static float s_time, s_deltaTime, s_unscaledTime, s_unscaledDeltaTime, s_fixedTime, s_realtime, s_smooth, s_levelLoad;
+        static float s_time, s_deltaTime, s_unscaledTime, s_unscaledDeltaTime, s_fixedTime, s_realtime;
         static float s_timeScale = 1f, s_fixedDeltaTime = 0.02f, s_maxDelta = 1f / 3f;
         static int s_frameCount;
-        static bool s_inFixed;
 
         public static float time { get { return s_time; } }
         public static float deltaTime { get { return s_deltaTime; } }
         public static float unscaledTime { get { return s_unscaledTime; } }
         public static float unscaledDeltaTime { get { return s_unscaledDeltaTime; } }
-        public static float fixedTime { get { return s_fixedTime; } }
-        public static float fixedUnscaledTime { get { return s_fixedTime; } }
         public static float fixedDeltaTime { get { return s_fixedDeltaTime; } set { s_fixedDeltaTime = value; } }
-        public static float fixedUnscaledDeltaTime { get { return s_fixedDeltaTime; } }
         public static float timeScale { get { return s_timeScale; } set { s_timeScale = value < 0f ? 0f : value; } }
-        public static float maximumDeltaTime { get { return s_maxDelta; } set { s_maxDelta = value; } }
-        public static float smoothDeltaTime { get { return s_smooth; } }
         public static float realtimeSinceStartup { get { return s_realtime; } }
-        public static double realtimeSinceStartupAsDouble { get { return s_realtime; } }
-        public static double timeAsDouble { get { return s_time; } }
-        public static float timeSinceLevelLoad { get { return s_time - s_levelLoad; } }
         public static int frameCount { get { return s_frameCount; } }
-        public static bool inFixedTimeStep { get { return s_inFixed; } }
-        public static int captureFramerate { get; set; }
 
         internal static void BeginFrame(float dt)
         {
@@ -34,15 +23,14 @@ namespace UnityEngine
             s_realtime += dt;
             s_deltaTime = System.Math.Min(dt, s_maxDelta) * s_timeScale;
             s_time += s_deltaTime;
-            s_smooth = s_frameCount == 0 ? s_deltaTime : s_smooth + (s_deltaTime - s_smooth) * 0.2f;
             s_frameCount++;
         }
-        internal static void EnterFixed(float fdt) { s_inFixed = true; s_fixedTime += fdt; s_deltaTime = fdt; s_time = s_fixedTime; }
-        internal static void LeaveFixed(float frameDelta, float frameTime) { s_inFixed = false; s_deltaTime = frameDelta; s_time = frameTime; }
+        internal static void EnterFixed(float fdt) { s_fixedTime += fdt; s_deltaTime = fdt; s_time = s_fixedTime; }
+        internal static void LeaveFixed(float frameDelta, float frameTime) { s_deltaTime = frameDelta; s_time = frameTime; }
         internal static void ResetAll()
         {
-            s_time = s_deltaTime = s_unscaledTime = s_unscaledDeltaTime = s_fixedTime = s_smooth = s_levelLoad = 0f;
-            s_timeScale = 1f; s_fixedDeltaTime = 0.02f; s_maxDelta = 1f / 3f; s_frameCount = 0; s_inFixed = false;
+            s_time = s_deltaTime = s_unscaledTime = s_unscaledDeltaTime = s_fixedTime = 0f;
+            s_timeScale = 1f; s_fixedDeltaTime = 0.02f; s_maxDelta = 1f / 3f; s_frameCount = 0;
         }
     }
 }

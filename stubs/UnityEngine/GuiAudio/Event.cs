@@ -12,7 +12,6 @@ namespace UnityEngine
         public EventType type { get; set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
 
         public void Use() { type = EventType.Used; }
     }

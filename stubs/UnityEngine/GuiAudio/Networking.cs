@@ -95,7 +95,6 @@ namespace UnityEngine.Networking
         public DownloadHandlerAudioClip(string url, AudioType audioType) { _type = audioType; }
 
         public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
         public AudioClip audioClip { get; private set; }
 
         public static AudioClip GetContent(UnityWebRequest www)

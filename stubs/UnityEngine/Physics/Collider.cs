@@ -177,7 +177,6 @@ namespace UnityEngine
         int[] m_Tris;
 
         public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_CachedMesh = null; ShapeChanged(); } }
-        public bool convex { get; set; }
 
         // Overlaps, casts and contacts use the mesh's bounds as an oriented box; rays test the triangles.
         internal override bool CacheShape => false;

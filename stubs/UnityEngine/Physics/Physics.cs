@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public static partial class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
@@ -17,7 +16,6 @@ namespace UnityEngine
         static readonly List<Collider> s_Colliders = new List<Collider>();
         static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
         static readonly List<Joint> s_Joints = new List<Joint>();
-        static readonly HashSet<long> s_IgnoredPairs = new HashSet<long>();
         static int s_NextId;
 
         // ---------------- registry
@@ -66,17 +64,6 @@ namespace UnityEngine
             j.physIndex = -1;
         }
 
-        internal static List<Collider> CollidersOf(Rigidbody rb)
-        {
-            var list = new List<Collider>();
-            for (int i = 0; i < s_Colliders.Count; i++)
-            {
-                Collider c = s_Colliders[i];
-                if (c != null && c.enabled && ReferenceEquals(c.attachedRigidbody, rb)) list.Add(c);
-            }
-            return list;
-        }
-
         static void Prune()
         {
             for (int i = s_Colliders.Count - 1; i >= 0; i--) if (s_Colliders[i] == null) Unregister(s_Colliders[i]);
@@ -85,16 +72,6 @@ namespace UnityEngine
         }
 
         static long PairKey(int a, int b) => a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
-
-        // ---------------- ignore settings
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            if (collider1 == null || collider2 == null) return;
-            Register(collider1); Register(collider2);
-            long k = PairKey(collider1.physId, collider2.physId);
-            if (ignore) s_IgnoredPairs.Add(k); else s_IgnoredPairs.Remove(k);
-        }
-
 
         // ---------------- query plumbing
         static bool Passes(Collider c, int mask, QueryTriggerInteraction qti)

@@ -37,7 +37,6 @@ namespace UnityEngine
         static Dictionary<long, PairState> s_TouchingNext = new Dictionary<long, PairState>();
         static readonly HashSet<long> s_JointPairs = new HashSet<long>();
         static readonly List<PendingEvent> s_Events = new List<PendingEvent>();
-        static readonly object[] s_NoArgs = new object[0];
 
         const float ContactMargin = 0.01f;
         const float MaxKinematicSpeed = 150f;
@@ -62,14 +61,13 @@ namespace UnityEngine
                     rb.simDynamic = false;
                     rb.simVel = rb.hasLastPosition ? (pos - rb.lastPosition) / dt : Vector3.zero;
                     if (rb.simVel.sqrMagnitude > MaxKinematicSpeed * MaxKinematicSpeed) rb.simVel = Vector3.zero; // a teleport, not a move
-                    rb.pendingForce = rb.pendingLinear = rb.pendingTorque = rb.pendingAngular = Vector3.zero;
+                    rb.pendingForce = rb.pendingLinear = Vector3.zero;
                     continue;
                 }
                 rb.simDynamic = true;
-                if (rb.sleeping) { rb.simVel = Vector3.zero; continue; }
                 Vector3 v = rb.m_Velocity + rb.pendingLinear + rb.pendingForce * dt;
-                Vector3 w = rb.m_AngularVelocity + rb.pendingAngular + rb.pendingTorque * dt;
-                rb.pendingForce = rb.pendingLinear = rb.pendingTorque = rb.pendingAngular = Vector3.zero;
+                Vector3 w = rb.m_AngularVelocity;
+                rb.pendingForce = rb.pendingLinear = Vector3.zero;
                 if (rb.useGravity) v += gravity * dt;
                 v *= Mathf.Max(0f, 1f - rb.drag * dt);
                 w *= Mathf.Max(0f, 1f - rb.angularDrag * dt);
@@ -211,7 +209,6 @@ namespace UnityEngine
             if (A.rb != null && ReferenceEquals(A.rb, B.rb)) return;
             if (!A.s.AabbOverlaps(B.s, ContactMargin)) return;
             long key = PairKey(A.c.physId, B.c.physId);
-            if (s_IgnoredPairs.Count > 0 && s_IgnoredPairs.Contains(key)) return;
             if (A.rb != null && B.rb != null && s_JointPairs.Count > 0 && s_JointPairs.Contains(PairKey(A.rb.physId, B.rb.physId))) return;
             // push the dynamic one as "A"
             if (!A.dynamic && B.dynamic) { int t = i; i = j; j = t; }
@@ -296,7 +293,6 @@ namespace UnityEngine
         static void MoveBody(Rigidbody rb, Vector3 d)
         {
             if (d.sqrMagnitude < 1e-14f) return;
-            rb.sleeping = false;
             Transform t = rb.transform;
             t.position = t.position + d;
             for (int e = rb.simFirstEntry; e >= 0; e = s_Entries[e].next) s_Entries[e].s.Translate(d);
@@ -324,7 +320,7 @@ namespace UnityEngine
                         j.relRotation = hasB ? Quaternion.Inverse(tb.rotation) * ta.rotation : ta.rotation;
                         j.configured = true;
                     }
-                    bool aDyn = a.simDynamic && !a.sleeping, bDyn = hasB && b.simDynamic && !b.sleeping;
+                    bool aDyn = a.simDynamic, bDyn = hasB && b.simDynamic;
                     if (!aDyn && !bDyn) continue;
                     float wA = aDyn ? 1f / a.mass : 0f, wB = bDyn ? 1f / b.mass : 0f, sum = wA + wB;
                     if (j.LocksRotation)
@@ -363,14 +359,14 @@ namespace UnityEngine
             string name = e.exit ? "OnCollisionExit" : "OnCollisionEnter";
             Rigidbody ra = e.exit ? (e.a != null ? e.a.attachedRigidbody : null) : e.ra;
             Rigidbody rb = e.exit ? (e.b != null ? e.b.attachedRigidbody : null) : e.rb;
-            if (e.a != null) SendTo(e.a, ra, name, MakeCollision(e.a, e.b, rb, e.relVel, e.point, e.normal, e.exit));
-            if (e.b != null) SendTo(e.b, rb, name, MakeCollision(e.b, e.a, ra, -e.relVel, e.point, -e.normal, e.exit));
+            if (e.a != null) SendTo(e.a, ra, name, MakeCollision(e.b, rb, e.relVel, e.point, e.normal, e.exit));
+            if (e.b != null) SendTo(e.b, rb, name, MakeCollision(e.a, ra, -e.relVel, e.point, -e.normal, e.exit));
         }
 
-        static Collision MakeCollision(Collider self, Collider other, Rigidbody otherBody, Vector3 relVel, Vector3 point, Vector3 normal, bool exit)
+        static Collision MakeCollision(Collider other, Rigidbody otherBody, Vector3 relVel, Vector3 point, Vector3 normal, bool exit)
         {
             var c = new Collision { m_Collider = other, m_Rigidbody = otherBody != null ? otherBody : null, m_RelativeVelocity = relVel };
-            if (!exit) c.m_Contacts = new[] { new ContactPoint { m_Point = point, m_Normal = normal, m_This = self, m_Other = other } };
+            if (!exit) c.m_Contacts = new[] { new ContactPoint { m_Point = point, m_Normal = normal } };
             return c;
         }
 

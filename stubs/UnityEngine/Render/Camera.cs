@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
 
@@ -14,11 +13,7 @@ namespace UnityEngine
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
@@ -33,8 +28,6 @@ namespace UnityEngine
                 return null;
             }
         }
-
-        public static Camera[] allCameras => s_All.FindAll(Live).ToArray();
 
         internal override void OnAttach() { base.OnAttach(); if (!s_All.Contains(this)) s_All.Add(this); }
         internal override void OnDetach() { s_All.Remove(this); base.OnDetach(); }

@@ -83,10 +83,8 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
-        public string[] shaderKeywords { get => m_Keywords.ToArray(); set => m_Keywords = new List<string>(value ?? new string[0]); }
         public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
         public bool HasProperty(string name) => name != null && (m_Props.ContainsKey(name) || s_Known.Contains(name));
 
@@ -95,11 +93,7 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => m_Props[name] = value;
         public Color GetColor(string name) => Get(name, name == "_Color" ? new Color(1f, 1f, 1f, 1f) : name == "_TintColor" ? new Color(0.5f, 0.5f, 0.5f, 0.5f) : new Color(0f, 0f, 0f, 0f));
         public void SetFloat(string name, float value) => m_Props[name] = value;
-        public float GetFloat(string name) => Get(name, 0f);
         public void SetInt(string name, int value) => m_Props[name] = (float)value;
-        public int GetInt(string name) => (int)Get(name, 0f);
-        public void SetVector(string name, Vector4 value) => m_Props[name] = value;
-        public Vector4 GetVector(string name) => Get(name, new Vector4(0f, 0f, 0f, 0f));
         public void SetTexture(string name, Texture value) => m_Props[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name, null);
     }

@@ -56,8 +56,6 @@ namespace UnityEngine
         public void SetNormals(Vector3[] v) => m_Normals = Copy(v);
         public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) m_Uv = v == null ? new Vector2[0] : v.ToArray(); }
         public void SetUVs(int channel, Vector2[] v) { if (channel == 0) m_Uv = Copy(v); }
-        public void SetColors(List<Color> v) => m_Colors = v == null ? new Color[0] : v.ToArray();
-        public void SetColors(Color[] v) => m_Colors = Copy(v);
 
         public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(m_Vertices); }
         public void GetNormals(List<Vector3> into) { into.Clear(); into.AddRange(m_Normals); }
@@ -75,7 +73,6 @@ namespace UnityEngine
         }
 
         public int[] GetTriangles(int submesh) => m_Topology[submesh] == MeshTopology.Triangles ? (int[])m_Indices[submesh].Clone() : new int[0];
-        public int[] GetIndices(int submesh) => (int[])m_Indices[submesh].Clone();
 
         public void Clear(bool keepVertexLayout = true)
         {
@@ -85,8 +82,6 @@ namespace UnityEngine
         }
 
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void RecalculateTangents() { }
 
         public void RecalculateBounds()
         {

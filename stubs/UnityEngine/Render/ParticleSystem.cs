@@ -152,9 +152,6 @@ namespace UnityEngine
         public NoiseModule noise => new NoiseModule(this);
 
         public bool isPlaying => m_Playing && !m_Paused && (m_Emitting || particleCount > 0);
-        public bool isEmitting => m_Emitting && !m_Paused;
-        public bool isPaused => m_Paused;
-        public bool isStopped => !m_Paused && !isPlaying;
         public float time => m_Playing ? Time.time - m_PlayStart : 0f;
 
         public int particleCount

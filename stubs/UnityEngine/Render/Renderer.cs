@@ -100,7 +100,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
 
         internal override void OnCloned() { base.OnCloned(); m_Positions = (Vector3[])m_Positions.Clone(); }
     }
@@ -113,7 +112,6 @@ namespace UnityEngine
         public float endWidth { get; set; } = 1f;
         public int numCapVertices { get; set; }
         public bool autodestruct { get; set; }
-        public bool emitting { get; set; } = true;
         public Gradient colorGradient { get; set; } = new Gradient();
         public void Clear() { }
     }

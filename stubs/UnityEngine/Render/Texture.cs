@@ -21,7 +21,7 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        static Texture2D s_White, s_Black;
+        static Texture2D s_White;
         int m_W, m_H;
         Color32[] m_Pixels;
 
@@ -40,7 +40,6 @@ namespace UnityEngine
         public override int height { get => m_H; set => throw new NotSupportedException("Texture2D height is read-only"); }
 
         public static Texture2D whiteTexture => s_White != null ? s_White : (s_White = Solid(new Color32(255, 255, 255, 255), "UnityWhite"));
-        public static Texture2D blackTexture => s_Black != null ? s_Black : (s_Black = Solid(new Color32(0, 0, 0, 255), "UnityBlack"));
 
         static Texture2D Solid(Color32 c, string n)
         {
@@ -57,13 +56,6 @@ namespace UnityEngine
         static byte B(float f) => (byte)Math.Round((f < 0f ? 0f : f > 1f ? 1f : f) * 255f);
         static Color32 ToColor32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
 
-        int Wrap(int v, int n)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) { v %= n; return v < 0 ? v + n : v; }
-            return v < 0 ? 0 : v >= n ? n - 1 : v;
-        }
-
-        public Color GetPixel(int x, int y) => ToColor(m_Pixels[Wrap(y, m_H) * m_W + Wrap(x, m_W)]);
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_W && y < m_H) m_Pixels[y * m_W + x] = ToColor32(color); }
 
         public Color[] GetPixels(int miplevel = 0)
