@@ -203,6 +203,35 @@ public class ZakuTests : GameTest
     }
 
     [Fact]
+    public void TheRightMousePunchHitsAnEnemyMechInReach()
+    {
+        // The straight punch lands at shoulder height (fist about 6 up, impact sphere 2.2 round it): it meets a mech
+        // standing close, while a Knight stays below its reach (the kick and stomp are for those).
+        Run("place " + Zaku + " 0 0", "place Knight 0 -4", "place " + Zaku + " 0 7 blue", "wait 2.5",
+            "battle", "possess 1", "press E", "press Mouse1", "wait 0.4");
+        Assert.Equal(38000f - 380f * 0.8f, UnitAt(2).data.healthHandler.health);
+    }
+
+    [Fact]
+    public void PitchedDownThePlayersSightPutsTheTracersOnAKnightAhead()
+    {
+        // The sight sits just above the Zaku's head on the screen, on the camera's line (1.5 right of the Zaku):
+        // looking down 18° brings it onto the ground where the knight walks in, and one round kills it.
+        Board();
+        Run("place Knight 1.5 30 blue");
+        var look = Object.FindObjectOfType<MouseLook>();
+        var pitch = typeof(MouseLook).GetField("m_currentX", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        try
+        {
+            pitch.SetValue(look, 18f);
+            Run("wait 0.2", "hold Mouse0 1.5");
+            Assert.True(UnitAt(2).data.Dead);
+            Assert.Equal(400f - 720f, UnitAt(2).data.healthHandler.health);
+        }
+        finally { pitch.SetValue(look, 0f); }
+    }
+
+    [Fact]
     public void QAndPSwitchTheEyeLightsAndTheHudShowsTheDrive()
     {
         Board();
