@@ -36,6 +36,7 @@ public class GameFixture
             Host.Step(1f / 60f);
             System.Threading.Thread.Sleep(2);
         }
+        while (Time.frameCount < 600) Host.Step(1f / 60f);   // every run's tests start on the same frame
     }
 }
 

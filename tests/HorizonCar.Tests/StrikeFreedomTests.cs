@@ -165,14 +165,22 @@ public class StrikeFreedomTests : GameTest
     public void HoldingTheTriggerChargesAndFiresTheLaser()
     {
         Board("place Cthulhu 0 40 blue", "wait 0.2");
-        Host.SetKey(KeyCode.Mouse0, true);
-        Host.Run(0.15f);
-        Assert.NotNull(Find("HZD_Charge0"));              // charging
-        Host.Run(0.6f);
-        Assert.True(Playing("GND_laser_loop"));
-        Assert.Contains(Object.FindObjectsOfType<LineRenderer>(), l => l.name == "HZD_LaserCore0" && l.enabled);
-        Host.SetKey(KeyCode.Mouse0, false);
-        Run("wait 0.2");
+        // Looking down 4° puts the beam through the Cthulhu's body rather than grazing its top.
+        var look = Object.FindObjectOfType<MouseLook>();
+        var pitch = typeof(MouseLook).GetField("m_currentX", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        try
+        {
+            pitch.SetValue(look, 4f);
+            Host.SetKey(KeyCode.Mouse0, true);
+            Host.Run(0.15f);
+            Assert.NotNull(Find("HZD_Charge0"));              // charging
+            Host.Run(0.6f);
+            Assert.True(Playing("GND_laser_loop"));
+            Assert.Contains(Object.FindObjectsOfType<LineRenderer>(), l => l.name == "HZD_LaserCore0" && l.enabled);
+            Host.SetKey(KeyCode.Mouse0, false);
+            Run("wait 0.2");
+        }
+        finally { pitch.SetValue(look, 0f); }
         Assert.True(Health(2) < 60000f);
         Assert.Empty(Object.FindObjectsOfType<StrikeFreedomBolt>());   // a hold fires no bolt
         Assert.DoesNotContain(Object.FindObjectsOfType<LineRenderer>(), l => l.name == "HZD_LaserCore0" && l.enabled);

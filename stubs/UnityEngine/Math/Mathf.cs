@@ -147,7 +147,7 @@ namespace UnityEngine
     public static class Random
     {
         static uint s0, s1, s2, s3;
-        static Random() { InitState(Environment.TickCount); }
+        static Random() { InitState(1); }
 
         public static void InitState(int seed)
         {
