@@ -23,9 +23,7 @@ public class CarCombatTests : GameTest
         for (int i = 0; i < 300 && Script.Units().Any(u => u.GetComponentInChildren<CarRig>() != null && !u.GetComponentInChildren<CarRig>().Converted); i++) Host.Step(1f / 60f);
     }
 
-    static float Health(int n) => UnitAt(n).data.healthHandler.health;
 
-    static Vector3 Pos(int n) => UnitAt(n).data.mainRig.position;
 
     // The playing sources on unit n's car, by clip name.
     static List<AudioSource> Playing(int n) =>

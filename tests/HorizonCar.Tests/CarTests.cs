@@ -19,7 +19,6 @@ public class CarTests : GameTest
 
     static CarRig Rig(int n) => CarRig.Of(UnitAt(n));
 
-    static Vector3 Pos(int n) => UnitAt(n).data.mainRig.position;
 
     static int Parts(Unit u, string name) => u.GetComponentsInChildren<Transform>(true).Count(t => t.name == name);
 

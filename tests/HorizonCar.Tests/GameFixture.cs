@@ -75,4 +75,13 @@ public abstract class GameTest
     protected bool Logged(string part) => Logged().Any(l => l.Contains(part));
 
     protected static Unit UnitAt(int n) => Script.Units()[n];
+
+    protected static Vector3 Pos(int n) => UnitAt(n).data.mainRig.position;
+
+    protected static float Health(int n) => UnitAt(n).data.healthHandler.health;
+
+    // The camera pitch that moving the mouse sets (MouseLook's m_currentX, as the mod itself writes it).
+    protected static void Pitch(float degrees) =>
+        typeof(MouseLook).GetField("m_currentX", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .SetValue(UnityEngine.Object.FindObjectOfType<MouseLook>(), degrees);
 }

@@ -17,9 +17,7 @@ public class GundamTests : GameTest
     static Transform Part(int n, string name) =>
         UnitAt(n).GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
-    static Vector3 Pos(int n) => UnitAt(n).data.mainRig.position;
 
-    static float Health(int n) => UnitAt(n).data.healthHandler.health;
 
     static bool Playing(string sourceOrClip) =>
         UnityEngine.Object.FindObjectsOfType<AudioSource>().Any(s => s.isPlaying &&

@@ -12,8 +12,6 @@ public class StrikeFreedomTests : GameTest
     public StrikeFreedomTests(GameFixture game) : base(game) { }
 
     static StrikeFreedomRig Rig() => StrikeFreedomRig.Of(UnitAt(0));
-    static Vector3 Pos(int n) => UnitAt(n).data.mainRig.position;
-    static float Health(int n) => UnitAt(n).data.healthHandler.health;
 
     // Strike Freedom at (0, 5) and a red Knight beside it; battle; the Knight boards it with E.
     void Board(params string[] more)
@@ -166,11 +164,9 @@ public class StrikeFreedomTests : GameTest
     {
         Board("place Cthulhu 0 40 blue", "wait 0.2");
         // Looking down 4° puts the beam through the Cthulhu's body rather than grazing its top.
-        var look = Object.FindObjectOfType<MouseLook>();
-        var pitch = typeof(MouseLook).GetField("m_currentX", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
         try
         {
-            pitch.SetValue(look, 4f);
+            Pitch(4f);
             Host.SetKey(KeyCode.Mouse0, true);
             Host.Run(0.15f);
             Assert.NotNull(Find("HZD_Charge0"));              // charging
@@ -180,7 +176,7 @@ public class StrikeFreedomTests : GameTest
             Host.SetKey(KeyCode.Mouse0, false);
             Run("wait 0.2");
         }
-        finally { pitch.SetValue(look, 0f); }
+        finally { Pitch(0f); }
         Assert.True(Health(2) < 60000f);
         Assert.Empty(Object.FindObjectsOfType<StrikeFreedomBolt>());   // a hold fires no bolt
         Assert.DoesNotContain(Object.FindObjectsOfType<LineRenderer>(), l => l.name == "HZD_LaserCore0" && l.enabled);

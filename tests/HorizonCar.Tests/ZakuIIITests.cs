@@ -16,14 +16,7 @@ public class ZakuIIITests : GameTest
     static Transform Child(int n, string name) =>
         UnitAt(n).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
 
-    // The camera pitch that moving the mouse sets (MouseLook's m_currentX, as the mod itself writes it).
-    static void Pitch(float degrees) =>
-        typeof(MouseLook).GetField("m_currentX", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-            .SetValue(Object.FindObjectOfType<MouseLook>(), degrees);
 
-    static float Health(int n) => UnitAt(n).data.healthHandler.health;
-
-    static Vector3 Pos(int n) => UnitAt(n).data.mainRig.position;
 
     // A Zaku III at (0, 5) facing +z, a Knight beside it, the battle on and the Knight boarded with E.
     void Board(params string[] before)

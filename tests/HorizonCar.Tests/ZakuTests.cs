@@ -41,7 +41,7 @@ public class ZakuTests : GameTest
         Assert.Contains(rig, ZakuRig.All);
         Assert.True(Active("G_part_body"));
         // Placement pose: the unit stands on the ground, its feet on the deck, no battle logic runs.
-        Assert.InRange(UnitAt(0).data.mainRig.position.y, -0.05f, 0.05f);
+        Assert.InRange(Pos(0).y, -0.05f, 0.05f);
         Transform foot = Object.FindObjectsOfType<Transform>().First(t => t.name == "G_part_foot_L");
         Assert.InRange(foot.position.y, 0.3f, 1.2f);
         Assert.False(Logged("[Zaku] armed for battle"));
@@ -68,12 +68,12 @@ public class ZakuTests : GameTest
         Assert.True(Logged("[Zaku] drive begin"));
         Assert.True(Rig(0).Driving);
         // The pilot rides in the seat, high in the body.
-        Assert.InRange(UnitAt(1).data.mainRig.position.y, 6f, 11f);
+        Assert.InRange(Pos(1).y, 6f, 11f);
 
         Run("press E", "wait 0.5");
         Assert.True(Logged("[Zaku] drive end"));
         Assert.False(Rig(0).Driving);
-        Vector3 pilot = UnitAt(1).data.mainRig.position;
+        Vector3 pilot = Pos(1);
         Assert.InRange(pilot.y, 0.5f, 2f);
         Assert.InRange(pilot.x, 2.5f, 5f);   // put out on the right
     }
@@ -93,7 +93,7 @@ public class ZakuTests : GameTest
     {
         Board();
         Run("hold W 1.5");
-        float walkZ = UnitAt(0).data.mainRig.position.z;
+        float walkZ = Pos(0).z;
         Assert.InRange(walkZ, 2f, 6f);
         Assert.InRange(Rig(0).CurrentSpeed, 3.2f, 3.5f);          // walk speed 3.45
 
@@ -103,7 +103,7 @@ public class ZakuTests : GameTest
         Assert.Contains("MODE RUN", Host.GuiLines);
         Assert.InRange(Rig(0).CurrentSpeed, 9.3f, 9.6f);          // run speed 9.53
         Run("hold W 3");
-        Assert.InRange(UnitAt(0).data.mainRig.position.z, 20f, 29f);   // stopped by the wall at 29
+        Assert.InRange(Pos(0).z, 20f, 29f);   // stopped by the wall at 29
 
         // Backing up drops the run: the next W walks.
         Run("hold S 1", "hold W 2");
@@ -127,12 +127,12 @@ public class ZakuTests : GameTest
         Board();
         Run("press Space", "hold Space 1");
         Assert.True(Logged("[Zaku] boost jump"));
-        float high = UnitAt(0).data.mainRig.position.y;
+        float high = Pos(0).y;
         Assert.InRange(high, 3f, 12f);
         Assert.Contains("  MODE AIR", Run("gui").Replace("\r", "").Split('\n').Select(l => "  " + l.Trim()));
         Run("wait 3");
         Assert.True(Logged("[Zaku] landing impact="));
-        Assert.InRange(UnitAt(0).data.mainRig.position.y, -0.05f, 0.05f);
+        Assert.InRange(Pos(0).y, -0.05f, 0.05f);
     }
 
     [Fact]
@@ -142,11 +142,11 @@ public class ZakuTests : GameTest
         Run("press T", "hold Space 1.5");
         Assert.True(Logged("[Zaku] flight mode ON, hover=5.6"));
         Assert.Contains("  MODE FLIGHT", Run("gui").Replace("\r", "").Split('\n').Select(l => "  " + l.Trim()));
-        Assert.InRange(UnitAt(0).data.mainRig.position.y, 10f, 60f);
+        Assert.InRange(Pos(0).y, 10f, 60f);
         Run("press T", "wait 5");
         Assert.True(Logged("[Zaku] flight landing initiated"));
         Assert.True(Logged("[Zaku] flight landed"));
-        Assert.InRange(UnitAt(0).data.mainRig.position.y, -0.05f, 0.05f);
+        Assert.InRange(Pos(0).y, -0.05f, 0.05f);
     }
 
     [Fact]
@@ -155,12 +155,12 @@ public class ZakuTests : GameTest
         // Two Zakus flown by the AI open fire on each other; the first damage is one round.
         Run("place " + Zaku + " 0 0", "place " + Zaku + " 0 60 blue", "wait 2.5", "battle");
         string audio = null;
-        for (int i = 0; i < 40 && UnitAt(1).data.healthHandler.health == 38000f; i++)
+        for (int i = 0; i < 40 && Health(1) == 38000f; i++)
         {
             Run("wait 0.1");
             if (audio == null && Object.FindObjectsOfType<ZakuTracer>().Length > 0) audio = Run("audio");
         }
-        Assert.Equal(38000f - 720f, UnitAt(1).data.healthHandler.health);
+        Assert.Equal(38000f - 720f, Health(1));
         Assert.Contains("SoundPlayerShot", audio);
         Assert.False(Logged("[Zaku] SoundPlayer service not found"));
     }
@@ -177,7 +177,7 @@ public class ZakuTests : GameTest
         Assert.True(spark, "no impact on the wall");
         Run("wait 2");
         Assert.Empty(Object.FindObjectsOfType<ZakuTracer>());
-        Assert.Equal(38000f, UnitAt(0).data.healthHandler.health);
+        Assert.Equal(38000f, Health(0));
     }
 
     [Fact]
@@ -187,7 +187,7 @@ public class ZakuTests : GameTest
             "battle", "possess 1", "press E", "press Alpha2", "wait 0.5", "press Mouse0", "wait 0.8");
         Assert.True(Logged("[Zaku] weapon swap -> axe"));
         Assert.True(UnitAt(2).data.Dead);
-        Assert.True(UnitAt(2).data.healthHandler.health <= 400f - 720f);   // 720 from the axe
+        Assert.True(Health(2) <= 400f - 720f);   // 720 from the axe
         Assert.False(UnitAt(3).data.Dead);                        // the teammate in reach is spared (the knight's blows aside)
     }
 
@@ -197,9 +197,9 @@ public class ZakuTests : GameTest
         // Knights walk up to the Zaku and are kicked and stomped.
         Board();
         Run("place Knight 0 9 blue", "wait 1.8", "press Z", "wait 1");
-        Assert.Equal(400f - 416f, UnitAt(2).data.healthHandler.health);
+        Assert.Equal(400f - 416f, Health(2));
         Run("place Knight 0 9 blue", "wait 1.8", "press X", "wait 1.5");
-        Assert.True(UnitAt(3).data.healthHandler.health < 400f, "stomp");
+        Assert.True(Health(3) < 400f, "stomp");
     }
 
     [Fact]
@@ -209,7 +209,7 @@ public class ZakuTests : GameTest
         // standing close, while a Knight stays below its reach (the kick and stomp are for those).
         Run("place " + Zaku + " 0 0", "place Knight 0 -4", "place " + Zaku + " 0 7 blue", "wait 2.5",
             "battle", "possess 1", "press E", "press Mouse1", "wait 0.4");
-        Assert.Equal(38000f - 380f * 0.8f, UnitAt(2).data.healthHandler.health);
+        Assert.Equal(38000f - 380f * 0.8f, Health(2));
     }
 
     [Fact]
@@ -219,16 +219,14 @@ public class ZakuTests : GameTest
         // looking down 18° brings it onto the ground where the knight walks in, and one round kills it.
         Board();
         Run("place Knight 1.5 30 blue");
-        var look = Object.FindObjectOfType<MouseLook>();
-        var pitch = typeof(MouseLook).GetField("m_currentX", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
         try
         {
-            pitch.SetValue(look, 18f);
+            Pitch(18f);
             Run("wait 0.2", "hold Mouse0 1.5");
             Assert.True(UnitAt(2).data.Dead);
-            Assert.Equal(400f - 720f, UnitAt(2).data.healthHandler.health);
+            Assert.Equal(400f - 720f, Health(2));
         }
-        finally { pitch.SetValue(look, 0f); }
+        finally { Pitch(0f); }
     }
 
     [Fact]
@@ -304,9 +302,9 @@ public class ZakuTests : GameTest
     {
         Run("place " + Zaku + " 0 0 blue", "place " + Zaku + " 0 -70 red", "wait 2.5", "battle", "wait 3");
         // Both are flown by the AI: they close in and their tracers hurt each other.
-        Assert.InRange(UnitAt(0).data.mainRig.position.z, -60f, -3f);
-        Assert.True(UnitAt(1).data.healthHandler.health < 38000f);
-        Assert.True(UnitAt(0).data.healthHandler.health < 38000f);
+        Assert.InRange(Pos(0).z, -60f, -3f);
+        Assert.True(Health(1) < 38000f);
+        Assert.True(Health(0) < 38000f);
         Assert.NotEmpty(Run("audio"));
     }
 
@@ -314,9 +312,9 @@ public class ZakuTests : GameTest
     public void AnAiZakuWithNoEnemyStaysPut()
     {
         Run("place " + Zaku + " 0 0", "place Knight 5 5", "wait 2.5", "battle", "wait 2");
-        Assert.Equal(0f, UnitAt(0).data.mainRig.position.z, 1);
+        Assert.Equal(0f, Pos(0).z, 1);
         Assert.Empty(Object.FindObjectsOfType<ZakuTracer>());
-        Assert.Equal(400f, UnitAt(1).data.healthHandler.health);
+        Assert.Equal(400f, Health(1));
     }
 
     [Fact]
@@ -324,7 +322,7 @@ public class ZakuTests : GameTest
     {
         Board();
         Run("press W", "hold W 1.5", "place Knight 0 25 blue", "hold W 2");
-        float h = UnitAt(2).data.healthHandler.health;
+        float h = Health(2);
         Assert.InRange(h, -200f, 300f);                           // (9.5 - 7.4) * 55 + 40, times 0.8
     }
 
@@ -333,8 +331,8 @@ public class ZakuTests : GameTest
     {
         Run("place " + Zaku + " 0 0", "wait 2.5", "battle", "wait 0.5", "damage 0 500", "wait 1");
         Assert.True(Logged("[Zaku] boost jump"));
-        Assert.Equal(37500f, UnitAt(0).data.healthHandler.health);
-        Vector3 p = UnitAt(0).data.mainRig.position;
+        Assert.Equal(37500f, Health(0));
+        Vector3 p = Pos(0);
         Assert.True(new Vector2(p.x, p.z).magnitude > 2f, "did not move");
     }
 
@@ -350,10 +348,10 @@ public class ZakuTests : GameTest
         Assert.Null(Object.FindObjectOfType<CameraAbilityPossess>().currentUnit);
         Assert.False(Rig(0).Driving);
         Assert.False(UnitAt(1).data.Dead);
-        Assert.InRange(UnitAt(1).data.mainRig.position.y, 0.5f, 2f);
+        Assert.InRange(Pos(1).y, 0.5f, 2f);
         // Face down: the body's up now lies flat.
         Assert.InRange(Mathf.Abs(Vector3.Dot(UnitAt(0).data.mainRig.rotation * Vector3.up, Vector3.up)), 0f, 0.3f);
-        Assert.InRange(UnitAt(0).data.mainRig.position.y, 0f, 3f);
+        Assert.InRange(Pos(0).y, 0f, 3f);
     }
 
     [Fact]
