@@ -1844,10 +1844,10 @@ namespace HorizonCar
             }
             if (!hadWall) return delta;
 
-            // Contact within 0.02 m counts as already touching. Only the velocity component into
+            // Contact within 0.05 m, where the approach stops, is touching. Only the velocity component into
             // the wall is removed, the step keeps its length along the wall, and the car is pushed
             // 0.08 m out. Example: 5 m/s into the wall and 3 m/s along it → 3 m/s along it.
-            if (nearest <= 0.02f)
+            if (nearest <= 0.05f)
             {
                 // Already touching: bleed only the inward velocity, never blanket-zero, and nudge out.
                 Vector3 cur = fwd * _speed + rightV * _side;

@@ -456,7 +456,7 @@ namespace HorizonCar
                 var rend = _funnelPodRend != null ? _funnelPodRend[i] : null;
                 if (rend != null)
                     for (int j = 0; j < rend.Length; j++)
-                        if (rend[j] != null) rend[j].enabled = !deployed;
+                        if (rend[j] != null) rend[j].enabled = deployed;
 
                 LineRenderer glow = _funnelBeamG[i], core = _funnelBeamC[i];
                 if (!deployed)

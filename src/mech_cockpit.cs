@@ -13,8 +13,8 @@ namespace HorizonCar
     internal static class MechCockpit
     {
         /// <summary>
-        /// These are static, so there is one hide state and one renderer list shared by every
-        /// caller of Track.
+        /// These are static, one hide state and renderer list for every caller of Track; only the
+        /// caller that hid (its own active flag) restores them.
         /// </summary>
         private static bool _hidden;
         private static Renderer[] _hiddenR;
@@ -51,10 +51,8 @@ namespace HorizonCar
             {
                 if (cockpit != null && cockpit.activeSelf) cockpit.SetActive(false);
                 // The home pose is restored only if this camera was moved. The caller owns the
-                // flag through ref.
-                if (active) { active = false; ct.localPosition = homePos; ct.localRotation = homeRot; }
-                // Restoring reuses the list captured when hiding, so no roots are needed.
-                if (_hidden) { _hidden = false; Hide(null, false); }
+                // flag through ref, so only the caller that hid restores, reusing the hide's list.
+                if (active) { active = false; ct.localPosition = homePos; ct.localRotation = homeRot; if (_hidden) { _hidden = false; Hide(null, false); } }
             }
         }
 

@@ -172,6 +172,17 @@ public class CarTests : GameTest
     }
 
     [Fact]
+    public void ACarDrivenIntoAWallAtAShallowAngleSlidesAlongIt()
+    {
+        DriveCar("迈凯伦600LT", "block 4 30 1 3 60");
+        Run("hold W 1", "hold D 0.3", "hold W 1.5");
+        Vector3 at = Pos(0);
+        Run("hold W 1");
+        Assert.InRange(Pos(0).x, 1.5f, 2.5f);
+        Assert.True(Pos(0).z > at.z + 3f, "slid along the wall " + at + " -> " + Pos(0));
+    }
+
+    [Fact]
     public void TheDaYunTrailerFollowsTheTruckRoundATurn()
     {
         DriveCar("大运");

@@ -209,12 +209,15 @@ public class StrikeFreedomTests : GameTest
         Assert.Single(Logged(), l => l.Contains("missile barrage"));
         Run("press R", "wait 0.5");
         Assert.Contains("DRAGOON OUT [R] = FIRE", Host.GuiLines);
-        Assert.NotNull(Find("HZD_Funnels"));
+        MeshRenderer[] pods = Find("HZD_Funnels").GetComponentsInChildren<MeshRenderer>().Where(r => r.name != "funnel_charge").ToArray();
+        Assert.NotEmpty(pods);
+        Assert.All(pods, r => Assert.True(r.enabled));   // the pods show while they are out
         Run("press R", "wait 0.5");
         Assert.True(Logged("[StrikeFreedom] DRAGOON volley"));
         Assert.Contains("DRAGOON FIRING", Host.GuiLines);
-        Run("wait 2", "press R", "wait 0.5");
+        Run("wait 2", "press R", "wait 1");
         Assert.Contains("DRAGOON READY [R]", Host.GuiLines);
+        Assert.All(pods, r => Assert.False(r.enabled));  // and hide once recalled
     }
 
     [Fact]

@@ -227,7 +227,7 @@ public class ZakuIIITests : GameTest
     [Fact]
     public void AStompShakesTheCameraAndFirstPersonSeatsItInTheCockpit()
     {
-        Board();
+        Board("place " + Zaku3 + " -20 5");   // a second mech, placed after it, must not undo its self-hide
         Transform cam = Camera.main.transform;
         Run("press X", "wait 0.5");
         float maxPitch = 0f;
