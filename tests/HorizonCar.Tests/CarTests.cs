@@ -57,6 +57,11 @@ public class CarTests : GameTest
             Assert.True(UnitAt(i).data.mainRig.isKinematic);
         }
         Assert.Equal(Rig(7).Profile.Mass, UnitAt(7).data.mainRig.mass);
+
+        // possessed, the standing car only steers with A: the game's movement, which walks a possessed unit, is off
+        Vector3 at = Pos(0);
+        Run("battle", "possess 0", "hold A 1");
+        Assert.True((Pos(0) - at).magnitude < 0.1f, "moved " + at + " -> " + Pos(0));
     }
 
     [Fact]
@@ -96,6 +101,26 @@ public class CarTests : GameTest
         Vector3 car = Pos(0), driver = knight.data.mainRig.position;
         Assert.InRange(new Vector2(driver.x - car.x, driver.z - car.z).magnitude, 0.8f, 2f);
         Assert.True(knight.GetComponentsInChildren<Collider>().All(c => c.enabled));
+    }
+
+    // Issue 13: a unit walks as one piece, root with body, so each vehicle's seat code sets it down beside the vehicle.
+    [Fact]
+    public void AKnightThatWalkedFarToACarAndThenToAZakuIsSetDownBesideEach()
+    {
+        // the view looks north (an earlier drive may have turned it), so W walks the Knight north
+        typeof(MouseLook).GetField("m_currentY", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Object.FindObjectOfType<MouseLook>(), 0f);
+        Run("place 法拉利F8 2.5 9", "place 扎古II（可驾驶） -2 24", "place Knight 0 -10", "wait 2.5", "battle", "possess 2", "hold W 5");
+        Assert.True(Pos(2).z > 5f, "walked " + Pos(2));
+        Run("press E", "press F");
+        Assert.True(Logged("Drive end"));
+        Vector3 knight = Pos(2), car = Pos(0);
+        Assert.InRange(new Vector2(knight.x - car.x, knight.z - car.z).magnitude, 0.8f, 2f);
+
+        Run("possess 2", "hold W 3.5", "press E", "press E", "wait 0.5");
+        Assert.True(Logged("[Zaku] drive end"));
+        knight = Pos(2);
+        Vector3 zaku = Pos(1);
+        Assert.InRange(new Vector2(knight.x - zaku.x, knight.z - zaku.z).magnitude, 2.5f, 5f);
     }
 
     [Fact]

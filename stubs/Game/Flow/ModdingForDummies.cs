@@ -82,8 +82,6 @@ namespace ModdingForDummies.TABSSimp
 {
     public class ModFaction
     {
-        static readonly HashSet<UnitBlueprint> s_modUnits = new HashSet<UnitBlueprint>();
-
         public Faction internalObject;
 
         internal ModFaction(Faction faction)
@@ -116,13 +114,7 @@ namespace ModdingForDummies.TABSSimp
             List<UnitBlueprint> units = new List<UnitBlueprint>(internalObject.Units ?? new UnitBlueprint[0]);
             units.Add(bp);
             internalObject.Units = units.ToArray();
-            s_modUnits.Add(bp);
             return new ModUnit(bp);
-        }
-
-        internal static bool IsModBlueprint(UnitBlueprint bp)
-        {
-            return bp != null && s_modUnits.Contains(bp);
         }
     }
 

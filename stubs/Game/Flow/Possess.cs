@@ -109,19 +109,17 @@ namespace Landfall.TABS
         void Update()
         {
             if (!ReferenceEquals(currentUnit, null) && currentUnit == null) ExitUnit();
-            Unit u = currentUnit;
-            if (u == null || u.data == null || u.data.Dead || u.data.mainRig == null) return;
-            if (ModdingForDummies.TABSSimp.ModFaction.IsModBlueprint(u.unitBlueprint)) return;
-            GameStateManager gsm = ServiceLocator.GetService<GameStateManager>();
-            if (gsm == null || gsm.GameState != Landfall.TABS.GameState.GameState.BattleState) return;
+        }
+
+        // The player's W/A/S/D as a walking velocity along the view's yaw; the game's movement walks the possessed unit by it.
+        internal Vector3 WalkInput()
+        {
             Vector3 input = Vector3.zero;
             if (Input.GetKey(KeyCode.W)) input.z += 1f;
             if (Input.GetKey(KeyCode.S)) input.z -= 1f;
             if (Input.GetKey(KeyCode.D)) input.x += 1f;
             if (Input.GetKey(KeyCode.A)) input.x -= 1f;
-            if (input == Vector3.zero) return;
-            Vector3 move = Quaternion.Euler(0f, ViewYaw(), 0f) * input.normalized * (WalkSpeed * Time.deltaTime);
-            u.data.mainRig.position += move;
+            return Quaternion.Euler(0f, ViewYaw(), 0f) * input.normalized * WalkSpeed;
         }
 
         void LateUpdate()

@@ -1,7 +1,8 @@
 // Stand-in for the game's per-unit handlers (global namespace as in the game; game not available here):
 // DataHandler, HealthHandler, RigidbodyHolder, MovementHandler, Balance, DamageType, and the driver that
-// calls their batched updates each frame. Plain versions of the game's work: stand, stay upright, walk to
-// the nearest enemy in battle and hit it about once a second, take damage and die.
+// calls their batched updates each frame. Plain versions of the game's work: stand, stay upright, walk (root
+// with body) as the player says when possessed, else to the nearest enemy in battle and hit it about once a
+// second, take damage and die.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -165,15 +166,26 @@ public class MovementHandler : MonoBehaviour
     float m_nextHit;
     bool m_inReach;
 
-    // In battle a living unit walks toward the nearest living enemy and hits what is in reach about once a second.
+    // The unit moves as one, its root under its body. In battle the possessed unit walks where the player's keys
+    // say; any other living unit walks toward the nearest living enemy and hits what is in reach about once a second.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BatchedFixedUpdate()
     {
-        if (data == null || data.Dead || data.mainRig == null || data.mainRig.isKinematic) return;
+        if (data == null || data.Dead || data.mainRig == null) return;
         Rigidbody rb = data.mainRig;
+        bool player = data.unit == UnitBatchDriver.Possessed;
+        // A held (kinematic) body does not walk by itself; the player still walks the unit they possess.
+        if (rb.isKinematic && !player) return;
+        // The root comes under the body wherever physics carried the body; the bodies stay where they are.
+        Vector3 lag = rb.position - transform.position;
+        lag.y = 0f;
+        transform.position += lag;
+        rb.position -= lag;
+        // The player's walk moves the root, and the bodies with it.
+        if (player && UnitBatchDriver.InBattle) transform.position += UnitBatchDriver.PlayerWalk * Time.fixedDeltaTime;
+        if (rb.isKinematic) return;
         Vector3 want = Vector3.zero;
-        bool ai = UnitBatchDriver.InBattle && data.unit != UnitBatchDriver.Possessed;
-        DataHandler target = ai ? UnitBatchDriver.NearestEnemy(data) : null;
+        DataHandler target = UnitBatchDriver.InBattle && !player ? UnitBatchDriver.NearestEnemy(data) : null;
         if (target != null)
         {
             Vector3 to = target.mainRig.position - rb.position;
@@ -250,6 +262,7 @@ internal sealed class UnitBatchDriver : MonoBehaviour
 
     internal static bool InBattle { get; private set; }
     internal static Unit Possessed { get; private set; }
+    internal static Vector3 PlayerWalk { get; private set; }
 
     internal static void Ensure()
     {
@@ -297,10 +310,6 @@ internal sealed class UnitBatchDriver : MonoBehaviour
 
     void Update()
     {
-        InBattle = ReadBattle();
-        // The possessed unit is walked by the player, not by its MovementHandler.
-        if (s_possess == null) s_possess = FindObjectOfType<CameraAbilityPossess>();
-        Possessed = s_possess != null ? s_possess.currentUnit : null;
         foreach (DataHandler d in Live())
         {
             if (d == null || !d.isActiveAndEnabled) continue;
@@ -313,6 +322,10 @@ internal sealed class UnitBatchDriver : MonoBehaviour
     void FixedUpdate()
     {
         InBattle = ReadBattle();
+        // The possessed unit walks by the player's keys (through its MovementHandler), not by the AI.
+        if (s_possess == null) s_possess = FindObjectOfType<CameraAbilityPossess>();
+        Possessed = s_possess != null ? s_possess.currentUnit : null;
+        PlayerWalk = s_possess != null ? s_possess.WalkInput() : Vector3.zero;
         foreach (DataHandler d in Live())
         {
             if (d == null || !d.isActiveAndEnabled) continue;
