@@ -67,6 +67,22 @@ public class Script
             case "hold": { KeyCode k = Key(a); Host.SetKey(k, true); Host.Run(Num(Arg(a, 2))); Host.SetKey(k, false); Host.Step(1f / 60f); break; }
             case "release": Host.SetKey(Key(a), false); Host.Step(1f / 60f); break;
             case "type": Host.Type(string.Join(" ", a.Skip(1))); Host.Step(1f / 60f); break;
+            // The game's MouseLook turns a degree per pixel of mouse motion.
+            case "look": Host.MoveMouse(Num(Arg(a, 1)), Num(Arg(a, 2))); Host.Step(1f / 60f); break;
+            case "click":
+            {
+                string text = string.Join(" ", a.Skip(1));
+                var button = Host.GuiButtons.FirstOrDefault(b => b.text == text);
+                if (button.text == null) throw new ArgumentException("no button " + text + " drawn");
+                Host.PointMouse(new Vector2(button.rect.center.x, Screen.height - button.rect.center.y));
+                Host.SetKey(KeyCode.Mouse0, true); Host.Step(1f / 60f); Host.SetKey(KeyCode.Mouse0, false); Host.Step(1f / 60f);
+                break;
+            }
+            case "view":
+                if (Arg(a, 1) != "first" && a[1] != "third") throw new ArgumentException("usage: view first|third");
+                Camera().cameraMode = a[1] == "first" ? CameraAbilityPossess.CameraMode.FirstPerson : CameraAbilityPossess.CameraMode.ThirdPerson;
+                Host.Step(1f / 60f);
+                break;
             case "wait": Host.Run(Num(Arg(a, 1))); break;
             case "damage":
             {

@@ -56,6 +56,7 @@ public abstract class GameTest
         foreach (BoxCollider b in UnityEngine.Object.FindObjectsOfType<BoxCollider>())
             if (b.gameObject.name == "Block") UnityEngine.Object.DestroyImmediate(b.gameObject);
         foreach (KeyCode k in Enum.GetValues(typeof(KeyCode))) Host.SetKey(k, false);
+        Host.PointMouse(new Vector2(Screen.width / 2f, Screen.height / 2f));
         Host.Run(0.1f);
         lock (game.Log) _logStart = game.Log.Count;
         _outStart = game.Output.GetStringBuilder().Length;
@@ -79,9 +80,4 @@ public abstract class GameTest
     protected static Vector3 Pos(int n) => UnitAt(n).data.mainRig.position;
 
     protected static float Health(int n) => UnitAt(n).data.healthHandler.health;
-
-    // The camera pitch that moving the mouse sets (MouseLook's m_currentX, as the mod itself writes it).
-    protected static void Pitch(float degrees) =>
-        typeof(MouseLook).GetField("m_currentX", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-            .SetValue(UnityEngine.Object.FindObjectOfType<MouseLook>(), degrees);
 }

@@ -241,21 +241,19 @@ public class GundamTests : GameTest
         Assert.Contains("ALT  0 m", Host.GuiLines);
         Assert.Contains(Host.GuiLines, l => l.StartsWith("SPD  1") || l.StartsWith("SPD  9"));
         Assert.Contains("MSL  READY [R]", Host.GuiLines);
-        var cap = UnityEngine.Object.FindObjectOfType<CameraAbilityPossess>();
         try
         {
-            cap.cameraMode = CameraAbilityPossess.CameraMode.FirstPerson;
+            Run("view first");
             Run("wait 0.1");
             Transform cockpit = Part(0, "MechCockpit");
             Assert.True(cockpit.gameObject.activeSelf);
             Assert.Equal(cockpit.position, Camera.main.transform.position, new Vec(0.05f));
             Assert.False(Part(0, "G_part_body").GetComponent<Renderer>().enabled);
-            cap.cameraMode = CameraAbilityPossess.CameraMode.ThirdPerson;
-            Run("wait 0.1");
+            Run("view third", "wait 0.1");
             Assert.False(cockpit.gameObject.activeSelf);
             Assert.True(Part(0, "G_part_body").GetComponent<Renderer>().enabled);
         }
-        finally { cap.cameraMode = CameraAbilityPossess.CameraMode.ThirdPerson; }
+        finally { Run("view third"); }
         Run("press E", "wait 0.1");
         Assert.DoesNotContain("RX-0  UNICORN GUNDAM", Host.GuiLines);
     }

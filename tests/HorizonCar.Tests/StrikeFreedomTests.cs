@@ -166,7 +166,7 @@ public class StrikeFreedomTests : GameTest
         // Looking down 4° puts the beam through the Cthulhu's body rather than grazing its top.
         try
         {
-            Pitch(4f);
+            Run("look 0 -4");
             Host.SetKey(KeyCode.Mouse0, true);
             Host.Run(0.15f);
             Assert.NotNull(Find("HZD_Charge0"));              // charging
@@ -176,7 +176,7 @@ public class StrikeFreedomTests : GameTest
             Host.SetKey(KeyCode.Mouse0, false);
             Run("wait 0.2");
         }
-        finally { Pitch(0f); }
+        finally { Run("look 0 4"); }
         Assert.True(Health(2) < 60000f);
         Assert.Empty(Object.FindObjectsOfType<StrikeFreedomBolt>());   // a hold fires no bolt
         Assert.DoesNotContain(Object.FindObjectsOfType<LineRenderer>(), l => l.name == "HZD_LaserCore0" && l.enabled);
@@ -236,17 +236,16 @@ public class StrikeFreedomTests : GameTest
         Host.Run(0.2f);
         Assert.NotEqual(home, Camera.main.transform.localPosition);   // recoil shake
 
-        var cap = Object.FindObjectOfType<CameraAbilityPossess>();
         Assert.True(Camera.main.transform.position.z < Pos(0).z - 10f);   // third person: behind it
         try
         {
-            cap.cameraMode = CameraAbilityPossess.CameraMode.FirstPerson;
+            Run("view first");
             Run("wait 0.2");
             Transform cockpit = UnitAt(0).GetComponentsInChildren<Transform>(true).First(t => t.name == "MechCockpit");
             Assert.True(cockpit.gameObject.activeInHierarchy);
             Assert.True(Vector3.Distance(Camera.main.transform.position, cockpit.position) < 0.5f);   // from the seat
         }
-        finally { cap.cameraMode = CameraAbilityPossess.CameraMode.ThirdPerson; }
+        finally { Run("view third"); }
         Run("wait 0.2");
         Assert.False(UnitAt(0).GetComponentsInChildren<Transform>(true).First(t => t.name == "MechCockpit").gameObject.activeSelf);
     }

@@ -72,6 +72,18 @@ public class WarModeTests : GameTest, IDisposable
     }
 
     [Fact]
+    public void CancelClosesTheNamePanelWithNoNameKept()
+    {
+        StartMode(null);
+        Run("press F1", "click 取消");
+        Assert.DoesNotContain("请输入玩家名字", Gui());
+        Assert.Contains("refused: no button 取消 drawn", Run("click 取消"));
+        Run("press F2");
+        Assert.Contains("请先按 F1 取一个名字", Gui());
+        Assert.False(File.Exists(ScoreFile));
+    }
+
+    [Fact]
     public void TheNextStartDrawsTheTopTenFromTheSavedFileAndTheNameInheritsItsPoints()
     {
         string file = string.Concat(Enumerable.Range(1, 11).Select(i => "P" + i.ToString("00") + "\t" + i * 100 + "\n"))

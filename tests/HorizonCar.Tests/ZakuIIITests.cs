@@ -138,8 +138,8 @@ public class ZakuIIITests : GameTest
         Board("place " + Zaku3 + " 0 30 blue");
         try
         {
-            // The player looks 8° down, as moving the mouse does: the sight ray meets the enemy mech.
-            Pitch(8f);
+            // The player looks 8° down: the sight ray meets the enemy mech.
+            Run("look 0 -8");
             float before = Health(2);
             Run("wait 0.7"); // the camera turns with the mech 0.6 s after boarding
             Run("hold Mouse0 0.6", "wait 0.4");
@@ -148,8 +148,7 @@ public class ZakuIIITests : GameTest
             Assert.Equal(0f, lost % 720f, 1);
 
             // Turned away and looking 25° down, the rounds strike the ground in an impact flash.
-            Run("hold D 0.8");
-            Pitch(25f);
+            Run("hold D 0.8", "look 0 -17");
             Host.SetKey(KeyCode.Mouse0, true);
             bool flash = false;
             for (int i = 0; i < 40 && !flash; i++)
@@ -162,7 +161,7 @@ public class ZakuIIITests : GameTest
         }
         finally
         {
-            Pitch(0f);
+            Run("look 0 25");
         }
     }
 
@@ -239,10 +238,9 @@ public class ZakuIIITests : GameTest
         }
         Assert.True(maxPitch > 0.3f, "pitch " + maxPitch);
 
-        CameraAbilityPossess cap = Object.FindObjectOfType<CameraAbilityPossess>();
         try
         {
-            cap.cameraMode = CameraAbilityPossess.CameraMode.FirstPerson;
+            Run("view first");
             Run("wait 1");
             Transform cockpit = Child(0, "MechCockpit");
             Assert.True(cockpit.gameObject.activeSelf);
@@ -252,7 +250,7 @@ public class ZakuIIITests : GameTest
         }
         finally
         {
-            cap.cameraMode = CameraAbilityPossess.CameraMode.ThirdPerson;
+            Run("view third");
         }
         Run("wait 0.1");
         Assert.False(Child(0, "MechCockpit").gameObject.activeSelf);

@@ -221,12 +221,11 @@ public class ZakuTests : GameTest
         Run("place Knight 1.5 30 blue");
         try
         {
-            Pitch(18f);
-            Run("wait 0.2", "hold Mouse0 1.5");
+            Run("look 0 -18", "wait 0.2", "hold Mouse0 1.5");
             Assert.True(UnitAt(2).data.Dead);
             Assert.Equal(400f - 720f, Health(2));
         }
-        finally { Pitch(0f); }
+        finally { Run("look 0 18"); }
     }
 
     [Fact]
@@ -278,10 +277,9 @@ public class ZakuTests : GameTest
     [Fact]
     public void FirstPersonPutsTheCameraInTheCockpit()
     {
-        var cap = Object.FindObjectOfType<CameraAbilityPossess>();
         try
         {
-            cap.cameraMode = CameraAbilityPossess.CameraMode.FirstPerson;
+            Run("view first");
             Board();
             Run("wait 0.2");
             Assert.True(Active("MechCockpit"));
@@ -294,7 +292,7 @@ public class ZakuTests : GameTest
             Assert.False(Active("MechCockpit"));
             Assert.True(Object.FindObjectsOfType<Transform>().First(t => t.name == "G_part_body").GetComponent<MeshRenderer>().enabled);
         }
-        finally { cap.cameraMode = CameraAbilityPossess.CameraMode.ThirdPerson; }
+        finally { Run("view third"); }
     }
 
     [Fact]

@@ -12,11 +12,20 @@ namespace Landfall.TABS
         public Vector3 thirdPersonOffset = new Vector3(0.6f, 1.6f, -4f);
     }
 
-    // Camera yaw (m_currentY) and pitch (m_currentX) in degrees; the mod writes them by reflection.
+    // Camera yaw (m_currentY) and pitch (m_currentX, positive looks down) in degrees; the mod writes them by
+    // reflection. Each frame the mouse turns them, a degree per pixel of motion.
     public class MouseLook : MonoBehaviour
     {
+        const float Sensitivity = 10f;
+
         float m_currentX;
         float m_currentY;
+
+        void Update()
+        {
+            m_currentY += Input.GetAxis("Mouse X") * Sensitivity;
+            m_currentX = Mathf.Clamp(m_currentX - Input.GetAxis("Mouse Y") * Sensitivity, -89f, 89f);
+        }
 
         internal float Pitch => m_currentX;
         internal float Yaw => m_currentY;

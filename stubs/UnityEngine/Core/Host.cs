@@ -21,6 +21,8 @@ namespace UnityEngine
 
         public static readonly List<Exception> Exceptions = new List<Exception>();
         public static List<string> GuiLines { get { return GUI.LastFrameLines; } }
+        // The buttons the last frame drew: text and GUI rect (pixels, y down from the top).
+        public static List<(string text, Rect rect)> GuiButtons { get { return GUI.LastFrameButtons; } }
 
         // ---------------- public host API ----------------
         public static void Step(float dt)
@@ -45,6 +47,10 @@ namespace UnityEngine
         }
         public static void SetKey(KeyCode key, bool down) { Input.HostSet(key, down); }
         public static void Type(string text) { GUI.TypeText(text); }
+        // Mouse motion in screen pixels (x right, y up): the pointer and the next frame's mouse axes follow.
+        public static void MoveMouse(float dx, float dy) { Input.HostMoveMouse(new Vector2(dx, dy)); }
+        // Puts the pointer at a screen position (y up from the bottom), with no motion.
+        public static void PointMouse(Vector2 position) { Input.HostPointMouse(position); }
         public static void Reset()
         {
             foreach (var go in s_gameObjects.ToArray())

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's immediate-mode GUI (engine not available here): the calls draw nothing; the text
-// shown in the Repaint pass is recorded one line a call, and typed text reaches the focused text field.
+// shown in the Repaint pass is recorded one line a call (and each button with its rect), typed text reaches the
+// focused text field, and a left mouse press is a MouseDown pass that the button under the pointer takes.
 using System;
 using System.Collections.Generic;
 
@@ -9,12 +10,14 @@ namespace UnityEngine
     {
         static GUISkin s_Skin;
         static List<string> s_Lines;                      // non-null only during the Repaint pass
+        static List<(string, Rect)> s_Buttons;
         static readonly Queue<Event> s_Queued = new Queue<Event>();
         static readonly Dictionary<string, string> s_Typed = new Dictionary<string, string>();
         static string s_NextName, s_Focus, s_LastField;
         static int s_ControlIndex;
 
         internal static List<string> LastFrameLines = new List<string>();
+        internal static List<(string text, Rect rect)> LastFrameButtons = new List<(string, Rect)>();
 
         public static GUISkin skin { get { return s_Skin ?? (s_Skin = new GUISkin()); } set { s_Skin = value; } }
         public static Color color { get; set; } = Color.white;
@@ -28,7 +31,12 @@ namespace UnityEngine
         {
             NextKey();
             Show(text);
-            return false;
+            if (s_Buttons != null) s_Buttons.Add((text, position));
+            // The pointer in GUI space counts y down from the top.
+            Event e = Event.current;
+            if (e.type != EventType.MouseDown || !position.Contains(new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y))) return false;
+            e.Use();
+            return true;
         }
 
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
@@ -75,20 +83,25 @@ namespace UnityEngine
         {
             try
             {
+                if (Input.GetMouseButtonDown(0)) s_Queued.Enqueue(new Event(EventType.MouseDown));
                 while (s_Queued.Count > 0)
                 {
                     BeginPass(s_Queued.Dequeue());
                     callAllOnGUI();
                 }
                 var lines = new List<string>();
+                var buttons = new List<(string, Rect)>();
                 BeginPass(new Event(EventType.Repaint));
                 s_Lines = lines;
+                s_Buttons = buttons;
                 callAllOnGUI();
                 LastFrameLines = lines;
+                LastFrameButtons = buttons;
             }
             finally
             {
                 s_Lines = null;
+                s_Buttons = null;
                 Event.current = new Event(EventType.Repaint);
             }
         }
