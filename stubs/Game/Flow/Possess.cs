@@ -1,9 +1,9 @@
 // Stand-in for the game's possess camera (game not available here): CameraAbilityPossess (enter/exit a unit,
-// callbacks, camera follow orbiting with the pitch, plain W/A/S/D walking), MouseLook (yaw/pitch), PossesionCamera, the possess UI and
+// callbacks, camera follow orbiting with the pitch, the player's W/A/S/D as a walk along the view), MouseLook (yaw/pitch
+// turned by the mouse), PossesionCamera, the possess UI and
 // CodeAnimation.
 using System;
 using UnityEngine;
-using Landfall.TABS.GameState;
 
 namespace Landfall.TABS
 {
