@@ -9,7 +9,7 @@ namespace UnityEngine
 
     public sealed class Coroutine : YieldInstruction
     {
-        internal enum Wait { None, Frame, Seconds, EndOfFrame, FixedUpdate, Routine, Async }
+        internal enum Wait { None, Frame, Seconds, EndOfFrame, Routine, Async }
         internal readonly MonoBehaviour m_owner;
         readonly List<IEnumerator> m_stack = new List<IEnumerator>(2);
         internal Wait m_wait;
@@ -31,7 +31,6 @@ namespace UnityEngine
                 case Wait.Frame: return phase == Wait.Frame && m_frame != Time.frameCount;
                 case Wait.Seconds: return phase == Wait.Frame && Time.time >= m_until && m_frame != Time.frameCount;
                 case Wait.EndOfFrame: return phase == Wait.EndOfFrame;
-                case Wait.FixedUpdate: return phase == Wait.FixedUpdate;
                 case Wait.Routine: return phase == Wait.Frame && (m_waitRoutine.m_done);
                 case Wait.Async: return phase == Wait.Frame && m_waitAsync.isDone;
             }
@@ -64,7 +63,6 @@ namespace UnityEngine
                     if (y is IEnumerator nested) { m_stack.Add(nested); continue; }
                     if (y is WaitForSeconds ws) { m_wait = Wait.Seconds; m_until = Time.time + ws.m_seconds; break; }
                     if (y is WaitForEndOfFrame) { m_wait = Wait.EndOfFrame; break; }
-                    if (y is WaitForFixedUpdate) { m_wait = Wait.FixedUpdate; break; }
                     if (y is Coroutine c)
                     {
                         if (c.m_done) continue;
@@ -88,7 +86,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -112,20 +109,13 @@ namespace UnityEngine
                 return wait;
             }
         }
-        public override void Reset() { m_until = -1f; }
     }
 
     public class AsyncOperation : YieldInstruction
     {
-        // Areas that derive from it set m_isDone/m_progress, or call Finish() once done.
+        // Areas that derive from it call Finish() once done.
         internal bool m_isDone;
-        internal float m_progress;
         public bool isDone { get { return m_isDone; } }
-        public float progress { get { return m_isDone ? 1f : m_progress; } }
-        internal void Finish()
-        {
-            if (m_isDone) return;
-            m_isDone = true; m_progress = 1f;
-        }
+        internal void Finish() { m_isDone = true; }
     }
 }

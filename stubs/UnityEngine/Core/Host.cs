@@ -183,7 +183,6 @@ namespace UnityEngine
                 Time.EnterFixed(fdt);
                 Call(b => b.m_fixedUpdate);
                 try { Physics.Simulate(fdt); } catch (Exception e) { Report(e); }
-                RunCoroutines(Coroutine.Wait.FixedUpdate);
                 Time.LeaveFixed(frameDelta, frameTime);
             }
         }
@@ -299,7 +298,7 @@ namespace UnityEngine
         // ---------------- Instantiate ----------------
         static readonly Dictionary<Type, FieldInfo[]> s_refFields = new Dictionary<Type, FieldInfo[]>();
 
-        internal static Object Clone(Object original, Transform parent, bool hasParent, Vector3 pos, Quaternion rot, bool hasPose, bool worldSpace = false)
+        internal static Object Clone(Object original, Vector3 pos, Quaternion rot)
         {
             if (IsNullObj(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original as Component)?.m_go;
@@ -318,20 +317,7 @@ namespace UnityEngine
             rootClone.name = srcGo.name + "(Clone)";
             var rt = rootClone.m_transform;
             rt.m_parent = null;
-            if (hasParent && parent != null)
-            {
-                if (hasPose || worldSpace)
-                {
-                    Vector3 wp = hasPose ? pos : srcGo.m_transform.position;
-                    Quaternion wr = hasPose ? rot : srcGo.m_transform.rotation;
-                    rt.m_parent = parent; parent.m_children.Add(rt);
-                    rt.ResetCache();
-                    rt.rotation = wr; rt.position = wp;
-                }
-                else { rt.m_parent = parent; parent.m_children.Add(rt); }
-            }
-            else if (hasPose) { rt.m_lp = pos; rt.m_lr = rot; }
-            else if (srcGo.m_transform.m_parent != null) { var st = srcGo.m_transform; rt.m_lp = st.position; rt.m_lr = st.rotation; rt.m_ls = st.lossyScale; }
+            rt.m_lp = pos; rt.m_lr = rot;
             foreach (var go in gos) go.m_transform.ResetCache();
             // activity before messages
             foreach (var go in gos)

@@ -65,7 +65,7 @@ namespace UnityEngine
         }
     }
 
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
     public static class Cursor
     {
         public static CursorLockMode lockState { get; set; }

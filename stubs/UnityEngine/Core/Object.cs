@@ -56,20 +56,11 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target) { }
 
         // ---- instantiate ----
-        public static Object Instantiate(Object original) { return Host.Clone(original, null, false, default(Vector3), default(Quaternion), false); }
-        public static Object Instantiate(Object original, Transform parent) { return Host.Clone(original, parent, true, default(Vector3), default(Quaternion), false); }
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) { return Host.Clone(original, parent, true, default(Vector3), default(Quaternion), false, instantiateInWorldSpace); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return Host.Clone(original, null, false, position, rotation, true); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) { return Host.Clone(original, parent, true, position, rotation, true); }
-        public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Instantiate((Object)original, parent); }
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Instantiate((Object)original, parent, worldPositionStays); }
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return Host.Clone(original, position, rotation); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Instantiate((Object)original, position, rotation); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return (T)Instantiate((Object)original, position, rotation, parent); }
 
         // ---- find ----
         public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T)); }
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return (T)FindObjectOfType(typeof(T), includeInactive); }
         public static Object FindObjectOfType(Type type) { return FindObjectOfType(type, false); }
         public static Object FindObjectOfType(Type type, bool includeInactive)
         {
@@ -84,8 +75,6 @@ namespace UnityEngine
             for (int i = 0; i < arr.Length; i++) arr[i] = (T)list[i];
             return arr;
         }
-        public static Object[] FindObjectsOfType(Type type) { return Host.FindAll(type, false, false).ToArray(); }
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) { return Host.FindAll(type, includeInactive, false).ToArray(); }
     }
 
     public static class Resources
@@ -97,6 +86,5 @@ namespace UnityEngine
             for (int i = 0; i < arr.Length; i++) arr[i] = (T)list[i];
             return arr;
         }
-        public static Object[] FindObjectsOfTypeAll(Type type) { return Host.FindAll(type, true, false).ToArray(); }
     }
 }

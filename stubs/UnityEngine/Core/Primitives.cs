@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     internal static class Primitives
     {
-        static readonly Mesh[] s_meshes = new Mesh[6];
+        static readonly Mesh[] s_meshes = new Mesh[4];
 
         internal static GameObject Create(PrimitiveType type)
         {
@@ -23,7 +23,6 @@ namespace UnityEngine
                     var cc = go.AddComponent<CapsuleCollider>();
                     cc.radius = 0.5f; cc.height = 2f; cc.direction = 1;
                     break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
             }
             return go;
         }
@@ -39,8 +38,6 @@ namespace UnityEngine
                 case PrimitiveType.Sphere: b.Lathe(24, 16, a => 0.5f * (float)Math.Sin(a), a => -0.5f * (float)Math.Cos(a), (float)Math.PI); break;
                 case PrimitiveType.Capsule: b.Capsule(24, 8); break;
                 case PrimitiveType.Cylinder: b.Cylinder(20); break;
-                case PrimitiveType.Plane: b.Grid(10, 10f, false); break;
-                case PrimitiveType.Quad: b.Grid(1, 1f, true); break;
             }
             m = new Mesh();
             m.name = type.ToString();
@@ -165,26 +162,6 @@ namespace UnityEngine
                     }
                     for (int s = 0; s < seg; s++) Tri(centre, first + s, first + s + 1, new Vector3(0f, y, 0f));
                 }
-            }
-
-            // Plane: n x n cells of size/n on XZ facing +Y. Quad: 1x1 on XY facing -Z.
-            public void Grid(int n, float size, bool quad)
-            {
-                int start = V.Count;
-                for (int j = 0; j <= n; j++)
-                    for (int i = 0; i <= n; i++)
-                    {
-                        float u = (float)i / n, v = (float)j / n;
-                        float x = (u - 0.5f) * size, y = (v - 0.5f) * size;
-                        Add(quad ? new Vector3(x, y, 0f) : new Vector3(-x, 0f, -y), new Vector2(u, v));
-                    }
-                Vector3 outward = quad ? Vector3.back : Vector3.up;
-                for (int j = 0; j < n; j++)
-                    for (int i = 0; i < n; i++)
-                    {
-                        int a = start + j * (n + 1) + i;
-                        Quad(a, a + 1, a + n + 2, a + n + 1, outward);
-                    }
             }
         }
     }

@@ -11,8 +11,8 @@ namespace UnityEngine
         public static float deltaTime { get { return s_deltaTime; } }
         public static float unscaledTime { get { return s_unscaledTime; } }
         public static float unscaledDeltaTime { get { return s_unscaledDeltaTime; } }
-        public static float fixedDeltaTime { get { return s_fixedDeltaTime; } set { s_fixedDeltaTime = value; } }
-        public static float timeScale { get { return s_timeScale; } set { s_timeScale = value < 0f ? 0f : value; } }
+        public static float fixedDeltaTime { get { return s_fixedDeltaTime; } }
+        public static float timeScale { get { return s_timeScale; } }
         public static float realtimeSinceStartup { get { return s_realtime; } }
         public static int frameCount { get { return s_frameCount; } }
 

@@ -67,8 +67,6 @@ namespace UnityEngine
             _oneShots.Clear();
         }
 
-        public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
-
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null || !isActiveAndEnabled) return;
@@ -139,11 +137,7 @@ namespace UnityEngine
         public float lowpassResonanceQ { get; set; } = 1f;
     }
 
-    public enum AudioType
-    {
-        UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21,
-        XMA = 22, VAG = 23, AUDIOQUEUE = 24
-    }
+    public enum AudioType { UNKNOWN = 0, MPEG = 13 }
 }
 
 namespace UnityEngine.Audio

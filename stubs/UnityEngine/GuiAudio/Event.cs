@@ -16,9 +16,5 @@ namespace UnityEngine
         public void Use() { type = EventType.Used; }
     }
 
-    public enum EventType
-    {
-        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6,
-        Repaint = 7, Layout = 8, Ignore = 11, Used = 12
-    }
+    public enum EventType { MouseDown = 0, KeyDown = 4, Repaint = 7, Used = 12 }
 }

@@ -19,7 +19,7 @@ namespace UnityEngine
         internal static List<string> LastFrameLines = new List<string>();
         internal static List<(string text, Rect rect)> LastFrameButtons = new List<(string, Rect)>();
 
-        public static GUISkin skin { get { return s_Skin ?? (s_Skin = new GUISkin()); } set { s_Skin = value; } }
+        public static GUISkin skin { get { return s_Skin ?? (s_Skin = new GUISkin()); } }
         public static Color color { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
@@ -170,9 +170,9 @@ namespace UnityEngine
         }
     }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft = 0, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5 }
 
     public sealed class Screen
     {

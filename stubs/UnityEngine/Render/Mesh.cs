@@ -4,7 +4,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public sealed class Mesh : Object
     {
@@ -13,16 +13,14 @@ namespace UnityEngine
         Vector2[] m_Uv = new Vector2[0];
         Color[] m_Colors = new Color[0];
         List<int[]> m_Indices = new List<int[]> { new int[0] };
-        List<MeshTopology> m_Topology = new List<MeshTopology> { MeshTopology.Triangles };
         Bounds m_Bounds;
 
         public Mesh() { name = ""; }
 
         public IndexFormat indexFormat { get; set; }
-        public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
+        public Bounds bounds { get => m_Bounds; }
         public int vertexCount => m_Vertices.Length;
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = Copy(value); }
-        public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = Copy(value); }
         public Vector2[] uv { get => (Vector2[])m_Uv.Clone(); set => m_Uv = Copy(value); }
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = Copy(value); }
 
@@ -31,7 +29,7 @@ namespace UnityEngine
             get
             {
                 var all = new List<int>();
-                for (int i = 0; i < m_Indices.Count; i++) if (m_Topology[i] == MeshTopology.Triangles) all.AddRange(m_Indices[i]);
+                for (int i = 0; i < m_Indices.Count; i++) all.AddRange(m_Indices[i]);
                 return all.ToArray();
             }
             set { subMeshCount = 1; SetTriangles(value, 0, true); }
@@ -43,8 +41,8 @@ namespace UnityEngine
             set
             {
                 if (value < 0) value = 0;
-                while (m_Indices.Count > value) { m_Indices.RemoveAt(m_Indices.Count - 1); m_Topology.RemoveAt(m_Topology.Count - 1); }
-                while (m_Indices.Count < value) { m_Indices.Add(new int[0]); m_Topology.Add(MeshTopology.Triangles); }
+                while (m_Indices.Count > value) m_Indices.RemoveAt(m_Indices.Count - 1);
+                while (m_Indices.Count < value) m_Indices.Add(new int[0]);
             }
         }
 
@@ -68,16 +66,15 @@ namespace UnityEngine
             if (submesh < 0 || submesh >= m_Indices.Count)
                 throw new System.IndexOutOfRangeException("Specified submesh (" + submesh + ") is out of range. Must be greater or equal to 0 and less than subMeshCount (" + m_Indices.Count + ").");
             m_Indices[submesh] = Copy(indices);
-            m_Topology[submesh] = topology;
             if (calculateBounds) RecalculateBounds();
         }
 
-        public int[] GetTriangles(int submesh) => m_Topology[submesh] == MeshTopology.Triangles ? (int[])m_Indices[submesh].Clone() : new int[0];
+        public int[] GetTriangles(int submesh) => (int[])m_Indices[submesh].Clone();
 
         public void Clear(bool keepVertexLayout = true)
         {
             m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_Uv = new Vector2[0]; m_Colors = new Color[0];
-            m_Indices = new List<int[]> { new int[0] }; m_Topology = new List<MeshTopology> { MeshTopology.Triangles };
+            m_Indices = new List<int[]> { new int[0] };
             m_Bounds = new Bounds(Vector3.zero, Vector3.zero);
         }
 
@@ -101,7 +98,6 @@ namespace UnityEngine
             var n = new Vector3[m_Vertices.Length];
             for (int s = 0; s < m_Indices.Count; s++)
             {
-                if (m_Topology[s] != MeshTopology.Triangles) continue;
                 int[] t = m_Indices[s];
                 for (int i = 0; i + 2 < t.Length; i += 3)
                 {
@@ -115,35 +111,13 @@ namespace UnityEngine
             m_Normals = n;
         }
 
-        internal override void OnCloned() { m_Indices = new List<int[]>(m_Indices); m_Topology = new List<MeshTopology>(m_Topology); }
-
-        internal Mesh Duplicate()
-        {
-            var m = new Mesh { name = name + " Instance", indexFormat = indexFormat, m_Bounds = m_Bounds };
-            m.m_Vertices = m_Vertices; m.m_Normals = m_Normals; m.m_Uv = m_Uv; m.m_Colors = m_Colors;
-            m.m_Indices = new List<int[]>(m_Indices); m.m_Topology = new List<MeshTopology>(m_Topology);
-            return m;
-        }
+        internal override void OnCloned() { m_Indices = new List<int[]>(m_Indices); }
     }
 
     public sealed class MeshFilter : Component
     {
         Mesh m_Mesh;
-        bool m_Owned;
 
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Owned = false; } }
-
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh == null) { m_Mesh = new Mesh(); m_Owned = true; }
-                else if (!m_Owned) { m_Mesh = m_Mesh.Duplicate(); m_Owned = true; }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; m_Owned = true; }
-        }
-
-        internal override void OnCloned() { base.OnCloned(); m_Owned = false; }
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
     }
 }

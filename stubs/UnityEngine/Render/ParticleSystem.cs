@@ -4,11 +4,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1 }
+    public enum ParticleSystemRenderMode { Billboard = 0 }
 
     public sealed class ParticleSystemRenderer : Renderer
     {
@@ -20,7 +20,7 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public ParticleSystemCurveMode mode { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
+            public float constant { get => constantMax; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float curveMultiplier { get; set; }
@@ -35,12 +35,9 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             public ParticleSystemGradientMode mode { get; set; }
-            public Color color { get; set; }
             public Gradient gradient { get; set; }
 
-            public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
@@ -68,7 +65,6 @@ namespace UnityEngine
             public MinMaxCurve startSpeed { get => s.m_StartSpeed; set => s.m_StartSpeed = value; }
             public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
             public MinMaxCurve gravityModifier { get => s.m_Gravity; set => s.m_Gravity = value; }
-            public MinMaxGradient startColor { get => s.m_StartColor; set => s.m_StartColor = value; }
         }
 
         public struct EmissionModule
@@ -85,7 +81,6 @@ namespace UnityEngine
             internal VelocityOverLifetimeModule(ParticleSystem s) { this.s = s; }
             public bool enabled { get => s.m_VelOn; set => s.m_VelOn = value; }
             public ParticleSystemSimulationSpace space { get => s.m_VelSpace; set => s.m_VelSpace = value; }
-            public MinMaxCurve x { get => s.m_VelX; set => s.m_VelX = value; }
             public MinMaxCurve y { get => s.m_VelY; set => s.m_VelY = value; }
             public MinMaxCurve z { get => s.m_VelZ; set => s.m_VelZ = value; }
         }
@@ -130,18 +125,15 @@ namespace UnityEngine
         ParticleSystemSimulationSpace m_Space;
         int m_MaxParticles = 1000;
         MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_Gravity = 0f;
-        MinMaxGradient m_StartColor = new Color(1f, 1f, 1f, 1f);
         bool m_EmissionOn = true;
         MinMaxCurve m_Rate = 10f;
         bool m_VelOn, m_LimOn, m_SizeOn, m_ColorOn, m_NoiseOn;
         ParticleSystemSimulationSpace m_VelSpace, m_LimSpace;
-        MinMaxCurve m_VelX = 0f, m_VelY = 0f, m_VelZ = 0f, m_Limit = 1f, m_Size = 1f, m_Strength = 1f;
+        MinMaxCurve m_VelY = 0f, m_VelZ = 0f, m_Limit = 1f, m_Size = 1f, m_Strength = 1f;
         float m_Dampen, m_Frequency = 0.5f;
-        MinMaxGradient m_Color = new Color(1f, 1f, 1f, 1f);
+        MinMaxGradient m_Color;
 
         List<float> m_DeathTimes = new List<float>();
-        bool m_Playing, m_Emitting, m_Paused;
-        float m_PlayStart;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -150,9 +142,6 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public NoiseModule noise => new NoiseModule(this);
-
-        public bool isPlaying => m_Playing && !m_Paused && (m_Emitting || particleCount > 0);
-        public float time => m_Playing ? Time.time - m_PlayStart : 0f;
 
         public int particleCount
         {
@@ -168,35 +157,21 @@ namespace UnityEngine
         {
             base.OnAttach();
             if (GetComponent<ParticleSystemRenderer>() == null) gameObject.AddComponent<ParticleSystemRenderer>();
-            if (m_PlayOnAwake) Play(false);
         }
 
-        internal override void OnCloned() { base.OnCloned(); m_DeathTimes = new List<float>(); m_Playing = m_Emitting = m_Paused = false; }
+        internal override void OnCloned() { base.OnCloned(); m_DeathTimes = new List<float>(); }
 
         ParticleSystem[] Targets(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
-        public void Play(bool withChildren = true)
-        {
-            foreach (var p in Targets(withChildren))
-            {
-                if (!p.m_Paused && !p.isPlaying) p.m_PlayStart = Time.time;
-                p.m_Playing = true; p.m_Emitting = true; p.m_Paused = false;
-            }
-        }
+        public void Play(bool withChildren = true) { }
 
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             foreach (var p in Targets(withChildren))
-            {
-                p.m_Emitting = false; p.m_Paused = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { p.m_DeathTimes.Clear(); p.m_Playing = false; }
-            }
+                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.m_DeathTimes.Clear();
         }
 
-        public void Pause(bool withChildren = true) { foreach (var p in Targets(withChildren)) if (p.m_Playing) p.m_Paused = true; }
         public void Clear(bool withChildren = true) { foreach (var p in Targets(withChildren)) p.m_DeathTimes.Clear(); }
-
-        public void Emit(int count) => Add(count, m_StartLifetime.constant);
 
         public void Emit(EmitParams emitParams, int count) => Add(count, emitParams.hasLifetime ? emitParams.startLifetime : m_StartLifetime.constant);
 

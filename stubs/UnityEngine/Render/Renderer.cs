@@ -66,7 +66,6 @@ namespace UnityEngine
                 for (int i = 0; i < m_Materials.Length; i++) Own(i);
                 return (Material[])m_Materials.Clone();
             }
-            set => sharedMaterials = value;
         }
 
         internal override void OnCloned() { base.OnCloned(); m_Materials = (Material[])m_Materials.Clone(); }
@@ -113,6 +112,5 @@ namespace UnityEngine
         public int numCapVertices { get; set; }
         public bool autodestruct { get; set; }
         public Gradient colorGradient { get; set; } = new Gradient();
-        public void Clear() { }
     }
 }

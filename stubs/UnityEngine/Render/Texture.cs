@@ -6,14 +6,14 @@ using System.IO.Compression;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RGBAHalf = 17, RGBAFloat = 20 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
     public class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public virtual int width { get; }
+        public virtual int height { get; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
         public int anisoLevel { get; set; } = 1;
@@ -36,8 +36,8 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; private set; }
-        public override int width { get => m_W; set => throw new NotSupportedException("Texture2D width is read-only"); }
-        public override int height { get => m_H; set => throw new NotSupportedException("Texture2D height is read-only"); }
+        public override int width { get => m_W; }
+        public override int height { get => m_H; }
 
         public static Texture2D whiteTexture => s_White != null ? s_White : (s_White = Solid(new Color32(255, 255, 255, 255), "UnityWhite"));
 
