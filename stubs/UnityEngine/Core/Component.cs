@@ -23,13 +23,13 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        internal bool m_enabled = true;
+        internal bool _enabled = true;
         public bool enabled
         {
-            get { return m_enabled; }
-            set { if (m_enabled == value) return; m_enabled = value; OnEnabledChanged(); }
+            get { return _enabled; }
+            set { if (_enabled == value) return; _enabled = value; OnEnabledChanged(); }
         }
-        public bool isActiveAndEnabled { get { return m_enabled && m_go != null && m_go.m_activeInHierarchy; } }
+        public bool isActiveAndEnabled { get { return _enabled && m_go != null && m_go.m_activeInHierarchy; } }
         // Called after `enabled` changed (MonoBehaviour runs OnEnable/OnDisable; other areas may override).
         internal virtual void OnEnabledChanged() { }
     }

@@ -7,11 +7,11 @@ namespace UnityEngine
 
     public static class Debug
     {
-        static readonly object s_lock = new object();
+        static readonly object _lock = new object();
         static void Write(LogType type, string msg, string trace)
         {
             string line = type == LogType.Log ? msg : type == LogType.Warning ? "[Warning] " + msg : "[" + type + "] " + msg;
-            lock (s_lock) Console.WriteLine(line);
+            lock (_lock) Console.WriteLine(line);
             Application.Raise(msg, trace, type);
         }
         static string Str(object message) { return message == null ? "Null" : message.ToString(); }

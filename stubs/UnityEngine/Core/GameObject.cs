@@ -10,11 +10,11 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
-        internal List<Component> m_components = new List<Component>(4);
+        internal List<Component> _components = new List<Component>(4);
         internal Transform m_transform;
-        internal bool m_activeSelf = true, m_activeInHierarchy = true;
-        string m_tag = "Untagged";
-        int m_layer;
+        internal bool _activeSelf = true, m_activeInHierarchy = true;
+        string _tag = "Untagged";
+        int _layer;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -22,20 +22,20 @@ namespace UnityEngine
             this.name = name;
             m_transform = new Transform();
             m_transform.m_go = this;
-            m_components.Add(m_transform);
+            _components.Add(m_transform);
             Host.RegisterGameObject(this);
         }
 
         public Transform transform { get { return m_transform; } }
-        public int layer { get { return m_layer; } set { m_layer = value; } }
-        public string tag { get { return m_tag; } set { m_tag = value ?? "Untagged"; } }
-        public bool activeSelf { get { return m_activeSelf; } }
+        public int layer { get { return _layer; } set { _layer = value; } }
+        public string tag { get { return _tag; } set { _tag = value ?? "Untagged"; } }
+        public bool activeSelf { get { return _activeSelf; } }
         public bool activeInHierarchy { get { return m_activeInHierarchy; } }
 
         public void SetActive(bool value)
         {
-            if (m_activeSelf == value || m_destroyed) return;
-            m_activeSelf = value;
+            if (_activeSelf == value || m_destroyed) return;
+            _activeSelf = value;
             Host.RefreshActive(this);
         }
 
@@ -47,14 +47,14 @@ namespace UnityEngine
             if (componentType == typeof(Transform)) return m_transform;
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.m_go = this;
-            m_components.Add(c);
+            _components.Add(c);
             Host.Attach(c);
             return c;
         }
 
         public T GetComponent<T>()
         {
-            var cs = m_components;
+            var cs = _components;
             for (int i = 0; i < cs.Count; i++) if (cs[i] is T t && !cs[i].m_destroyed) return t;
             return default(T);
         }
@@ -62,7 +62,7 @@ namespace UnityEngine
         public void GetComponents<T>(List<T> results)
         {
             results.Clear();
-            foreach (var c in m_components) if (c is T t && !c.m_destroyed) results.Add(t);
+            foreach (var c in _components) if (c is T t && !c.m_destroyed) results.Add(t);
         }
 
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -70,7 +70,7 @@ namespace UnityEngine
             if (!includeInactive && !m_activeInHierarchy) return default(T);
             var own = GetComponent<T>();
             if (own != null) return own;
-            foreach (var ch in m_transform.m_children)
+            foreach (var ch in m_transform._children)
             {
                 var r = ch.m_go.GetComponentInChildren<T>(includeInactive);
                 if (r != null) return r;
@@ -81,14 +81,14 @@ namespace UnityEngine
         void CollectChildren<T>(bool includeInactive, List<T> l)
         {
             if (!includeInactive && !m_activeInHierarchy) return;
-            foreach (var c in m_components) if (c is T t && !c.m_destroyed) l.Add(t);
-            foreach (var ch in m_transform.m_children) ch.m_go.CollectChildren(includeInactive, l);
+            foreach (var c in _components) if (c is T t && !c.m_destroyed) l.Add(t);
+            foreach (var ch in m_transform._children) ch.m_go.CollectChildren(includeInactive, l);
         }
 
         public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
         public T GetComponentInParent<T>(bool includeInactive)
         {
-            for (var t = m_transform; t != null; t = t.m_parent)
+            for (var t = m_transform; t != null; t = t._parent)
             {
                 if (!includeInactive && !t.m_go.m_activeInHierarchy) continue;
                 var c = t.m_go.GetComponent<T>();
@@ -98,30 +98,30 @@ namespace UnityEngine
         }
 
         // ---- messages ----
-        static readonly Dictionary<(Type, string, Type), MethodInfo> s_msgCache = new Dictionary<(Type, string, Type), MethodInfo>();
-        static readonly object[] s_noArgs = new object[0];
+        static readonly Dictionary<(Type, string, Type), MethodInfo> _msgCache = new Dictionary<(Type, string, Type), MethodInfo>();
+        static readonly object[] _noArgs = new object[0];
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
             if (m_destroyed) return;
             bool found = false;
-            Component[] cs = m_components.ToArray();
+            Component[] cs = _components.ToArray();
             foreach (var c in cs)
             {
                 var mb = c as MonoBehaviour;
                 if (mb == null || mb.m_destroyed) continue;
                 var key = (mb.GetType(), methodName, value == null ? null : value.GetType());
                 MethodInfo mi;
-                if (!s_msgCache.TryGetValue(key, out mi))
+                if (!_msgCache.TryGetValue(key, out mi))
                 {
                     mi = (value != null ? MonoBehaviour.FindMethod(key.Item1, methodName, key.Item3) : null) ?? MonoBehaviour.FindMethod(key.Item1, methodName, null);
                     if (mi == null && value == null)
                         foreach (var m in key.Item1.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                             if (m.Name == methodName && m.GetParameters().Length == 1 && !m.GetParameters()[0].ParameterType.IsValueType) { mi = m; break; }
-                    s_msgCache[key] = mi;
+                    _msgCache[key] = mi;
                 }
                 if (mi == null) continue;
                 found = true;
-                try { mi.Invoke(mb, mi.GetParameters().Length == 0 ? s_noArgs : new[] { value }); }
+                try { mi.Invoke(mb, mi.GetParameters().Length == 0 ? _noArgs : new[] { value }); }
                 catch (TargetInvocationException e) { Host.Report(e.InnerException ?? e); }
             }
             if (!found && options == SendMessageOptions.RequireReceiver)

@@ -8,21 +8,21 @@ namespace UnityEngine
 {
     public static class Host
     {
-        internal static readonly List<GameObject> s_gameObjects = new List<GameObject>();
-        static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
-        static readonly List<MonoBehaviour> s_pendingStart = new List<MonoBehaviour>();
-        static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
-        static readonly List<(Object obj, float due)> s_destroyQueue = new List<(Object, float)>();
-        static MonoBehaviour[] s_iter = new MonoBehaviour[64];
-        static Coroutine[] s_coIter = new Coroutine[64];
-        static int s_seq;
-        static bool s_behavioursDirty;
-        static float s_fixedAccumTime;
+        internal static readonly List<GameObject> _gameObjects = new List<GameObject>();
+        static readonly List<MonoBehaviour> _behaviours = new List<MonoBehaviour>();
+        static readonly List<MonoBehaviour> _pendingStart = new List<MonoBehaviour>();
+        static readonly List<Coroutine> _coroutines = new List<Coroutine>();
+        static readonly List<(Object obj, float due)> _destroyQueue = new List<(Object, float)>();
+        static MonoBehaviour[] _iter = new MonoBehaviour[64];
+        static Coroutine[] _coIter = new Coroutine[64];
+        static int _seq;
+        static bool _behavioursDirty;
+        static float _fixedAccumTime;
 
         public static readonly List<Exception> Exceptions = new List<Exception>();
-        public static List<string> GuiLines { get { return GUI.LastFrameLines; } }
+        public static List<string> GuiLines { get { return GUI._lastFrameLines; } }
         // The buttons the last frame drew: text and GUI rect (pixels, y down from the top).
-        public static List<(string text, Rect rect)> GuiButtons { get { return GUI.LastFrameButtons; } }
+        public static List<(string text, Rect rect)> GuiButtons { get { return GUI._lastFrameButtons; } }
 
         // ---------------- public host API ----------------
         public static void Step(float dt)
@@ -32,9 +32,9 @@ namespace UnityEngine
             RunStarts();
             FixedSteps();
             RunStarts();
-            Call(b => b.m_update);
+            Call(b => b._update);
             RunCoroutines(Coroutine.Wait.Frame);
-            Call(b => b.m_lateUpdate);
+            Call(b => b._lateUpdate);
             GUI.RunFrame(CallAllOnGUI);
             RunCoroutines(Coroutine.Wait.EndOfFrame);
             ProcessDestroyQueue();
@@ -53,13 +53,13 @@ namespace UnityEngine
         public static void PointMouse(Vector2 position) { Input.HostPointMouse(position); }
         public static void Reset()
         {
-            foreach (var go in s_gameObjects.ToArray())
-                if (!go.m_destroyed && go.m_transform.m_parent == null) DestroyNow(go);
-            foreach (var go in s_gameObjects.ToArray()) if (!go.m_destroyed) DestroyNow(go);
-            s_gameObjects.Clear(); s_behaviours.Clear(); s_pendingStart.Clear(); s_coroutines.Clear();
-            s_destroyQueue.Clear(); Exceptions.Clear();
+            foreach (var go in _gameObjects.ToArray())
+                if (!go.m_destroyed && go.m_transform._parent == null) DestroyNow(go);
+            foreach (var go in _gameObjects.ToArray()) if (!go.m_destroyed) DestroyNow(go);
+            _gameObjects.Clear(); _behaviours.Clear(); _pendingStart.Clear(); _coroutines.Clear();
+            _destroyQueue.Clear(); Exceptions.Clear();
             Time.ResetAll(); Input.ResetAll();
-            s_fixedAccumTime = 0f;
+            _fixedAccumTime = 0f;
         }
 
         internal static void Report(Exception e)
@@ -69,7 +69,7 @@ namespace UnityEngine
         }
 
         // ---------------- registries ----------------
-        internal static void RegisterGameObject(GameObject go) { s_gameObjects.Add(go); }
+        internal static void RegisterGameObject(GameObject go) { _gameObjects.Add(go); }
 
         internal static void Attach(Component c)
         {
@@ -79,28 +79,28 @@ namespace UnityEngine
             Register(mb);
             var go = c.m_go;
             if (go.m_activeInHierarchy) mb.DoAwake();
-            if (go.m_activeInHierarchy && mb.m_enabled && !mb.m_destroyed) mb.DoEnable();
+            if (go.m_activeInHierarchy && mb._enabled && !mb.m_destroyed) mb.DoEnable();
         }
 
         static void Register(MonoBehaviour mb)
         {
             mb.Bind();
-            mb.m_seq = ++s_seq;
-            mb.m_registered = true;
-            int order = mb.m_msgs.Order, i = s_behaviours.Count;
-            while (i > 0 && s_behaviours[i - 1].m_msgs.Order > order) i--;
-            s_behaviours.Insert(i, mb);
+            mb._seq = ++_seq;
+            mb._registered = true;
+            int order = mb._msgs.Order, i = _behaviours.Count;
+            while (i > 0 && _behaviours[i - 1]._msgs.Order > order) i--;
+            _behaviours.Insert(i, mb);
         }
 
-        internal static void QueueStart(MonoBehaviour mb) { s_pendingStart.Add(mb); }
+        internal static void QueueStart(MonoBehaviour mb) { _pendingStart.Add(mb); }
 
         internal static void RefreshActive(GameObject go)
         {
-            var p = go.m_transform.m_parent;
-            bool now = go.m_activeSelf && (p == null || p.m_go.m_activeInHierarchy) && !go.m_destroyed;
+            var p = go.m_transform._parent;
+            bool now = go._activeSelf && (p == null || p.m_go.m_activeInHierarchy) && !go.m_destroyed;
             if (now == go.m_activeInHierarchy) return;
             go.m_activeInHierarchy = now;
-            var cs = go.m_components.ToArray();
+            var cs = go._components.ToArray();
             foreach (var c in cs)
             {
                 var mb = c as MonoBehaviour;
@@ -109,7 +109,7 @@ namespace UnityEngine
                 {
                     if (!go.m_activeInHierarchy) break;
                     mb.DoAwake();
-                    if (mb.m_enabled && go.m_activeInHierarchy) mb.DoEnable();
+                    if (mb._enabled && go.m_activeInHierarchy) mb.DoEnable();
                 }
                 else
                 {
@@ -117,18 +117,18 @@ namespace UnityEngine
                     StopCoroutines(mb);
                 }
             }
-            foreach (var ch in go.m_transform.m_children.ToArray()) RefreshActive(ch.m_go);
+            foreach (var ch in go.m_transform._children.ToArray()) RefreshActive(ch.m_go);
         }
 
         internal static List<Object> FindAll(Type type, bool includeInactive, bool firstOnly)
         {
             var res = new List<Object>();
             bool wantGo = type == typeof(GameObject) || type == typeof(Object);
-            foreach (var go in s_gameObjects)
+            foreach (var go in _gameObjects)
             {
                 if (go.m_destroyed || (!includeInactive && !go.m_activeInHierarchy)) continue;
                 if (wantGo) { res.Add(go); if (firstOnly) return res; if (type == typeof(GameObject)) continue; }
-                var cs = go.m_components;
+                var cs = go._components;
                 for (int i = 0; i < cs.Count; i++)
                     if (type.IsInstanceOfType(cs[i]) && !cs[i].m_destroyed) { res.Add(cs[i]); if (firstOnly) return res; }
             }
@@ -138,9 +138,9 @@ namespace UnityEngine
         // ---------------- frame phases ----------------
         static int Snapshot()
         {
-            int n = s_behaviours.Count;
-            if (s_iter.Length < n) s_iter = new MonoBehaviour[n * 2];
-            s_behaviours.CopyTo(s_iter);
+            int n = _behaviours.Count;
+            if (_iter.Length < n) _iter = new MonoBehaviour[n * 2];
+            _behaviours.CopyTo(_iter);
             return n;
         }
         static void Call(Func<MonoBehaviour, Action> pick)
@@ -148,26 +148,26 @@ namespace UnityEngine
             int n = Snapshot();
             for (int i = 0; i < n; i++)
             {
-                var b = s_iter[i]; s_iter[i] = null;
-                if (b.m_destroyed || !b.m_started || !b.m_enabled || !b.m_go.m_activeInHierarchy) continue;
+                var b = _iter[i]; _iter[i] = null;
+                if (b.m_destroyed || !b._started || !b._enabled || !b.m_go.m_activeInHierarchy) continue;
                 var a = pick(b);
                 if (a == null) continue;
                 try { a(); } catch (Exception e) { Report(e); }
             }
         }
-        static void CallAllOnGUI() { Call(b => b.m_onGUI); }
+        static void CallAllOnGUI() { Call(b => b._onGUI); }
 
         static void RunStarts()
         {
-            if (s_pendingStart.Count == 0) return;
-            var list = s_pendingStart.ToArray();
-            s_pendingStart.Clear();
-            Array.Sort(list, (a, b) => a.m_msgs.Order != b.m_msgs.Order ? a.m_msgs.Order.CompareTo(b.m_msgs.Order) : a.m_seq.CompareTo(b.m_seq));
+            if (_pendingStart.Count == 0) return;
+            var list = _pendingStart.ToArray();
+            _pendingStart.Clear();
+            Array.Sort(list, (a, b) => a._msgs.Order != b._msgs.Order ? a._msgs.Order.CompareTo(b._msgs.Order) : a._seq.CompareTo(b._seq));
             foreach (var mb in list)
             {
-                if (mb.m_destroyed || mb.m_started) continue;
-                if (mb.m_enabled && mb.m_go.m_activeInHierarchy) mb.DoStart();
-                else s_pendingStart.Add(mb);
+                if (mb.m_destroyed || mb._started) continue;
+                if (mb._enabled && mb.m_go.m_activeInHierarchy) mb.DoStart();
+                else _pendingStart.Add(mb);
             }
         }
 
@@ -176,56 +176,56 @@ namespace UnityEngine
             float fdt = Time.fixedDeltaTime;
             if (fdt <= 0f) return;
             float frameDelta = Time.deltaTime, frameTime = Time.time;
-            s_fixedAccumTime += frameDelta;
-            while (s_fixedAccumTime >= fdt - 1e-6f)
+            _fixedAccumTime += frameDelta;
+            while (_fixedAccumTime >= fdt - 1e-6f)
             {
-                s_fixedAccumTime -= fdt;
+                _fixedAccumTime -= fdt;
                 Time.EnterFixed(fdt);
-                Call(b => b.m_fixedUpdate);
+                Call(b => b._fixedUpdate);
                 try { Physics.Simulate(fdt); } catch (Exception e) { Report(e); }
                 Time.LeaveFixed(frameDelta, frameTime);
             }
         }
 
         // ---------------- coroutines ----------------
-        internal static void AddCoroutine(Coroutine c) { s_coroutines.Add(c); }
+        internal static void AddCoroutine(Coroutine c) { _coroutines.Add(c); }
         static void RunCoroutines(Coroutine.Wait phase)
         {
-            int n = s_coroutines.Count;
+            int n = _coroutines.Count;
             if (n == 0) return;
-            if (s_coIter.Length < n) s_coIter = new Coroutine[n * 2];
-            s_coroutines.CopyTo(s_coIter);
+            if (_coIter.Length < n) _coIter = new Coroutine[n * 2];
+            _coroutines.CopyTo(_coIter);
             for (int i = 0; i < n; i++)
             {
-                var c = s_coIter[i]; s_coIter[i] = null;
-                if (c.m_done) continue;
-                var o = c.m_owner;
+                var c = _coIter[i]; _coIter[i] = null;
+                if (c._done) continue;
+                var o = c._owner;
                 if (o.m_destroyed || o.m_go == null || !o.m_go.m_activeInHierarchy) { c.Stop(); continue; }
                 if (c.Ready(phase)) c.Advance();
             }
-            s_coroutines.RemoveAll(x => x.m_done);
+            _coroutines.RemoveAll(x => x._done);
         }
         internal static void StopCoroutines(MonoBehaviour owner)
         {
-            foreach (var c in s_coroutines)
-                if (c.m_owner == (object)owner) c.Stop();
+            foreach (var c in _coroutines)
+                if (c._owner == (object)owner) c.Stop();
         }
 
         // ---------------- destruction ----------------
-        internal static void QueueDestroy(Object obj, float t) { s_destroyQueue.Add((obj, Time.time + Math.Max(0f, t))); }
+        internal static void QueueDestroy(Object obj, float t) { _destroyQueue.Add((obj, Time.time + Math.Max(0f, t))); }
 
         static void ProcessDestroyQueue()
         {
-            for (int guard = 0; guard < 16 && s_destroyQueue.Count > 0; guard++)
+            for (int guard = 0; guard < 16 && _destroyQueue.Count > 0; guard++)
             {
                 List<Object> due = null;
-                for (int i = s_destroyQueue.Count - 1; i >= 0; i--)
+                for (int i = _destroyQueue.Count - 1; i >= 0; i--)
                 {
-                    var e = s_destroyQueue[i];
-                    if (e.obj.m_destroyed) { s_destroyQueue.RemoveAt(i); continue; }
+                    var e = _destroyQueue[i];
+                    if (e.obj.m_destroyed) { _destroyQueue.RemoveAt(i); continue; }
                     if (e.due > Time.time) continue;
                     (due ?? (due = new List<Object>())).Add(e.obj);
-                    s_destroyQueue.RemoveAt(i);
+                    _destroyQueue.RemoveAt(i);
                 }
                 if (due == null) return;
                 for (int i = due.Count - 1; i >= 0; i--) if (!due[i].m_destroyed) DestroyNow(due[i]);
@@ -243,12 +243,12 @@ namespace UnityEngine
                 if (mb != null)
                 {
                     mb.DoDisable();
-                    if (mb.m_awoken) mb.Call(mb.m_msgs.OnDestroy);
+                    if (mb._awoken) mb.Call(mb._msgs.OnDestroy);
                 }
                 try { c.OnDetach(); } catch (Exception e) { Report(e); }
                 c.m_destroyed = true;
-                if (c.m_go != null) c.m_go.m_components.Remove(c);
-                if (mb != null) { StopCoroutines(mb); s_behavioursDirty = true; }
+                if (c.m_go != null) c.m_go._components.Remove(c);
+                if (mb != null) { StopCoroutines(mb); _behavioursDirty = true; }
                 return;
             }
             obj.m_destroyed = true;
@@ -259,14 +259,14 @@ namespace UnityEngine
             var all = new List<GameObject>();
             Collect(root, all);
             foreach (var go in all)
-                foreach (var c in go.m_components.ToArray())
+                foreach (var c in go._components.ToArray())
                     if (c is MonoBehaviour mb && !mb.m_destroyed) mb.DoDisable();
             foreach (var go in all)
-                foreach (var c in go.m_components.ToArray())
-                    if (c is MonoBehaviour mb && !mb.m_destroyed && mb.m_awoken) mb.Call(mb.m_msgs.OnDestroy);
+                foreach (var c in go._components.ToArray())
+                    if (c is MonoBehaviour mb && !mb.m_destroyed && mb._awoken) mb.Call(mb._msgs.OnDestroy);
             foreach (var go in all)
             {
-                foreach (var c in go.m_components.ToArray())
+                foreach (var c in go._components.ToArray())
                 {
                     if (c.m_destroyed) continue;
                     try { c.OnDetach(); } catch (Exception e) { Report(e); }
@@ -276,27 +276,27 @@ namespace UnityEngine
                 go.m_destroyed = true;
                 go.m_activeInHierarchy = false;
             }
-            var p = root.m_transform.m_parent;
-            if (p != null) p.m_children.Remove(root.m_transform);
-            s_gameObjects.RemoveAll(g => g.m_destroyed);
-            s_behavioursDirty = true;
+            var p = root.m_transform._parent;
+            if (p != null) p._children.Remove(root.m_transform);
+            _gameObjects.RemoveAll(g => g.m_destroyed);
+            _behavioursDirty = true;
         }
         static void Collect(GameObject go, List<GameObject> all)
         {
             all.Add(go);
-            foreach (var ch in go.m_transform.m_children) Collect(ch.m_go, all);
+            foreach (var ch in go.m_transform._children) Collect(ch.m_go, all);
         }
 
         static void Cleanup()
         {
-            if (!s_behavioursDirty) return;
-            s_behavioursDirty = false;
-            s_behaviours.RemoveAll(b => b.m_destroyed);
-            s_pendingStart.RemoveAll(b => b.m_destroyed);
+            if (!_behavioursDirty) return;
+            _behavioursDirty = false;
+            _behaviours.RemoveAll(b => b.m_destroyed);
+            _pendingStart.RemoveAll(b => b.m_destroyed);
         }
 
         // ---------------- Instantiate ----------------
-        static readonly Dictionary<Type, FieldInfo[]> s_refFields = new Dictionary<Type, FieldInfo[]>();
+        static readonly Dictionary<Type, FieldInfo[]> _refFields = new Dictionary<Type, FieldInfo[]>();
 
         internal static Object Clone(Object original, Vector3 pos, Quaternion rot)
         {
@@ -316,15 +316,15 @@ namespace UnityEngine
             foreach (var c in comps) Remap(c, map);
             rootClone.name = srcGo.name + "(Clone)";
             var rt = rootClone.m_transform;
-            rt.m_parent = null;
-            rt.m_lp = pos; rt.m_lr = rot;
+            rt._parent = null;
+            rt._lp = pos; rt._lr = rot;
             foreach (var go in gos) go.m_transform.ResetCache();
             // activity before messages
             foreach (var go in gos)
             {
-                var p = go.m_transform.m_parent;
-                go.m_activeInHierarchy = go.m_activeSelf && (p == null || p.m_go.m_activeInHierarchy);
-                s_gameObjects.Add(go);
+                var p = go.m_transform._parent;
+                go.m_activeInHierarchy = go._activeSelf && (p == null || p.m_go.m_activeInHierarchy);
+                _gameObjects.Add(go);
             }
             foreach (var c in comps) { try { c.OnCloned(); } catch (Exception e) { Report(e); } }
             foreach (var c in comps) { try { c.OnAttach(); } catch (Exception e) { Report(e); } }
@@ -334,7 +334,7 @@ namespace UnityEngine
                 var mb = c as MonoBehaviour;
                 if (mb == null || mb.m_destroyed || !mb.m_go.m_activeInHierarchy) continue;
                 mb.DoAwake();
-                if (mb.m_enabled && mb.m_go.m_activeInHierarchy) mb.DoEnable();
+                if (mb._enabled && mb.m_go.m_activeInHierarchy) mb.DoEnable();
             }
             if (original is Component oc) return map.TryGetValue(oc, out var r) ? r : null;
             return rootClone;
@@ -346,25 +346,25 @@ namespace UnityEngine
             var go = (GameObject)src.CloneRaw();
             map[src] = go;
             gos.Add(go);
-            go.m_components = new List<Component>(src.m_components.Count);
-            foreach (var c in src.m_components)
+            go._components = new List<Component>(src._components.Count);
+            foreach (var c in src._components)
             {
                 if (c.m_destroyed) continue;
                 var cc = (Component)c.CloneRaw();
                 cc.m_go = go;
                 map[c] = cc;
-                go.m_components.Add(cc);
+                go._components.Add(cc);
                 if (c is Transform) go.m_transform = (Transform)cc;
                 else comps.Add(cc);
             }
             var t = go.m_transform;
-            t.m_children = new List<Transform>(src.m_transform.m_children.Count);
-            foreach (var ch in src.m_transform.m_children)
+            t._children = new List<Transform>(src.m_transform._children.Count);
+            foreach (var ch in src.m_transform._children)
             {
                 if (ch.m_go.m_destroyed) continue;
                 var cg = CloneTree(ch.m_go, map, gos, comps);
-                cg.m_transform.m_parent = t;
-                t.m_children.Add(cg.m_transform);
+                cg.m_transform._parent = t;
+                t._children.Add(cg.m_transform);
             }
             return go;
         }
@@ -372,7 +372,7 @@ namespace UnityEngine
         static FieldInfo[] RefFields(Type t)
         {
             FieldInfo[] fs;
-            if (s_refFields.TryGetValue(t, out fs)) return fs;
+            if (_refFields.TryGetValue(t, out fs)) return fs;
             var l = new List<FieldInfo>();
             for (var bt = t; bt != null && bt != typeof(Component) && bt != typeof(Behaviour) && bt != typeof(MonoBehaviour) && bt != typeof(Transform); bt = bt.BaseType)
                 foreach (var f in bt.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -383,7 +383,7 @@ namespace UnityEngine
                     else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>) && typeof(Object).IsAssignableFrom(ft.GetGenericArguments()[0])) l.Add(f);
                 }
             fs = l.ToArray();
-            s_refFields[t] = fs;
+            _refFields[t] = fs;
             return fs;
         }
 

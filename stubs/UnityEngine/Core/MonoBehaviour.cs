@@ -13,7 +13,7 @@ namespace UnityEngine
             public MethodInfo Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy;
             public int Order;
         }
-        static readonly Dictionary<Type, Messages> s_tables = new Dictionary<Type, Messages>();
+        static readonly Dictionary<Type, Messages> _tables = new Dictionary<Type, Messages>();
         const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
         internal static MethodInfo FindMethod(Type t, string name, Type arg)
@@ -30,7 +30,7 @@ namespace UnityEngine
         internal static Messages TableOf(Type t)
         {
             Messages m;
-            if (s_tables.TryGetValue(t, out m)) return m;
+            if (_tables.TryGetValue(t, out m)) return m;
             m = new Messages
             {
                 Awake = FindMethod(t, "Awake", null), OnEnable = FindMethod(t, "OnEnable", null), Start = FindMethod(t, "Start", null),
@@ -39,7 +39,7 @@ namespace UnityEngine
             };
             var order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(t, typeof(DefaultExecutionOrder), true);
             m.Order = order != null ? order.order : 0;
-            s_tables[t] = m;
+            _tables[t] = m;
             return m;
         }
         static Action Bind(object target, MethodInfo mi)
@@ -49,19 +49,19 @@ namespace UnityEngine
             return () => mi.Invoke(target, null);
         }
 
-        internal Messages m_msgs;
-        internal bool m_awoken, m_started, m_enableCalled, m_startQueued, m_registered;
-        internal Action m_fixedUpdate, m_update, m_lateUpdate, m_onGUI;
-        internal int m_seq;
+        internal Messages _msgs;
+        internal bool _awoken, _started, _enableCalled, _startQueued, _registered;
+        internal Action _fixedUpdate, _update, _lateUpdate, _onGUI;
+        internal int _seq;
 
         internal void Bind()
         {
-            m_msgs = TableOf(GetType());
-            m_awoken = m_started = m_enableCalled = m_startQueued = false;
-            m_fixedUpdate = Bind(this, m_msgs.FixedUpdate);
-            m_update = Bind(this, m_msgs.Update);
-            m_lateUpdate = Bind(this, m_msgs.LateUpdate);
-            m_onGUI = Bind(this, m_msgs.OnGUI);
+            _msgs = TableOf(GetType());
+            _awoken = _started = _enableCalled = _startQueued = false;
+            _fixedUpdate = Bind(this, _msgs.FixedUpdate);
+            _update = Bind(this, _msgs.Update);
+            _lateUpdate = Bind(this, _msgs.LateUpdate);
+            _onGUI = Bind(this, _msgs.OnGUI);
         }
 
         internal object Call(MethodInfo mi)
@@ -76,33 +76,33 @@ namespace UnityEngine
         // Lifecycle steps (Host drives them).
         internal void DoAwake()
         {
-            if (m_awoken) return;
-            m_awoken = true;
-            Call(m_msgs.Awake);
-            if (!m_destroyed && !m_startQueued) { m_startQueued = true; Host.QueueStart(this); }
+            if (_awoken) return;
+            _awoken = true;
+            Call(_msgs.Awake);
+            if (!m_destroyed && !_startQueued) { _startQueued = true; Host.QueueStart(this); }
         }
         internal void DoEnable()
         {
-            if (m_enableCalled || m_destroyed) return;
-            m_enableCalled = true;
-            Call(m_msgs.OnEnable);
+            if (_enableCalled || m_destroyed) return;
+            _enableCalled = true;
+            Call(_msgs.OnEnable);
         }
         internal void DoDisable()
         {
-            if (!m_enableCalled) return;
-            m_enableCalled = false;
-            Call(m_msgs.OnDisable);
+            if (!_enableCalled) return;
+            _enableCalled = false;
+            Call(_msgs.OnDisable);
         }
         internal void DoStart()
         {
-            m_started = true;
-            var r = Call(m_msgs.Start) as IEnumerator;
+            _started = true;
+            var r = Call(_msgs.Start) as IEnumerator;
             if (r != null && !m_destroyed) StartCoroutine(r);
         }
         internal override void OnEnabledChanged()
         {
-            if (m_go == null || !m_go.m_activeInHierarchy || !m_awoken || m_destroyed) return;
-            if (m_enabled) DoEnable(); else DoDisable();
+            if (m_go == null || !m_go.m_activeInHierarchy || !_awoken || m_destroyed) return;
+            if (_enabled) DoEnable(); else DoDisable();
         }
 
         // ---- coroutines ----
@@ -119,6 +119,6 @@ namespace UnityEngine
             c.Advance();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) routine.Stop(); }
+        public void StopCoroutine(Coroutine routine) { if (routine != null && routine._owner == this) routine.Stop(); }
     }
 }

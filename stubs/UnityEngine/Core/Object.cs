@@ -8,16 +8,16 @@ namespace UnityEngine
 {
     public class Object
     {
-        static int s_nextId;
-        internal int m_id;
+        static int _nextId;
+        internal int _id;
         internal bool m_destroyed;
-        string m_name = "";
+        string _name = "";
 
-        public Object() { m_id = ++s_nextId; }
+        public Object() { _id = ++_nextId; }
 
-        public virtual string name { get { return m_name; } set { m_name = value ?? ""; } }
-        public int GetInstanceID() { return m_id; }
-        public override int GetHashCode() { return m_id; }
+        public virtual string name { get { return _name; } set { _name = value ?? ""; } }
+        public int GetInstanceID() { return _id; }
+        public override int GetHashCode() { return _id; }
         public override bool Equals(object other) { return this == (other as Object) && (other == null || other is Object); }
         public override string ToString() { return name + " (" + GetType().FullName + ")"; }
 
@@ -36,7 +36,7 @@ namespace UnityEngine
         internal Object CloneRaw()
         {
             var c = (Object)MemberwiseClone();
-            c.m_id = ++s_nextId; c.m_destroyed = false;
+            c._id = ++_nextId; c.m_destroyed = false;
             return c;
         }
 

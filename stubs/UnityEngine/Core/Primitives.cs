@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     internal static class Primitives
     {
-        static readonly Mesh[] s_meshes = new Mesh[4];
+        static readonly Mesh[] _meshes = new Mesh[4];
 
         internal static GameObject Create(PrimitiveType type)
         {
@@ -29,7 +29,7 @@ namespace UnityEngine
 
         static Mesh MeshOf(PrimitiveType type)
         {
-            var m = s_meshes[(int)type];
+            var m = _meshes[(int)type];
             if (m != null) return m;
             var b = new Builder();
             switch (type)
@@ -46,7 +46,7 @@ namespace UnityEngine
             m.triangles = b.T.ToArray();
             m.RecalculateNormals();
             m.RecalculateBounds();
-            s_meshes[(int)type] = m;
+            _meshes[(int)type] = m;
             return m;
         }
 

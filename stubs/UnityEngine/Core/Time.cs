@@ -3,34 +3,34 @@ namespace UnityEngine
 {
     public static class Time
     {
-        static float s_time, s_deltaTime, s_unscaledTime, s_unscaledDeltaTime, s_fixedTime, s_realtime;
-        static float s_timeScale = 1f, s_fixedDeltaTime = 0.02f, s_maxDelta = 1f / 3f;
-        static int s_frameCount;
+        static float _time, _deltaTime, _unscaledTime, _unscaledDeltaTime, _fixedTime, _realtime;
+        static float _timeScale = 1f, _fixedDeltaTime = 0.02f, _maxDelta = 1f / 3f;
+        static int _frameCount;
 
-        public static float time { get { return s_time; } }
-        public static float deltaTime { get { return s_deltaTime; } }
-        public static float unscaledTime { get { return s_unscaledTime; } }
-        public static float unscaledDeltaTime { get { return s_unscaledDeltaTime; } }
-        public static float fixedDeltaTime { get { return s_fixedDeltaTime; } }
-        public static float timeScale { get { return s_timeScale; } }
-        public static float realtimeSinceStartup { get { return s_realtime; } }
-        public static int frameCount { get { return s_frameCount; } }
+        public static float time { get { return _time; } }
+        public static float deltaTime { get { return _deltaTime; } }
+        public static float unscaledTime { get { return _unscaledTime; } }
+        public static float unscaledDeltaTime { get { return _unscaledDeltaTime; } }
+        public static float fixedDeltaTime { get { return _fixedDeltaTime; } }
+        public static float timeScale { get { return _timeScale; } }
+        public static float realtimeSinceStartup { get { return _realtime; } }
+        public static int frameCount { get { return _frameCount; } }
 
         internal static void BeginFrame(float dt)
         {
-            s_unscaledDeltaTime = dt;
-            s_unscaledTime += dt;
-            s_realtime += dt;
-            s_deltaTime = System.Math.Min(dt, s_maxDelta) * s_timeScale;
-            s_time += s_deltaTime;
-            s_frameCount++;
+            _unscaledDeltaTime = dt;
+            _unscaledTime += dt;
+            _realtime += dt;
+            _deltaTime = System.Math.Min(dt, _maxDelta) * _timeScale;
+            _time += _deltaTime;
+            _frameCount++;
         }
-        internal static void EnterFixed(float fdt) { s_fixedTime += fdt; s_deltaTime = fdt; s_time = s_fixedTime; }
-        internal static void LeaveFixed(float frameDelta, float frameTime) { s_deltaTime = frameDelta; s_time = frameTime; }
+        internal static void EnterFixed(float fdt) { _fixedTime += fdt; _deltaTime = fdt; _time = _fixedTime; }
+        internal static void LeaveFixed(float frameDelta, float frameTime) { _deltaTime = frameDelta; _time = frameTime; }
         internal static void ResetAll()
         {
-            s_time = s_deltaTime = s_unscaledTime = s_unscaledDeltaTime = s_fixedTime = 0f;
-            s_timeScale = 1f; s_fixedDeltaTime = 0.02f; s_maxDelta = 1f / 3f; s_frameCount = 0;
+            _time = _deltaTime = _unscaledTime = _unscaledDeltaTime = _fixedTime = 0f;
+            _timeScale = 1f; _fixedDeltaTime = 0.02f; _maxDelta = 1f / 3f; _frameCount = 0;
         }
     }
 }

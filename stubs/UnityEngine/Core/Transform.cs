@@ -6,66 +6,66 @@ namespace UnityEngine
 {
     public class Transform : Component
     {
-        internal Vector3 m_lp;
-        internal Quaternion m_lr = Quaternion.identity;
-        internal Vector3 m_ls = Vector3.one;
-        internal Transform m_parent;
-        internal List<Transform> m_children = new List<Transform>();
-        // World cache: valid while !m_dirty; a dirty transform has only dirty descendants.
-        bool m_dirty = true, m_invDirty = true;
-        Matrix4x4 m_l2w, m_w2l;
-        Quaternion m_wr;
+        internal Vector3 _lp;
+        internal Quaternion _lr = Quaternion.identity;
+        internal Vector3 _ls = Vector3.one;
+        internal Transform _parent;
+        internal List<Transform> _children = new List<Transform>();
+        // World cache: valid while !_dirty; a dirty transform has only dirty descendants.
+        bool _dirty = true, _invDirty = true;
+        Matrix4x4 _l2w, _w2l;
+        Quaternion _wr;
 
         public bool hasChanged { get; set; }
-        internal void ResetCache() { m_dirty = true; m_invDirty = true; }
+        internal void ResetCache() { _dirty = true; _invDirty = true; }
 
         void Invalidate()
         {
             hasChanged = true;
-            if (m_dirty) return;
-            m_dirty = true; m_invDirty = true;
-            var ch = m_children;
+            if (_dirty) return;
+            _dirty = true; _invDirty = true;
+            var ch = _children;
             for (int i = 0; i < ch.Count; i++) ch[i].Invalidate();
         }
         void Refresh()
         {
-            if (!m_dirty) return;
-            var local = Matrix4x4.TRS(m_lp, m_lr, m_ls);
-            if (m_parent == null) { m_l2w = local; m_wr = m_lr; }
+            if (!_dirty) return;
+            var local = Matrix4x4.TRS(_lp, _lr, _ls);
+            if (_parent == null) { _l2w = local; _wr = _lr; }
             else
             {
-                m_parent.Refresh();
-                m_l2w = MulAffine(ref m_parent.m_l2w, ref local);
-                m_wr = m_parent.m_wr * m_lr;
+                _parent.Refresh();
+                _l2w = MulAffine(ref _parent._l2w, ref local);
+                _wr = _parent._wr * _lr;
             }
-            m_dirty = false; m_invDirty = true;
+            _dirty = false; _invDirty = true;
         }
 
-        public Matrix4x4 localToWorldMatrix { get { Refresh(); return m_l2w; } }
+        public Matrix4x4 localToWorldMatrix { get { Refresh(); return _l2w; } }
         public Matrix4x4 worldToLocalMatrix
         {
             get
             {
                 Refresh();
-                if (m_invDirty) { m_w2l = InverseAffine(ref m_l2w); m_invDirty = false; }
-                return m_w2l;
+                if (_invDirty) { _w2l = InverseAffine(ref _l2w); _invDirty = false; }
+                return _w2l;
             }
         }
 
-        public Vector3 localPosition { get { return m_lp; } set { m_lp = value; Invalidate(); } }
-        public Quaternion localRotation { get { return m_lr; } set { m_lr = Norm(value); Invalidate(); } }
-        public Vector3 localScale { get { return m_ls; } set { m_ls = value; Invalidate(); } }
-        public Vector3 localEulerAngles { get { return m_lr.eulerAngles; } }
+        public Vector3 localPosition { get { return _lp; } set { _lp = value; Invalidate(); } }
+        public Quaternion localRotation { get { return _lr; } set { _lr = Norm(value); Invalidate(); } }
+        public Vector3 localScale { get { return _ls; } set { _ls = value; Invalidate(); } }
+        public Vector3 localEulerAngles { get { return _lr.eulerAngles; } }
 
         public Vector3 position
         {
-            get { Refresh(); return new Vector3(m_l2w.m03, m_l2w.m13, m_l2w.m23); }
-            set { m_lp = m_parent == null ? value : m_parent.InverseTransformPoint(value); Invalidate(); }
+            get { Refresh(); return new Vector3(_l2w.m03, _l2w.m13, _l2w.m23); }
+            set { _lp = _parent == null ? value : _parent.InverseTransformPoint(value); Invalidate(); }
         }
         public Quaternion rotation
         {
-            get { Refresh(); return m_wr; }
-            set { m_lr = Norm(m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value); Invalidate(); }
+            get { Refresh(); return _wr; }
+            set { _lr = Norm(_parent == null ? value : Quaternion.Inverse(_parent.rotation) * value); Invalidate(); }
         }
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } }
         public Vector3 lossyScale
@@ -73,10 +73,10 @@ namespace UnityEngine
             get
             {
                 Refresh();
-                var inv = Quaternion.Inverse(m_wr);
-                return new Vector3((inv * m_l2w.MultiplyVector(Vector3.right)).x,
-                                   (inv * m_l2w.MultiplyVector(Vector3.up)).y,
-                                   (inv * m_l2w.MultiplyVector(Vector3.forward)).z);
+                var inv = Quaternion.Inverse(_wr);
+                return new Vector3((inv * _l2w.MultiplyVector(Vector3.right)).x,
+                                   (inv * _l2w.MultiplyVector(Vector3.up)).y,
+                                   (inv * _l2w.MultiplyVector(Vector3.forward)).z);
             }
         }
 
@@ -131,36 +131,36 @@ namespace UnityEngine
         }
 
         // ---- hierarchy ----
-        public Transform parent { get { return m_parent; } }
+        public Transform parent { get { return _parent; } }
         public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p == m_parent) return;
+            if (p == _parent) return;
             if (p != null && p.IsChildOf(this)) { Debug.LogError("SetParent: cannot parent a transform to its own child."); return; }
             Vector3 wp = default(Vector3), ws = default(Vector3); Quaternion wr = default(Quaternion);
             if (worldPositionStays) { wp = position; wr = rotation; ws = lossyScale; }
-            if (m_parent != null) m_parent.m_children.Remove(this);
-            m_parent = p;
-            if (p != null) p.m_children.Add(this);
-            m_dirty = false; Invalidate();
+            if (_parent != null) _parent._children.Remove(this);
+            _parent = p;
+            if (p != null) p._children.Add(this);
+            _dirty = false; Invalidate();
             if (worldPositionStays)
             {
                 rotation = wr; position = wp;
-                if (p == null) m_ls = ws;
+                if (p == null) _ls = ws;
                 else
                 {
                     var ps = p.lossyScale;
-                    m_ls = new Vector3(ps.x != 0 ? ws.x / ps.x : 0, ps.y != 0 ? ws.y / ps.y : 0, ps.z != 0 ? ws.z / ps.z : 0);
+                    _ls = new Vector3(ps.x != 0 ? ws.x / ps.x : 0, ps.y != 0 ? ws.y / ps.y : 0, ps.z != 0 ? ws.z / ps.z : 0);
                 }
                 Invalidate();
             }
             if (m_go != null) Host.RefreshActive(m_go);
         }
-        public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
+        public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public bool IsChildOf(Transform p)
         {
             if ((object)p == null) return false;
-            for (var t = this; t != null; t = t.m_parent) if ((object)t == (object)p) return true;
+            for (var t = this; t != null; t = t._parent) if ((object)t == (object)p) return true;
             return false;
         }
         public Transform Find(string n)
@@ -171,8 +171,8 @@ namespace UnityEngine
             {
                 if (part.Length == 0) continue;
                 Transform hit = null;
-                if (part == "..") hit = t.m_parent;
-                else foreach (var c in t.m_children) if (c.m_go.name == part) { hit = c; break; }
+                if (part == "..") hit = t._parent;
+                else foreach (var c in t._children) if (c.m_go.name == part) { hit = c; break; }
                 if (hit == null) return null;
                 t = hit;
             }
@@ -180,7 +180,7 @@ namespace UnityEngine
         }
 
         // ---- space conversion ----
-        public Vector3 TransformPoint(Vector3 p) { Refresh(); return m_l2w.MultiplyPoint3x4(p); }
+        public Vector3 TransformPoint(Vector3 p) { Refresh(); return _l2w.MultiplyPoint3x4(p); }
         public Vector3 TransformPoint(float x, float y, float z) { return TransformPoint(new Vector3(x, y, z)); }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }

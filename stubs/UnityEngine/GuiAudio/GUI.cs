@@ -8,18 +8,18 @@ namespace UnityEngine
 {
     public class GUI
     {
-        static GUISkin s_Skin;
-        static List<string> s_Lines;                      // non-null only during the Repaint pass
-        static List<(string, Rect)> s_Buttons;
-        static readonly Queue<Event> s_Queued = new Queue<Event>();
-        static readonly Dictionary<string, string> s_Typed = new Dictionary<string, string>();
-        static string s_NextName, s_Focus, s_LastField;
-        static int s_ControlIndex;
+        static GUISkin _skin;
+        static List<string> _lines;                      // non-null only during the Repaint pass
+        static List<(string, Rect)> _buttons;
+        static readonly Queue<Event> _queued = new Queue<Event>();
+        static readonly Dictionary<string, string> _typed = new Dictionary<string, string>();
+        static string _nextName, _focus, _lastField;
+        static int _controlIndex;
 
-        internal static List<string> LastFrameLines = new List<string>();
-        internal static List<(string text, Rect rect)> LastFrameButtons = new List<(string, Rect)>();
+        internal static List<string> _lastFrameLines = new List<string>();
+        internal static List<(string text, Rect rect)> _lastFrameButtons = new List<(string, Rect)>();
 
-        public static GUISkin skin { get { return s_Skin ?? (s_Skin = new GUISkin()); } }
+        public static GUISkin skin { get { return _skin ?? (_skin = new GUISkin()); } }
         public static Color color { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
@@ -31,7 +31,7 @@ namespace UnityEngine
         {
             NextKey();
             Show(text);
-            if (s_Buttons != null) s_Buttons.Add((text, position));
+            if (_buttons != null) _buttons.Add((text, position));
             // The pointer in GUI space counts y down from the top.
             Event e = Event.current;
             if (e.type != EventType.MouseDown || !position.Contains(new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y))) return false;
@@ -42,10 +42,10 @@ namespace UnityEngine
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
         {
             string key = NextKey();
-            s_LastField = key;
-            if (s_Typed.TryGetValue(key, out string typed))
+            _lastField = key;
+            if (_typed.TryGetValue(key, out string typed))
             {
-                s_Typed.Remove(key);
+                _typed.Remove(key);
                 text = (text ?? "") + typed;
                 if (maxLength > 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
             }
@@ -53,28 +53,28 @@ namespace UnityEngine
             return text;
         }
 
-        public static void SetNextControlName(string name) { s_NextName = name; }
-        public static void FocusControl(string name) { s_Focus = string.IsNullOrEmpty(name) ? null : name; }
+        public static void SetNextControlName(string name) { _nextName = name; }
+        public static void FocusControl(string name) { _focus = string.IsNullOrEmpty(name) ? null : name; }
 
         // A keyboard control is known by its SetNextControlName name, or else by its order in the pass.
         static string NextKey()
         {
-            string key = s_NextName ?? "#" + s_ControlIndex;
-            s_NextName = null;
-            s_ControlIndex++;
+            string key = _nextName ?? "#" + _controlIndex;
+            _nextName = null;
+            _controlIndex++;
             return key;
         }
 
         static void Show(string text)
         {
-            if (s_Lines != null && !string.IsNullOrEmpty(text)) s_Lines.Add(text);
+            if (_lines != null && !string.IsNullOrEmpty(text)) _lines.Add(text);
         }
 
         static void BeginPass(Event e)
         {
             Event.current = e;
-            s_ControlIndex = 0;
-            s_NextName = null;
+            _controlIndex = 0;
+            _nextName = null;
             color = Color.white;
             matrix = Matrix4x4.identity;
         }
@@ -83,25 +83,25 @@ namespace UnityEngine
         {
             try
             {
-                if (Input.GetMouseButtonDown(0)) s_Queued.Enqueue(new Event(EventType.MouseDown));
-                while (s_Queued.Count > 0)
+                if (Input.GetMouseButtonDown(0)) _queued.Enqueue(new Event(EventType.MouseDown));
+                while (_queued.Count > 0)
                 {
-                    BeginPass(s_Queued.Dequeue());
+                    BeginPass(_queued.Dequeue());
                     callAllOnGUI();
                 }
                 var lines = new List<string>();
                 var buttons = new List<(string, Rect)>();
                 BeginPass(new Event(EventType.Repaint));
-                s_Lines = lines;
-                s_Buttons = buttons;
+                _lines = lines;
+                _buttons = buttons;
                 callAllOnGUI();
-                LastFrameLines = lines;
-                LastFrameButtons = buttons;
+                _lastFrameLines = lines;
+                _lastFrameButtons = buttons;
             }
             finally
             {
-                s_Lines = null;
-                s_Buttons = null;
+                _lines = null;
+                _buttons = null;
                 Event.current = new Event(EventType.Repaint);
             }
         }
@@ -109,9 +109,9 @@ namespace UnityEngine
         // The text goes to the focused field (or the last one drawn) on the next pass, then Return is pressed.
         internal static void TypeText(string text)
         {
-            string key = s_Focus ?? s_LastField ?? "#0";
-            s_Typed[key] = (s_Typed.TryGetValue(key, out string had) ? had : "") + text;
-            s_Queued.Enqueue(new Event(EventType.KeyDown) { keyCode = KeyCode.Return, character = '\n' });
+            string key = _focus ?? _lastField ?? "#0";
+            _typed[key] = (_typed.TryGetValue(key, out string had) ? had : "") + text;
+            _queued.Enqueue(new Event(EventType.KeyDown) { keyCode = KeyCode.Return, character = '\n' });
         }
     }
 

@@ -6,13 +6,13 @@ namespace UnityEngine
 {
     public class AnimationCurve
     {
-        readonly List<Vector2> m_Keys = new List<Vector2>();
+        readonly List<Vector2> _keys = new List<Vector2>();
 
         public int AddKey(float time, float value)
         {
-            int i = m_Keys.FindIndex(k => k.x > time);
-            if (i < 0) i = m_Keys.Count;
-            m_Keys.Insert(i, new Vector2(time, value));
+            int i = _keys.FindIndex(k => k.x > time);
+            if (i < 0) i = _keys.Count;
+            _keys.Insert(i, new Vector2(time, value));
             return i;
         }
     }
@@ -33,13 +33,13 @@ namespace UnityEngine
 
     public class Gradient
     {
-        GradientColorKey[] m_ColorKeys = new GradientColorKey[0];
-        GradientAlphaKey[] m_AlphaKeys = new GradientAlphaKey[0];
+        GradientColorKey[] _colorKeys = new GradientColorKey[0];
+        GradientAlphaKey[] _alphaKeys = new GradientAlphaKey[0];
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            m_ColorKeys = (GradientColorKey[])colorKeys.Clone();
-            m_AlphaKeys = (GradientAlphaKey[])alphaKeys.Clone();
+            _colorKeys = (GradientColorKey[])colorKeys.Clone();
+            _alphaKeys = (GradientAlphaKey[])alphaKeys.Clone();
         }
     }
 }

@@ -81,7 +81,7 @@ namespace UnityEngine
         }
 
         // Smooth 2D gradient noise, deterministic, in [0, 1], about 0.5 at integer points.
-        static readonly byte[] perm = BuildPerm();
+        static readonly byte[] _perm = BuildPerm();
         static byte[] BuildPerm()
         {
             var p = new byte[512];
@@ -113,8 +113,8 @@ namespace UnityEngine
             int xi = (int)((long)fx & 255), yi = (int)((long)fy & 255);
             float xf = (float)(x - fx), yf = (float)(y - fy);
             float u = Fade(xf), v = Fade(yf);
-            int aa = perm[perm[xi] + yi], ab = perm[perm[xi] + yi + 1];
-            int ba = perm[perm[xi + 1] + yi], bb = perm[perm[xi + 1] + yi + 1];
+            int aa = _perm[_perm[xi] + yi], ab = _perm[_perm[xi] + yi + 1];
+            int ba = _perm[_perm[xi + 1] + yi], bb = _perm[_perm[xi + 1] + yi + 1];
             float n0 = LerpUnclamped(Grad(aa, xf, yf), Grad(ba, xf - 1f, yf), u);
             float n1 = LerpUnclamped(Grad(ab, xf, yf - 1f), Grad(bb, xf - 1f, yf - 1f), u);
             return Clamp01(0.5f + 0.5f * LerpUnclamped(n0, n1, v));
@@ -123,24 +123,24 @@ namespace UnityEngine
 
     public static class Random
     {
-        static uint s0, s1, s2, s3;
+        static uint _s0, _s1, _s2, _s3;
         static Random() { InitState(1); }
 
         public static void InitState(int seed)
         {
-            s0 = (uint)seed;
-            s1 = s0 * 1812433253u + 1u;
-            s2 = s1 * 1812433253u + 1u;
-            s3 = s2 * 1812433253u + 1u;
-            if ((s0 | s1 | s2 | s3) == 0) s3 = 1u;
+            _s0 = (uint)seed;
+            _s1 = _s0 * 1812433253u + 1u;
+            _s2 = _s1 * 1812433253u + 1u;
+            _s3 = _s2 * 1812433253u + 1u;
+            if ((_s0 | _s1 | _s2 | _s3) == 0) _s3 = 1u;
         }
 
         static uint Next()
         {
-            uint t = s0 ^ (s0 << 11);
-            s0 = s1; s1 = s2; s2 = s3;
-            s3 = s3 ^ (s3 >> 19) ^ t ^ (t >> 8);
-            return s3;
+            uint t = _s0 ^ (_s0 << 11);
+            _s0 = _s1; _s1 = _s2; _s2 = _s3;
+            _s3 = _s3 ^ (_s3 >> 19) ^ t ^ (t >> 8);
+            return _s3;
         }
 
         public static float value => (Next() & 0x7FFFFFu) / 8388607f;

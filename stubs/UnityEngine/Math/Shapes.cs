@@ -7,48 +7,48 @@ namespace UnityEngine
 {
     public struct Bounds : IEquatable<Bounds>
     {
-        Vector3 m_Center, m_Extents;
+        Vector3 _center, _extents;
 
-        public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
+        public Bounds(Vector3 center, Vector3 size) { _center = center; _extents = size * 0.5f; }
 
-        public Vector3 center { get => m_Center; }
-        public Vector3 extents { get => m_Extents; }
-        public Vector3 size { get => m_Extents * 2f; }
-        public Vector3 min { get => m_Center - m_Extents; }
-        public Vector3 max { get => m_Center + m_Extents; }
+        public Vector3 center { get => _center; }
+        public Vector3 extents { get => _extents; }
+        public Vector3 size { get => _extents * 2f; }
+        public Vector3 min { get => _center - _extents; }
+        public Vector3 max { get => _center + _extents; }
 
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
 
-        public bool Equals(Bounds o) => m_Center.Equals(o.m_Center) && m_Extents.Equals(o.m_Extents);
+        public bool Equals(Bounds o) => _center.Equals(o._center) && _extents.Equals(o._extents);
         public override bool Equals(object o) => o is Bounds b && Equals(b);
-        public override int GetHashCode() => m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2);
-        public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
+        public override int GetHashCode() => _center.GetHashCode() ^ (_extents.GetHashCode() << 2);
+        public override string ToString() => "Center: " + _center + ", Extents: " + _extents;
     }
 
     public struct Rect : IEquatable<Rect>
     {
-        float m_XMin, m_YMin, m_Width, m_Height;
+        float _xMin, _yMin, _width, _height;
 
-        public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
+        public Rect(float x, float y, float width, float height) { _xMin = x; _yMin = y; _width = width; _height = height; }
 
-        public float x { get => m_XMin; }
-        public float y { get => m_YMin; }
-        public float width { get => m_Width; }
-        public float height { get => m_Height; }
+        public float x { get => _xMin; }
+        public float y { get => _yMin; }
+        public float width { get => _width; }
+        public float height { get => _height; }
         public Vector2 center
         {
-            get => new Vector2(m_XMin + m_Width * 0.5f, m_YMin + m_Height * 0.5f);
+            get => new Vector2(_xMin + _width * 0.5f, _yMin + _height * 0.5f);
         }
-        public float xMin { get => m_XMin; }
-        public float yMin { get => m_YMin; }
-        public float xMax { get => m_Width + m_XMin; }
-        public float yMax { get => m_Height + m_YMin; }
+        public float xMin { get => _xMin; }
+        public float yMin { get => _yMin; }
+        public float xMax { get => _width + _xMin; }
+        public float yMax { get => _height + _yMin; }
 
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
 
-        public bool Equals(Rect o) => m_XMin == o.m_XMin && m_YMin == o.m_YMin && m_Width == o.m_Width && m_Height == o.m_Height;
+        public bool Equals(Rect o) => _xMin == o._xMin && _yMin == o._yMin && _width == o._width && _height == o._height;
         public override bool Equals(object o) => o is Rect r && Equals(r);
-        public override int GetHashCode() => m_XMin.GetHashCode() ^ (m_Width.GetHashCode() << 2) ^ (m_YMin.GetHashCode() >> 2) ^ (m_Height.GetHashCode() >> 1);
+        public override int GetHashCode() => _xMin.GetHashCode() ^ (_width.GetHashCode() << 2) ^ (_yMin.GetHashCode() >> 2) ^ (_height.GetHashCode() >> 1);
         public override string ToString()
         {
             var c = CultureInfo.InvariantCulture;
@@ -58,12 +58,12 @@ namespace UnityEngine
 
     public struct Ray
     {
-        Vector3 m_Origin, m_Direction;
+        Vector3 _origin, _direction;
 
-        public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
+        public Ray(Vector3 origin, Vector3 direction) { _origin = origin; _direction = direction.normalized; }
 
-        public Vector3 origin { get => m_Origin; }
-        public Vector3 direction { get => m_Direction; }
-        public override string ToString() => "Origin: " + m_Origin + ", Dir: " + m_Direction;
+        public Vector3 origin { get => _origin; }
+        public Vector3 direction { get => _direction; }
+        public override string ToString() => "Origin: " + _origin + ", Dir: " + _direction;
     }
 }

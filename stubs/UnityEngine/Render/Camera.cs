@@ -9,7 +9,7 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        static readonly List<Camera> s_All = new List<Camera>();
+        static readonly List<Camera> _all = new List<Camera>();
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -23,13 +23,13 @@ namespace UnityEngine
         {
             get
             {
-                foreach (Camera c in s_All) if (Live(c) && c.gameObject.tag == "MainCamera") return c;
+                foreach (Camera c in _all) if (Live(c) && c.gameObject.tag == "MainCamera") return c;
                 return null;
             }
         }
 
-        internal override void OnAttach() { base.OnAttach(); if (!s_All.Contains(this)) s_All.Add(this); }
-        internal override void OnDetach() { s_All.Remove(this); base.OnDetach(); }
+        internal override void OnAttach() { base.OnAttach(); if (!_all.Contains(this)) _all.Add(this); }
+        internal override void OnDetach() { _all.Remove(this); base.OnDetach(); }
 
         float Focal => 1f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 

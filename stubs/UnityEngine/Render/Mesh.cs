@@ -8,28 +8,28 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        Vector3[] m_Vertices = new Vector3[0];
-        Vector3[] m_Normals = new Vector3[0];
-        Vector2[] m_Uv = new Vector2[0];
-        Color[] m_Colors = new Color[0];
-        List<int[]> m_Indices = new List<int[]> { new int[0] };
-        Bounds m_Bounds;
+        Vector3[] _vertices = new Vector3[0];
+        Vector3[] _normals = new Vector3[0];
+        Vector2[] _uv = new Vector2[0];
+        Color[] _colors = new Color[0];
+        List<int[]> _indices = new List<int[]> { new int[0] };
+        Bounds _bounds;
 
         public Mesh() { name = ""; }
 
         public IndexFormat indexFormat { get; set; }
-        public Bounds bounds { get => m_Bounds; }
-        public int vertexCount => m_Vertices.Length;
-        public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = Copy(value); }
-        public Vector2[] uv { get => (Vector2[])m_Uv.Clone(); set => m_Uv = Copy(value); }
-        public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = Copy(value); }
+        public Bounds bounds { get => _bounds; }
+        public int vertexCount => _vertices.Length;
+        public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = Copy(value); }
+        public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = Copy(value); }
+        public Color[] colors { get => (Color[])_colors.Clone(); set => _colors = Copy(value); }
 
         public int[] triangles
         {
             get
             {
                 var all = new List<int>();
-                for (int i = 0; i < m_Indices.Count; i++) all.AddRange(m_Indices[i]);
+                for (int i = 0; i < _indices.Count; i++) all.AddRange(_indices[i]);
                 return all.ToArray();
             }
             set { subMeshCount = 1; SetTriangles(value, 0, true); }
@@ -37,87 +37,87 @@ namespace UnityEngine
 
         public int subMeshCount
         {
-            get => m_Indices.Count;
+            get => _indices.Count;
             set
             {
                 if (value < 0) value = 0;
-                while (m_Indices.Count > value) m_Indices.RemoveAt(m_Indices.Count - 1);
-                while (m_Indices.Count < value) m_Indices.Add(new int[0]);
+                while (_indices.Count > value) _indices.RemoveAt(_indices.Count - 1);
+                while (_indices.Count < value) _indices.Add(new int[0]);
             }
         }
 
         static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
 
-        public void SetVertices(List<Vector3> v) => m_Vertices = v == null ? new Vector3[0] : v.ToArray();
-        public void SetVertices(Vector3[] v) => m_Vertices = Copy(v);
-        public void SetNormals(List<Vector3> v) => m_Normals = v == null ? new Vector3[0] : v.ToArray();
-        public void SetNormals(Vector3[] v) => m_Normals = Copy(v);
-        public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) m_Uv = v == null ? new Vector2[0] : v.ToArray(); }
-        public void SetUVs(int channel, Vector2[] v) { if (channel == 0) m_Uv = Copy(v); }
+        public void SetVertices(List<Vector3> v) => _vertices = v == null ? new Vector3[0] : v.ToArray();
+        public void SetVertices(Vector3[] v) => _vertices = Copy(v);
+        public void SetNormals(List<Vector3> v) => _normals = v == null ? new Vector3[0] : v.ToArray();
+        public void SetNormals(Vector3[] v) => _normals = Copy(v);
+        public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) _uv = v == null ? new Vector2[0] : v.ToArray(); }
+        public void SetUVs(int channel, Vector2[] v) { if (channel == 0) _uv = Copy(v); }
 
-        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(m_Vertices); }
-        public void GetNormals(List<Vector3> into) { into.Clear(); into.AddRange(m_Normals); }
+        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(_vertices); }
+        public void GetNormals(List<Vector3> into) { into.Clear(); into.AddRange(_normals); }
 
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds = true) => SetIndices(tris, MeshTopology.Triangles, submesh, calculateBounds);
         public void SetTriangles(List<int> tris, int submesh, bool calculateBounds = true) => SetIndices(tris == null ? null : tris.ToArray(), MeshTopology.Triangles, submesh, calculateBounds);
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true)
         {
-            if (submesh < 0 || submesh >= m_Indices.Count)
-                throw new System.IndexOutOfRangeException("Specified submesh (" + submesh + ") is out of range. Must be greater or equal to 0 and less than subMeshCount (" + m_Indices.Count + ").");
-            m_Indices[submesh] = Copy(indices);
+            if (submesh < 0 || submesh >= _indices.Count)
+                throw new System.IndexOutOfRangeException("Specified submesh (" + submesh + ") is out of range. Must be greater or equal to 0 and less than subMeshCount (" + _indices.Count + ").");
+            _indices[submesh] = Copy(indices);
             if (calculateBounds) RecalculateBounds();
         }
 
-        public int[] GetTriangles(int submesh) => (int[])m_Indices[submesh].Clone();
+        public int[] GetTriangles(int submesh) => (int[])_indices[submesh].Clone();
 
         public void Clear(bool keepVertexLayout = true)
         {
-            m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_Uv = new Vector2[0]; m_Colors = new Color[0];
-            m_Indices = new List<int[]> { new int[0] };
-            m_Bounds = new Bounds(Vector3.zero, Vector3.zero);
+            _vertices = new Vector3[0]; _normals = new Vector3[0]; _uv = new Vector2[0]; _colors = new Color[0];
+            _indices = new List<int[]> { new int[0] };
+            _bounds = new Bounds(Vector3.zero, Vector3.zero);
         }
 
         public void MarkDynamic() { }
 
         public void RecalculateBounds()
         {
-            if (m_Vertices.Length == 0) { m_Bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
-            Vector3 min = m_Vertices[0], max = m_Vertices[0];
-            for (int i = 1; i < m_Vertices.Length; i++)
+            if (_vertices.Length == 0) { _bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
+            Vector3 min = _vertices[0], max = _vertices[0];
+            for (int i = 1; i < _vertices.Length; i++)
             {
-                Vector3 v = m_Vertices[i];
+                Vector3 v = _vertices[i];
                 if (v.x < min.x) min.x = v.x; if (v.y < min.y) min.y = v.y; if (v.z < min.z) min.z = v.z;
                 if (v.x > max.x) max.x = v.x; if (v.y > max.y) max.y = v.y; if (v.z > max.z) max.z = v.z;
             }
-            m_Bounds = new Bounds((min + max) * 0.5f, max - min);
+            _bounds = new Bounds((min + max) * 0.5f, max - min);
         }
 
         public void RecalculateNormals()
         {
-            var n = new Vector3[m_Vertices.Length];
-            for (int s = 0; s < m_Indices.Count; s++)
+            var n = new Vector3[_vertices.Length];
+            for (int s = 0; s < _indices.Count; s++)
             {
-                int[] t = m_Indices[s];
+                int[] t = _indices[s];
                 for (int i = 0; i + 2 < t.Length; i += 3)
                 {
                     int a = t[i], b = t[i + 1], c = t[i + 2];
                     if (a >= n.Length || b >= n.Length || c >= n.Length) continue;
-                    Vector3 f = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
+                    Vector3 f = Vector3.Cross(_vertices[b] - _vertices[a], _vertices[c] - _vertices[a]);
                     n[a] += f; n[b] += f; n[c] += f;
                 }
             }
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_Normals = n;
+            _normals = n;
         }
 
-        internal override void OnCloned() { m_Indices = new List<int[]>(m_Indices); }
+        internal override void OnCloned() { _indices = new List<int[]>(_indices); }
     }
 
     public sealed class MeshFilter : Component
     {
-        Mesh m_Mesh;
+        Mesh _mesh;
 
-        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
+        public Mesh sharedMesh { get => _mesh; set => _mesh = value; }
     }
 }

@@ -43,97 +43,97 @@ namespace UnityEngine
 
         public struct EmitParams
         {
-            internal bool hasLifetime;
-            float m_Lifetime;
+            internal bool _hasLifetime;
+            float _lifetime;
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
             public float startSize { get; set; }
             public Color32 startColor { get; set; }
-            public float startLifetime { get => m_Lifetime; set { m_Lifetime = value; hasLifetime = true; } }
+            public float startLifetime { get => _lifetime; set { _lifetime = value; _hasLifetime = true; } }
         }
 
         public struct MainModule
         {
-            readonly ParticleSystem s;
-            internal MainModule(ParticleSystem s) { this.s = s; }
-            public float duration { get => s.m_Duration; set => s.m_Duration = value; }
-            public bool loop { get => s.m_Loop; set => s.m_Loop = value; }
-            public bool playOnAwake { get => s.m_PlayOnAwake; set => s.m_PlayOnAwake = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => s.m_Space; set => s.m_Space = value; }
-            public int maxParticles { get => s.m_MaxParticles; set => s.m_MaxParticles = value; }
-            public MinMaxCurve startLifetime { get => s.m_StartLifetime; set => s.m_StartLifetime = value; }
-            public MinMaxCurve startSpeed { get => s.m_StartSpeed; set => s.m_StartSpeed = value; }
-            public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
-            public MinMaxCurve gravityModifier { get => s.m_Gravity; set => s.m_Gravity = value; }
+            readonly ParticleSystem _s;
+            internal MainModule(ParticleSystem s) { this._s = s; }
+            public float duration { get => _s._duration; set => _s._duration = value; }
+            public bool loop { get => _s._loop; set => _s._loop = value; }
+            public bool playOnAwake { get => _s._playOnAwake; set => _s._playOnAwake = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => _s._space; set => _s._space = value; }
+            public int maxParticles { get => _s._maxParticles; set => _s._maxParticles = value; }
+            public MinMaxCurve startLifetime { get => _s._startLifetime; set => _s._startLifetime = value; }
+            public MinMaxCurve startSpeed { get => _s._startSpeed; set => _s._startSpeed = value; }
+            public MinMaxCurve startSize { get => _s._startSize; set => _s._startSize = value; }
+            public MinMaxCurve gravityModifier { get => _s._gravity; set => _s._gravity = value; }
         }
 
         public struct EmissionModule
         {
-            readonly ParticleSystem s;
-            internal EmissionModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_EmissionOn; set => s.m_EmissionOn = value; }
-            public MinMaxCurve rateOverTime { get => s.m_Rate; set => s.m_Rate = value; }
+            readonly ParticleSystem _s;
+            internal EmissionModule(ParticleSystem s) { this._s = s; }
+            public bool enabled { get => _s._emissionOn; set => _s._emissionOn = value; }
+            public MinMaxCurve rateOverTime { get => _s._rate; set => _s._rate = value; }
         }
 
         public struct VelocityOverLifetimeModule
         {
-            readonly ParticleSystem s;
-            internal VelocityOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_VelOn; set => s.m_VelOn = value; }
-            public ParticleSystemSimulationSpace space { get => s.m_VelSpace; set => s.m_VelSpace = value; }
-            public MinMaxCurve y { get => s.m_VelY; set => s.m_VelY = value; }
-            public MinMaxCurve z { get => s.m_VelZ; set => s.m_VelZ = value; }
+            readonly ParticleSystem _s;
+            internal VelocityOverLifetimeModule(ParticleSystem s) { this._s = s; }
+            public bool enabled { get => _s._velOn; set => _s._velOn = value; }
+            public ParticleSystemSimulationSpace space { get => _s._velSpace; set => _s._velSpace = value; }
+            public MinMaxCurve y { get => _s._velY; set => _s._velY = value; }
+            public MinMaxCurve z { get => _s._velZ; set => _s._velZ = value; }
         }
 
         public struct LimitVelocityOverLifetimeModule
         {
-            readonly ParticleSystem s;
-            internal LimitVelocityOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_LimOn; set => s.m_LimOn = value; }
-            public ParticleSystemSimulationSpace space { get => s.m_LimSpace; set => s.m_LimSpace = value; }
-            public MinMaxCurve limit { get => s.m_Limit; set => s.m_Limit = value; }
-            public float dampen { get => s.m_Dampen; set => s.m_Dampen = value; }
+            readonly ParticleSystem _s;
+            internal LimitVelocityOverLifetimeModule(ParticleSystem s) { this._s = s; }
+            public bool enabled { get => _s._limOn; set => _s._limOn = value; }
+            public ParticleSystemSimulationSpace space { get => _s._limSpace; set => _s._limSpace = value; }
+            public MinMaxCurve limit { get => _s._limit; set => _s._limit = value; }
+            public float dampen { get => _s._dampen; set => _s._dampen = value; }
         }
 
         public struct SizeOverLifetimeModule
         {
-            readonly ParticleSystem s;
-            internal SizeOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_SizeOn; set => s.m_SizeOn = value; }
-            public MinMaxCurve size { get => s.m_Size; set => s.m_Size = value; }
+            readonly ParticleSystem _s;
+            internal SizeOverLifetimeModule(ParticleSystem s) { this._s = s; }
+            public bool enabled { get => _s._sizeOn; set => _s._sizeOn = value; }
+            public MinMaxCurve size { get => _s._size; set => _s._size = value; }
         }
 
         public struct ColorOverLifetimeModule
         {
-            readonly ParticleSystem s;
-            internal ColorOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_ColorOn; set => s.m_ColorOn = value; }
-            public MinMaxGradient color { get => s.m_Color; set => s.m_Color = value; }
+            readonly ParticleSystem _s;
+            internal ColorOverLifetimeModule(ParticleSystem s) { this._s = s; }
+            public bool enabled { get => _s._colorOn; set => _s._colorOn = value; }
+            public MinMaxGradient color { get => _s._color; set => _s._color = value; }
         }
 
         public struct NoiseModule
         {
-            readonly ParticleSystem s;
-            internal NoiseModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_NoiseOn; set => s.m_NoiseOn = value; }
-            public MinMaxCurve strength { get => s.m_Strength; set => s.m_Strength = value; }
-            public float frequency { get => s.m_Frequency; set => s.m_Frequency = value; }
+            readonly ParticleSystem _s;
+            internal NoiseModule(ParticleSystem s) { this._s = s; }
+            public bool enabled { get => _s._noiseOn; set => _s._noiseOn = value; }
+            public MinMaxCurve strength { get => _s._strength; set => _s._strength = value; }
+            public float frequency { get => _s._frequency; set => _s._frequency = value; }
         }
 
-        float m_Duration = 5f;
-        bool m_Loop = true, m_PlayOnAwake = true;
-        ParticleSystemSimulationSpace m_Space;
-        int m_MaxParticles = 1000;
-        MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_Gravity = 0f;
-        bool m_EmissionOn = true;
-        MinMaxCurve m_Rate = 10f;
-        bool m_VelOn, m_LimOn, m_SizeOn, m_ColorOn, m_NoiseOn;
-        ParticleSystemSimulationSpace m_VelSpace, m_LimSpace;
-        MinMaxCurve m_VelY = 0f, m_VelZ = 0f, m_Limit = 1f, m_Size = 1f, m_Strength = 1f;
-        float m_Dampen, m_Frequency = 0.5f;
-        MinMaxGradient m_Color;
+        float _duration = 5f;
+        bool _loop = true, _playOnAwake = true;
+        ParticleSystemSimulationSpace _space;
+        int _maxParticles = 1000;
+        MinMaxCurve _startLifetime = 5f, _startSpeed = 5f, _startSize = 1f, _gravity = 0f;
+        bool _emissionOn = true;
+        MinMaxCurve _rate = 10f;
+        bool _velOn, _limOn, _sizeOn, _colorOn, _noiseOn;
+        ParticleSystemSimulationSpace _velSpace, _limSpace;
+        MinMaxCurve _velY = 0f, _velZ = 0f, _limit = 1f, _size = 1f, _strength = 1f;
+        float _dampen, _frequency = 0.5f;
+        MinMaxGradient _color;
 
-        List<float> m_DeathTimes = new List<float>();
+        List<float> _deathTimes = new List<float>();
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -148,8 +148,8 @@ namespace UnityEngine
             get
             {
                 float now = Time.time;
-                m_DeathTimes.RemoveAll(t => t <= now);
-                return m_DeathTimes.Count;
+                _deathTimes.RemoveAll(t => t <= now);
+                return _deathTimes.Count;
             }
         }
 
@@ -159,7 +159,7 @@ namespace UnityEngine
             if (GetComponent<ParticleSystemRenderer>() == null) gameObject.AddComponent<ParticleSystemRenderer>();
         }
 
-        internal override void OnCloned() { base.OnCloned(); m_DeathTimes = new List<float>(); }
+        internal override void OnCloned() { base.OnCloned(); _deathTimes = new List<float>(); }
 
         ParticleSystem[] Targets(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
@@ -168,18 +168,18 @@ namespace UnityEngine
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             foreach (var p in Targets(withChildren))
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.m_DeathTimes.Clear();
+                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p._deathTimes.Clear();
         }
 
-        public void Clear(bool withChildren = true) { foreach (var p in Targets(withChildren)) p.m_DeathTimes.Clear(); }
+        public void Clear(bool withChildren = true) { foreach (var p in Targets(withChildren)) p._deathTimes.Clear(); }
 
-        public void Emit(EmitParams emitParams, int count) => Add(count, emitParams.hasLifetime ? emitParams.startLifetime : m_StartLifetime.constant);
+        public void Emit(EmitParams emitParams, int count) => Add(count, emitParams._hasLifetime ? emitParams.startLifetime : _startLifetime.constant);
 
         void Add(int count, float lifetime)
         {
-            int room = m_MaxParticles - particleCount;
+            int room = _maxParticles - particleCount;
             float death = Time.time + lifetime;
-            for (int i = 0; i < count && i < room; i++) m_DeathTimes.Add(death);
+            for (int i = 0; i < count && i < room; i++) _deathTimes.Add(death);
         }
     }
 }

@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public class Renderer : Component
     {
-        Material[] m_Materials = new Material[0];
+        Material[] _materials = new Material[0];
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -34,28 +34,28 @@ namespace UnityEngine
 
         public Material sharedMaterial
         {
-            get => m_Materials.Length > 0 ? m_Materials[0] : null;
-            set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; }
+            get => _materials.Length > 0 ? _materials[0] : null;
+            set { if (_materials.Length == 0) _materials = new Material[1]; _materials[0] = value; }
         }
 
         public Material[] sharedMaterials
         {
-            get => (Material[])m_Materials.Clone();
-            set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone();
+            get => (Material[])_materials.Clone();
+            set => _materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
         Material Own(int i)
         {
-            Material m = m_Materials[i];
-            if (m is null || ReferenceEquals(m.m_Owner, this)) return m;
+            Material m = _materials[i];
+            if (m is null || ReferenceEquals(m._owner, this)) return m;
             var copy = new Material(m) { name = m.name + " (Instance)" };
-            copy.m_Owner = this;
-            return m_Materials[i] = copy;
+            copy._owner = this;
+            return _materials[i] = copy;
         }
 
         public Material material
         {
-            get => m_Materials.Length > 0 ? Own(0) : null;
+            get => _materials.Length > 0 ? Own(0) : null;
             set => sharedMaterial = value;
         }
 
@@ -63,12 +63,12 @@ namespace UnityEngine
         {
             get
             {
-                for (int i = 0; i < m_Materials.Length; i++) Own(i);
-                return (Material[])m_Materials.Clone();
+                for (int i = 0; i < _materials.Length; i++) Own(i);
+                return (Material[])_materials.Clone();
             }
         }
 
-        internal override void OnCloned() { base.OnCloned(); m_Materials = (Material[])m_Materials.Clone(); }
+        internal override void OnCloned() { base.OnCloned(); _materials = (Material[])_materials.Clone(); }
     }
 
     public class MeshRenderer : Renderer
@@ -86,7 +86,7 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        Vector3[] m_Positions = new Vector3[0];
+        Vector3[] _positions = new Vector3[0];
 
         public bool useWorldSpace { get; set; } = true;
         public float widthMultiplier { get; set; } = 1f;
@@ -94,13 +94,13 @@ namespace UnityEngine
 
         public int positionCount
         {
-            get => m_Positions.Length;
-            set { var a = new Vector3[value < 0 ? 0 : value]; System.Array.Copy(m_Positions, a, System.Math.Min(a.Length, m_Positions.Length)); m_Positions = a; }
+            get => _positions.Length;
+            set { var a = new Vector3[value < 0 ? 0 : value]; System.Array.Copy(_positions, a, System.Math.Min(a.Length, _positions.Length)); _positions = a; }
         }
 
-        public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
+        public void SetPosition(int index, Vector3 position) => _positions[index] = position;
 
-        internal override void OnCloned() { base.OnCloned(); m_Positions = (Vector3[])m_Positions.Clone(); }
+        internal override void OnCloned() { base.OnCloned(); _positions = (Vector3[])_positions.Clone(); }
     }
 
     public class TrailRenderer : Renderer

@@ -21,9 +21,9 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        static Texture2D s_White;
-        int m_W, m_H;
-        Color32[] m_Pixels;
+        static Texture2D _white;
+        int _w, _h;
+        Color32[] _pixels;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -36,47 +36,47 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; private set; }
-        public override int width { get => m_W; }
-        public override int height { get => m_H; }
+        public override int width { get => _w; }
+        public override int height { get => _h; }
 
-        public static Texture2D whiteTexture => s_White != null ? s_White : (s_White = Solid(new Color32(255, 255, 255, 255), "UnityWhite"));
+        public static Texture2D whiteTexture => _white != null ? _white : (_white = Solid(new Color32(255, 255, 255, 255), "UnityWhite"));
 
         static Texture2D Solid(Color32 c, string n)
         {
             var t = new Texture2D(4, 4) { name = n };
-            for (int i = 0; i < t.m_Pixels.Length; i++) t.m_Pixels[i] = c;
+            for (int i = 0; i < t._pixels.Length; i++) t._pixels[i] = c;
             return t;
         }
 
-        internal override void OnCloned() => m_Pixels = (Color32[])m_Pixels.Clone();
-        internal void Resize(int w, int h) { m_W = w; m_H = h; m_Pixels = new Color32[w * h]; }
-        internal void SetRaw(int w, int h, Color32[] px, TextureFormat fmt) { m_W = w; m_H = h; m_Pixels = px; format = fmt; }
+        internal override void OnCloned() => _pixels = (Color32[])_pixels.Clone();
+        internal void Resize(int w, int h) { _w = w; _h = h; _pixels = new Color32[w * h]; }
+        internal void SetRaw(int w, int h, Color32[] px, TextureFormat fmt) { _w = w; _h = h; _pixels = px; format = fmt; }
 
         static Color ToColor(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
         static byte B(float f) => (byte)Math.Round((f < 0f ? 0f : f > 1f ? 1f : f) * 255f);
         static Color32 ToColor32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
 
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_W && y < m_H) m_Pixels[y * m_W + x] = ToColor32(color); }
+        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < _w && y < _h) _pixels[y * _w + x] = ToColor32(color); }
 
         public Color[] GetPixels(int miplevel = 0)
         {
-            var r = new Color[m_Pixels.Length];
-            for (int i = 0; i < r.Length; i++) r[i] = ToColor(m_Pixels[i]);
+            var r = new Color[_pixels.Length];
+            for (int i = 0; i < r.Length; i++) r[i] = ToColor(_pixels[i]);
             return r;
         }
 
-        public Color32[] GetPixels32(int miplevel = 0) => (Color32[])m_Pixels.Clone();
+        public Color32[] GetPixels32(int miplevel = 0) => (Color32[])_pixels.Clone();
 
         public void SetPixels(Color[] colors, int miplevel = 0)
         {
-            if (colors == null || colors.Length < m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the array");
-            for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = ToColor32(colors[i]);
+            if (colors == null || colors.Length < _pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the array");
+            for (int i = 0; i < _pixels.Length; i++) _pixels[i] = ToColor32(colors[i]);
         }
 
         public void SetPixels32(Color32[] colors, int miplevel = 0)
         {
-            if (colors == null || colors.Length < m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the array");
-            Array.Copy(colors, m_Pixels, m_Pixels.Length);
+            if (colors == null || colors.Length < _pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the array");
+            Array.Copy(colors, _pixels, _pixels.Length);
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
