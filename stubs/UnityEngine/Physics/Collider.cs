@@ -2,21 +2,16 @@
 // CapsuleCollider, MeshCollider. Each registers with Physics while attached and gives its world shape to queries.
 namespace UnityEngine
 {
-    public class Collider : Component
+    public class Collider : Component, IPhysicsSlot
     {
-        internal int physIndex = -1;
-        internal int physId;
-        PhysicMaterial m_Material;
+        int IPhysicsSlot.PhysIndex { get; set; } = -1;
+        internal int _physId;
+        PhysicMaterial _material;
 
-        internal bool m_Enabled = true, m_IsTrigger;
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
-        public PhysicMaterial sharedMaterial { get => m_Material; set => m_Material = value; }
-        public PhysicMaterial material
-        {
-            get { if (m_Material == null) m_Material = new PhysicMaterial("Default"); return m_Material; }
-            set => m_Material = value;
-        }
+        internal bool _enabled = true, _isTrigger;
+        public bool enabled { get => _enabled; set => _enabled = value; }
+        public bool isTrigger { get => _isTrigger; set => _isTrigger = value; }
+        public PhysicMaterial sharedMaterial { get => _material; set => _material = value; }
 
         public Rigidbody attachedRigidbody
         {
@@ -40,36 +35,27 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 ClosestPoint(Vector3 position)
-        {
-            if (!GetShape(out PhysShape s)) return position;
-            if (s.kind == PhysShape.Box) return s.BoxClosest(position);
-            Vector3 c = PhysGeo.SegClosest(position, s.a, s.b);
-            Vector3 d = position - c;
-            return d.sqrMagnitude <= s.r * s.r ? position : c + d.normalized * s.r;
-        }
-
         // World shape, cached while the transform matrix and the shape parameters stay the same.
-        internal PhysShape m_Shape;
-        Matrix4x4 m_ShapeMatrix;
-        bool m_ShapeValid;
-        internal void ShapeChanged() { m_ShapeValid = false; }
+        internal PhysShape _shape;
+        Matrix4x4 _shapeMatrix;
+        bool _shapeValid;
+        internal void ShapeChanged() { _shapeValid = false; }
 
         internal bool GetShape(out PhysShape s)
         {
             if (!UpdateShape()) { s = default(PhysShape); return false; }
-            s = m_Shape;
+            s = _shape;
             return true;
         }
 
-        // Refreshes m_Shape (world shape) if the transform or the parameters changed.
+        // Refreshes _shape (world shape) if the transform or the parameters changed.
         internal bool UpdateShape()
         {
             Matrix4x4 m = m_go.m_transform.localToWorldMatrix;
-            if (m_ShapeValid && m.m03 == m_ShapeMatrix.m03 && m.m13 == m_ShapeMatrix.m13 && m.m23 == m_ShapeMatrix.m23
-                && SameMatrix(ref m, ref m_ShapeMatrix)) return true;
-            if (!BuildShape(ref m, out m_Shape)) { m_ShapeValid = false; return false; }
-            m_ShapeMatrix = m; m_ShapeValid = CacheShape;
+            if (_shapeValid && m.m03 == _shapeMatrix.m03 && m.m13 == _shapeMatrix.m13 && m.m23 == _shapeMatrix.m23
+                && SameMatrix(ref m, ref _shapeMatrix)) return true;
+            if (!BuildShape(ref m, out _shape)) { _shapeValid = false; return false; }
+            _shapeMatrix = m; _shapeValid = CacheShape;
             return true;
         }
 
@@ -118,53 +104,48 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        Vector3 m_Center, m_Size = Vector3.one;
-        public Vector3 center { get => m_Center; set { m_Center = value; ShapeChanged(); } }
-        public Vector3 size { get => m_Size; set { m_Size = value; ShapeChanged(); } }
+        Vector3 _size = Vector3.one;
+        public Vector3 size { get => _size; set { _size = value; ShapeChanged(); } }
 
         internal override bool BuildShape(ref Matrix4x4 m, out PhysShape s)
         {
-            s = BoxFrom(ref m, m_Center, m_Size * 0.5f);
+            s = BoxFrom(ref m, Vector3.zero, _size * 0.5f);
             return true;
         }
     }
 
     public class SphereCollider : Collider
     {
-        Vector3 m_Center;
-        float m_Radius = 0.5f;
-        public Vector3 center { get => m_Center; set { m_Center = value; ShapeChanged(); } }
-        public float radius { get => m_Radius; set { m_Radius = value; ShapeChanged(); } }
+        float _radius = 0.5f;
+        public float radius { get => _radius; set { _radius = value; ShapeChanged(); } }
 
         internal override bool BuildShape(ref Matrix4x4 m, out PhysShape s)
         {
             Axes(ref m, out _, out _, out _, out Vector3 sc);
-            s = PhysShape.MakeSphere(MulPoint(ref m, m_Center), Mathf.Abs(m_Radius) * MaxAbs(sc));
+            s = PhysShape.MakeSphere(MulPoint(ref m, Vector3.zero), Mathf.Abs(_radius) * MaxAbs(sc));
             return true;
         }
     }
 
     public class CapsuleCollider : Collider
     {
-        Vector3 m_Center;
-        float m_Radius = 0.5f, m_Height = 2f;
-        int m_Direction = 1;
-        public Vector3 center { get => m_Center; set { m_Center = value; ShapeChanged(); } }
-        public float radius { get => m_Radius; set { m_Radius = value; ShapeChanged(); } }
-        public float height { get => m_Height; set { m_Height = value; ShapeChanged(); } }
-        public int direction { get => m_Direction; set { m_Direction = value; ShapeChanged(); } }
+        float _radius = 0.5f, _height = 2f;
+        int _direction = 1;
+        public float radius { get => _radius; set { _radius = value; ShapeChanged(); } }
+        public float height { get => _height; set { _height = value; ShapeChanged(); } }
+        public int direction { get => _direction; set { _direction = value; ShapeChanged(); } }
 
         internal override bool BuildShape(ref Matrix4x4 m, out PhysShape s)
         {
             Axes(ref m, out Vector3 ux, out Vector3 uy, out Vector3 uz, out Vector3 sc);
             float ax, r1, r2;
             Vector3 u;
-            if (m_Direction == 0) { ax = sc.x; r1 = sc.y; r2 = sc.z; u = ux; }
-            else if (m_Direction == 2) { ax = sc.z; r1 = sc.x; r2 = sc.y; u = uz; }
+            if (_direction == 0) { ax = sc.x; r1 = sc.y; r2 = sc.z; u = ux; }
+            else if (_direction == 2) { ax = sc.z; r1 = sc.x; r2 = sc.y; u = uz; }
             else { ax = sc.y; r1 = sc.x; r2 = sc.z; u = uy; }
-            float r = Mathf.Abs(m_Radius) * Mathf.Max(r1, r2);
-            float half = Mathf.Max(0f, Mathf.Abs(m_Height * ax) * 0.5f - r);
-            Vector3 c = MulPoint(ref m, m_Center);
+            float r = Mathf.Abs(_radius) * Mathf.Max(r1, r2);
+            float half = Mathf.Max(0f, Mathf.Abs(_height * ax) * 0.5f - r);
+            Vector3 c = MulPoint(ref m, Vector3.zero);
             s = PhysShape.MakeCapsule(c - u * half, c + u * half, r);
             return true;
         }
@@ -172,11 +153,11 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        Mesh m_Mesh, m_CachedMesh;
-        Vector3[] m_Verts;
-        int[] m_Tris;
+        Mesh _mesh, _cachedMesh;
+        Vector3[] _verts;
+        int[] _tris;
 
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_CachedMesh = null; ShapeChanged(); } }
+        public Mesh sharedMesh { get => _mesh; set { _mesh = value; _cachedMesh = null; ShapeChanged(); } }
 
         // Overlaps, casts and contacts use the mesh's bounds as an oriented box; rays test the triangles.
         internal override bool CacheShape => false;
@@ -184,25 +165,25 @@ namespace UnityEngine
         internal override bool BuildShape(ref Matrix4x4 m, out PhysShape s)
         {
             s = default(PhysShape);
-            if (m_Mesh == null) return false;
-            Bounds b = m_Mesh.bounds;
+            if (_mesh == null) return false;
+            Bounds b = _mesh.bounds;
             s = BoxFrom(ref m, b.center, b.extents);
             return true;
         }
 
-        internal override void OnCloned() { base.OnCloned(); m_CachedMesh = null; }
+        internal override void OnCloned() { base.OnCloned(); _cachedMesh = null; }
 
         internal override void OnAttach()
         {
-            if (m_Mesh == null) { MeshFilter mf = GetComponent<MeshFilter>(); if (mf != null) m_Mesh = mf.sharedMesh; }
+            if (_mesh == null) { MeshFilter mf = GetComponent<MeshFilter>(); if (mf != null) _mesh = mf.sharedMesh; }
             base.OnAttach();
         }
 
         internal override bool RaycastShape(in PhysShape s, Vector3 o, Vector3 d, float maxDist, out float t, out Vector3 n, out int tri)
         {
             tri = -1; t = 0f; n = Vector3.up;
-            if (!ReferenceEquals(m_CachedMesh, m_Mesh)) { m_CachedMesh = m_Mesh; m_Verts = m_Mesh.vertices; m_Tris = m_Mesh.triangles; }
-            if (m_Verts == null || m_Tris == null || m_Tris.Length < 3)
+            if (!ReferenceEquals(_cachedMesh, _mesh)) { _cachedMesh = _mesh; _verts = _mesh.vertices; _tris = _mesh.triangles; }
+            if (_verts == null || _tris == null || _tris.Length < 3)
                 return PhysGeo.Ray(s, o, d, maxDist, out t, out n);
             // quick reject against the bounds box (the origin may lie inside it)
             if (!s.BoxContains(o, 0.001f) && !PhysGeo.Ray(s, o, d, maxDist, out _, out _)) return false;
@@ -210,7 +191,7 @@ namespace UnityEngine
             Vector3 lo = MulPoint(ref w, o);
             Vector3 ld = new Vector3(w.m00 * d.x + w.m01 * d.y + w.m02 * d.z, w.m10 * d.x + w.m11 * d.y + w.m12 * d.z, w.m20 * d.x + w.m21 * d.y + w.m22 * d.z);
             float best = float.MaxValue; int bestTri = -1;
-            Vector3[] v = m_Verts; int[] tr3 = m_Tris;
+            Vector3[] v = _verts; int[] tr3 = _tris;
             for (int i = 0; i + 2 < tr3.Length; i += 3)
             {
                 if (PhysGeo.RayTriangle(lo, ld, v[tr3[i]], v[tr3[i + 1]], v[tr3[i + 2]], out float tt) && tt < best && tt <= maxDist)

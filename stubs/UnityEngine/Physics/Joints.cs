@@ -3,28 +3,27 @@
 // rotation when all angular motions are Locked; the connected bodies do not collide with each other.
 namespace UnityEngine
 {
-    public enum ConfigurableJointMotion { Locked = 0, Limited = 1, Free = 2 }
+    public enum ConfigurableJointMotion { Locked = 0, Free = 2 }
 
-    public class Joint : Component
+    public class Joint : Component, IPhysicsSlot
     {
-        internal int physIndex = -1;
-        internal bool configured;
-        internal Quaternion relRotation = Quaternion.identity;
-        Rigidbody m_Connected;
-        Vector3 m_ConnectedAnchor;
+        int IPhysicsSlot.PhysIndex { get; set; } = -1;
+        internal bool _configured;
+        internal Quaternion _relRotation = Quaternion.identity;
+        Rigidbody _connected;
+        Vector3 _connectedAnchor;
 
-        public Rigidbody connectedBody { get => m_Connected; set { m_Connected = value; configured = false; } }
+        public Rigidbody connectedBody { get => _connected; set { _connected = value; _configured = false; } }
         public Vector3 anchor { get; set; }
-        public Vector3 connectedAnchor { get => m_ConnectedAnchor; set => m_ConnectedAnchor = value; }
+        public Vector3 connectedAnchor { get => _connectedAnchor; set => _connectedAnchor = value; }
         public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public Vector3 axis { get; set; } = Vector3.right;
         public bool enableCollision { get; set; }
 
         internal virtual bool LocksRotation => false;
         internal virtual bool FreePosition => false;
-        internal void SetConnectedAnchorAuto(Vector3 v) { m_ConnectedAnchor = v; }
+        internal void SetConnectedAnchorAuto(Vector3 v) { _connectedAnchor = v; }
 
-        internal override void OnAttach() { base.OnAttach(); configured = false; Physics.Register(this); }
+        internal override void OnAttach() { base.OnAttach(); _configured = false; Physics.Register(this); }
         internal override void OnDetach() { Physics.Unregister(this); base.OnDetach(); }
     }
 

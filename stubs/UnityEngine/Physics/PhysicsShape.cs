@@ -165,13 +165,13 @@ namespace UnityEngine
             A.BoxSegClosest(B.a, B.b, out pb, out pa); return true;
         }
 
-        static readonly Vector3[] s_axes = new Vector3[15];
+        static readonly Vector3[] _axes = new Vector3[15];
 
         // SAT between two boxes. Returns the smallest overlap (negative = separated by that gap along the best
         // separating axis) and the axis oriented from B towards A.
         public static float Sat(in PhysShape A, in PhysShape B, out Vector3 nBA)
         {
-            Vector3[] axes = s_axes;
+            Vector3[] axes = _axes;
             int n = 0;
             for (int i = 0; i < 3; i++) axes[n++] = A.Axis(i);
             for (int i = 0; i < 3; i++) axes[n++] = B.Axis(i);
@@ -365,7 +365,7 @@ namespace UnityEngine
         static bool SweepBoxBox(in PhysShape Q, Vector3 d, float maxDist, in PhysShape S, out float dist, out Vector3 point, out Vector3 normal)
         {
             dist = 0f; point = Vector3.zero; normal = -d;
-            Vector3[] axes = s_axes;
+            Vector3[] axes = _axes;
             int n = 0;
             for (int i = 0; i < 3; i++) axes[n++] = Q.Axis(i);
             for (int i = 0; i < 3; i++) axes[n++] = S.Axis(i);

@@ -2,28 +2,28 @@
 // forces are gathered and applied by Physics.Simulate, which integrates velocity, gravity and drag.
 namespace UnityEngine
 {
-    public class Rigidbody : Component
+    public class Rigidbody : Component, IPhysicsSlot
     {
-        internal int physIndex = -1;
-        internal int physId;
-        internal Vector3 pendingLinear;                   // velocity change for the next step
-        internal Vector3 pendingForce;                    // force-like (× dt / mass)
-        internal Vector3 lastPosition;                    // for kinematic velocity estimates
-        internal bool hasLastPosition;
-        internal Vector3 m_Velocity, m_AngularVelocity;
-        internal int simSlot = -1, simFirstEntry = -1;
-        internal bool simDynamic;
-        internal Vector3 simVel;                          // velocity used by contacts (kinematic: estimated)
-        bool m_Kinematic;
-        float m_Mass = 1f;
+        int IPhysicsSlot.PhysIndex { get; set; } = -1;
+        internal int _physId;
+        internal Vector3 _pendingLinear;                  // velocity change for the next step
+        internal Vector3 _pendingForce;                   // force-like (× dt / mass)
+        internal Vector3 _lastPosition;                   // for kinematic velocity estimates
+        internal bool _hasLastPosition;
+        internal Vector3 _velocity, _angularVelocity;
+        internal int _simSlot = -1, _simFirstEntry = -1;
+        internal bool _simDynamic;
+        internal Vector3 _simVel;                         // velocity used by contacts (kinematic: estimated)
+        bool _kinematic;
+        float _mass = 1f;
 
-        public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
-        public Vector3 angularVelocity { get => m_AngularVelocity; set => m_AngularVelocity = value; }
-        public float mass { get => m_Mass; set => m_Mass = Mathf.Max(1e-7f, value); }
+        public Vector3 velocity { get => _velocity; set => _velocity = value; }
+        public Vector3 angularVelocity { get => _angularVelocity; set => _angularVelocity = value; }
+        public float mass { get => _mass; set => _mass = Mathf.Max(1e-7f, value); }
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
-        public bool isKinematic { get => m_Kinematic; set { if (m_Kinematic != value) { m_Kinematic = value; hasLastPosition = false; } } }
+        public bool isKinematic { get => _kinematic; set { if (_kinematic != value) { _kinematic = value; _hasLastPosition = false; } } }
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
@@ -40,14 +40,14 @@ namespace UnityEngine
         {
             switch (mode)
             {
-                case ForceMode.Force: pendingForce += force / m_Mass; break;
-                case ForceMode.Acceleration: pendingForce += force; break;
-                case ForceMode.Impulse: pendingLinear += force / m_Mass; break;
-                default: pendingLinear += force; break;
+                case ForceMode.Force: _pendingForce += force / _mass; break;
+                case ForceMode.Acceleration: _pendingForce += force; break;
+                case ForceMode.Impulse: _pendingLinear += force / _mass; break;
+                default: _pendingLinear += force; break;
             }
         }
 
-        internal override void OnAttach() { base.OnAttach(); hasLastPosition = false; Physics.Register(this); }
+        internal override void OnAttach() { base.OnAttach(); _hasLastPosition = false; Physics.Register(this); }
         internal override void OnDetach() { Physics.Unregister(this); base.OnDetach(); }
     }
 }
