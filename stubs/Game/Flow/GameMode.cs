@@ -37,7 +37,7 @@ namespace Landfall.TABS.GameMode
     public abstract class BaseGameMode : MonoBehaviour
     {
         public TeamLayouts TeamLayouts = new TeamLayouts();
-        protected bool m_winnerDecided;
+        protected bool _winnerDecided;
 
         // Patched by the mod (a prefix may skip it); the original decides the winner from the living units.
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -45,7 +45,7 @@ namespace Landfall.TABS.GameMode
         {
             int red, blue;
             CountAlive(out red, out blue);
-            m_winnerDecided = true;
+            _winnerDecided = true;
             string result = red > 0 && blue == 0 ? "Red" : blue > 0 && red == 0 ? "Blue" : "nobody";
             Debug.Log("[Game] Battle over, winner: " + result);
         }
@@ -76,9 +76,9 @@ namespace Landfall.TABS.GameMode
             if (state != _lastState)
             {
                 _lastState = state;
-                m_winnerDecided = false;
+                _winnerDecided = false;
             }
-            if (state != Landfall.TABS.GameState.GameState.BattleState || m_winnerDecided) return;
+            if (state != Landfall.TABS.GameState.GameState.BattleState || _winnerDecided) return;
             int red, blue;
             CountAlive(out red, out blue);
             if (red == 0 || blue == 0) DecideWinner();
@@ -91,8 +91,7 @@ namespace Landfall.TABS
     public enum GameModeState
     {
         Campaign,
-        Sandbox,
-        Custom
+        Sandbox
     }
 
     public static class CampaignPlayerDataHolder
@@ -145,13 +144,11 @@ namespace Landfall.TABS
     // spawning the placed layout again.
     public class PlacementUI : MonoBehaviour
     {
-        TFBGames.Player _clearUIPlayer = TFBGames.Player.Invalid;
         readonly List<Unit> _leaving = new List<Unit>();
         bool _respawnPending;
 
         public void ShowClearUIOnlyForPlayer(TFBGames.Player player)
         {
-            _clearUIPlayer = player;
         }
 
         public void EndBattle()
@@ -185,9 +182,7 @@ namespace TFBGames
 {
     public enum Player
     {
-        Invalid = -1,
-        One,
-        Two
+        Invalid = -1
     }
 }
 

@@ -1,5 +1,6 @@
 // Stand-in for the ModdingForDummies modding library (not available here): Mod.CreateFaction, ModFaction.NewUnit and
-// ModUnit write into the game stand-in's database; Utilities forwards to Landfall.TABS.VanillaContent.
+// ModUnit write into the game stand-in's database (ModUnit only the stats Spawn uses; it keeps the others itself);
+// Utilities forwards to Landfall.TABS.VanillaContent.
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
@@ -28,19 +29,16 @@ namespace ModdingForDummies
         public static LandfallContentDatabase database
         {
             get { return VanillaContent.Database; }
-            set { VanillaContent.Database = value; }
         }
 
         public static DM.ContentDatabase fullDatabase
         {
             get { return VanillaContent.FullDatabase; }
-            set { VanillaContent.FullDatabase = value; }
         }
 
         public static Explosion[] explosions
         {
             get { return VanillaContent.Explosions; }
-            set { VanillaContent.Explosions = value; }
         }
 
         public static UnitBlueprint GetUnit(string name)
@@ -69,11 +67,8 @@ namespace ModdingForDummies.AssetManagement
 {
     public static class AssetImporter
     {
-        internal static bool Initialized;
-
         public static void Initialize()
         {
-            Initialized = true;
         }
     }
 }
@@ -89,11 +84,7 @@ namespace ModdingForDummies.TABSSimp
             internalObject = faction;
         }
 
-        public bool Visible
-        {
-            get { return internalObject.m_displayFaction; }
-            set { internalObject.m_displayFaction = value; }
-        }
+        public bool Visible { get; set; }
 
         public Sprite Icon
         {
@@ -103,7 +94,6 @@ namespace ModdingForDummies.TABSSimp
 
         public void ColorInternal(int index, Color color, float unused)
         {
-            internalObject.m_FactionColor = color;
         }
 
         // A new blueprint (shaped like baseUnit, else a plain humanoid) named exactly `name`, added to this faction.
@@ -133,11 +123,7 @@ namespace ModdingForDummies.TABSSimp
             set { internalObject.health = value; }
         }
 
-        public int Cost
-        {
-            get { return internalObject.forceCost; }
-            set { internalObject.forceCost = value; }
-        }
+        public int Cost { get; set; }
 
         public float Mass
         {
@@ -151,17 +137,9 @@ namespace ModdingForDummies.TABSSimp
             set { internalObject.sizeMultiplier = value; }
         }
 
-        public float Balance
-        {
-            get { return internalObject.balanceMultiplier; }
-            set { internalObject.balanceMultiplier = value; }
-        }
+        public float Balance { get; set; }
 
-        public float BalanceStrength
-        {
-            get { return internalObject.balanceForceMultiplier; }
-            set { internalObject.balanceForceMultiplier = value; }
-        }
+        public float BalanceStrength { get; set; }
 
         public float Speed
         {
@@ -175,11 +153,7 @@ namespace ModdingForDummies.TABSSimp
             set { internalObject.turnSpeed = value; }
         }
 
-        public float Priority
-        {
-            get { return internalObject.targetingPriorityMultiplier; }
-            set { internalObject.targetingPriorityMultiplier = value; }
-        }
+        public float Priority { get; set; }
 
         public Sprite Icon
         {

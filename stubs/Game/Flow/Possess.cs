@@ -33,16 +33,12 @@ namespace Landfall.TABS
 
     public class CodeAnimation : MonoBehaviour
     {
-        internal bool IsIn;
-
         public void PlayIn()
         {
-            IsIn = true;
         }
 
         public void PlayOut()
         {
-            IsIn = false;
         }
     }
 
@@ -50,15 +46,6 @@ namespace Landfall.TABS
     {
         public GameObject UI;
         public bool UIActive;
-
-        internal void SetShown(bool shown)
-        {
-            UIActive = shown;
-            CodeAnimation anim = UI != null ? UI.GetComponent<CodeAnimation>() : null;
-            if (anim == null) return;
-            if (shown) anim.PlayIn();
-            else anim.PlayOut();
-        }
 
         void OnGUI()
         {
@@ -102,7 +89,7 @@ namespace Landfall.TABS
             if (!ReferenceEquals(currentUnit, null)) ExitUnit();
             currentUnit = unit;
             CameraAbilityPossessUI ui = GetComponent<CameraAbilityPossessUI>();
-            if (ui != null) ui.SetShown(true);
+            if (ui != null) ui.UIActive = true;
             if (_onEnter != null) _onEnter();
         }
 
@@ -111,7 +98,7 @@ namespace Landfall.TABS
             if (ReferenceEquals(currentUnit, null)) return;
             currentUnit = null;
             CameraAbilityPossessUI ui = GetComponent<CameraAbilityPossessUI>();
-            if (ui != null) ui.SetShown(false);
+            if (ui != null) ui.UIActive = false;
             if (_onExit != null) _onExit();
         }
 

@@ -16,9 +16,6 @@ namespace Landfall.TABS
         public bool Equals(DatabaseID other) { return m_modID == other.m_modID && m_ID == other.m_ID; }
         public override bool Equals(object obj) { return obj is DatabaseID && Equals((DatabaseID)obj); }
         public override int GetHashCode() { return m_modID * 397 ^ m_ID; }
-        public static bool operator ==(DatabaseID a, DatabaseID b) { return a.Equals(b); }
-        public static bool operator !=(DatabaseID a, DatabaseID b) { return !a.Equals(b); }
-        public override string ToString() { return m_modID + ":" + m_ID; }
     }
 
     public class DatabaseEntity
@@ -32,9 +29,6 @@ namespace Landfall.TABS
     {
         public DatabaseEntity Entity = new DatabaseEntity();
         public UnitBlueprint[] Units = new UnitBlueprint[0];
-        public bool m_displayFaction = true;
-        public Color m_FactionColor = Color.white;
-        public int index;
     }
 
     public class LandfallContentDatabase
@@ -53,17 +47,17 @@ namespace Landfall.TABS
         public static LandfallContentDatabase Database;
         public static DM.ContentDatabase FullDatabase;
         public static Explosion[] Explosions;
-        static int s_nextId = 1000;
-        static UnitBlueprint s_knight;
+        static int _nextId = 1000;
+        static UnitBlueprint _knight;
 
         // Fills the database once (again if a host reset destroyed its blueprints) and remakes lost explosion prefabs.
         public static void Install()
         {
-            if (Database == null || s_knight == null)
+            if (Database == null || _knight == null)
             {
                 Database = new LandfallContentDatabase();
-                FullDatabase = new DM.ContentDatabase(Database);
-                var knight = s_knight = AddUnit(new UnitBlueprint("Knight", UnitBlueprint.BodyLayout.Humanoid)
+                FullDatabase = new DM.ContentDatabase();
+                var knight = _knight = AddUnit(new UnitBlueprint("Knight", UnitBlueprint.BodyLayout.Humanoid)
                     { health = 400f, attackDamage = 60f, attackRange = 1.3f, movementSpeedMultiplier = 1f });
                 var tank = AddUnit(new UnitBlueprint("Tank", UnitBlueprint.BodyLayout.Vehicle)
                     { health = 2500f, massMultiplier = 20f, attackDamage = 120f, attackRange = 12f, movementSpeedMultiplier = 0.6f });
@@ -72,7 +66,7 @@ namespace Landfall.TABS
                 var medieval = new Faction { name = "Medieval", Units = new[] { knight } };
                 medieval.Entity.Name = "Medieval";
                 AddFaction(medieval);
-                var secret = new Faction { name = "Secret", Units = new[] { tank, cthulhu }, index = 1 };
+                var secret = new Faction { name = "Secret", Units = new[] { tank, cthulhu } };
                 secret.Entity.Name = "Secret";
                 AddFaction(secret);
             }
@@ -94,7 +88,7 @@ namespace Landfall.TABS
         {
             if (Database == null) Install();
             if (bp.Entity == null) bp.Entity = new DatabaseEntity { Name = bp.name };
-            bp.Entity.GUID = new DatabaseID(-1, s_nextId++);
+            bp.Entity.GUID = new DatabaseID(-1, _nextId++);
             Database.Add(bp);
             FullDatabase.AssetLoader.Add(bp.Entity.GUID, bp);
             return bp;
@@ -104,7 +98,7 @@ namespace Landfall.TABS
         {
             if (Database == null) Install();
             if (f.Entity == null) f.Entity = new DatabaseEntity { Name = f.name };
-            f.Entity.GUID = new DatabaseID(-1, s_nextId++);
+            f.Entity.GUID = new DatabaseID(-1, _nextId++);
             Database.Add(f);
             FullDatabase.AssetLoader.Add(f.Entity.GUID, f);
             return f;
@@ -123,9 +117,6 @@ namespace DM
 
     public class ContentDatabase
     {
-        public ContentDatabase(Landfall.TABS.LandfallContentDatabase db) { LandfallContentDatabase = db; }
-
-        public Landfall.TABS.LandfallContentDatabase LandfallContentDatabase { get; private set; }
         public AssetLoader AssetLoader { get; } = new AssetLoader();
     }
 }

@@ -2,7 +2,6 @@
 // not available here): an explosion hurts units and pushes bodies around it when it starts; the explosion
 // prefabs are inactive templates with a particle child; SoundPlayer plays a short generated clip one-shot.
 using System.Collections.Generic;
-using Landfall.TABS;
 using UnityEngine;
 
 public class Explosion : MonoBehaviour
@@ -10,7 +9,6 @@ public class Explosion : MonoBehaviour
     public float radius = 4f;
     public float damage = 250f;
     public float force = 12f;
-    public Unit owner;
 
     void Start()
     {
@@ -27,7 +25,7 @@ public class Explosion : MonoBehaviour
             Vector3 dir = to.sqrMagnitude > 0.0001f ? to.normalized : Vector3.up;
             DataHandler d = c.GetComponentInParent<DataHandler>();
             if (d != null && !d.Dead && d.healthHandler != null && hurt.Add(d))
-                d.healthHandler.TakeDamage(damage * (0.3f + 0.7f * fall), dir, owner, DamageType.Explosion);
+                d.healthHandler.TakeDamage(damage * (0.3f + 0.7f * fall), dir, null, DamageType.Explosion);
             Rigidbody rb = c.attachedRigidbody;
             if (rb != null && !rb.isKinematic && pushed.Add(rb))
                 rb.AddForce((dir + Vector3.up * 0.5f) * force * fall, ForceMode.VelocityChange);
@@ -56,17 +54,13 @@ public static class SoundEffectVariations
     public enum MaterialType
     {
         Default,
-        Dirt_Tires,
-        Metal,
-        Wood,
-        Flesh,
-        Stone
+        Dirt_Tires
     }
 }
 
 public class SoundPlayer : MonoBehaviour
 {
-    static AudioClip s_clip;
+    static AudioClip _clip;
 
     // Plays the sound at the position (under the parent if one is given) and returns its source; null for no sound.
     public AudioSource PlaySoundEffect(string soundRef, float volumeMultiplier, Vector3 position,
@@ -88,14 +82,14 @@ public class SoundPlayer : MonoBehaviour
 
     static AudioClip Clip()
     {
-        if (s_clip != null) return s_clip;
+        if (_clip != null) return _clip;
         int n = 44100 / 5;
         float[] data = new float[n];
         System.Random rnd = new System.Random(7);
         for (int i = 0; i < n; i++)
             data[i] = (float)(rnd.NextDouble() * 2.0 - 1.0) * Mathf.Exp(-i / (n * 0.15f));
-        s_clip = AudioClip.Create("SoundPlayerShot", n, 1, 44100, false);
-        s_clip.SetData(data, 0);
-        return s_clip;
+        _clip = AudioClip.Create("SoundPlayerShot", n, 1, 44100, false);
+        _clip.SetData(data, 0);
+        return _clip;
     }
 }

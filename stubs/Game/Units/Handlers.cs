@@ -34,7 +34,7 @@ public class DataHandler : MonoBehaviour
     public bool Dead;
     public float standHeight = 1.25f;
 
-    bool m_hasGround;
+    bool _hasGround;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BatchedUpdate()
@@ -52,7 +52,7 @@ public class DataHandler : MonoBehaviour
     {
         if (mainRig == null || Dead || mainRig.isKinematic) return;
         ProbeGround();
-        if (!m_hasGround) return;
+        if (!_hasGround) return;
         float target = groundPosition.y + standHeight;
         Vector3 p = mainRig.position;
         if (p.y > target) return;
@@ -69,16 +69,16 @@ public class DataHandler : MonoBehaviour
         RaycastHit[] hits = Physics.RaycastAll(origin, Vector3.down, reach, ~0, QueryTriggerInteraction.Ignore);
         float best = float.MaxValue;
         Transform root = transform.root;
-        m_hasGround = false;
+        _hasGround = false;
         foreach (RaycastHit h in hits)
         {
             if (h.collider == null || h.collider.transform.root == root || h.distance >= best) continue;
             best = h.distance;
             groundPosition = h.point;
             groundNormal = h.normal;
-            m_hasGround = true;
+            _hasGround = true;
         }
-        isGrounded = m_hasGround && best <= standHeight + 0.3f;
+        isGrounded = _hasGround && best <= standHeight + 0.3f;
     }
 }
 
@@ -86,22 +86,21 @@ public class HealthHandler : MonoBehaviour
 {
     public DataHandler data;
     public float health = 100f;
-    public float maxHealth = 100f;
-    readonly List<Action> m_dieActions = new List<Action>();
-    readonly List<Action> m_damageActions = new List<Action>();
-    Vector3 m_lastHit;
+    readonly List<Action> _dieActions = new List<Action>();
+    readonly List<Action> _damageActions = new List<Action>();
+    Vector3 _lastHit;
 
-    public void AddDieAction(Action action) { if (action != null) m_dieActions.Add(action); }
+    public void AddDieAction(Action action) { if (action != null) _dieActions.Add(action); }
 
     // Additive here: a second callback does not replace the first.
-    public void AssignDamageAction(Action action) { if (action != null) m_damageActions.Add(action); }
+    public void AssignDamageAction(Action action) { if (action != null) _damageActions.Add(action); }
 
     public void TakeDamage(float damage, Vector3 direction, Unit damager = null, DamageType damageType = DamageType.Default)
     {
         if (data != null && data.Dead) return;
         health -= damage;
-        m_lastHit = direction;
-        Invoke(m_damageActions);
+        _lastHit = direction;
+        Invoke(_damageActions);
         if (health <= 0f) Die(damager);
     }
 
@@ -111,11 +110,11 @@ public class HealthHandler : MonoBehaviour
         if (data == null || data.Dead) return;
         data.Dead = true;
         if (health > 0f) health = 0f;
-        Invoke(m_dieActions);
+        Invoke(_dieActions);
         Rigidbody torso = data.mainRig;
         if (torso == null || torso.isKinematic || data.allRigs == null) return;
         // Ragdoll: the limbs are let go from the torso and the body falls.
-        Vector3 push = m_lastHit.sqrMagnitude > 0.0001f ? m_lastHit.normalized : torso.transform.forward;
+        Vector3 push = _lastHit.sqrMagnitude > 0.0001f ? _lastHit.normalized : torso.transform.forward;
         torso.velocity += new Vector3(push.x, 0f, push.z) * 1.5f;
         foreach (Rigidbody rb in data.allRigs.AllRigs)
         {
@@ -140,18 +139,18 @@ public class RigidbodyHolder : MonoBehaviour
 {
     public DataHandler data;
     public bool randomizeRigidbodySizes = true;
-    Rigidbody[] m_allRigs = new Rigidbody[0];
+    Rigidbody[] _allRigs = new Rigidbody[0];
 
-    public Rigidbody[] AllRigs { get { return m_allRigs; } }
+    public Rigidbody[] AllRigs { get { return _allRigs; } }
 
-    internal void SetRigs(Rigidbody[] rigs) { m_allRigs = rigs; }
+    internal void SetRigs(Rigidbody[] rigs) { _allRigs = rigs; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Start()
     {
-        if (m_allRigs.Length == 0) m_allRigs = GetComponentsInChildren<Rigidbody>();
+        if (_allRigs.Length == 0) _allRigs = GetComponentsInChildren<Rigidbody>();
         if (!randomizeRigidbodySizes) return;
-        foreach (Rigidbody rb in m_allRigs)
+        foreach (Rigidbody rb in _allRigs)
             if (rb != null) rb.mass *= UnityEngine.Random.Range(0.9f, 1.1f);
     }
 }
@@ -162,9 +161,9 @@ public class MovementHandler : MonoBehaviour
     public float speed = 3.5f;
     public float attackDamage = 50f;
     public float attackRange = 1.3f;
-    float m_nextScan;
-    float m_nextHit;
-    bool m_inReach;
+    float _nextScan;
+    float _nextHit;
+    bool _inReach;
 
     // The unit moves as one, its root under its body. In battle the possessed unit walks where the player's keys
     // say; any other living unit walks toward the nearest living enemy and hits what is in reach about once a second.
@@ -190,16 +189,16 @@ public class MovementHandler : MonoBehaviour
         {
             Vector3 to = target.mainRig.position - rb.position;
             to.y = 0f;
-            if (Time.time >= m_nextScan)
+            if (Time.time >= _nextScan)
             {
-                m_nextScan = Time.time + 0.25f;
-                m_inReach = to.magnitude < attackRange + 12f && TryHit();
+                _nextScan = Time.time + 0.25f;
+                _inReach = to.magnitude < attackRange + 12f && TryHit();
             }
             if (to.sqrMagnitude > 0.0001f)
             {
                 Vector3 dir = to.normalized;
                 if (data.characterForwardObject != null) data.characterForwardObject.rotation = Quaternion.LookRotation(dir);
-                if (!m_inReach && data.isGrounded && speed > 0f) want = dir * speed;
+                if (!_inReach && data.isGrounded && speed > 0f) want = dir * speed;
             }
         }
         if (data.groundedMovementDirectionObject != null && want.sqrMagnitude > 0f)
@@ -218,9 +217,9 @@ public class MovementHandler : MonoBehaviour
             if (c == null || c.transform.root == root) continue;
             DataHandler other = c.GetComponentInParent<DataHandler>();
             if (other == null || other.Dead || other.team == data.team || other.healthHandler == null) continue;
-            if (Time.time >= m_nextHit)
+            if (Time.time >= _nextHit)
             {
-                m_nextHit = Time.time + 1f;
+                _nextHit = Time.time + 1f;
                 Vector3 dir = c.transform.position - at;
                 other.healthHandler.TakeDamage(attackDamage, dir.sqrMagnitude > 0f ? dir.normalized : transform.forward, data.unit, DamageType.Normal);
             }
@@ -255,10 +254,10 @@ public class Balance : MonoBehaviour
 // MovementHandler in FixedUpdate. Lives on a kept GameObject made the first time it is needed.
 internal sealed class UnitBatchDriver : MonoBehaviour
 {
-    static UnitBatchDriver s_instance;
-    static readonly List<DataHandler> s_units = new List<DataHandler>();
+    static UnitBatchDriver _instance;
+    static readonly List<DataHandler> _units = new List<DataHandler>();
 
-    static CameraAbilityPossess s_possess;
+    static CameraAbilityPossess _possess;
 
     internal static bool InBattle { get; private set; }
     internal static Unit Possessed { get; private set; }
@@ -266,16 +265,16 @@ internal sealed class UnitBatchDriver : MonoBehaviour
 
     internal static void Ensure()
     {
-        if (s_instance != null) return;
+        if (_instance != null) return;
         GameObject go = new GameObject("GameBatchedUpdates");
         DontDestroyOnLoad(go);
-        s_instance = go.AddComponent<UnitBatchDriver>();
+        _instance = go.AddComponent<UnitBatchDriver>();
     }
 
     internal static void Register(DataHandler data)
     {
         Ensure();
-        if (!s_units.Contains(data)) s_units.Add(data);
+        if (!_units.Contains(data)) _units.Add(data);
     }
 
     internal static DataHandler NearestEnemy(DataHandler self)
@@ -283,7 +282,7 @@ internal sealed class UnitBatchDriver : MonoBehaviour
         DataHandler best = null;
         float bestD = float.MaxValue;
         Vector3 p = self.mainRig.position;
-        foreach (DataHandler d in s_units)
+        foreach (DataHandler d in _units)
         {
             if (d == null || d.Dead || d.team == self.team || d.mainRig == null || !d.gameObject.activeInHierarchy) continue;
             float dist = (d.mainRig.position - p).sqrMagnitude;
@@ -304,8 +303,8 @@ internal sealed class UnitBatchDriver : MonoBehaviour
 
     static DataHandler[] Live()
     {
-        s_units.RemoveAll(d => d == null);
-        return s_units.ToArray();
+        _units.RemoveAll(d => d == null);
+        return _units.ToArray();
     }
 
     void Update()
@@ -323,9 +322,9 @@ internal sealed class UnitBatchDriver : MonoBehaviour
     {
         InBattle = ReadBattle();
         // The possessed unit walks by the player's keys (through its MovementHandler), not by the AI.
-        if (s_possess == null) s_possess = FindObjectOfType<CameraAbilityPossess>();
-        Possessed = s_possess != null ? s_possess.currentUnit : null;
-        PlayerWalk = s_possess != null ? s_possess.WalkInput() : Vector3.zero;
+        if (_possess == null) _possess = FindObjectOfType<CameraAbilityPossess>();
+        Possessed = _possess != null ? _possess.currentUnit : null;
+        PlayerWalk = _possess != null ? _possess.WalkInput() : Vector3.zero;
         foreach (DataHandler d in Live())
         {
             if (d == null || !d.isActiveAndEnabled) continue;

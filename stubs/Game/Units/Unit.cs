@@ -35,9 +35,9 @@ namespace Landfall.TABS
     public class SpawnFreezeBody : MonoBehaviour
     {
         public float freezeTime = 0.5f;
-        float m_left;
+        float _left;
 
-        void Awake() { m_left = freezeTime; }
+        void Awake() { _left = freezeTime; }
 
         void FixedUpdate()
         {
@@ -47,8 +47,8 @@ namespace Landfall.TABS
                 rb.velocity = Vector3.zero;
                 rb.angularVelocity = Vector3.zero;
             }
-            m_left -= Time.fixedDeltaTime;
-            if (m_left <= 0f) enabled = false;
+            _left -= Time.fixedDeltaTime;
+            if (_left <= 0f) enabled = false;
         }
     }
 }

@@ -15,16 +15,10 @@ namespace Landfall.TABS
         public float health = 100f;
         public float massMultiplier = 1f;
         public float sizeMultiplier = 1f;
-        public float balanceMultiplier = 1f;
-        public float balanceForceMultiplier = 1f;
         public float movementSpeedMultiplier = 1f;
         public float turnSpeed = 1f;
-        public float targetingPriorityMultiplier = 1f;
-        public int forceCost = 100;
         public float attackDamage = 50f;
         public float attackRange = 1.3f;
-
-        public UnitBlueprint() { }
 
         public UnitBlueprint(string unitName, BodyLayout bodyLayout)
         {
@@ -58,18 +52,18 @@ namespace Landfall.TABS
             new Part("TrackRight", PrimitiveType.Cube, new Vector3(1.3f, -0.45f, 0f), new Vector3(0.35f, 0.6f, 3.4f))
         };
 
-        static Material[] s_teamMaterials = new Material[2];
+        static Material[] _teamMaterials = new Material[2];
 
         static Material TeamMaterial(Team team)
         {
             int i = team == Team.Red ? 0 : 1;
-            if (s_teamMaterials[i] == null)
+            if (_teamMaterials[i] == null)
             {
-                s_teamMaterials[i] = new Material(Shader.Find("Standard"));
-                s_teamMaterials[i].name = "Team" + team;
-                s_teamMaterials[i].color = team == Team.Red ? new Color(0.85f, 0.2f, 0.2f) : new Color(0.2f, 0.35f, 0.9f);
+                _teamMaterials[i] = new Material(Shader.Find("Standard"));
+                _teamMaterials[i].name = "Team" + team;
+                _teamMaterials[i].color = team == Team.Red ? new Color(0.85f, 0.2f, 0.2f) : new Color(0.2f, 0.35f, 0.9f);
             }
-            return s_teamMaterials[i];
+            return _teamMaterials[i];
         }
 
         public GameObject Spawn(Vector3 position, Quaternion rotation, Team team, out Unit unit, float sizeMultiplier = 1f,
@@ -147,7 +141,6 @@ namespace Landfall.TABS
             data.groundNormal = Vector3.up;
             data.isGrounded = true;
             health.data = data;
-            health.maxHealth = this.health;
             health.health = this.health;
             holder.data = data;
             holder.SetRigs(rigs.ToArray());
