@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using HorizonCar;
@@ -22,14 +21,6 @@ public class CarCombatTests : GameTest
         Host.Run(1.5f);
         for (int i = 0; i < 300 && Script.Units().Any(u => u.GetComponentInChildren<CarRig>() != null && !u.GetComponentInChildren<CarRig>().Converted); i++) Host.Step(1f / 60f);
     }
-
-
-
-    // The playing sources on unit n's car, by clip name.
-    static List<AudioSource> Playing(int n) =>
-        UnitAt(n).GetComponentsInChildren<AudioSource>(true).Where(s => s.isPlaying && s.clip != null).ToList();
-
-    static AudioSource PlayingClip(int n, string clip) => Playing(n).FirstOrDefault(s => s.clip.name == clip);
 
     // Steps frames (at most `seconds`) until unit n is first hurt, then three more (physics steps apply the pushes);
     // returns the velocities of its free bodies.
@@ -117,7 +108,7 @@ public class CarCombatTests : GameTest
     public void TheAiTruckHonksAtATargetAhead()
     {
         Placed("place 大运 0 0", "place Knight 0 45 blue"); Run("battle", "wait 1.2");
-        AudioSource horn = PlayingClip(0, "HZD_TruckHornSynth");
+        AudioSource horn = Playing("HZD_TruckHornSynth");
         Assert.NotNull(horn);
         Assert.True(horn.volume > 0.3f);
         Assert.True(Rig(0).CurrentSpeed > 4f);
@@ -142,8 +133,7 @@ public class CarCombatTests : GameTest
             .Where(r => (r.name == "HZD_Panel" || r.name == "HZD_WheelPivot") && r.transform.parent == null).ToList();
         Assert.Equal(5, debris.Count);
         Assert.All(debris, r => Assert.True(!r.isKinematic && Vector3.Distance(r.position, Pos(0)) > 0.5f));
-        Transform visual = UnitAt(0).GetComponentsInChildren<Transform>(true).First(t => t.name == "HZD_CarVisual");
-        Assert.False(visual.gameObject.activeSelf);
+        Assert.False(Part(0, "HZD_CarVisual").gameObject.activeSelf);
         Assert.False(Rig(0).AutoDriving);
     }
 
@@ -169,7 +159,7 @@ public class CarCombatTests : GameTest
     public void EnginePitchFollowsTheRevsAndEHoldsTheTruckHorn()
     {
         Placed("place 迈凯伦 0 0", "place 大运 12 0"); Run("battle", "possess 0", "wait 0.5");
-        AudioSource engine = PlayingClip(0, "HZD_EngineLoop");
+        AudioSource engine = Playing("HZD_EngineLoop");
         Assert.NotNull(engine);
         float idle = engine.pitch;
         Assert.Equal(0f, engine.spatialBlend);   // the driven car is heard flat
@@ -179,72 +169,33 @@ public class CarCombatTests : GameTest
 
         Run("possess 1", "wait 0.3");
         Assert.Equal(1f, engine.spatialBlend);   // left alone it is placed in 3D
-        Assert.Null(PlayingClip(1, "HZD_TruckHornSynth"));
+        Assert.Null(Playing("HZD_TruckHornSynth"));
         Host.SetKey(KeyCode.E, true);
         Run("wait 0.4");
-        AudioSource horn = PlayingClip(1, "HZD_TruckHornSynth");
+        AudioSource horn = Playing("HZD_TruckHornSynth");
         Assert.NotNull(horn);
         Assert.True(horn.volume > 0.9f);
         Assert.True(Rig(1).Driving);              // E in a car is the horn, not a way out
         Host.SetKey(KeyCode.E, false);
         Run("wait 0.4");
         Assert.False(horn.isPlaying);
-        Assert.NotNull(PlayingClip(1, "HZD_OffroadLoop"));
+        Assert.NotNull(Playing("HZD_OffroadLoop"));
     }
 
-    // A silent MPEG-1 Layer III stream: 44.1 kHz mono 128 kbit/s frames (417 bytes: header, zero side info, no data).
-    static byte[] SilentMp3(int frames)
-    {
-        var bytes = new byte[417 * frames];
-        for (int f = 0; f < frames; f++)
-        {
-            bytes[f * 417] = 0xFF; bytes[f * 417 + 1] = 0xFB; bytes[f * 417 + 2] = 0x90; bytes[f * 417 + 3] = 0xC0;
-        }
-        return bytes;
-    }
-
-    // The recordings are read once, when the plug-in starts, so this runs the example itself on a game folder
-    // holding them (and on a copy of the plug-in folder, whose log file the shared game is writing).
+    // The recordings are read once, when the plug-in starts, so the example runs on a game folder holding them.
     [Fact]
     public void RecordedEngineAndHornFilesInTheGameFolderReplaceTheSynthesisedClips()
     {
-        string root = Path.Combine(Path.GetTempPath(), "horizoncar-carsb-" + Guid.NewGuid().ToString("N"));
-        string bin = Path.Combine(root, "bin"), game = Path.Combine(root, "game");
-        Directory.CreateDirectory(bin);
-        Directory.CreateDirectory(game);
-        try
-        {
-            foreach (string f in Directory.GetFiles(AppContext.BaseDirectory))
-                File.Copy(f, Path.Combine(bin, Path.GetFileName(f)));
-            File.WriteAllBytes(Path.Combine(game, "mclaren_engine.mp3"), SilentMp3(40));
-            File.WriteAllBytes(Path.Combine(game, "dayun_horn.mp3"), SilentMp3(20));
-
-            var psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(bin, "example.dll") + "\"")
-            {
-                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                UseShellExecute = false, WorkingDirectory = game
-            };
-            psi.Environment["HORIZONCAR_GAME_DIR"] = game;
-            using (Process p = Process.Start(psi))
-            {
-                p.StandardInput.Write("place 迈凯伦 0 0\nplace 大运 10 0\nwait 1.5\nbattle\npossess 1\nhold E 0.5\naudio\npossess 0\nwait 0.2\naudio\n");
-                p.StandardInput.Close();
-                var err = p.StandardError.ReadToEndAsync();
-                string output = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(60000));
-                Assert.True(p.ExitCode == 0, output + err.Result);
-
-                Assert.Contains("Real engine clip loaded: 1.0s", output);
-                Assert.Contains("Truck horn clip loaded: 0.52s", output);
-                Assert.DoesNotContain("sound not found, using synth: " + Path.Combine(game, "mclaren_engine.mp3"), output);
-                string afterHorn = output.Substring(output.IndexOf("> hold E 0.5"));
-                Assert.Contains("HZD_TruckHorn vol=", afterHorn);
-                Assert.DoesNotContain("HZD_TruckHornSynth", afterHorn);
-                Assert.Contains("HZD_RealEngine vol=", output.Substring(output.LastIndexOf("> audio")));
-                Assert.DoesNotContain("HZD_EngineLoop", afterHorn);
-            }
-        }
-        finally { try { Directory.Delete(root, true); } catch { } }
+        string output = RunExample("place 迈凯伦 0 0\nplace 大运 10 0\nwait 1.5\nbattle\npossess 1\nhold E 0.5\naudio\npossess 0\nwait 0.2\naudio\n",
+            ("mclaren_engine.mp3", 40), ("dayun_horn.mp3", 20));
+        Assert.Contains("Real engine clip loaded: 1.0s", output);
+        Assert.Contains("Truck horn clip loaded: 0.52s", output);
+        Assert.DoesNotContain("sound not found, using synth: " + Path.Combine("game", "mclaren_engine.mp3"), output);
+        string afterHorn = output.Substring(output.IndexOf("> hold E 0.5"));
+        Assert.Contains("HZD_TruckHorn vol=", afterHorn);
+        Assert.DoesNotContain("HZD_TruckHornSynth", afterHorn);
+        Assert.Contains("HZD_RealEngine vol=", output.Substring(output.LastIndexOf("> audio")));
+        Assert.DoesNotContain("HZD_EngineLoop", afterHorn);
     }
 
     [Fact]

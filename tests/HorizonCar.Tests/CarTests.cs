@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using HorizonCar;
 using Landfall.TABS;
 using UnityEngine;
@@ -19,14 +18,7 @@ public class CarTests : GameTest
 
     static CarRig Rig(int n) => CarRig.Of(UnitAt(n));
 
-
     static int Parts(Unit u, string name) => u.GetComponentsInChildren<Transform>(true).Count(t => t.name == name);
-
-    static float CameraYaw()
-    {
-        MouseLook look = Object.FindObjectOfType<MouseLook>();
-        return (float)typeof(MouseLook).GetField("m_currentY", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(look);
-    }
 
     // A car at (0, 0) facing +z, an enemy far beyond the AI's reach so the battle lasts, the car possessed.
     void DriveCar(string name, params string[] before)
@@ -107,8 +99,6 @@ public class CarTests : GameTest
     [Fact]
     public void AKnightThatWalkedFarToACarAndThenToAZakuIsSetDownBesideEach()
     {
-        // the view looks north (an earlier drive may have turned it), so W walks the Knight north
-        typeof(MouseLook).GetField("m_currentY", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Object.FindObjectOfType<MouseLook>(), 0f);
         Run("place 法拉利F8 2.5 9", "place 扎古II（可驾驶） -2 24", "place Knight 0 -10", "wait 2.5", "battle", "possess 2", "hold W 5");
         Assert.True(Pos(2).z > 5f, "walked " + Pos(2));
         Run("press E", "press F");
@@ -147,7 +137,7 @@ public class CarTests : GameTest
         float yaw = Mathf.DeltaAngle(0f, Rig(0).Yaw);
         Assert.InRange(yaw, -120f, -20f);
         Assert.True(Pos(0).x < -2f, "turned left " + Pos(0));
-        Assert.Equal(Rig(0).Yaw, CameraYaw(), 1);
+        Assert.Equal(0f, Mathf.DeltaAngle(Rig(0).Yaw, Camera.main.transform.eulerAngles.y), 1);
 
         Run("hold S 3");
         Assert.True(Rig(0).CurrentSpeed <= 0f);
@@ -212,7 +202,7 @@ public class CarTests : GameTest
     {
         DriveCar("大运");
         Assert.True(Logged("Articulated trailer: wheels=4"));
-        Transform pivot = UnitAt(0).GetComponentsInChildren<Transform>().Single(t => t.name == "HZD_TrailerPivot");
+        Transform pivot = Part(0, "HZD_TrailerPivot");
         Assert.True(Parts(UnitAt(0), "HZD_TRWheelPivot") >= 2);
 
         Run("hold W 2");

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Landfall.TABS;
 using UnityEngine;
 using Xunit;
@@ -30,7 +32,7 @@ public class GameFixture
         Application.logMessageReceived += (msg, trace, type) => { lock (Log) Log.Add(msg); };
         Script = new Script(Output);
         Script.Start();
-        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var clock = Stopwatch.StartNew();
         while (clock.Elapsed.TotalSeconds < 60 && !ModelsBuilt.All(m => { lock (Log) return Log.Any(l => l.Contains(m)); }))
         {
             Host.Step(1f / 60f);
@@ -47,7 +49,7 @@ public class GameCollection : ICollectionFixture<GameFixture> { }
 public abstract class GameTest
 {
     protected readonly GameFixture Game;
-    int _logStart, _outStart;
+    int _logStart;
 
     protected GameTest(GameFixture game)
     {
@@ -57,9 +59,12 @@ public abstract class GameTest
             if (b.gameObject.name == "Block") UnityEngine.Object.DestroyImmediate(b.gameObject);
         foreach (KeyCode k in Enum.GetValues(typeof(KeyCode))) Host.SetKey(k, false);
         Host.PointMouse(new Vector2(Screen.width / 2f, Screen.height / 2f));
+        // Each test starts from the same view: third person, looking north and level.
+        Run("view third");
+        foreach (string f in new[] { "m_currentX", "m_currentY" })
+            typeof(MouseLook).GetField(f, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(UnityEngine.Object.FindObjectOfType<MouseLook>(), 0f);
         Host.Run(0.1f);
         lock (game.Log) _logStart = game.Log.Count;
-        _outStart = game.Output.GetStringBuilder().Length;
     }
 
     // Runs script lines as the example does and returns what they printed.
@@ -80,4 +85,54 @@ public abstract class GameTest
     protected static Vector3 Pos(int n) => UnitAt(n).data.mainRig.position;
 
     protected static float Health(int n) => UnitAt(n).data.healthHandler.health;
+
+    // Unit n's part, hidden ones too, and any object in the scene, by name; null if there is none.
+    protected static Transform Part(int n, string name) =>
+        UnitAt(n).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
+
+    protected static Transform Find(string name) =>
+        UnityEngine.Object.FindObjectsOfType<Transform>(true).FirstOrDefault(t => t.name == name);
+
+    // A playing audio source whose object or clip has that name; null if none plays.
+    protected static AudioSource Playing(string sourceOrClip) =>
+        UnityEngine.Object.FindObjectsOfType<AudioSource>().FirstOrDefault(s => s.isPlaying &&
+            (s.name == sourceOrClip || (s.clip != null && s.clip.name == sourceOrClip)));
+
+    // Runs the example in a process of its own on a fresh game folder holding silent MP3 recordings (file name and
+    // frame count), which the plug-in reads only when it starts, and on a copy of the plug-in folder (whose log file
+    // the shared game is writing); returns what it printed.
+    protected static string RunExample(string script, params (string file, int frames)[] mp3s)
+    {
+        string root = Path.Combine(Path.GetTempPath(), "horizoncar-run-" + Guid.NewGuid().ToString("N"));
+        string bin = Path.Combine(root, "bin"), game = Path.Combine(root, "game");
+        Directory.CreateDirectory(bin);
+        Directory.CreateDirectory(game);
+        try
+        {
+            foreach (string f in Directory.GetFiles(AppContext.BaseDirectory))
+                File.Copy(f, Path.Combine(bin, Path.GetFileName(f)));
+            // MPEG-1 Layer III at 44.1 kHz mono 128 kbit/s: 417-byte frames of a header, zero side info and no data.
+            foreach (var (file, frames) in mp3s)
+            {
+                var bytes = new byte[417 * frames];
+                for (int i = 0; i < bytes.Length; i += 417) { bytes[i] = 0xFF; bytes[i + 1] = 0xFB; bytes[i + 2] = 0x90; bytes[i + 3] = 0xC0; }
+                File.WriteAllBytes(Path.Combine(game, file), bytes);
+            }
+            var psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(bin, "example.dll") + "\"")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = game
+            };
+            psi.Environment["HORIZONCAR_GAME_DIR"] = game;
+            using (Process p = Process.Start(psi))
+            {
+                p.StandardInput.Write(script);
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(60000));
+                Assert.True(p.ExitCode == 0, output);
+                return output;
+            }
+        }
+        finally { try { Directory.Delete(root, true); } catch { } }
+    }
 }

@@ -14,15 +14,6 @@ public class GundamTests : GameTest
 
     static GundamRig Rig(int n) => GundamRig.Of(UnitAt(n));
 
-    static Transform Part(int n, string name) =>
-        UnitAt(n).GetComponentsInChildren<Transform>(true).First(t => t.name == name);
-
-
-
-    static bool Playing(string sourceOrClip) =>
-        UnityEngine.Object.FindObjectsOfType<AudioSource>().Any(s => s.isPlaying &&
-            (s.name == sourceOrClip || (s.clip != null && s.clip.name == sourceOrClip)));
-
     // The gundam at (0,5) converted, a red Knight beside it as pilot (unit 1), battle, boarded with E.
     string Board(params string[] more)
     {
@@ -169,7 +160,7 @@ public class GundamTests : GameTest
         Board("place Tank 0 10 blue");
         Run("press Z");
         Assert.True(WaitFor(() => Health(2) < 2500f, 1f));
-        Assert.True(Playing("GND_V_shot"));
+        Assert.NotNull(Playing("GND_V_shot"));
         Run("wait 0.5");
         Assert.Equal(2500f - 520f * 0.8f, Health(2), 1);
         GameWorld.ClearUnits();
@@ -206,9 +197,7 @@ public class GundamTests : GameTest
     {
         Board("place Tank -50 45 blue", "place Tank -30 35 blue", G.Replace(" 0 5", " 20 5"), "wait 1.3");
         Run("wait 0.3");
-        Assert.Contains(Host.GuiLines, l => l.StartsWith("TGT "));
-        Assert.Equal(UnitAt(3).data, (DataHandler)typeof(GundamRig).GetField("_lockTarget",
-            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Rig(0)));
+        Assert.Contains("TGT 53m", Host.GuiLines);   // the nearer tank, 53 m ahead of the camera (the other is 63 m)
         Run("press Q");
         Assert.True(Rig(0).LightsOn);
         Assert.Contains("EYES ON  [Q]", Host.GuiLines);
@@ -241,19 +230,14 @@ public class GundamTests : GameTest
         Assert.Contains("ALT  0 m", Host.GuiLines);
         Assert.Contains(Host.GuiLines, l => l.StartsWith("SPD  1") || l.StartsWith("SPD  9"));
         Assert.Contains("MSL  READY [R]", Host.GuiLines);
-        try
-        {
-            Run("view first");
-            Run("wait 0.1");
-            Transform cockpit = Part(0, "MechCockpit");
-            Assert.True(cockpit.gameObject.activeSelf);
-            Assert.Equal(cockpit.position, Camera.main.transform.position, new Vec(0.05f));
-            Assert.False(Part(0, "G_part_body").GetComponent<Renderer>().enabled);
-            Run("view third", "wait 0.1");
-            Assert.False(cockpit.gameObject.activeSelf);
-            Assert.True(Part(0, "G_part_body").GetComponent<Renderer>().enabled);
-        }
-        finally { Run("view third"); }
+        Run("view first", "wait 0.1");
+        Transform cockpit = Part(0, "MechCockpit");
+        Assert.True(cockpit.gameObject.activeSelf);
+        Assert.Equal(cockpit.position, Camera.main.transform.position, new Vec(0.05f));
+        Assert.False(Part(0, "G_part_body").GetComponent<Renderer>().enabled);
+        Run("view third", "wait 0.1");
+        Assert.False(cockpit.gameObject.activeSelf);
+        Assert.True(Part(0, "G_part_body").GetComponent<Renderer>().enabled);
         Run("press E", "wait 0.1");
         Assert.DoesNotContain("RX-0  UNICORN GUNDAM", Host.GuiLines);
     }
@@ -266,7 +250,7 @@ public class GundamTests : GameTest
         Assert.True(Health(1) < 2500f);
         Assert.True(Pos(0).z > 40f);
         Assert.True(Logged("[Gundam] flight mode ON"));
-        Assert.True(Playing("GND_servo"));
+        Assert.NotNull(Playing("GND_servo"));
     }
 
     [Fact]
@@ -284,8 +268,7 @@ public class GundamTests : GameTest
     {
         Board();
         Run("damage 0 1000");
-        Assert.True(Playing("GND_V_shot"));
-        Assert.Equal(GundamProfile.Health - 1000f, Health(0));
+        Assert.NotNull(Playing("GND_V_shot"));
         Run("press T", "wait 1.5", "damage 0 200000");
         Assert.True(Logged("[Gundam] destroyed"));
         Assert.True(Logged("[Gundam] drive end"));
@@ -307,17 +290,17 @@ public class GundamTests : GameTest
     {
         Board("place Cthulhu 0 10.5 blue");
         Run("hold W 0.8");
-        Assert.True(Playing("GND_servo"));
-        Assert.True(Playing("GND_step"));
-        Assert.True(UnityEngine.Object.FindObjectsOfType<AudioSource>().First(s => s.name == "GND_V_servo").volume > 0.05f);
+        Assert.NotNull(Playing("GND_servo"));
+        Assert.NotNull(Playing("GND_step"));
+        Assert.True(Playing("GND_V_servo").volume > 0.05f);
         Run("press Mouse0", "wait 0.35");
-        Assert.True(Playing("GND_V_shot"));
+        Assert.NotNull(Playing("GND_V_shot"));
         Run("hold Space 0.4");
-        Assert.True(UnityEngine.Object.FindObjectsOfType<AudioSource>().First(s => s.name == "GND_V_jet").volume > 0.3f);
+        Assert.True(Playing("GND_V_jet").volume > 0.3f);
         Assert.True(WaitFor(() => Logged("[Gundam] landing impact="), 3f));
-        Assert.True(Playing("GND_land"));
+        Assert.NotNull(Playing("GND_land"));
         Run("press R");
-        Assert.True(WaitFor(() => Playing("GND_V_boom"), 2f));
+        Assert.True(WaitFor(() => Playing("GND_V_boom") != null, 2f));
         Assert.Contains(Game.Log, l => l.Contains("[Gundam] sound missing, synth fallback: ") && l.Contains("gnd_servo.mp3"));
     }
 

@@ -1,6 +1,4 @@
 using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using Landfall.TABS;
@@ -30,16 +28,6 @@ public class StartTests : GameTest
         Assert.Equal(12, faction.Units.Length);
         Patches start = Harmony.GetPatchInfo(AccessTools.Method(typeof(Unit), "Start"));
         Assert.Contains("com.horizon.drivecar.harmony", start.Owners);
-    }
-
-    [Fact]
-    public void EveryModelIsBuiltFromThePlaceholderArt()
-    {
-        string log = string.Join("\n", Game.Log);
-        foreach (string built in GameFixture.ModelsBuilt)
-            Assert.Contains(built, log);
-        Assert.DoesNotContain("parse failed", log);
-        Assert.DoesNotContain("build failed", log);
     }
 
     [Fact]

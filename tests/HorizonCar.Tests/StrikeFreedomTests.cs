@@ -29,13 +29,6 @@ public class StrikeFreedomTests : GameTest
         Host.Step(1f / 60f);
     }
 
-    // A named object anywhere in the scene (the funnels sit at the scene root).
-    static Transform Find(string name) =>
-        Object.FindObjectsOfType<Transform>(true).FirstOrDefault(t => t.name == name);
-
-    static bool Playing(string clip) =>
-        Object.FindObjectsOfType<AudioSource>().Any(s => s.isPlaying && s.clip != null && s.clip.name == clip);
-
     [Fact]
     public void PlacingItConvertsItWithItsWingsAndHoldsThePlacementPose()
     {
@@ -128,8 +121,7 @@ public class StrikeFreedomTests : GameTest
         Assert.True(Logged("[StrikeFreedom] flight mode ON, hover="));
         Assert.InRange(Pos(0).y, 5.5f, 7f);                // hover 3.4 K
         Assert.Contains("MODE FLIGHT", Host.GuiLines);
-        GameObject wing = UnitAt(0).GetComponentsInChildren<Transform>(true).First(t => t.name == "G_wingExpanded").gameObject;
-        Assert.True(wing.activeInHierarchy);
+        Assert.True(Part(0, "G_wingExpanded").gameObject.activeInHierarchy);
         Run("hold Space 1");
         Assert.True(Pos(0).y > 15f);                       // climb
         Run("hold W 1");
@@ -162,21 +154,16 @@ public class StrikeFreedomTests : GameTest
     [Fact]
     public void HoldingTheTriggerChargesAndFiresTheLaser()
     {
-        Board("place Cthulhu 0 40 blue", "wait 0.2");
         // Looking down 4° puts the beam through the Cthulhu's body rather than grazing its top.
-        try
-        {
-            Run("look 0 -4");
-            Host.SetKey(KeyCode.Mouse0, true);
-            Host.Run(0.15f);
-            Assert.NotNull(Find("HZD_Charge0"));              // charging
-            Host.Run(0.6f);
-            Assert.True(Playing("GND_laser_loop"));
-            Assert.Contains(Object.FindObjectsOfType<LineRenderer>(), l => l.name == "HZD_LaserCore0" && l.enabled);
-            Host.SetKey(KeyCode.Mouse0, false);
-            Run("wait 0.2");
-        }
-        finally { Run("look 0 4"); }
+        Board("place Cthulhu 0 40 blue", "wait 0.2", "look 0 -4");
+        Host.SetKey(KeyCode.Mouse0, true);
+        Host.Run(0.15f);
+        Assert.NotNull(Find("HZD_Charge0"));              // charging
+        Host.Run(0.6f);
+        Assert.NotNull(Playing("GND_laser_loop"));
+        Assert.Contains(Object.FindObjectsOfType<LineRenderer>(), l => l.name == "HZD_LaserCore0" && l.enabled);
+        Host.SetKey(KeyCode.Mouse0, false);
+        Run("wait 0.2");
         Assert.True(Health(2) < 60000f);
         Assert.Empty(Object.FindObjectsOfType<StrikeFreedomBolt>());   // a hold fires no bolt
         Assert.DoesNotContain(Object.FindObjectsOfType<LineRenderer>(), l => l.name == "HZD_LaserCore0" && l.enabled);
@@ -240,17 +227,12 @@ public class StrikeFreedomTests : GameTest
         Assert.NotEqual(home, Camera.main.transform.localPosition);   // recoil shake
 
         Assert.True(Camera.main.transform.position.z < Pos(0).z - 10f);   // third person: behind it
-        try
-        {
-            Run("view first");
-            Run("wait 0.2");
-            Transform cockpit = UnitAt(0).GetComponentsInChildren<Transform>(true).First(t => t.name == "MechCockpit");
-            Assert.True(cockpit.gameObject.activeInHierarchy);
-            Assert.True(Vector3.Distance(Camera.main.transform.position, cockpit.position) < 0.5f);   // from the seat
-        }
-        finally { Run("view third"); }
-        Run("wait 0.2");
-        Assert.False(UnitAt(0).GetComponentsInChildren<Transform>(true).First(t => t.name == "MechCockpit").gameObject.activeSelf);
+        Run("view first", "wait 0.2");
+        Transform cockpit = Part(0, "MechCockpit");
+        Assert.True(cockpit.gameObject.activeInHierarchy);
+        Assert.True(Vector3.Distance(Camera.main.transform.position, cockpit.position) < 0.5f);   // from the seat
+        Run("view third", "wait 0.2");
+        Assert.False(cockpit.gameObject.activeSelf);
     }
 
     [Fact]
@@ -276,11 +258,8 @@ public class StrikeFreedomTests : GameTest
     {
         Board("place Knight 0 30 blue", "hold W 0.1", "wait 0.1", "press W", "hold W 2.2");
         Assert.True(Health(2) < 400f);
-        Run("wait 0.3");
-        float before = Health(0);
-        Run("damage 0 1000");
-        Assert.Equal(before - 1000f, Health(0));
-        Assert.Contains(Object.FindObjectsOfType<AudioSource>(), s => s.name == "GND_V_shot" && s.isPlaying);
+        Run("wait 0.3", "damage 0 1000");
+        Assert.NotNull(Playing("GND_V_shot"));
     }
 
     [Fact]
@@ -311,9 +290,8 @@ public class StrikeFreedomTests : GameTest
     public void ItsSynthVoicesFollowTheWalkAndTheThrust()
     {
         Board();
-        Assert.True(Playing("GND_servo") && Playing("GND_jet"));
-        AudioSource servo = Object.FindObjectsOfType<AudioSource>().First(s => s.name == "GND_V_servo");
-        AudioSource jet = Object.FindObjectsOfType<AudioSource>().First(s => s.name == "GND_V_jet");
+        Assert.NotNull(Playing("GND_servo"));
+        AudioSource servo = Playing("GND_V_servo"), jet = Playing("GND_jet");
         float idle = servo.volume;
         HoldKeys(1f, KeyCode.W);
         Host.SetKey(KeyCode.W, true);

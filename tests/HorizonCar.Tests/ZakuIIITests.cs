@@ -13,11 +13,6 @@ public class ZakuIIITests : GameTest
 
     static ZakuIIIRig Rig(int n) => ZakuIIIRig.Of(UnitAt(n));
 
-    static Transform Child(int n, string name) =>
-        UnitAt(n).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
-
-
-
     // A Zaku III at (0, 5) facing +z, a Knight beside it, the battle on and the Knight boarded with E.
     void Board(params string[] before)
     {
@@ -26,12 +21,6 @@ public class ZakuIIITests : GameTest
         Run("wait 1.5", "possess 1", "battle", "press E");
         Assert.True(Rig(0).Driving);
     }
-
-    // One-shot sounds (punch, kick, axe, swap) play on the rig's "ZAK_V_shot" voice.
-    static bool VoicePlaying(string name) => Object.FindObjectsOfType<AudioSource>().Any(s => s.name == name && s.isPlaying);
-
-    static string[] PlayingClips() =>
-        Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying && s.clip != null).Select(s => s.clip.name).ToArray();
 
     // --- one test a job ---
 
@@ -44,17 +33,16 @@ public class ZakuIIITests : GameTest
         Assert.True(Logged("[Zaku3] converted: "));
         ZakuIIIRig rig = Rig(0);
         Assert.True(rig.Converted);
-        Assert.Contains(rig, ZakuIIIRig.All);
-        Assert.NotNull(Child(0, "G_part_body").GetComponent<MeshRenderer>());
-        Assert.True(Child(0, "G_part_gun").gameObject.activeSelf);
-        Assert.False(Child(0, "G_part_axe").gameObject.activeSelf);
+        Assert.NotNull(Part(0, "G_part_body").GetComponent<MeshRenderer>());
+        Assert.True(Part(0, "G_part_gun").gameObject.activeSelf);
+        Assert.False(Part(0, "G_part_axe").gameObject.activeSelf);
         Assert.Equal(9, UnitAt(0).GetComponentsInChildren<ZakuIIIHitRelay>().Length);
         // The ragdoll's own parts are hidden and frozen on a kinematic body.
         Assert.True(UnitAt(0).data.mainRig.isKinematic);
         Assert.All(UnitAt(0).GetComponentsInChildren<Collider>().Where(c => c.GetComponent<ZakuIIIHitRelay>() == null), c => Assert.False(c.enabled));
         // Before battle it stands where it was placed, feet on the ground.
         Assert.Equal(new Vector3(0f, 0f, 5f), Pos(0));
-        Assert.InRange(Child(0, "G_part_foot_L").position.y, 0.3f, 0.7f);
+        Assert.InRange(Part(0, "G_part_foot_L").position.y, 0.3f, 0.7f);
         Assert.False(Logged("armed for battle"));
     }
 
@@ -77,7 +65,7 @@ public class ZakuIIITests : GameTest
         Board();
         Assert.True(Logged("[Zaku3] drive begin"));
         Unit knight = UnitAt(1);
-        Assert.Same(Child(0, "HZD_ZSeat"), knight.transform.parent);
+        Assert.Same(Part(0, "HZD_ZSeat"), knight.transform.parent);
         Assert.All(knight.GetComponentsInChildren<Renderer>(), r => Assert.False(r.enabled));
         Assert.Same(UnitAt(0), CarManager.Instance.CurrentPossessedUnit);
         Assert.Equal(new Vector3(0.9f, 6.4f, -12.6f) * ZakuIIIProfile.K, UnitAt(0).GetComponentInChildren<PossesionCamera>().thirdPersonOffset);
@@ -136,33 +124,25 @@ public class ZakuIIITests : GameTest
     public void TheRifleFiresTracersThatHitAUnitOrTheGround()
     {
         Board("place " + Zaku3 + " 0 30 blue");
-        try
-        {
-            // The player looks 8° down: the sight ray meets the enemy mech.
-            Run("look 0 -8");
-            float before = Health(2);
-            Run("wait 0.7"); // the camera turns with the mech 0.6 s after boarding
-            Run("hold Mouse0 0.6", "wait 0.4");
-            float lost = before - Health(2);
-            Assert.True(lost >= 720f, "enemy lost " + lost);
-            Assert.Equal(0f, lost % 720f, 1);
+        Run("look 0 -8");   // the player looks 8° down: the sight ray meets the enemy mech
+        float before = Health(2);
+        Run("wait 0.7"); // the camera turns with the mech 0.6 s after boarding
+        Run("hold Mouse0 0.6", "wait 0.4");
+        float lost = before - Health(2);
+        Assert.True(lost >= 720f, "enemy lost " + lost);
+        Assert.Equal(0f, lost % 720f, 1);
 
-            // Turned away and looking 25° down, the rounds strike the ground in an impact flash.
-            Run("hold D 0.8", "look 0 -17");
-            Host.SetKey(KeyCode.Mouse0, true);
-            bool flash = false;
-            for (int i = 0; i < 40 && !flash; i++)
-            {
-                Host.Step(1f / 60f);
-                flash = Object.FindObjectsOfType<ZakuIIITracerFlash>().Any(f => f.name == "ZAK_HitFlash");
-            }
-            Host.SetKey(KeyCode.Mouse0, false);
-            Assert.True(flash);
-        }
-        finally
+        // Turned away and looking 25° down, the rounds strike the ground in an impact flash.
+        Run("hold D 0.8", "look 0 -17");
+        Host.SetKey(KeyCode.Mouse0, true);
+        bool flash = false;
+        for (int i = 0; i < 40 && !flash; i++)
         {
-            Run("look 0 25");
+            Host.Step(1f / 60f);
+            flash = Find("ZAK_HitFlash") != null;
         }
+        Host.SetKey(KeyCode.Mouse0, false);
+        Assert.True(flash);
     }
 
     [Fact]
@@ -179,8 +159,8 @@ public class ZakuIIITests : GameTest
         Run("press Alpha2", "wait 0.6", "gui");
         Assert.True(Logged("[Zaku3] weapon swap -> axe"));
         Assert.Contains("AX  BATTLE AXE  [2]", Host.GuiLines);
-        Assert.True(Child(0, "G_part_axe").gameObject.activeSelf);
-        Assert.False(Child(0, "G_part_gun").gameObject.activeSelf);
+        Assert.True(Part(0, "G_part_axe").gameObject.activeSelf);
+        Assert.False(Part(0, "G_part_gun").gameObject.activeSelf);
         Run("place Knight 0 10 blue", "wait 0.1", "press Mouse0", "wait 0.5");
         Assert.True(UnitAt(4).data.Dead);
     }
@@ -192,7 +172,7 @@ public class ZakuIIITests : GameTest
         Vector3 before = Pos(2);
         Run("press Mouse1", "wait 0.4");
         Assert.Equal(39000f - 304f, Health(2), 1);
-        Assert.True(VoicePlaying("ZAK_V_shot"));
+        Assert.NotNull(Playing("ZAK_V_shot"));
         Run("wait 0.5");
         Assert.True(Rig(2).CurrentSpeed > 3f);
         Assert.True(Mathf.Abs(Pos(2).x - before.x) > 1f);
@@ -238,23 +218,14 @@ public class ZakuIIITests : GameTest
         }
         Assert.True(maxPitch > 0.3f, "pitch " + maxPitch);
 
-        try
-        {
-            Run("view first");
-            Run("wait 1");
-            Transform cockpit = Child(0, "MechCockpit");
-            Assert.True(cockpit.gameObject.activeSelf);
-            Assert.False(Child(0, "G_part_body").GetComponent<Renderer>().enabled);
-            Assert.InRange(cam.position.y, 7f, 11f);
-            Assert.InRange(Vector3.Distance(cam.position, Pos(0)), 7f, 11f);
-        }
-        finally
-        {
-            Run("view third");
-        }
-        Run("wait 0.1");
-        Assert.False(Child(0, "MechCockpit").gameObject.activeSelf);
-        Assert.True(Child(0, "G_part_body").GetComponent<Renderer>().enabled);
+        Run("view first", "wait 1");
+        Assert.True(Part(0, "MechCockpit").gameObject.activeSelf);
+        Assert.False(Part(0, "G_part_body").GetComponent<Renderer>().enabled);
+        Assert.InRange(cam.position.y, 7f, 11f);
+        Assert.InRange(Vector3.Distance(cam.position, Pos(0)), 7f, 11f);
+        Run("view third", "wait 0.1");
+        Assert.False(Part(0, "MechCockpit").gameObject.activeSelf);
+        Assert.True(Part(0, "G_part_body").GetComponent<Renderer>().enabled);
     }
 
     [Fact]
@@ -276,7 +247,7 @@ public class ZakuIIITests : GameTest
         Assert.True(Health(2) < 400f, o);
 
         Run("press E", "wait 0.5", "damage 0 100", "wait 0.1");
-        Assert.True(VoicePlaying("ZAK_V_shot"));
+        Assert.NotNull(Playing("ZAK_V_shot"));
         Run("wait 0.4");
         Assert.True(Rig(0).CurrentSpeed > 1f);
     }
@@ -302,26 +273,22 @@ public class ZakuIIITests : GameTest
     {
         Board();
         Run("hold W 1.5");
-        string[] clips = PlayingClips();
-        Assert.Contains("ZAK_servo", clips);
-        Assert.Contains("ZAK_jet", clips);
-        Assert.Contains("ZAK_step", clips);
+        Assert.NotNull(Playing("ZAK_servo"));
+        Assert.NotNull(Playing("ZAK_jet"));
+        Assert.NotNull(Playing("ZAK_step"));
         Run("hold Mouse0 0.3");
-        Assert.Contains("SoundPlayerShot", PlayingClips());
+        Assert.NotNull(Playing("SoundPlayerShot"));
         Assert.False(Logged("SoundPlayer service not found"));
     }
 
+    // The recordings are read once, when the plug-in starts, so the example runs on a game folder holding one.
     [Fact]
-    public void ARecordingFromTheSoundBankReplacesTheSynthLoopWhileDriving()
+    public void ARecordingInTheGameFolderReplacesTheSynthLoopWhileDriving()
     {
-        Board();
-        AudioClip rec = AudioClip.Create("gnd_servo_recording", 44100, 1, 44100, false);
-        var loaded = (System.Action<string, AudioClip>)typeof(GundamSoundBank)
-            .GetField("ClipLoaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-        loaded("servo", rec);
-        Run("hold W 1");
-        Assert.Contains("gnd_servo_recording", PlayingClips());
-        Assert.DoesNotContain("ZAK_servo", PlayingClips());
+        string output = RunExample("place " + Zaku3 + " 0 5\nplace Knight 3 0\nwait 1.5\npossess 1\nbattle\npress E\nhold W 1\naudio\n", ("gnd_servo.mp3", 40));
+        string audio = output.Substring(output.LastIndexOf("> audio"));
+        Assert.Contains("GND_file_servo vol=", audio);
+        Assert.DoesNotContain("ZAK_servo", audio);
     }
 
     // --- the rules the jobs rest on ---

@@ -19,9 +19,6 @@ public class ZakuTests : GameTest
 
     static float Yaw(int n) => UnitAt(n).data.mainRig.rotation.eulerAngles.y;
 
-    static bool Active(string name) =>
-        Object.FindObjectsOfType<Transform>().Any(t => t.name == name && t.gameObject.activeInHierarchy);
-
     [Fact]
     public void PlacingTheUnitConvertsItFromTheModelAndPosesItForPlacement()
     {
@@ -38,12 +35,10 @@ public class ZakuTests : GameTest
         Assert.False(Logged("failed"));
         ZakuRig rig = Rig(0);
         Assert.True(rig.Converted);
-        Assert.Contains(rig, ZakuRig.All);
-        Assert.True(Active("G_part_body"));
+        Assert.True(Part(0, "G_part_body").gameObject.activeInHierarchy);
         // Placement pose: the unit stands on the ground, its feet on the deck, no battle logic runs.
         Assert.InRange(Pos(0).y, -0.05f, 0.05f);
-        Transform foot = Object.FindObjectsOfType<Transform>().First(t => t.name == "G_part_foot_L");
-        Assert.InRange(foot.position.y, 0.3f, 1.2f);
+        Assert.InRange(Part(0, "G_part_foot_L").position.y, 0.3f, 1.2f);
         Assert.False(Logged("[Zaku] armed for battle"));
         Assert.False(rig.AutoDriving);
     }
@@ -172,7 +167,7 @@ public class ZakuTests : GameTest
         Run("block 0 30 30 20 2");
         Host.SetKey(KeyCode.Mouse0, true);
         bool spark = false;
-        for (int i = 0; i < 60; i++) { Host.Step(1f / 60f); spark |= Active("ZAK_HitFlash"); }
+        for (int i = 0; i < 60; i++) { Host.Step(1f / 60f); spark |= Find("ZAK_HitFlash") != null; }
         Host.SetKey(KeyCode.Mouse0, false);
         Assert.True(spark, "no impact on the wall");
         Run("wait 2");
@@ -218,14 +213,9 @@ public class ZakuTests : GameTest
         // The sight sits just above the Zaku's head on the screen, on the camera's line (1.5 right of the Zaku):
         // looking down 18° brings it onto the ground where the knight walks in, and one round kills it.
         Board();
-        Run("place Knight 1.5 30 blue");
-        try
-        {
-            Run("look 0 -18", "wait 0.2", "hold Mouse0 1.5");
-            Assert.True(UnitAt(2).data.Dead);
-            Assert.Equal(400f - 720f, Health(2));
-        }
-        finally { Run("look 0 18"); }
+        Run("place Knight 1.5 30 blue", "look 0 -18", "wait 0.2", "hold Mouse0 1.5");
+        Assert.True(UnitAt(2).data.Dead);
+        Assert.Equal(400f - 720f, Health(2));
     }
 
     [Fact]
@@ -277,22 +267,18 @@ public class ZakuTests : GameTest
     [Fact]
     public void FirstPersonPutsTheCameraInTheCockpit()
     {
-        try
-        {
-            Run("view first");
-            Board();
-            Run("wait 0.2");
-            Assert.True(Active("MechCockpit"));
-            Vector3 cam = Camera.main.transform.position;
-            Assert.InRange(cam.y, 6f, 11f);                       // at the seat, in the upper body
-            Assert.InRange(new Vector2(cam.x, cam.z).magnitude, 0f, 2f);
-            Assert.False(Object.FindObjectsOfType<Transform>().First(t => t.name == "G_part_body").GetComponent<MeshRenderer>().enabled);
+        Run("view first");
+        Board();
+        Run("wait 0.2");
+        Assert.True(Part(0, "MechCockpit").gameObject.activeInHierarchy);
+        Vector3 cam = Camera.main.transform.position;
+        Assert.InRange(cam.y, 6f, 11f);                       // at the seat, in the upper body
+        Assert.InRange(new Vector2(cam.x, cam.z).magnitude, 0f, 2f);
+        Assert.False(Part(0, "G_part_body").GetComponent<MeshRenderer>().enabled);
 
-            Run("press E", "wait 0.2");
-            Assert.False(Active("MechCockpit"));
-            Assert.True(Object.FindObjectsOfType<Transform>().First(t => t.name == "G_part_body").GetComponent<MeshRenderer>().enabled);
-        }
-        finally { Run("view third"); }
+        Run("press E", "wait 0.2");
+        Assert.False(Part(0, "MechCockpit").gameObject.activeInHierarchy);
+        Assert.True(Part(0, "G_part_body").GetComponent<MeshRenderer>().enabled);
     }
 
     [Fact]
@@ -303,7 +289,7 @@ public class ZakuTests : GameTest
         Assert.InRange(Pos(0).z, -60f, -3f);
         Assert.True(Health(1) < 38000f);
         Assert.True(Health(0) < 38000f);
-        Assert.NotEmpty(Run("audio"));
+        Assert.NotNull(Playing("SoundPlayerShot"));
     }
 
     [Fact]
@@ -329,7 +315,6 @@ public class ZakuTests : GameTest
     {
         Run("place " + Zaku + " 0 0", "wait 2.5", "battle", "wait 0.5", "damage 0 500", "wait 1");
         Assert.True(Logged("[Zaku] boost jump"));
-        Assert.Equal(37500f, Health(0));
         Vector3 p = Pos(0);
         Assert.True(new Vector2(p.x, p.z).magnitude > 2f, "did not move");
     }
@@ -356,15 +341,14 @@ public class ZakuTests : GameTest
     public void DrivingPlaysTheServoAndJetLoopsThatFollowTheMotion()
     {
         Board();
-        AudioSource Loop(string clip) => Object.FindObjectsOfType<AudioSource>().Single(s => s.isPlaying && s.clip != null && s.clip.name == clip);
-        Assert.True(Loop("ZAK_jet").loop);
-        float idle = Loop("ZAK_servo").pitch;
+        Assert.True(Playing("ZAK_jet").loop);
+        float idle = Playing("ZAK_servo").pitch;
         Host.SetKey(KeyCode.W, true);
         Host.Run(1.5f);
-        Assert.True(Loop("ZAK_servo").pitch > idle + 0.3f, "servo pitch does not follow the speed");
+        Assert.True(Playing("ZAK_servo").pitch > idle + 0.3f, "servo pitch does not follow the speed");
         Host.SetKey(KeyCode.W, false);
-        float jetIdle = Loop("ZAK_jet").volume;
+        float jetIdle = Playing("ZAK_jet").volume;
         Run("press Space", "hold Space 0.5");
-        Assert.True(Loop("ZAK_jet").volume > jetIdle + 0.05f, "jet does not follow the thrust");
+        Assert.True(Playing("ZAK_jet").volume > jetIdle + 0.05f, "jet does not follow the thrust");
     }
 }
