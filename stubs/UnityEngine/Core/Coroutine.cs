@@ -45,7 +45,7 @@ namespace UnityEngine
             {
                 while (!_done)
                 {
-                    if (_owner.m_destroyed) { Stop(); break; }
+                    if (_owner._destroyed) { Stop(); break; }
                     var top = _stack[_stack.Count - 1];
                     bool more;
                     try { more = top.MoveNext(); }

@@ -11,8 +11,8 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal List<Component> _components = new List<Component>(4);
-        internal Transform m_transform;
-        internal bool _activeSelf = true, m_activeInHierarchy = true;
+        internal Transform _transform;
+        internal bool _activeSelf = true, _activeInHierarchy = true;
         string _tag = "Untagged";
         int _layer;
 
@@ -20,21 +20,21 @@ namespace UnityEngine
         public GameObject(string name)
         {
             this.name = name;
-            m_transform = new Transform();
-            m_transform.m_go = this;
-            _components.Add(m_transform);
+            _transform = new Transform();
+            _transform._go = this;
+            _components.Add(_transform);
             Host.RegisterGameObject(this);
         }
 
-        public Transform transform { get { return m_transform; } }
+        public Transform transform { get { return _transform; } }
         public int layer { get { return _layer; } set { _layer = value; } }
         public string tag { get { return _tag; } set { _tag = value ?? "Untagged"; } }
         public bool activeSelf { get { return _activeSelf; } }
-        public bool activeInHierarchy { get { return m_activeInHierarchy; } }
+        public bool activeInHierarchy { get { return _activeInHierarchy; } }
 
         public void SetActive(bool value)
         {
-            if (_activeSelf == value || m_destroyed) return;
+            if (_activeSelf == value || _destroyed) return;
             _activeSelf = value;
             Host.RefreshActive(this);
         }
@@ -43,10 +43,10 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
         public Component AddComponent(Type componentType)
         {
-            if (m_destroyed) return null;
-            if (componentType == typeof(Transform)) return m_transform;
+            if (_destroyed) return null;
+            if (componentType == typeof(Transform)) return _transform;
             var c = (Component)Activator.CreateInstance(componentType, true);
-            c.m_go = this;
+            c._go = this;
             _components.Add(c);
             Host.Attach(c);
             return c;
@@ -55,24 +55,24 @@ namespace UnityEngine
         public T GetComponent<T>()
         {
             var cs = _components;
-            for (int i = 0; i < cs.Count; i++) if (cs[i] is T t && !cs[i].m_destroyed) return t;
+            for (int i = 0; i < cs.Count; i++) if (cs[i] is T t && !cs[i]._destroyed) return t;
             return default(T);
         }
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
         public void GetComponents<T>(List<T> results)
         {
             results.Clear();
-            foreach (var c in _components) if (c is T t && !c.m_destroyed) results.Add(t);
+            foreach (var c in _components) if (c is T t && !c._destroyed) results.Add(t);
         }
 
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (!includeInactive && !m_activeInHierarchy) return default(T);
+            if (!includeInactive && !_activeInHierarchy) return default(T);
             var own = GetComponent<T>();
             if (own != null) return own;
-            foreach (var ch in m_transform._children)
+            foreach (var ch in _transform._children)
             {
-                var r = ch.m_go.GetComponentInChildren<T>(includeInactive);
+                var r = ch._go.GetComponentInChildren<T>(includeInactive);
                 if (r != null) return r;
             }
             return default(T);
@@ -80,18 +80,18 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); CollectChildren(includeInactive, l); return l.ToArray(); }
         void CollectChildren<T>(bool includeInactive, List<T> l)
         {
-            if (!includeInactive && !m_activeInHierarchy) return;
-            foreach (var c in _components) if (c is T t && !c.m_destroyed) l.Add(t);
-            foreach (var ch in m_transform._children) ch.m_go.CollectChildren(includeInactive, l);
+            if (!includeInactive && !_activeInHierarchy) return;
+            foreach (var c in _components) if (c is T t && !c._destroyed) l.Add(t);
+            foreach (var ch in _transform._children) ch._go.CollectChildren(includeInactive, l);
         }
 
         public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
         public T GetComponentInParent<T>(bool includeInactive)
         {
-            for (var t = m_transform; t != null; t = t._parent)
+            for (var t = _transform; t != null; t = t._parent)
             {
-                if (!includeInactive && !t.m_go.m_activeInHierarchy) continue;
-                var c = t.m_go.GetComponent<T>();
+                if (!includeInactive && !t._go._activeInHierarchy) continue;
+                var c = t._go.GetComponent<T>();
                 if (c != null) return c;
             }
             return default(T);
@@ -102,13 +102,13 @@ namespace UnityEngine
         static readonly object[] _noArgs = new object[0];
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
-            if (m_destroyed) return;
+            if (_destroyed) return;
             bool found = false;
             Component[] cs = _components.ToArray();
             foreach (var c in cs)
             {
                 var mb = c as MonoBehaviour;
-                if (mb == null || mb.m_destroyed) continue;
+                if (mb == null || mb._destroyed) continue;
                 var key = (mb.GetType(), methodName, value == null ? null : value.GetType());
                 MethodInfo mi;
                 if (!_msgCache.TryGetValue(key, out mi))

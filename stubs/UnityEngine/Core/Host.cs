@@ -54,8 +54,8 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (var go in _gameObjects.ToArray())
-                if (!go.m_destroyed && go.m_transform._parent == null) DestroyNow(go);
-            foreach (var go in _gameObjects.ToArray()) if (!go.m_destroyed) DestroyNow(go);
+                if (!go._destroyed && go._transform._parent == null) DestroyNow(go);
+            foreach (var go in _gameObjects.ToArray()) if (!go._destroyed) DestroyNow(go);
             _gameObjects.Clear(); _behaviours.Clear(); _pendingStart.Clear(); _coroutines.Clear();
             _destroyQueue.Clear(); Exceptions.Clear();
             Time.ResetAll(); Input.ResetAll();
@@ -77,9 +77,9 @@ namespace UnityEngine
             var mb = c as MonoBehaviour;
             if (mb == null) return;
             Register(mb);
-            var go = c.m_go;
-            if (go.m_activeInHierarchy) mb.DoAwake();
-            if (go.m_activeInHierarchy && mb._enabled && !mb.m_destroyed) mb.DoEnable();
+            var go = c._go;
+            if (go._activeInHierarchy) mb.DoAwake();
+            if (go._activeInHierarchy && mb._enabled && !mb._destroyed) mb.DoEnable();
         }
 
         static void Register(MonoBehaviour mb)
@@ -96,20 +96,20 @@ namespace UnityEngine
 
         internal static void RefreshActive(GameObject go)
         {
-            var p = go.m_transform._parent;
-            bool now = go._activeSelf && (p == null || p.m_go.m_activeInHierarchy) && !go.m_destroyed;
-            if (now == go.m_activeInHierarchy) return;
-            go.m_activeInHierarchy = now;
+            var p = go._transform._parent;
+            bool now = go._activeSelf && (p == null || p._go._activeInHierarchy) && !go._destroyed;
+            if (now == go._activeInHierarchy) return;
+            go._activeInHierarchy = now;
             var cs = go._components.ToArray();
             foreach (var c in cs)
             {
                 var mb = c as MonoBehaviour;
-                if (mb == null || mb.m_destroyed) continue;
+                if (mb == null || mb._destroyed) continue;
                 if (now)
                 {
-                    if (!go.m_activeInHierarchy) break;
+                    if (!go._activeInHierarchy) break;
                     mb.DoAwake();
-                    if (mb._enabled && go.m_activeInHierarchy) mb.DoEnable();
+                    if (mb._enabled && go._activeInHierarchy) mb.DoEnable();
                 }
                 else
                 {
@@ -117,7 +117,7 @@ namespace UnityEngine
                     StopCoroutines(mb);
                 }
             }
-            foreach (var ch in go.m_transform._children.ToArray()) RefreshActive(ch.m_go);
+            foreach (var ch in go._transform._children.ToArray()) RefreshActive(ch._go);
         }
 
         internal static List<Object> FindAll(Type type, bool includeInactive, bool firstOnly)
@@ -126,11 +126,11 @@ namespace UnityEngine
             bool wantGo = type == typeof(GameObject) || type == typeof(Object);
             foreach (var go in _gameObjects)
             {
-                if (go.m_destroyed || (!includeInactive && !go.m_activeInHierarchy)) continue;
+                if (go._destroyed || (!includeInactive && !go._activeInHierarchy)) continue;
                 if (wantGo) { res.Add(go); if (firstOnly) return res; if (type == typeof(GameObject)) continue; }
                 var cs = go._components;
                 for (int i = 0; i < cs.Count; i++)
-                    if (type.IsInstanceOfType(cs[i]) && !cs[i].m_destroyed) { res.Add(cs[i]); if (firstOnly) return res; }
+                    if (type.IsInstanceOfType(cs[i]) && !cs[i]._destroyed) { res.Add(cs[i]); if (firstOnly) return res; }
             }
             return res;
         }
@@ -149,7 +149,7 @@ namespace UnityEngine
             for (int i = 0; i < n; i++)
             {
                 var b = _iter[i]; _iter[i] = null;
-                if (b.m_destroyed || !b._started || !b._enabled || !b.m_go.m_activeInHierarchy) continue;
+                if (b._destroyed || !b._started || !b._enabled || !b._go._activeInHierarchy) continue;
                 var a = pick(b);
                 if (a == null) continue;
                 try { a(); } catch (Exception e) { Report(e); }
@@ -165,8 +165,8 @@ namespace UnityEngine
             Array.Sort(list, (a, b) => a._msgs.Order != b._msgs.Order ? a._msgs.Order.CompareTo(b._msgs.Order) : a._seq.CompareTo(b._seq));
             foreach (var mb in list)
             {
-                if (mb.m_destroyed || mb._started) continue;
-                if (mb._enabled && mb.m_go.m_activeInHierarchy) mb.DoStart();
+                if (mb._destroyed || mb._started) continue;
+                if (mb._enabled && mb._go._activeInHierarchy) mb.DoStart();
                 else _pendingStart.Add(mb);
             }
         }
@@ -200,7 +200,7 @@ namespace UnityEngine
                 var c = _coIter[i]; _coIter[i] = null;
                 if (c._done) continue;
                 var o = c._owner;
-                if (o.m_destroyed || o.m_go == null || !o.m_go.m_activeInHierarchy) { c.Stop(); continue; }
+                if (o._destroyed || o._go == null || !o._go._activeInHierarchy) { c.Stop(); continue; }
                 if (c.Ready(phase)) c.Advance();
             }
             _coroutines.RemoveAll(x => x._done);
@@ -222,19 +222,19 @@ namespace UnityEngine
                 for (int i = _destroyQueue.Count - 1; i >= 0; i--)
                 {
                     var e = _destroyQueue[i];
-                    if (e.obj.m_destroyed) { _destroyQueue.RemoveAt(i); continue; }
+                    if (e.obj._destroyed) { _destroyQueue.RemoveAt(i); continue; }
                     if (e.due > Time.time) continue;
                     (due ?? (due = new List<Object>())).Add(e.obj);
                     _destroyQueue.RemoveAt(i);
                 }
                 if (due == null) return;
-                for (int i = due.Count - 1; i >= 0; i--) if (!due[i].m_destroyed) DestroyNow(due[i]);
+                for (int i = due.Count - 1; i >= 0; i--) if (!due[i]._destroyed) DestroyNow(due[i]);
             }
         }
 
         internal static void DestroyNow(Object obj)
         {
-            if (obj.m_destroyed) return;
+            if (obj._destroyed) return;
             if (obj is GameObject go) { DestroyGameObject(go); return; }
             if (obj is Transform) { Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead."); return; }
             if (obj is Component c)
@@ -246,12 +246,12 @@ namespace UnityEngine
                     if (mb._awoken) mb.Call(mb._msgs.OnDestroy);
                 }
                 try { c.OnDetach(); } catch (Exception e) { Report(e); }
-                c.m_destroyed = true;
-                if (c.m_go != null) c.m_go._components.Remove(c);
+                c._destroyed = true;
+                if (c._go != null) c._go._components.Remove(c);
                 if (mb != null) { StopCoroutines(mb); _behavioursDirty = true; }
                 return;
             }
-            obj.m_destroyed = true;
+            obj._destroyed = true;
         }
 
         static void DestroyGameObject(GameObject root)
@@ -260,39 +260,39 @@ namespace UnityEngine
             Collect(root, all);
             foreach (var go in all)
                 foreach (var c in go._components.ToArray())
-                    if (c is MonoBehaviour mb && !mb.m_destroyed) mb.DoDisable();
+                    if (c is MonoBehaviour mb && !mb._destroyed) mb.DoDisable();
             foreach (var go in all)
                 foreach (var c in go._components.ToArray())
-                    if (c is MonoBehaviour mb && !mb.m_destroyed && mb._awoken) mb.Call(mb._msgs.OnDestroy);
+                    if (c is MonoBehaviour mb && !mb._destroyed && mb._awoken) mb.Call(mb._msgs.OnDestroy);
             foreach (var go in all)
             {
                 foreach (var c in go._components.ToArray())
                 {
-                    if (c.m_destroyed) continue;
+                    if (c._destroyed) continue;
                     try { c.OnDetach(); } catch (Exception e) { Report(e); }
-                    c.m_destroyed = true;
+                    c._destroyed = true;
                     if (c is MonoBehaviour mb) StopCoroutines(mb);
                 }
-                go.m_destroyed = true;
-                go.m_activeInHierarchy = false;
+                go._destroyed = true;
+                go._activeInHierarchy = false;
             }
-            var p = root.m_transform._parent;
-            if (p != null) p._children.Remove(root.m_transform);
-            _gameObjects.RemoveAll(g => g.m_destroyed);
+            var p = root._transform._parent;
+            if (p != null) p._children.Remove(root._transform);
+            _gameObjects.RemoveAll(g => g._destroyed);
             _behavioursDirty = true;
         }
         static void Collect(GameObject go, List<GameObject> all)
         {
             all.Add(go);
-            foreach (var ch in go.m_transform._children) Collect(ch.m_go, all);
+            foreach (var ch in go._transform._children) Collect(ch._go, all);
         }
 
         static void Cleanup()
         {
             if (!_behavioursDirty) return;
             _behavioursDirty = false;
-            _behaviours.RemoveAll(b => b.m_destroyed);
-            _pendingStart.RemoveAll(b => b.m_destroyed);
+            _behaviours.RemoveAll(b => b._destroyed);
+            _pendingStart.RemoveAll(b => b._destroyed);
         }
 
         // ---------------- Instantiate ----------------
@@ -301,7 +301,7 @@ namespace UnityEngine
         internal static Object Clone(Object original, Vector3 pos, Quaternion rot)
         {
             if (IsNullObj(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject srcGo = original as GameObject ?? (original as Component)?.m_go;
+            GameObject srcGo = original as GameObject ?? (original as Component)?._go;
             if (srcGo == null)
             {
                 var copy = original.CloneRaw();
@@ -315,15 +315,15 @@ namespace UnityEngine
             var rootClone = CloneTree(srcGo, map, gos, comps);
             foreach (var c in comps) Remap(c, map);
             rootClone.name = srcGo.name + "(Clone)";
-            var rt = rootClone.m_transform;
+            var rt = rootClone._transform;
             rt._parent = null;
             rt._lp = pos; rt._lr = rot;
-            foreach (var go in gos) go.m_transform.ResetCache();
+            foreach (var go in gos) go._transform.ResetCache();
             // activity before messages
             foreach (var go in gos)
             {
-                var p = go.m_transform._parent;
-                go.m_activeInHierarchy = go._activeSelf && (p == null || p.m_go.m_activeInHierarchy);
+                var p = go._transform._parent;
+                go._activeInHierarchy = go._activeSelf && (p == null || p._go._activeInHierarchy);
                 _gameObjects.Add(go);
             }
             foreach (var c in comps) { try { c.OnCloned(); } catch (Exception e) { Report(e); } }
@@ -332,9 +332,9 @@ namespace UnityEngine
             foreach (var c in comps)
             {
                 var mb = c as MonoBehaviour;
-                if (mb == null || mb.m_destroyed || !mb.m_go.m_activeInHierarchy) continue;
+                if (mb == null || mb._destroyed || !mb._go._activeInHierarchy) continue;
                 mb.DoAwake();
-                if (mb._enabled && mb.m_go.m_activeInHierarchy) mb.DoEnable();
+                if (mb._enabled && mb._go._activeInHierarchy) mb.DoEnable();
             }
             if (original is Component oc) return map.TryGetValue(oc, out var r) ? r : null;
             return rootClone;
@@ -349,22 +349,22 @@ namespace UnityEngine
             go._components = new List<Component>(src._components.Count);
             foreach (var c in src._components)
             {
-                if (c.m_destroyed) continue;
+                if (c._destroyed) continue;
                 var cc = (Component)c.CloneRaw();
-                cc.m_go = go;
+                cc._go = go;
                 map[c] = cc;
                 go._components.Add(cc);
-                if (c is Transform) go.m_transform = (Transform)cc;
+                if (c is Transform) go._transform = (Transform)cc;
                 else comps.Add(cc);
             }
-            var t = go.m_transform;
-            t._children = new List<Transform>(src.m_transform._children.Count);
-            foreach (var ch in src.m_transform._children)
+            var t = go._transform;
+            t._children = new List<Transform>(src._transform._children.Count);
+            foreach (var ch in src._transform._children)
             {
-                if (ch.m_go.m_destroyed) continue;
-                var cg = CloneTree(ch.m_go, map, gos, comps);
-                cg.m_transform._parent = t;
-                t._children.Add(cg.m_transform);
+                if (ch._go._destroyed) continue;
+                var cg = CloneTree(ch._go, map, gos, comps);
+                cg._transform._parent = t;
+                t._children.Add(cg._transform);
             }
             return go;
         }

@@ -79,11 +79,11 @@ namespace UnityEngine
             if (_awoken) return;
             _awoken = true;
             Call(_msgs.Awake);
-            if (!m_destroyed && !_startQueued) { _startQueued = true; Host.QueueStart(this); }
+            if (!_destroyed && !_startQueued) { _startQueued = true; Host.QueueStart(this); }
         }
         internal void DoEnable()
         {
-            if (_enableCalled || m_destroyed) return;
+            if (_enableCalled || _destroyed) return;
             _enableCalled = true;
             Call(_msgs.OnEnable);
         }
@@ -97,11 +97,11 @@ namespace UnityEngine
         {
             _started = true;
             var r = Call(_msgs.Start) as IEnumerator;
-            if (r != null && !m_destroyed) StartCoroutine(r);
+            if (r != null && !_destroyed) StartCoroutine(r);
         }
         internal override void OnEnabledChanged()
         {
-            if (m_go == null || !m_go.m_activeInHierarchy || !_awoken || m_destroyed) return;
+            if (_go == null || !_go._activeInHierarchy || !_awoken || _destroyed) return;
             if (_enabled) DoEnable(); else DoDisable();
         }
 
@@ -109,7 +109,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            if (m_go == null || !m_go.m_activeInHierarchy || m_destroyed)
+            if (_go == null || !_go._activeInHierarchy || _destroyed)
             {
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
                 return null;

@@ -10,7 +10,7 @@ namespace UnityEngine
     {
         static int _nextId;
         internal int _id;
-        internal bool m_destroyed;
+        internal bool _destroyed;
         string _name = "";
 
         public Object() { _id = ++_nextId; }
@@ -21,7 +21,7 @@ namespace UnityEngine
         public override bool Equals(object other) { return this == (other as Object) && (other == null || other is Object); }
         public override string ToString() { return name + " (" + GetType().FullName + ")"; }
 
-        internal static bool IsDead(Object o) { return (object)o == null || o.m_destroyed; }
+        internal static bool IsDead(Object o) { return (object)o == null || o._destroyed; }
         public static implicit operator bool(Object o) { return !IsDead(o); }
         public static bool operator ==(Object a, Object b)
         {
@@ -36,7 +36,7 @@ namespace UnityEngine
         internal Object CloneRaw()
         {
             var c = (Object)MemberwiseClone();
-            c._id = ++_nextId; c.m_destroyed = false;
+            c._id = ++_nextId; c._destroyed = false;
             return c;
         }
 

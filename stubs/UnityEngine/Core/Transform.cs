@@ -154,7 +154,7 @@ namespace UnityEngine
                 }
                 Invalidate();
             }
-            if (m_go != null) Host.RefreshActive(m_go);
+            if (_go != null) Host.RefreshActive(_go);
         }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public bool IsChildOf(Transform p)
@@ -172,7 +172,7 @@ namespace UnityEngine
                 if (part.Length == 0) continue;
                 Transform hit = null;
                 if (part == "..") hit = t._parent;
-                else foreach (var c in t._children) if (c.m_go.name == part) { hit = c; break; }
+                else foreach (var c in t._children) if (c._go.name == part) { hit = c; break; }
                 if (hit == null) return null;
                 t = hit;
             }

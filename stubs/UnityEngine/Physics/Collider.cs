@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's Collider family (engine not available here): Collider, BoxCollider, SphereCollider,
-// CapsuleCollider, MeshCollider. Each registers with Physics while attached and gives its world shape to queries.
+// CapsuleCollider. Each registers with Physics while attached and gives its world shape to queries.
 namespace UnityEngine
 {
     public class Collider : Component, IPhysicsSlot
@@ -51,15 +51,14 @@ namespace UnityEngine
         // Refreshes _shape (world shape) if the transform or the parameters changed.
         internal bool UpdateShape()
         {
-            Matrix4x4 m = m_go.m_transform.localToWorldMatrix;
+            Matrix4x4 m = _go._transform.localToWorldMatrix;
             if (_shapeValid && m.m03 == _shapeMatrix.m03 && m.m13 == _shapeMatrix.m13 && m.m23 == _shapeMatrix.m23
                 && SameMatrix(ref m, ref _shapeMatrix)) return true;
             if (!BuildShape(ref m, out _shape)) { _shapeValid = false; return false; }
-            _shapeMatrix = m; _shapeValid = CacheShape;
+            _shapeMatrix = m; _shapeValid = true;
             return true;
         }
 
-        internal virtual bool CacheShape => true;
         internal virtual bool BuildShape(ref Matrix4x4 m, out PhysShape s) { s = default(PhysShape); return false; }
 
         static bool SameMatrix(ref Matrix4x4 a, ref Matrix4x4 b)
@@ -88,12 +87,6 @@ namespace UnityEngine
             s.b = s.a;
             s.FinishAabb();
             return s;
-        }
-
-        internal virtual bool RaycastShape(in PhysShape s, Vector3 o, Vector3 d, float maxDist, out float t, out Vector3 n, out int tri)
-        {
-            tri = -1;
-            return PhysGeo.Ray(s, o, d, maxDist, out t, out n);
         }
 
         internal static float MaxAbs(Vector3 v) => Mathf.Max(Mathf.Abs(v.x), Mathf.Max(Mathf.Abs(v.y), Mathf.Abs(v.z)));
@@ -149,62 +142,5 @@ namespace UnityEngine
             s = PhysShape.MakeCapsule(c - u * half, c + u * half, r);
             return true;
         }
-    }
-
-    public class MeshCollider : Collider
-    {
-        Mesh _mesh, _cachedMesh;
-        Vector3[] _verts;
-        int[] _tris;
-
-        public Mesh sharedMesh { get => _mesh; set { _mesh = value; _cachedMesh = null; ShapeChanged(); } }
-
-        // Overlaps, casts and contacts use the mesh's bounds as an oriented box; rays test the triangles.
-        internal override bool CacheShape => false;
-
-        internal override bool BuildShape(ref Matrix4x4 m, out PhysShape s)
-        {
-            s = default(PhysShape);
-            if (_mesh == null) return false;
-            Bounds b = _mesh.bounds;
-            s = BoxFrom(ref m, b.center, b.extents);
-            return true;
-        }
-
-        internal override void OnCloned() { base.OnCloned(); _cachedMesh = null; }
-
-        internal override void OnAttach()
-        {
-            if (_mesh == null) { MeshFilter mf = GetComponent<MeshFilter>(); if (mf != null) _mesh = mf.sharedMesh; }
-            base.OnAttach();
-        }
-
-        internal override bool RaycastShape(in PhysShape s, Vector3 o, Vector3 d, float maxDist, out float t, out Vector3 n, out int tri)
-        {
-            tri = -1; t = 0f; n = Vector3.up;
-            if (!ReferenceEquals(_cachedMesh, _mesh)) { _cachedMesh = _mesh; _verts = _mesh.vertices; _tris = _mesh.triangles; }
-            if (_verts == null || _tris == null || _tris.Length < 3)
-                return PhysGeo.Ray(s, o, d, maxDist, out t, out n);
-            // quick reject against the bounds box (the origin may lie inside it)
-            if (!s.BoxContains(o, 0.001f) && !PhysGeo.Ray(s, o, d, maxDist, out _, out _)) return false;
-            Matrix4x4 w = transform.worldToLocalMatrix;
-            Vector3 lo = MulPoint(ref w, o);
-            Vector3 ld = new Vector3(w.m00 * d.x + w.m01 * d.y + w.m02 * d.z, w.m10 * d.x + w.m11 * d.y + w.m12 * d.z, w.m20 * d.x + w.m21 * d.y + w.m22 * d.z);
-            float best = float.MaxValue; int bestTri = -1;
-            Vector3[] v = _verts; int[] tr3 = _tris;
-            for (int i = 0; i + 2 < tr3.Length; i += 3)
-            {
-                if (PhysGeo.RayTriangle(lo, ld, v[tr3[i]], v[tr3[i + 1]], v[tr3[i + 2]], out float tt) && tt < best && tt <= maxDist)
-                { best = tt; bestTri = i / 3; }
-            }
-            if (bestTri < 0) return false;
-            Vector3 a = v[tr3[bestTri * 3]], b = v[tr3[bestTri * 3 + 1]], c = v[tr3[bestTri * 3 + 2]];
-            Vector3 ln = Vector3.Cross(b - a, c - a);
-            n = new Vector3(w.m00 * ln.x + w.m10 * ln.y + w.m20 * ln.z, w.m01 * ln.x + w.m11 * ln.y + w.m21 * ln.z, w.m02 * ln.x + w.m12 * ln.y + w.m22 * ln.z).normalized;
-            if (Vector3.Dot(n, d) > 0f) n = -n;
-            t = best; tri = bestTri;
-            return true;
-        }
-
     }
 }

@@ -57,9 +57,9 @@ namespace UnityEngine
         // ---------------- query plumbing
         static bool Passes(Collider c, int mask, QueryTriggerInteraction qti)
         {
-            if (!c._enabled || c.m_destroyed) return false;
-            GameObject go = c.m_go;
-            if (ReferenceEquals(go, null) || !go.m_activeInHierarchy || (mask & (1 << (go.layer & 31))) == 0) return false;
+            if (!c._enabled || c._destroyed) return false;
+            GameObject go = c._go;
+            if (ReferenceEquals(go, null) || !go._activeInHierarchy || (mask & (1 << (go.layer & 31))) == 0) return false;
             return !c._isTrigger || qti == QueryTriggerInteraction.Collide || (qti == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
         }
 
@@ -99,7 +99,7 @@ namespace UnityEngine
                 Collider c = _colliders[i];
                 if (!Passes(c, mask, qti) || !c.UpdateShape() || !RayAabb(origin, d, maxD, c._shape)) continue;
                 ref PhysShape s = ref c._shape;
-                if (!c.RaycastShape(s, origin, d, maxD, out float t, out Vector3 n, out int tri)) continue;
+                if (!PhysGeo.Ray(s, origin, d, maxD, out float t, out Vector3 n)) continue;
                 var h = new RaycastHit { point = origin + d * t, normal = n, distance = t };
                 h._collider = c;
                 if (t < bestT) { bestT = t; best = _hits.Count; }

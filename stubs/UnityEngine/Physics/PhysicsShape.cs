@@ -312,23 +312,6 @@ namespace UnityEngine
             if (t < best) { best = t; bestN = ((o + d * t) - c).normalized; }
         }
 
-        public static bool RayTriangle(Vector3 o, Vector3 d, Vector3 v0, Vector3 v1, Vector3 v2, out float t)
-        {
-            t = 0f;
-            Vector3 e1 = v1 - v0, e2 = v2 - v0, p = Vector3.Cross(d, e2);
-            float det = Vector3.Dot(e1, p);
-            if (Mathf.Abs(det) < 1e-12f) return false;
-            float inv = 1f / det;
-            Vector3 s = o - v0;
-            float u = Vector3.Dot(s, p) * inv;
-            if (u < 0f || u > 1f) return false;
-            Vector3 q = Vector3.Cross(s, e1);
-            float v = Vector3.Dot(d, q) * inv;
-            if (v < 0f || u + v > 1f) return false;
-            t = Vector3.Dot(e2, q) * inv;
-            return t >= 0f;
-        }
-
         // Sweep shape Q along unit direction d against S. Returns first-contact distance, the contact point and the
         // normal of S there (pointing towards Q). Initially overlapping: distance 0, point zero, normal -d.
         public static bool Sweep(in PhysShape Q, Vector3 d, float maxDist, in PhysShape S, out float dist, out Vector3 point, out Vector3 normal)
