@@ -173,7 +173,7 @@ public class CarTests : GameTest
     }
 
     [Fact]
-    public void ACarAgainstAWallAtAnAngleIsHeldThereAndBacksAwayFromIt()
+    public void ACarSteeredIntoAWallStaysOnItsSideAndBacksAwayFromIt()
     {
         DriveCar("迈凯伦600LT", "block 0 14 60 3 1");
         Run("hold W 1.2");
