@@ -55,7 +55,7 @@ namespace UnityEngine
         public struct MainModule
         {
             readonly ParticleSystem _s;
-            internal MainModule(ParticleSystem s) { this._s = s; }
+            internal MainModule(ParticleSystem s) { _s = s; }
             public float duration { get => _s._duration; set => _s._duration = value; }
             public bool loop { get => _s._loop; set => _s._loop = value; }
             public bool playOnAwake { get => _s._playOnAwake; set => _s._playOnAwake = value; }
@@ -70,7 +70,7 @@ namespace UnityEngine
         public struct EmissionModule
         {
             readonly ParticleSystem _s;
-            internal EmissionModule(ParticleSystem s) { this._s = s; }
+            internal EmissionModule(ParticleSystem s) { _s = s; }
             public bool enabled { get => _s._emissionOn; set => _s._emissionOn = value; }
             public MinMaxCurve rateOverTime { get => _s._rate; set => _s._rate = value; }
         }
@@ -78,7 +78,7 @@ namespace UnityEngine
         public struct VelocityOverLifetimeModule
         {
             readonly ParticleSystem _s;
-            internal VelocityOverLifetimeModule(ParticleSystem s) { this._s = s; }
+            internal VelocityOverLifetimeModule(ParticleSystem s) { _s = s; }
             public bool enabled { get => _s._velOn; set => _s._velOn = value; }
             public ParticleSystemSimulationSpace space { get => _s._velSpace; set => _s._velSpace = value; }
             public MinMaxCurve y { get => _s._velY; set => _s._velY = value; }
@@ -88,7 +88,7 @@ namespace UnityEngine
         public struct LimitVelocityOverLifetimeModule
         {
             readonly ParticleSystem _s;
-            internal LimitVelocityOverLifetimeModule(ParticleSystem s) { this._s = s; }
+            internal LimitVelocityOverLifetimeModule(ParticleSystem s) { _s = s; }
             public bool enabled { get => _s._limOn; set => _s._limOn = value; }
             public ParticleSystemSimulationSpace space { get => _s._limSpace; set => _s._limSpace = value; }
             public MinMaxCurve limit { get => _s._limit; set => _s._limit = value; }
@@ -98,7 +98,7 @@ namespace UnityEngine
         public struct SizeOverLifetimeModule
         {
             readonly ParticleSystem _s;
-            internal SizeOverLifetimeModule(ParticleSystem s) { this._s = s; }
+            internal SizeOverLifetimeModule(ParticleSystem s) { _s = s; }
             public bool enabled { get => _s._sizeOn; set => _s._sizeOn = value; }
             public MinMaxCurve size { get => _s._size; set => _s._size = value; }
         }
@@ -106,7 +106,7 @@ namespace UnityEngine
         public struct ColorOverLifetimeModule
         {
             readonly ParticleSystem _s;
-            internal ColorOverLifetimeModule(ParticleSystem s) { this._s = s; }
+            internal ColorOverLifetimeModule(ParticleSystem s) { _s = s; }
             public bool enabled { get => _s._colorOn; set => _s._colorOn = value; }
             public MinMaxGradient color { get => _s._color; set => _s._color = value; }
         }
@@ -114,7 +114,7 @@ namespace UnityEngine
         public struct NoiseModule
         {
             readonly ParticleSystem _s;
-            internal NoiseModule(ParticleSystem s) { this._s = s; }
+            internal NoiseModule(ParticleSystem s) { _s = s; }
             public bool enabled { get => _s._noiseOn; set => _s._noiseOn = value; }
             public MinMaxCurve strength { get => _s._strength; set => _s._strength = value; }
             public float frequency { get => _s._frequency; set => _s._frequency = value; }
