@@ -167,16 +167,23 @@ namespace UnityEngine
 
         static readonly Vector3[] _axes = new Vector3[15];
 
+        // The 15 candidate separating axes of two boxes (each box's 3 axes and their cross products) into _axes.
+        static int BoxAxes(in PhysShape A, in PhysShape B)
+        {
+            int n = 0;
+            for (int i = 0; i < 3; i++) _axes[n++] = A.Axis(i);
+            for (int i = 0; i < 3; i++) _axes[n++] = B.Axis(i);
+            for (int i = 0; i < 3; i++)
+                for (int j = 0; j < 3; j++) _axes[n++] = Vector3.Cross(A.Axis(i), B.Axis(j));
+            return n;
+        }
+
         // SAT between two boxes. Returns the smallest overlap (negative = separated by that gap along the best
         // separating axis) and the axis oriented from B towards A.
         public static float Sat(in PhysShape A, in PhysShape B, out Vector3 nBA)
         {
             Vector3[] axes = _axes;
-            int n = 0;
-            for (int i = 0; i < 3; i++) axes[n++] = A.Axis(i);
-            for (int i = 0; i < 3; i++) axes[n++] = B.Axis(i);
-            for (int i = 0; i < 3; i++)
-                for (int j = 0; j < 3; j++) axes[n++] = Vector3.Cross(A.Axis(i), B.Axis(j));
+            int n = BoxAxes(A, B);
             Vector3 d = A.a - B.a;
             float best = float.MaxValue; nBA = Vector3.up;
             float worstGap = float.MinValue; Vector3 gapAxis = Vector3.up; bool separated = false;
@@ -349,11 +356,7 @@ namespace UnityEngine
         {
             dist = 0f; point = Vector3.zero; normal = -d;
             Vector3[] axes = _axes;
-            int n = 0;
-            for (int i = 0; i < 3; i++) axes[n++] = Q.Axis(i);
-            for (int i = 0; i < 3; i++) axes[n++] = S.Axis(i);
-            for (int i = 0; i < 3; i++)
-                for (int j = 0; j < 3; j++) axes[n++] = Vector3.Cross(Q.Axis(i), S.Axis(j));
+            int n = BoxAxes(Q, S);
             float tEnter = 0f, tExit = maxDist; Vector3 enterAxis = -d;
             for (int k = 0; k < n; k++)
             {
