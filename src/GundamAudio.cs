@@ -11,6 +11,7 @@ namespace HorizonCar
     {
         private GundamRig _rig;
         private AudioSource _servo, _jet, _oneShot, _boom, _ignite, _footL, _footR;
+        private AudioSource _stompLand, _stompHiss;
         private AudioLowPassFilter _servoLp, _jetLp;
         private AudioClip _stepClip, _landClip, _spoolClip, _hissClip;
         /// <summary>
@@ -40,6 +41,14 @@ namespace HorizonCar
             _ignite = NewVoice("GND_V_ignite", null, 20000f, out fxLp);
             _ignite.loop = false;
             _ignite.volume = 1f;
+            _stompLand = NewVoice("GND_V_stompLand", null, 20000f, out fxLp);
+            _stompLand.loop = false;
+            _stompLand.volume = 1f;
+            _stompLand.pitch = 0.62f;
+            _stompHiss = NewVoice("GND_V_stompHiss", null, 20000f, out fxLp);
+            _stompHiss.loop = false;
+            _stompHiss.volume = 1f;
+            _stompHiss.pitch = 0.5f;
             _stepClip = MakeStepClip(false);
             _landClip = MakeStepClip(true);
             _spoolClip = MakeSpoolClip();
@@ -146,6 +155,10 @@ namespace HorizonCar
                 _ignite.Stop();
             if ((UnityEngine.Object)((object)_oneShot) != null)
                 _oneShot.Stop();
+            if ((UnityEngine.Object)((object)_stompLand) != null)
+                _stompLand.Stop();
+            if ((UnityEngine.Object)((object)_stompHiss) != null)
+                _stompHiss.Stop();
         }
 
         public void AttachFeet(Transform leftAnkle, Transform rightAnkle)
@@ -307,13 +320,11 @@ namespace HorizonCar
             // skipped if its clip is missing.
             if ((UnityEngine.Object)((object)_landClip) != null)
             {
-                _oneShot.pitch = 0.62f;
-                _oneShot.PlayOneShot(_landClip, 1f);
+                _stompLand.PlayOneShot(_landClip, 1f);
             }
             if ((UnityEngine.Object)((object)_hissClip) != null)
             {
-                _oneShot.pitch = 0.5f;
-                _oneShot.PlayOneShot(_hissClip, 0.35f);
+                _stompHiss.PlayOneShot(_hissClip, 0.35f);
             }
             _oneShot.pitch = 1f;
         }
