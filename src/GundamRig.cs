@@ -1513,10 +1513,10 @@ namespace HorizonCar
             bool meleeAi = (AutoDriving && ((_grounded && !_flightMode) || _flightMode));
             if (meleeInput || meleeAi)
             {
-                if (Input.GetKeyDown(KeyCode.Z) || _aiReqKick) { if (_grounded) StartKick(); }
-                if (Input.GetKeyDown(KeyCode.X) || _aiReqStomp) { if (_grounded) StartStomp(); }
-                if (Input.GetMouseButtonDown(0) || _aiReqPunchL) StartPunch(false);
-                if (Input.GetMouseButtonDown(1) || _aiReqPunchR) StartPunch(true);
+                if ((Driving && Input.GetKeyDown(KeyCode.Z)) || _aiReqKick) { if (_grounded) StartKick(); }
+                if ((Driving && Input.GetKeyDown(KeyCode.X)) || _aiReqStomp) { if (_grounded) StartStomp(); }
+                if ((Driving && Input.GetMouseButtonDown(0)) || _aiReqPunchL) StartPunch(false);
+                if ((Driving && Input.GetMouseButtonDown(1)) || _aiReqPunchR) StartPunch(true);
             }
             // Requests are cleared every frame whether or not they were accepted, so a blocked
             // request is dropped, not queued.
@@ -1640,7 +1640,7 @@ namespace HorizonCar
             if (!_flightExit)
             {
                 if (boosting) _hoverY += 13f * dt;
-                if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) _hoverY -= 13f * dt;
+                if (Driving && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))) _hoverY -= 13f * dt;
             }
             else _hoverY -= 7.5f * dt;
             // With ground below, hover stays between ground + 60% of FlightHoverAlt (the ground

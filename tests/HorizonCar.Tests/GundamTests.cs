@@ -264,6 +264,15 @@ public class GundamTests : GameTest
     }
 
     [Fact]
+    public void MeleeKeysDoNotMakeAnUndrivenGundamStrike()
+    {
+        // The player walks the knight beside it; no enemy is about, so the AI stands idle.
+        Run(G, "place Knight 4 5", "wait 1.3", "battle", "possess 1", "press Z", "wait 0.4");
+        Assert.True(Rig(0).AutoDriving);
+        Assert.Null(Playing("GND_V_shot"));
+    }
+
+    [Fact]
     public void DamageSoundsTheArmourAndDeathDropsTheWreckFaceDownAndPutsThePilotOut()
     {
         Board();
