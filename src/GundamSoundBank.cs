@@ -95,7 +95,7 @@ namespace HorizonCar
             // Normalizing first keeps the crossfade within 0.9, because it only mixes two samples
             // already in range.
             NormalizePeak(clip, 0.9f);
-            if (loop) SeamlessLoop(clip, 0.12f);
+            if (loop) clip = SeamlessLoop(clip, 0.12f);
             Clips[key] = clip;
             CarLog.Log("[Gundam] sound loaded: " + key + " " + clip.length.ToString("0.00") + "s");
             // Subscribers get each clip as it arrives. A throwing handler is logged and loading
@@ -125,7 +125,7 @@ namespace HorizonCar
         }
 
         /// <summary>Crossfade the clip's tail into its head so the loop point has no click.</summary>
-        private static void SeamlessLoop(AudioClip clip, float fadeSec)
+        private static AudioClip SeamlessLoop(AudioClip clip, float fadeSec)
         {
             try
             {
@@ -133,9 +133,9 @@ namespace HorizonCar
                 // Frames to blend, capped at a quarter of the clip. At 44100 Hz, 0.12 s gives
                 // 5292.
                 int n = Mathf.Min(Mathf.RoundToInt(fadeSec * clip.frequency), total / 4);
-                if (n < 64) return;
+                if (n < 64) return clip;
                 var data = new float[total * ch];
-                if (!clip.GetData(data, 0)) return;
+                if (!clip.GetData(data, 0)) return clip;
                 for (int i = 0; i < n; ++i)
                 {
                     float t = (float)i / n;
@@ -144,14 +144,19 @@ namespace HorizonCar
                         int headIdx = i * ch + c;
                         int tailIdx = (total - n + i) * ch + c;
                         // Samples are interleaved by channel. The last n frames move linearly from
-                        // their own value toward the matching first n frames, and the head is left
-                        // untouched.
+                        // their own value toward the matching first n frames, which the loop then
+                        // leaves out: the blended tail ends on frame n-1 and wraps to frame n.
                         data[tailIdx] = data[tailIdx] * (1f - t) + data[headIdx] * t;
                     }
                 }
-                clip.SetData(data, 0);
+                var body = new float[(total - n) * ch];
+                Array.Copy(data, n * ch, body, 0, body.Length);
+                AudioClip cut = AudioClip.Create(clip.name, total - n, ch, clip.frequency, false);
+                cut.SetData(body, 0);
+                return cut;
             }
             catch (Exception e) { CarLog.Warn("[Gundam] seamless loop failed: " + e.Message); }
+            return clip;
         }
     }
 
