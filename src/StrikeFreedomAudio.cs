@@ -20,6 +20,8 @@ namespace HorizonCar
         private AudioSource _oneShot;
         private AudioSource _boom;
         private AudioSource _ignite;
+        private AudioSource _stomp;
+        private AudioSource _stompHiss;
         private AudioSource _footL;
         private AudioSource _footR;
         private AudioLowPassFilter _servoLp;
@@ -63,6 +65,14 @@ namespace HorizonCar
             _ignite = NewVoice("GND_V_ignite", null, 20000f, out _);
             _ignite.loop = false;
             _ignite.volume = 1f;
+
+            _stomp = NewVoice("GND_V_stomp", null, 20000f, out _);
+            _stomp.loop = false;
+            _stomp.volume = 1f;
+
+            _stompHiss = NewVoice("GND_V_stompHiss", null, 20000f, out _);
+            _stompHiss.loop = false;
+            _stompHiss.volume = 1f;
 
             _stepClip = MakeStepClip(false);
             _landClip = MakeStepClip(true);
@@ -208,6 +218,14 @@ namespace HorizonCar
             if (_oneShot != null)
             {
                 _oneShot.Stop();
+            }
+            if (_stomp != null)
+            {
+                _stomp.Stop();
+            }
+            if (_stompHiss != null)
+            {
+                _stompHiss.Stop();
             }
             // Clearing both the request and the level makes the beam bed start again from silence
             // rather than resume mid-fade.
@@ -498,13 +516,13 @@ namespace HorizonCar
             bool realOn = _landClip != null;
             if (realOn)
             {
-                _oneShot.pitch = 0.62f;
-                _oneShot.PlayOneShot(_landClip, 1f);
+                _stomp.pitch = 0.62f;
+                _stomp.PlayOneShot(_landClip, 1f);
             }
             if (_hissClip != null)
             {
-                _oneShot.pitch = 0.5f;
-                _oneShot.PlayOneShot(_hissClip, 0.35f);
+                _stompHiss.pitch = 0.5f;
+                _stompHiss.PlayOneShot(_hissClip, 0.35f);
             }
             _oneShot.pitch = 1f;
         }
