@@ -109,6 +109,7 @@ namespace HorizonCar
             // The ray reaches 0.6 * _k past this frame's step, so the round bursts slightly before
             // reaching a body.
             RaycastHit[] hits = Physics.RaycastAll(transform.position, step, dist + 0.6f * _k, ~0, QueryTriggerInteraction.Ignore);
+            Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
             foreach (var h in hits)
             {
                 // The shooter travels with the round; its own hull is never a valid target.

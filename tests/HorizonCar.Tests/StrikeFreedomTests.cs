@@ -152,6 +152,15 @@ public class StrikeFreedomTests : GameTest
     }
 
     [Fact]
+    public void ABoltStepCrossingAnEnemyAndAWallBehindItHitsTheEnemy()
+    {
+        Run("place " + Sf + " 0 5", "block 1.5 31.5 8 12 0.4", "place Cthulhu 1.5 30 blue", "wait 3");
+        new GameObject("HZD_Bolt").AddComponent<StrikeFreedomBolt>().Init(Rig(), Vector3.forward, new Vector3(1.5f, 5f, 27.8f), StrikeFreedomProfile.K);
+        Run("wait 0.2");
+        Assert.True(Health(1) <= 60000f - 700f * 1.75f);   // the direct hit, not the blast at the wall
+    }
+
+    [Fact]
     public void HoldingTheTriggerChargesAndFiresTheLaser()
     {
         // Looking down 4° puts the beam through the Cthulhu's body rather than grazing its top.
