@@ -7,8 +7,8 @@ namespace HorizonCar
     {
         private void EnsureWingStreaks()
         {
-            // Slot 0 acts as the built flag.
-            if (_wingStreak[0] != null || _wingGO[0] == null) return;
+            // Any filled slot acts as the built flag.
+            if (AnyFilled(_wingStreak) || _wingGO[0] == null) return;
             float scale = StrikeFreedomProfile.K;
             for (int side = 0; side < 2; side++)
             {
@@ -80,7 +80,7 @@ namespace HorizonCar
             // At 4.5 per second a full fade takes about 0.22 s; the glow keeps tracking even while
             // the streaks are forced off below.
             _streakGlow = Mathf.MoveTowards(_streakGlow, _dashOn ? 1f : 0f, dt * 4.5f);
-            if (_wingStreakMr[0] == null) return;
+            if (!AnyFilled(_wingStreakMr)) return;
 
             // Streaks are hidden whenever the funnels are tucking or the expanded or funnel wing
             // is shown.
@@ -108,6 +108,13 @@ namespace HorizonCar
                 // value.
                 if (_wingStreakMat[i].HasProperty("_TintColor")) _wingStreakMat[i].SetColor("_TintColor", col);
             }
+        }
+
+        private static bool AnyFilled(Object[] slots)
+        {
+            for (int i = 0; i < slots.Length; i++)
+                if (slots[i] != null) return true;
+            return false;
         }
 
         private static Texture2D WingWebTexture()
