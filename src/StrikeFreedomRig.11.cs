@@ -356,7 +356,7 @@ namespace HorizonCar
                     else
                         c = Color.Lerp(new Color(0.26f, 0.52f, 1f), new Color(0.05f, 0.14f, 0.62f), (r - 0.6f) / 0.4f);
                     // The disc is fully opaque out to r = 0.62 and fades to 0 at r = 1.
-                    float a = Mathf.Clamp01(1f - Mathf.SmoothStep(0.62f, 1f, r));
+                    float a = Mathf.Clamp01(1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.62f, 1f, r)));
                     cols[y * 64 + x] = new Color(c.r, c.g, c.b, a * a * 0.85f + a * 0.15f);
                 }
             }
