@@ -15,7 +15,7 @@ namespace HorizonCar
         private const int SR = 44100;
 
         private ZakuIIIRig _rig;
-        private AudioSource _servo, _jet, _oneShot, _boom, _ignite, _gun;
+        private AudioSource _servo, _jet, _oneShot, _boom, _ignite, _gun, _stomp, _stompHiss;
         private AudioSource _footL, _footR;
         private AudioLowPassFilter _servoLp, _jetLp;
 
@@ -62,6 +62,14 @@ namespace HorizonCar
             _gun = NewVoice("ZAK_V_gun", null, 20000f, out dummy);
             _gun.loop = false;
             _gun.volume = 1f;
+            _stomp = NewVoice("ZAK_V_stomp", null, 20000f, out dummy);
+            _stomp.loop = false;
+            _stomp.volume = 1f;
+            _stomp.pitch = 0.62f;
+            _stompHiss = NewVoice("ZAK_V_stomp_hiss", null, 20000f, out dummy);
+            _stompHiss.loop = false;
+            _stompHiss.volume = 1f;
+            _stompHiss.pitch = 0.5f;
 
             _stepClip = MakeStepClip(false);
             _landClip = MakeStepClip(true);
@@ -169,6 +177,8 @@ namespace HorizonCar
             if (_ignite != null) _ignite.Stop();
             if (_gun != null) _gun.Stop();
             if (_oneShot != null) _oneShot.Stop();
+            if (_stomp != null) _stomp.Stop();
+            if (_stompHiss != null) _stompHiss.Stop();
         }
 
         /// <summary>Attach 3D footstep / landing sources to the ankle bones so the
@@ -330,8 +340,8 @@ namespace HorizonCar
             {
                 _synthPunch = MakePunchClip();
             }
-            // Punch, kick, swing, hit, swap, stomp and vent all go through _oneShot. Each one sets
-            // its own pitch and then restores 1.
+            // Punch, kick, swing, hit, swap and vent all go through _oneShot. Each one sets
+            // its own pitch and then restores 1. Stomp uses its own fixed-pitch voices.
             _oneShot.pitch = UnityEngine.Random.Range(0.93f, 1.07f);
             _oneShot.PlayOneShot(_synthPunch, 0.6f);
             _oneShot.pitch = 1f;
@@ -463,13 +473,11 @@ namespace HorizonCar
             {
                 // Stomp reuses the landing clip (synth or recording) pitched well down instead of
                 // building its own clip.
-                _oneShot.pitch = 0.62f;
-                _oneShot.PlayOneShot(_landClip, 1.0f);
+                _stomp.PlayOneShot(_landClip, 1.0f);
             }
             if (_hissClip != null)
             {
-                _oneShot.pitch = 0.5f;
-                _oneShot.PlayOneShot(_hissClip, 0.35f);
+                _stompHiss.PlayOneShot(_hissClip, 0.35f);
             }
             _oneShot.pitch = 1f;
         }
