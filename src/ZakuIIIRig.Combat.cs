@@ -36,9 +36,15 @@ namespace HorizonCar
             }
             if (_shakeCam != null)
             {
-                // Restore only what we changed, so the next frame's camera pitch is not reverted.
-                _shakeCam.localPosition = _shakeLocalPos;
-                _shakeCam.localRotation = _shakeLocalRot;
+                // Restore only a pose the camera has not moved since, so its fresh pose is not reverted.
+                if (_shakeCam.localPosition == _shakeLocalPos + _shakeLocalRot * _shakePos)
+                {
+                    _shakeCam.localPosition = _shakeLocalPos;
+                }
+                if (_shakeCam.localRotation == _shakeLocalRot * _shakeRot)
+                {
+                    _shakeCam.localRotation = _shakeLocalRot;
+                }
             }
             _shakeApplied = false;
         }

@@ -217,6 +217,9 @@ public class ZakuIIITests : GameTest
             maxPitch = Mathf.Max(maxPitch, Mathf.Abs(x > 180f ? x - 360f : x));
         }
         Assert.True(maxPitch > 0.3f, "pitch " + maxPitch);
+        // Looking down while it shakes turns the camera at once: the shake does not hold it at its earlier pose.
+        Run("look 0 -20");
+        Assert.InRange(cam.eulerAngles.x, 15f, 25f);
 
         Run("view first", "wait 1");
         Assert.True(Part(0, "MechCockpit").gameObject.activeSelf);
