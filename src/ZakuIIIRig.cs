@@ -2702,7 +2702,7 @@ namespace HorizonCar
                         StartStomp();
                     }
                 }
-                if ((Driving && Input.GetMouseButtonDown(1)) || _aiReqPunchL)
+                if ((Driving && Input.GetMouseButtonDown(1)) || _aiReqPunchL || _aiReqPunchR)
                 {
                     StartPunch(false);
                 }
