@@ -1793,9 +1793,9 @@ namespace HorizonCar
             UpdateWeapon(dt);
             if (canStrike)
             {
-                if (Input.GetKeyDown(KeyCode.Z) || _aiReqKick) { if (_grounded) StartKick(); }
-                if (Input.GetKeyDown(KeyCode.X) || _aiReqStomp) { if (_grounded) StartStomp(); }
-                if (Input.GetMouseButtonDown(1) || _aiReqPunchL) StartPunch(false);
+                if ((Driving && Input.GetKeyDown(KeyCode.Z)) || _aiReqKick) { if (_grounded) StartKick(); }
+                if ((Driving && Input.GetKeyDown(KeyCode.X)) || _aiReqStomp) { if (_grounded) StartStomp(); }
+                if ((Driving && Input.GetMouseButtonDown(1)) || _aiReqPunchL || _aiReqPunchR) StartPunch(false);
             }
             // Requests last one frame whether or not they were used.
             _aiReqPunchL = _aiReqPunchR = _aiReqKick = _aiReqStomp = false;
@@ -1912,7 +1912,7 @@ namespace HorizonCar
                 // Boost raises the hover target at 13 per second and Ctrl lowers it at the same
                 // rate. A landing sinks it at 7.5 per second.
                 if (boosting) _hoverY += 13f * dt;
-                if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) _hoverY -= 13f * dt;
+                if (Driving && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))) _hoverY -= 13f * dt;
             }
             else _hoverY -= 7.5f * dt;
 

@@ -293,6 +293,14 @@ public class ZakuTests : GameTest
     }
 
     [Fact]
+    public void MeleeKeysDoNotMakeAnUndrivenZakuStrike()
+    {
+        Run("place " + Zaku + " 0 0", "place Knight 0 -4", "wait 2.5", "battle", "possess 1", "press Z", "wait 0.5");
+        Assert.True(Rig(0).AutoDriving);
+        Assert.Null(Playing("ZAK_V_shot"));
+    }
+
+    [Fact]
     public void AnAiZakuWithNoEnemyStaysPut()
     {
         Run("place " + Zaku + " 0 0", "place Knight 5 5", "wait 2.5", "battle", "wait 2");
