@@ -2299,8 +2299,9 @@ namespace HorizonCar
             if (!_shakeApplied) return;
             if (_shakeCam != null)
             {
-                _shakeCam.localPosition = _shakeLocalPos;
-                _shakeCam.localRotation = _shakeLocalRot;
+                // Only a pose the camera has not moved since is restored, so its fresh pose is kept.
+                if (_shakeCam.localPosition == _shakeLocalPos + _shakeLocalRot * _shakePos) _shakeCam.localPosition = _shakeLocalPos;
+                if (_shakeCam.localRotation == _shakeLocalRot * _shakeRot) _shakeCam.localRotation = _shakeLocalRot;
             }
             _shakeApplied = false;
         }

@@ -207,8 +207,12 @@ namespace HorizonCar
         {
             if (!_shakeApplied) return;
             // Restores the pose captured before the last offset, so offsets never build up across
-            // frames.
-            if (_shakeCam != null) { _shakeCam.localPosition = _shakeLocalPos; _shakeCam.localRotation = _shakeLocalRot; }
+            // frames; only a pose the camera has not moved since is restored, so its fresh pose is kept.
+            if (_shakeCam != null)
+            {
+                if (_shakeCam.localPosition == _shakeLocalPos + _shakeLocalRot * _shakePos) _shakeCam.localPosition = _shakeLocalPos;
+                if (_shakeCam.localRotation == _shakeLocalRot * _shakeRot) _shakeCam.localRotation = _shakeLocalRot;
+            }
             _shakeApplied = false;
         }
 
@@ -274,6 +278,8 @@ namespace HorizonCar
                 if (_recKickT >= _recKickDur) { _recKickDur = 0f; _recKickAmt = 0f; }
             }
             // Offsets are applied in the camera's own local orientation.
+            _shakePos = pos;
+            _shakeRot = rot;
             cam.localPosition = _shakeLocalPos + _shakeLocalRot * pos;
             cam.localRotation = _shakeLocalRot * rot;
             _shakeApplied = true;

@@ -159,6 +159,8 @@ namespace HorizonCar
         private Transform _shakeCam;
         private Vector3 _shakeLocalPos;
         private Quaternion _shakeLocalRot;
+        private Vector3 _shakePos;
+        private Quaternion _shakeRot = Quaternion.identity;
         private Landfall.TABS.GameState.GameStateManager _gsm;
         private float _prevSpace;
         // ---- particles -----------------------------------------------------

@@ -2692,7 +2692,12 @@ namespace HorizonCar
         private void RevertShake()
         {
             if (!_shakeApplied) return;
-            if (_shakeCam != null) { _shakeCam.localPosition = _shakeLocalPos; _shakeCam.localRotation = _shakeLocalRot; }
+            if (_shakeCam != null)
+            {
+                // Only a pose the camera has not moved since is restored, so its fresh pose is kept.
+                if (_shakeCam.localPosition == _shakeLocalPos + _shakeLocalRot * _shakePos) _shakeCam.localPosition = _shakeLocalPos;
+                if (_shakeCam.localRotation == _shakeLocalRot * _shakeRot) _shakeCam.localRotation = _shakeLocalRot;
+            }
             _shakeApplied = false;
         }
 
