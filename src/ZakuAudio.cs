@@ -22,6 +22,8 @@ namespace HorizonCar
         private AudioSource _boom;
         private AudioSource _ignite;
         private AudioSource _gun;
+        private AudioSource _stomp;
+        private AudioSource _stompHiss;
         private AudioSource _footL;
         private AudioSource _footR;
 
@@ -74,6 +76,16 @@ namespace HorizonCar
             _gun = NewVoice("ZAK_V_gun", null, 20000f, out lp);
             _gun.loop = false;
             _gun.volume = 1f;
+
+            _stomp = NewVoice("ZAK_V_stomp", null, 20000f, out lp);
+            _stomp.loop = false;
+            _stomp.volume = 1f;
+            _stomp.pitch = 0.62f;
+
+            _stompHiss = NewVoice("ZAK_V_stomp_hiss", null, 20000f, out lp);
+            _stompHiss.loop = false;
+            _stompHiss.volume = 1f;
+            _stompHiss.pitch = 0.5f;
 
             _stepClip = MakeStepClip(false);
             _landClip = MakeStepClip(true);
@@ -153,6 +165,8 @@ namespace HorizonCar
             if (_ignite != null) _ignite.Stop();
             if (_gun != null) _gun.Stop();
             if (_oneShot != null) _oneShot.Stop();
+            if (_stomp != null) _stomp.Stop();
+            if (_stompHiss != null) _stompHiss.Stop();
         }
 
         public void AttachFeet(Transform leftAnkle, Transform rightAnkle)
@@ -391,17 +405,15 @@ namespace HorizonCar
 
             if (_landClip != null)
             {
-                // The land clip is pitched down to 0.62 for a heavier stomp. Pitch is set before
-                // each shot because both shots share this source.
-                _oneShot.pitch = 0.62f;
-                _oneShot.PlayOneShot(_landClip, 1f);
+                // The land clip is pitched down to 0.62 for a heavier stomp, on a voice of its own
+                // because a source's pitch applies to all its playing one-shots.
+                _stomp.PlayOneShot(_landClip, 1f);
             }
 
             // Hull groaning under the weight, same vent clip at reduced level
             if (_hissClip != null)
             {
-                _oneShot.pitch = 0.5f;
-                _oneShot.PlayOneShot(_hissClip, 0.35f);
+                _stompHiss.PlayOneShot(_hissClip, 0.35f);
             }
 
             _oneShot.pitch = 1f;
