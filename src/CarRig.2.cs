@@ -1760,7 +1760,7 @@ namespace HorizonCar
                         float fx = (x + 0.5f) / 64f * 2f - 1f;
                         float fy = (y + 0.5f) / 64f * 2f - 1f;
                         float r = Mathf.Sqrt(fx * fx + fy * fy);
-                        float a = Mathf.Clamp01(1f - Mathf.SmoothStep(0.15f, 1f, r));
+                        float a = Mathf.Clamp01(1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.15f, 1f, r)));
                         c[y * 64 + x] = new Color(1f, 1f, 1f, a);
                     }
                 }

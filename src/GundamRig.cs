@@ -2807,7 +2807,7 @@ namespace HorizonCar
                     float r = Mathf.Sqrt(u * u + v * v);
                     // Full alpha out to r = 0.08, fading to 0 at the edge. The mostly squared
                     // alpha softens the rim.
-                    float a = Mathf.Clamp01(1.0f - Mathf.SmoothStep(0.08f, 1.0f, r));
+                    float a = Mathf.Clamp01(1.0f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.08f, 1.0f, r)));
                     px[y * size + x] = new Color(1f, 1f, 1f, a * a * 0.85f + a * 0.15f);
                 }
             }

@@ -322,7 +322,7 @@ namespace HorizonCar
                     float dx = (x + 0.5f) / 64f * 2f - 1f, dy = (y + 0.5f) / 64f * 2f - 1f;
                     float r = Mathf.Sqrt(dx * dx + dy * dy);
                     // Soft white dot: smooth feather from the centre to 0, no hard edge.
-                    float a = Mathf.Clamp01(1f - Mathf.SmoothStep(0.08f, 1f, r));
+                    float a = Mathf.Clamp01(1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.08f, 1f, r)));
                     // a² * 0.85 + a * 0.15 keeps 1 at the centre but steepens the falloff. For a =
                     // 0.5 it gives about 0.29.
                     cols[y * 64 + x] = new Color(1f, 1f, 1f, a * a * 0.85f + a * 0.15f);

@@ -799,7 +799,7 @@ namespace HorizonCar
                     float dx = ((x + 0.5f) / 64f) * 2f - 1f;
                     float dy = ((y + 0.5f) / 64f) * 2f - 1f;
                     float r = Mathf.Sqrt(dx * dx + dy * dy);
-                    float a = Mathf.Clamp01(1f - Mathf.SmoothStep(0.08f, 1f, r));
+                    float a = Mathf.Clamp01(1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.08f, 1f, r)));
                     // Alpha mixes a squared and a linear term of the falloff, which keeps a soft
                     // core with a faint rim.
                     px[y * 64 + x] = new Color(1f, 1f, 1f, a * a * 0.85f + a * 0.15f);

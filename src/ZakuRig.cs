@@ -3165,7 +3165,7 @@ namespace HorizonCar
                 {
                     float u = (x + 0.5f) / n * 2f - 1f, v = (y + 0.5f) / n * 2f - 1f;
                     float r = Mathf.Sqrt(u * u + v * v);
-                    float a = Mathf.Clamp01(1f - Mathf.SmoothStep(0.08f, 1f, r));
+                    float a = Mathf.Clamp01(1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.08f, 1f, r)));
                     px[y * n + x] = new Color(1f, 1f, 1f, a * a * 0.85f + a * 0.15f);
                 }
             }
