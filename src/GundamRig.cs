@@ -1513,10 +1513,10 @@ namespace HorizonCar
             bool meleeAi = (AutoDriving && ((_grounded && !_flightMode) || _flightMode));
             if (meleeInput || meleeAi)
             {
-                if (Input.GetKeyDown(KeyCode.Z) || _aiReqKick) { if (_grounded) StartKick(); }
-                if (Input.GetKeyDown(KeyCode.X) || _aiReqStomp) { if (_grounded) StartStomp(); }
-                if (Input.GetMouseButtonDown(0) || _aiReqPunchL) StartPunch(false);
-                if (Input.GetMouseButtonDown(1) || _aiReqPunchR) StartPunch(true);
+                if ((Driving && Input.GetKeyDown(KeyCode.Z)) || _aiReqKick) { if (_grounded) StartKick(); }
+                if ((Driving && Input.GetKeyDown(KeyCode.X)) || _aiReqStomp) { if (_grounded) StartStomp(); }
+                if ((Driving && Input.GetMouseButtonDown(0)) || _aiReqPunchL) StartPunch(false);
+                if ((Driving && Input.GetMouseButtonDown(1)) || _aiReqPunchR) StartPunch(true);
             }
             // Requests are cleared every frame whether or not they were accepted, so a blocked
             // request is dropped, not queued.
@@ -1640,7 +1640,7 @@ namespace HorizonCar
             if (!_flightExit)
             {
                 if (boosting) _hoverY += 13f * dt;
-                if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) _hoverY -= 13f * dt;
+                if (Driving && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))) _hoverY -= 13f * dt;
             }
             else _hoverY -= 7.5f * dt;
             // With ground below, hover stays between ground + 60% of FlightHoverAlt (the ground
@@ -2299,8 +2299,9 @@ namespace HorizonCar
             if (!_shakeApplied) return;
             if (_shakeCam != null)
             {
-                _shakeCam.localPosition = _shakeLocalPos;
-                _shakeCam.localRotation = _shakeLocalRot;
+                // Only a pose the camera has not moved since is restored, so its fresh pose is kept.
+                if (_shakeCam.localPosition == _shakeLocalPos + _shakeLocalRot * _shakePos) _shakeCam.localPosition = _shakeLocalPos;
+                if (_shakeCam.localRotation == _shakeLocalRot * _shakeRot) _shakeCam.localRotation = _shakeLocalRot;
             }
             _shakeApplied = false;
         }
@@ -2806,7 +2807,7 @@ namespace HorizonCar
                     float r = Mathf.Sqrt(u * u + v * v);
                     // Full alpha out to r = 0.08, fading to 0 at the edge. The mostly squared
                     // alpha softens the rim.
-                    float a = Mathf.Clamp01(1.0f - Mathf.SmoothStep(0.08f, 1.0f, r));
+                    float a = Mathf.Clamp01(1.0f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.08f, 1.0f, r)));
                     px[y * size + x] = new Color(1f, 1f, 1f, a * a * 0.85f + a * 0.15f);
                 }
             }

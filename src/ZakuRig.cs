@@ -1793,9 +1793,9 @@ namespace HorizonCar
             UpdateWeapon(dt);
             if (canStrike)
             {
-                if (Input.GetKeyDown(KeyCode.Z) || _aiReqKick) { if (_grounded) StartKick(); }
-                if (Input.GetKeyDown(KeyCode.X) || _aiReqStomp) { if (_grounded) StartStomp(); }
-                if (Input.GetMouseButtonDown(1) || _aiReqPunchL) StartPunch(false);
+                if ((Driving && Input.GetKeyDown(KeyCode.Z)) || _aiReqKick) { if (_grounded) StartKick(); }
+                if ((Driving && Input.GetKeyDown(KeyCode.X)) || _aiReqStomp) { if (_grounded) StartStomp(); }
+                if ((Driving && Input.GetMouseButtonDown(1)) || _aiReqPunchL || _aiReqPunchR) StartPunch(false);
             }
             // Requests last one frame whether or not they were used.
             _aiReqPunchL = _aiReqPunchR = _aiReqKick = _aiReqStomp = false;
@@ -1912,7 +1912,7 @@ namespace HorizonCar
                 // Boost raises the hover target at 13 per second and Ctrl lowers it at the same
                 // rate. A landing sinks it at 7.5 per second.
                 if (boosting) _hoverY += 13f * dt;
-                if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) _hoverY -= 13f * dt;
+                if (Driving && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))) _hoverY -= 13f * dt;
             }
             else _hoverY -= 7.5f * dt;
 
@@ -2692,7 +2692,12 @@ namespace HorizonCar
         private void RevertShake()
         {
             if (!_shakeApplied) return;
-            if (_shakeCam != null) { _shakeCam.localPosition = _shakeLocalPos; _shakeCam.localRotation = _shakeLocalRot; }
+            if (_shakeCam != null)
+            {
+                // Only a pose the camera has not moved since is restored, so its fresh pose is kept.
+                if (_shakeCam.localPosition == _shakeLocalPos + _shakeLocalRot * _shakePos) _shakeCam.localPosition = _shakeLocalPos;
+                if (_shakeCam.localRotation == _shakeLocalRot * _shakeRot) _shakeCam.localRotation = _shakeLocalRot;
+            }
             _shakeApplied = false;
         }
 
@@ -3160,7 +3165,7 @@ namespace HorizonCar
                 {
                     float u = (x + 0.5f) / n * 2f - 1f, v = (y + 0.5f) / n * 2f - 1f;
                     float r = Mathf.Sqrt(u * u + v * v);
-                    float a = Mathf.Clamp01(1f - Mathf.SmoothStep(0.08f, 1f, r));
+                    float a = Mathf.Clamp01(1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.08f, 1f, r)));
                     px[y * n + x] = new Color(1f, 1f, 1f, a * a * 0.85f + a * 0.15f);
                 }
             }
