@@ -83,7 +83,7 @@ namespace HorizonCar
         {
             // Unity's null check also rejects destroyed clips, so a missing pack sound keeps the
             // synthesized one.
-            if ((UnityEngine.Object)((object)clip) == null)
+            if (clip == null)
                 return;
             if (key == "servo")
             {
@@ -147,17 +147,17 @@ namespace HorizonCar
             // Servo and jet are muted rather than stopped, so Begin's isPlaying checks skip
             // restarting them.
             enabled = false;
-            if ((UnityEngine.Object)((object)_servo) != null)
+            if (_servo != null)
                 _servo.volume = 0f;
-            if ((UnityEngine.Object)((object)_jet) != null)
+            if (_jet != null)
                 _jet.volume = 0f;
-            if ((UnityEngine.Object)((object)_ignite) != null)
+            if (_ignite != null)
                 _ignite.Stop();
-            if ((UnityEngine.Object)((object)_oneShot) != null)
+            if (_oneShot != null)
                 _oneShot.Stop();
-            if ((UnityEngine.Object)((object)_stompLand) != null)
+            if (_stompLand != null)
                 _stompLand.Stop();
-            if ((UnityEngine.Object)((object)_stompHiss) != null)
+            if (_stompHiss != null)
                 _stompHiss.Stop();
         }
 
@@ -185,7 +185,7 @@ namespace HorizonCar
         public void Footstep(bool left, float strength)
         {
             AudioSource src = left ? _footL : _footR;
-            if ((UnityEngine.Object)((object)src) == null)
+            if (src == null)
                 return;
             if (left)
             {
@@ -214,14 +214,14 @@ namespace HorizonCar
         {
             // Landings play on both feet at a lower pitch and ignore the step cooldowns. Volume
             // runs from 0.65 at strength 0 to 1.0 at strength 1.
-            if ((UnityEngine.Object)((object)_footL) != null)
+            if (_footL != null)
             {
                 _footL.clip = _landClip;
                 _footL.volume = Mathf.Clamp01(0.65f + strength * 0.35f);
                 _footL.pitch = UnityEngine.Random.Range(0.82f, 0.94f);
                 _footL.Play();
             }
-            if ((UnityEngine.Object)((object)_footR) != null)
+            if (_footR != null)
             {
                 _footR.clip = _landClip;
                 _footR.volume = Mathf.Clamp01(0.65f + strength * 0.35f);
@@ -232,7 +232,7 @@ namespace HorizonCar
 
         private static void PlayRestart(AudioSource src, AudioClip clip, float vol, float pitch)
         {
-            if ((UnityEngine.Object)((object)src) == null || (UnityEngine.Object)((object)clip) == null)
+            if (src == null || clip == null)
                 return;
             // Stopping first means a retrigger always starts the new clip from its beginning.
             src.Stop();
@@ -250,7 +250,7 @@ namespace HorizonCar
 
         public void CueVent()
         {
-            if ((UnityEngine.Object)((object)_oneShot) != null && (UnityEngine.Object)((object)_hissClip) != null)
+            if (_oneShot != null && _hissClip != null)
                 _oneShot.PlayOneShot(_hissClip, _realHiss ? 0.5f : 0.35f);
         }
 
@@ -258,10 +258,10 @@ namespace HorizonCar
         private static AudioClip _synthBoom;
         public void Boom(float dist)
         {
-            if ((UnityEngine.Object)((object)_boom) == null)
+            if (_boom == null)
                 return;
             // The clip is static, built on first use and shared by every instance.
-            if ((UnityEngine.Object)((object)_synthBoom) == null)
+            if (_synthBoom == null)
                 _synthBoom = MakeBoomClip();
             float now = Time.time;
             // Blasts less than 0.35 s apart count as one burst. The timestamp updates even when a
@@ -290,9 +290,9 @@ namespace HorizonCar
         private static AudioClip _synthPunch;
         public void PunchImpact()
         {
-            if ((UnityEngine.Object)((object)_oneShot) == null)
+            if (_oneShot == null)
                 return;
-            if ((UnityEngine.Object)((object)_synthPunch) == null)
+            if (_synthPunch == null)
                 _synthPunch = MakePunchClip();
             _oneShot.pitch = UnityEngine.Random.Range(0.93f, 1.07f);
             _oneShot.PlayOneShot(_synthPunch, 0.6f);
@@ -303,9 +303,9 @@ namespace HorizonCar
         private static AudioClip _synthKick;
         public void KickImpact()
         {
-            if ((UnityEngine.Object)((object)_oneShot) == null)
+            if (_oneShot == null)
                 return;
-            if ((UnityEngine.Object)((object)_synthKick) == null)
+            if (_synthKick == null)
                 _synthKick = MakeKickClip();
             _oneShot.pitch = UnityEngine.Random.Range(0.9f, 1.04f);
             _oneShot.PlayOneShot(_synthKick, 0.62f);
@@ -314,15 +314,15 @@ namespace HorizonCar
 
         public void StompImpact()
         {
-            if ((UnityEngine.Object)((object)_oneShot) == null)
+            if (_oneShot == null)
                 return;
             // The landing thud is dropped to 0.62 pitch and followed by a low hiss. Each part is
             // skipped if its clip is missing.
-            if ((UnityEngine.Object)((object)_landClip) != null)
+            if (_landClip != null)
             {
                 _stompLand.PlayOneShot(_landClip, 1f);
             }
-            if ((UnityEngine.Object)((object)_hissClip) != null)
+            if (_hissClip != null)
             {
                 _stompHiss.PlayOneShot(_hissClip, 0.35f);
             }
@@ -422,7 +422,7 @@ namespace HorizonCar
             // Cooldowns count down before the rig check so they still expire without a rig.
             _stepCdL -= Time.deltaTime;
             _stepCdR -= Time.deltaTime;
-            if ((UnityEngine.Object)((object)_rig) == null)
+            if (_rig == null)
                 return;
             // The value is 0 at rest and 1 at or above GundamProfile.RunSpeed; reverse speed
             // counts the same.
@@ -458,9 +458,9 @@ namespace HorizonCar
                     PlayRestart(_ignite, _spoolClip, 0.5f, 1f);
                 else
                 {
-                    if ((UnityEngine.Object)((object)_ignite) != null && _ignite.isPlaying)
+                    if (_ignite != null && _ignite.isPlaying)
                         _ignite.Stop();
-                    if ((UnityEngine.Object)((object)_oneShot) != null && (UnityEngine.Object)((object)_hissClip) != null)
+                    if (_oneShot != null && _hissClip != null)
                         _oneShot.PlayOneShot(_hissClip, 0.4f);
                 }
             }
