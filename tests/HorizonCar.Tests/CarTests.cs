@@ -4,7 +4,7 @@ using Landfall.TABS;
 using UnityEngine;
 using Xunit;
 
-// Issue #4 (cars), jobs 1-5, 8 and 11: conversion, grounding and arming, boarding and leaving, player driving,
+// The cars: conversion, grounding and arming, boarding and leaving, player driving,
 // walls, the 大运 trailer and the HUD, driven as the example drives them.
 public class CarTests : GameTest
 {
@@ -95,7 +95,7 @@ public class CarTests : GameTest
         Assert.True(knight.GetComponentsInChildren<Collider>().All(c => c.enabled));
     }
 
-    // Issue 13: a unit walks as one piece, root with body, so each vehicle's seat code sets it down beside the vehicle.
+    // A unit walks as one piece, root with body, so each vehicle's seat code sets it down beside the vehicle.
     [Fact]
     public void AKnightThatWalkedFarToACarAndThenToAZakuIsSetDownBesideEach()
     {

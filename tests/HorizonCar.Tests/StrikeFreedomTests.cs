@@ -4,7 +4,7 @@ using Landfall.TABS;
 using UnityEngine;
 using Xunit;
 
-// Strike Freedom (issue #6): each job driven as example/strikefreedom.txt drives it.
+// Strike Freedom: each job driven as example/strikefreedom.txt drives it.
 public class StrikeFreedomTests : GameTest
 {
     const string Sf = "强袭自由高达（可驾驶）";

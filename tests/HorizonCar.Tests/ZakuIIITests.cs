@@ -4,7 +4,7 @@ using Landfall.TABS;
 using UnityEngine;
 using Xunit;
 
-// Issue #8: the drivable Zaku III, driven as example/zaku3.txt drives it.
+// The drivable Zaku III, driven as example/zaku3.txt drives it.
 public class ZakuIIITests : GameTest
 {
     const string Zaku3 = "扎古III（可驾驶）";
