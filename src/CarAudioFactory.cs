@@ -263,7 +263,7 @@ namespace HorizonCar
             int n = SampleRate * 4;
             // 220 whole cycles in 4 s is a 55 Hz fundamental. Because the cycle count is whole,
             // phase is 0 again at sample n and the loop joins without a click.
-            int rpmHz = 220;                 // whole cycles per clip -> seamless loop
+            int cyclesPerClip = 220;         // whole cycles per clip -> seamless loop
             float[] buf = new float[n];
             Rng r = new Rng(0x6001750u);
             double noiseLp = 0;
@@ -275,7 +275,7 @@ namespace HorizonCar
 
             for (int i = 0; i < n; i++)
             {
-                double phase = ((double)i * rpmHz / n) % 1.0;
+                double phase = ((double)i * cyclesPerClip / n) % 1.0;
 
                 double tone = 0;
                 for (int k = 1; k <= 6; k++)
@@ -317,7 +317,7 @@ namespace HorizonCar
             // Taycan: no combustion throb. Harmonic whine + smooth hum, zero pulse.
             int n = SampleRate * 4;
             // 720 cycles in 4 s is a 180 Hz fundamental.
-            int rpmHz = 720;                 // higher pitched whine
+            int cyclesPerClip = 720;         // higher pitched whine
             float[] buf = new float[n];
             Rng r = new Rng(0x7A7CA4u);
             double noiseLp = 0;
@@ -329,7 +329,7 @@ namespace HorizonCar
 
             for (int i = 0; i < n; i++)
             {
-                double phase = ((double)i * rpmHz / n) % 1.0;
+                double phase = ((double)i * cyclesPerClip / n) % 1.0;
 
                 double tone = 0;
                 for (int k = 0; k < harm.Length; k++)
@@ -367,7 +367,7 @@ namespace HorizonCar
             // strong once-per-rev thump + throaty subtone, less whine.
             int n = SampleRate * 4;
             // 168 cycles in 4 s is a 42 Hz fundamental.
-            int rpmHz = 168;                 // whole cycles per clip -> seamless loop
+            int cyclesPerClip = 168;         // whole cycles per clip -> seamless loop
             float[] buf = new float[n];
             Rng r = new Rng(0xFF402Du);
             double noiseLp = 0;
@@ -378,7 +378,7 @@ namespace HorizonCar
 
             for (int i = 0; i < n; i++)
             {
-                double phase = ((double)i * rpmHz / n) % 1.0;
+                double phase = ((double)i * cyclesPerClip / n) % 1.0;
 
                 double tone = 0;
                 for (int k = 1; k <= 9; k++)
@@ -476,17 +476,17 @@ namespace HorizonCar
             int n = (int)(SampleRate * 0.6);
             float[] buf = new float[n];
             Rng r = new Rng(0xC055u);
-            double bp = 0;
+            double noiseLp = 0;
             for (int i = 0; i < n; i++)
             {
                 double t = i / (double)SampleRate;
                 double env = Math.Exp(-t * 6.5);
                 double nse = r.Next();
-                bp += (nse - bp) * 0.22;             // crude lowpass of noise
+                noiseLp += (nse - noiseLp) * 0.22;   // crude lowpass of noise
                 // A 62 Hz thud that decays faster than the noise, so the low hit sits at the
                 // start.
                 double body = Math.Sin(2 * Math.PI * 62 * t) * Math.Exp(-t * 11);
-                double v = (bp * 0.8 + body * 0.9) * env;
+                double v = (noiseLp * 0.8 + body * 0.9) * env;
                 // There is no peak normalization here. Tanh alone keeps every sample inside −1..1.
                 buf[i] = (float)Math.Tanh(v);
             }
