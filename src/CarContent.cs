@@ -89,11 +89,11 @@ namespace HorizonCar
             }
 
             // 可驾驶的独角兽高达
-            if (!seen.Add(2026100907))
-                CarLog.Error("DUPLICATE unit id " + 2026100907 + " (独角兽高达（可驾驶）): another unit already owns it, placing this one will spawn the wrong unit");
+            if (!seen.Add(GundamProfile.UnitId))
+                CarLog.Error("DUPLICATE unit id " + GundamProfile.UnitId + " (独角兽高达（可驾驶）): another unit already owns it, placing this one will spawn the wrong unit");
             var unicorn = Faction.NewUnit("独角兽高达（可驾驶）", null);
-            unicorn.Health = 108000f;
-            unicorn.Cost = 300000;
+            unicorn.Health = GundamProfile.Health;
+            unicorn.Cost = GundamProfile.Cost;
             unicorn.Mass = 9f;
             unicorn.Size = 1f;
             unicorn.Balance = 10f;
@@ -102,15 +102,15 @@ namespace HorizonCar
             unicorn.TurnSpeed = 0f;
             unicorn.Priority = 5f;
             unicorn.Icon = CarIcon.MakeGundam();
-            ReKeyUnit(unicorn.internalObject, MakeId(2026100907));
-            CarLog.Log("Unit registered: 独角兽高达（可驾驶） id=" + 2026100907);
+            ReKeyUnit(unicorn.internalObject, MakeId(GundamProfile.UnitId));
+            CarLog.Log("Unit registered: 独角兽高达（可驾驶） id=" + GundamProfile.UnitId);
 
             // Strike Freedom — driveable
-            if (!seen.Add(2026100911))
-                CarLog.Error("DUPLICATE unit id " + 2026100911 + " (强袭自由高达（可驾驶）): another unit already owns it, placing this one will spawn the wrong unit");
+            if (!seen.Add(StrikeFreedomProfile.UnitId))
+                CarLog.Error("DUPLICATE unit id " + StrikeFreedomProfile.UnitId + " (强袭自由高达（可驾驶）): another unit already owns it, placing this one will spawn the wrong unit");
             var strikeFreedom = Faction.NewUnit("强袭自由高达（可驾驶）", null);
-            strikeFreedom.Health = 240000f;
-            strikeFreedom.Cost = 290000;
+            strikeFreedom.Health = StrikeFreedomProfile.Health;
+            strikeFreedom.Cost = StrikeFreedomProfile.Cost;
             strikeFreedom.Mass = 9f;
             strikeFreedom.Size = 1f;
             strikeFreedom.Balance = 10f;
@@ -119,15 +119,15 @@ namespace HorizonCar
             strikeFreedom.TurnSpeed = 0f;
             strikeFreedom.Priority = 5f;
             strikeFreedom.Icon = CarIcon.MakeStrikeFreedom();
-            ReKeyUnit(strikeFreedom.internalObject, MakeId(2026100911));
-            CarLog.Log("Unit registered: 强袭自由高达（可驾驶） id=" + 2026100911);
+            ReKeyUnit(strikeFreedom.internalObject, MakeId(StrikeFreedomProfile.UnitId));
+            CarLog.Log("Unit registered: 强袭自由高达（可驾驶） id=" + StrikeFreedomProfile.UnitId);
 
             // Zaku II — driveable
-            if (!seen.Add(2026103001))
-                CarLog.Error("DUPLICATE unit id " + 2026103001 + " (扎古II（可驾驶）): another unit already owns it, placing this one will spawn the wrong unit");
+            if (!seen.Add(ZakuProfile.UnitId))
+                CarLog.Error("DUPLICATE unit id " + ZakuProfile.UnitId + " (扎古II（可驾驶）): another unit already owns it, placing this one will spawn the wrong unit");
             var zakuII = Faction.NewUnit("扎古II（可驾驶）", null);
-            zakuII.Health = 38000f;
-            zakuII.Cost = 90000;
+            zakuII.Health = ZakuProfile.Health;
+            zakuII.Cost = ZakuProfile.Cost;
             zakuII.Mass = 9f;
             zakuII.Size = 1f;
             zakuII.Balance = 10f;
@@ -136,15 +136,15 @@ namespace HorizonCar
             zakuII.TurnSpeed = 0f;
             zakuII.Priority = 5f;
             zakuII.Icon = CarIcon.MakeZaku();
-            ReKeyUnit(zakuII.internalObject, MakeId(2026103001));
-            CarLog.Log("Unit registered: 扎古II（可驾驶） id=" + 2026103001);
+            ReKeyUnit(zakuII.internalObject, MakeId(ZakuProfile.UnitId));
+            CarLog.Log("Unit registered: 扎古II（可驾驶） id=" + ZakuProfile.UnitId);
 
             // Zaku III — driveable
-            if (!seen.Add(2026103002))
-                CarLog.Error("DUPLICATE unit id " + 2026103002 + " (扎古III（可驾驶）): another unit already owns it, placing this one will spawn the wrong unit");
+            if (!seen.Add(ZakuIIIProfile.UnitId))
+                CarLog.Error("DUPLICATE unit id " + ZakuIIIProfile.UnitId + " (扎古III（可驾驶）): another unit already owns it, placing this one will spawn the wrong unit");
             var zakuIII = Faction.NewUnit("扎古III（可驾驶）", null);
-            zakuIII.Health = 39000f;    // a bit sturdier than ZakuII (bigger mech)
-            zakuIII.Cost = 90000;
+            zakuIII.Health = ZakuIIIProfile.Health;    // a bit sturdier than ZakuII (bigger mech)
+            zakuIII.Cost = ZakuIIIProfile.Cost;
             zakuIII.Mass = 10f;
             zakuIII.Size = 1f;
             zakuIII.Balance = 10f;
@@ -153,8 +153,8 @@ namespace HorizonCar
             zakuIII.TurnSpeed = 0f;
             zakuIII.Priority = 5f;
             zakuIII.Icon = CarIcon.MakeZakuIII();
-            ReKeyUnit(zakuIII.internalObject, MakeId(2026103002));
-            CarLog.Log("Unit registered: 扎古III（可驾驶） id=" + 2026103002);
+            ReKeyUnit(zakuIII.internalObject, MakeId(ZakuIIIProfile.UnitId));
+            CarLog.Log("Unit registered: 扎古III（可驾驶） id=" + ZakuIIIProfile.UnitId);
 
             // The faction is re-keyed last, after all of its units have been created under it.
             ReKeyFaction(Faction.internalObject, MakeId(FactionId));
