@@ -188,7 +188,7 @@ namespace HorizonCar
             _lastCrash = Time.time;
             // Impacts of 5 or less are silent, and gain tops out at 0.9 from impact 23. For
             // example, impact 14 gives 0.5 * 0.9 = 0.45.
-            float gain = Mathf.Clamp01((impact - 5f) / 18f) * SynthIdlePitch;
+            float gain = Mathf.Clamp01((impact - 5f) / 18f) * 0.9f;
             if (gain > 0.05f)
             {
                 _crash.volume = gain;
@@ -240,7 +240,7 @@ namespace HorizonCar
 
             // Rev target: speed fraction + throttle.
             // Unmounted AI cars on autopilot rev too, scaled to their AI top speed.
-            float rt, aiT;
+            float rt, volumeTarget;
             // Autopilot counts only while nobody is driving.
             bool aiLive = _rig != null && !_rig.Driving && _rig.AutoDriving;
             float top = _profile != null ? _profile.MaxForwardSpeed : 42f;
@@ -270,7 +270,7 @@ namespace HorizonCar
                 if (_electric)
                 {
                     rt = Mathf.Clamp01(0.1f + sp * 0.86f + thr * 0.1f);
-                    aiT = 0.04f + rt * 0.26f;
+                    volumeTarget = 0.04f + rt * 0.26f;
                 }
                 else
                 {
@@ -278,9 +278,9 @@ namespace HorizonCar
                     // 0.35 + 0.22 = 0.63.
                     rt = Mathf.Clamp01(0.06f + sp * (_offroad ? 0.62f : 0.7f)
                         + thr * (_offroad ? 0.26f : 0.22f));
-                    // aiT is the volume target. It follows the smoothed _rpm01 rather than rt, so
-                    // loudness lags behind pitch.
-                    aiT = _real
+                    // The volume target follows the smoothed _rpm01 rather than rt, so loudness lags
+                    // behind pitch.
+                    volumeTarget = _real
                         ? 0.55f + _rpm01 * 0.4f
                         : (_offroad ? 0.22f + _rpm01 * 0.26f : 0.18f + _rpm01 * 0.24f);
                 }
@@ -290,7 +290,7 @@ namespace HorizonCar
                 // With no one driving, revs settle near idle and volume heads to zero, which lets
                 // the fade after End finish.
                 rt = _electric ? 0.06f : 0.05f;
-                aiT = 0f;
+                volumeTarget = 0f;
             }
 
             // Rise with throttle, fall faster so lifting off lands quickly.
@@ -299,7 +299,7 @@ namespace HorizonCar
             _rpm01 = Mathf.MoveTowards(_rpm01, rt, Time.deltaTime * (rt > _rpm01 ? rate : fall));
             // Volume rises at 4 per second and falls at 2.2, so a full fade-out takes about 0.45
             // s.
-            _volume = Mathf.MoveTowards(_volume, aiT, Time.deltaTime * (aiT > _volume ? 4f : 2.2f));
+            _volume = Mathf.MoveTowards(_volume, volumeTarget, Time.deltaTime * (volumeTarget > _volume ? 4f : 2.2f));
 
             // Keep engine pitch in step with slowed game time.
             float ts = Mathf.Clamp(Time.timeScale, 0.05f, 1f);
