@@ -141,15 +141,15 @@ namespace HorizonCar
             float travel = Mathf.Max(0f, best - 0.22f);
             Vector3 stop = from + dir * travel;
 
-            Vector3 n2 = new Vector3(bestNormal.x, 0f, bestNormal.z);
-            if (n2.sqrMagnitude < 0.0001f)
+            Vector3 wallNormal = new Vector3(bestNormal.x, 0f, bestNormal.z);
+            if (wallNormal.sqrMagnitude < 0.0001f)
             {
                 return new Vector3(stop.x, to.y, stop.z);
             }
-            n2.Normalize();
+            wallNormal.Normalize();
 
             // Slide the remaining horizontal intent along the wall instead of dead-stopping.
-            Vector3 remainder = step - Vector3.Dot(step, n2) * n2;
+            Vector3 remainder = step - Vector3.Dot(step, wallNormal) * wallNormal;
             // Only the wall-parallel part of the full step is kept, at 85%. A step (1,0,1) against
             // a wall facing -X slides 0.85 along Z, while a head-on step slides nothing.
             Vector3 adjusted = stop + remainder * 0.85f;
@@ -172,8 +172,8 @@ namespace HorizonCar
             // The flag is set before the lookup, so a failed lookup is cached as null and never
             // retried.
             _rocketBoomResolved = true;
-            var values = Utilities.explosions;
-            if (values == null || values.Length == 0)
+            var explosions = Utilities.explosions;
+            if (explosions == null || explosions.Length == 0)
             {
                 CarLog.Warn("[Boom] no vanilla explosions in the database");
                 return null;
@@ -184,9 +184,9 @@ namespace HorizonCar
             // over every "bazooka" one, whatever the array order.
             for (int t = 0; t < tags.Length && _rocketBoom == null; t++)
             {
-                for (int i = 0; i < values.Length; i++)
+                for (int i = 0; i < explosions.Length; i++)
                 {
-                    var e = values[i];
+                    var e = explosions[i];
                     if (e == null || e.gameObject == null)
                     {
                         continue;
@@ -201,9 +201,9 @@ namespace HorizonCar
             }
             // With no tag match, the first entry is used. If that entry is null, the result stays
             // null.
-            if (_rocketBoom == null && values[0] != null)
+            if (_rocketBoom == null && explosions[0] != null)
             {
-                _rocketBoom = values[0].gameObject;
+                _rocketBoom = explosions[0].gameObject;
             }
             CarLog.Log("[Boom] rocket explosion = "
                 + (_rocketBoom != null ? _rocketBoom.name : "none"));
@@ -350,13 +350,13 @@ namespace HorizonCar
             // Walk up to find which rig owns this Balance.
             Unit unit = __instance.GetComponentInParent<Unit>();
             var car = CarRig.Of(unit);
-            var gf = GundamRig.Of(unit);
+            var gundam = GundamRig.Of(unit);
             var sf = StrikeFreedomRig.Of(unit);
             var za = ZakuRig.Of(unit);
             var za3 = ZakuIIIRig.Of(unit);
             // The original runs only when no rig on the unit is converted.
             return (car == null || !car.Converted)
-                && (gf == null || !gf.Converted)
+                && (gundam == null || !gundam.Converted)
                 && (sf == null || !sf.Converted)
                 && (za == null || !za.Converted)
                 && (za3 == null || !za3.Converted);
