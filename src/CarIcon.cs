@@ -199,7 +199,7 @@ namespace HorizonCar
         {
             // Neighbours are read from an untouched copy so ink written in this pass does not
             // spread the outline further; it stays one pixel wide.
-            Color[] outline = (Color[])px.Clone();
+            Color[] original = (Color[])px.Clone();
             Color ink = new Color(0.07f, 0.08f, 0.12f, 0.94f);
             // The outermost rows and columns are skipped so neighbour reads stay in bounds; they
             // are never inked.
@@ -209,9 +209,9 @@ namespace HorizonCar
                     // Only near-empty pixels (alpha up to 0.04) are inked, and only beside a
                     // nearly opaque one (above 0.85) in the four axis directions, so the 0.26
                     // ground shadows get no outline. Ink replaces the pixel rather than blending.
-                    if (outline[y * W + x].a > 0.04f) continue;
-                    if (outline[(y - 1) * W + x].a > 0.85f || outline[(y + 1) * W + x].a > 0.85f ||
-                        outline[y * W + x - 1].a > 0.85f || outline[y * W + x + 1].a > 0.85f)
+                    if (original[y * W + x].a > 0.04f) continue;
+                    if (original[(y - 1) * W + x].a > 0.85f || original[(y + 1) * W + x].a > 0.85f ||
+                        original[y * W + x - 1].a > 0.85f || original[y * W + x + 1].a > 0.85f)
                         px[y * W + x] = ink;
                 }
         }
