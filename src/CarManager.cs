@@ -529,11 +529,11 @@ namespace HorizonCar
                     zaku.BeginDrive(null);
                 return;
             }
-            var zakuRig = ZakuIIIRig.Of(unit);
-            if (zakuRig != null)
+            var zakuIII = ZakuIIIRig.Of(unit);
+            if (zakuIII != null)
             {
-                if (zakuRig.Converted && !zakuRig.Driving && zakuRig.Data != null && !zakuRig.Data.Dead)
-                    zakuRig.BeginDrive(null);
+                if (zakuIII.Converted && !zakuIII.Driving && zakuIII.Data != null && !zakuIII.Data.Dead)
+                    zakuIII.BeginDrive(null);
                 return;
             }
             var car = CarRig.Of(unit);
