@@ -265,9 +265,9 @@ namespace HorizonCar
                         // If both prefixes occur, the suffix is read after the wheel prefix.
                         // IsTyre is still true.
                         string pfx = w >= 0 ? prof.WheelPrefix : prof.TyrePrefix;
-                        int gp = (w >= 0 ? w : ty) + pfx.Length;
+                        int suffixStart = (w >= 0 ? w : ty) + pfx.Length;
                         string suf = "";
-                        for (int k = gp; k < nm.Length && char.IsDigit(nm[k]); k++) suf += nm[k];
+                        for (int k = suffixStart; k < nm.Length && char.IsDigit(nm[k]); k++) suf += nm[k];
                         // Mtl starts as the material active at the "o" line. A later usemtl inside
                         // the object replaces it.
                         wp = new WheelPart { Name = nm, Mtl = mtl, Suffix = suf, IsTyre = ty >= 0 };
@@ -340,8 +340,8 @@ namespace HorizonCar
                 string idxS = slash >= 0 ? s.Substring(0, slash) : s, uS = null, nS = null;
                 if (slash >= 0)
                 {
-                    int s2 = s.IndexOf('/', slash + 1);
-                    if (s2 >= 0) { uS = s.Substring(slash + 1, s2 - slash - 1); nS = s.Substring(s2 + 1); }
+                    int secondSlash = s.IndexOf('/', slash + 1);
+                    if (secondSlash >= 0) { uS = s.Substring(slash + 1, secondSlash - slash - 1); nS = s.Substring(secondSlash + 1); }
                     else uS = s.Substring(slash + 1);
                 }
                 int vv = int.Parse(idxS);
@@ -505,10 +505,10 @@ namespace HorizonCar
                 var V = new List<Vector3>();
                 var N = new List<Vector3>();
                 var U = new List<Vector2>();
-                int st1 = 0;
-                int len1 = AppendPart(rimP, V, N, U, offset, hasN, hasU, prof.Scale);
-                int st2 = V.Count;
-                int len2 = tyreP != null ? AppendPart(tyreP, V, N, U, offset, hasN, hasU, prof.Scale) : 0;
+                int rimStart = 0;
+                int rimLen = AppendPart(rimP, V, N, U, offset, hasN, hasU, prof.Scale);
+                int tyreStart = V.Count;
+                int tyreLen = tyreP != null ? AppendPart(tyreP, V, N, U, offset, hasN, hasU, prof.Scale) : 0;
 
                 // orientation
                 double vol = 0.0;
@@ -527,9 +527,9 @@ namespace HorizonCar
                 mesh.SetVertices(V);
                 if (hasN) mesh.SetNormals(N);
                 if (hasU) mesh.SetUVs(0, U);
-                mesh.subMeshCount = len2 > 0 ? 2 : 1;
-                mesh.SetIndices(MakeTris(st1, len1, flip), MeshTopology.Triangles, 0, false);
-                if (len2 > 0) mesh.SetIndices(MakeTris(st2, len2, flip), MeshTopology.Triangles, 1, false);
+                mesh.subMeshCount = tyreLen > 0 ? 2 : 1;
+                mesh.SetIndices(MakeTris(rimStart, rimLen, flip), MeshTopology.Triangles, 0, false);
+                if (tyreLen > 0) mesh.SetIndices(MakeTris(tyreStart, tyreLen, flip), MeshTopology.Triangles, 1, false);
                 if (!hasN) mesh.RecalculateNormals();
                 mesh.RecalculateBounds();
 
@@ -538,9 +538,9 @@ namespace HorizonCar
                 Vector3 c = (mesh.bounds.min + mesh.bounds.max) * 0.5f;
                 // Half the vertical extent: a wheel 0.66 tall gets a radius of 0.33.
                 float radius = (mesh.bounds.max.y - mesh.bounds.min.y) * 0.5f;
-                var arr = mesh.vertices;
-                for (int i = 0; i < arr.Length; i++) arr[i] -= c;
-                mesh.vertices = arr;
+                var vertices = mesh.vertices;
+                for (int i = 0; i < vertices.Length; i++) vertices[i] -= c;
+                mesh.vertices = vertices;
                 mesh.RecalculateBounds();
 
                 build.Wheels.Add(new WheelBuild
