@@ -247,8 +247,8 @@ namespace HorizonCar
 
             if (Profile.TrailerProfile != null)
             {
-                // The trailer wait is bounded by DebrisLife, 15 s of real time.
-                timeout = DebrisLife;
+                // The trailer wait is bounded by 15 s of real time.
+                timeout = 15f;
                 while (timeout > 0f && !CarModelFactory.IsReady(Profile.TrailerProfile)
                        && !CarModelFactory.HasFailed(Profile.TrailerProfile))
                 {
@@ -482,10 +482,10 @@ namespace HorizonCar
                         GameObject tspin = new GameObject("HZD_TRWheelSpin");
                         tspin.transform.SetParent(tpivot.transform, false);
                         tspin.transform.localPosition = Vector3.zero; tspin.transform.localRotation = Quaternion.identity; tspin.transform.localScale = Vector3.one;
-                        var tmf2 = tspin.AddComponent<MeshFilter>(); tmf2.sharedMesh = wb.Mesh;
-                        var tmr2 = tspin.AddComponent<MeshRenderer>();
-                        tmr2.sharedMaterials = new[] { wb.RimMaterial, wb.TyreMaterial };
-                        tmr2.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On; tmr2.receiveShadows = true;
+                        var wheelFilter = tspin.AddComponent<MeshFilter>(); wheelFilter.sharedMesh = wb.Mesh;
+                        var wheelRenderer = tspin.AddComponent<MeshRenderer>();
+                        wheelRenderer.sharedMaterials = new[] { wb.RimMaterial, wb.TyreMaterial };
+                        wheelRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On; wheelRenderer.receiveShadows = true;
                         _trailerWheels.Add(new WheelView { Pivot = tpivot.transform, Spin = tspin.transform, Radius = Mathf.Max(0.2f, wb.Radius), Front = false });
                     }
 
@@ -564,7 +564,7 @@ namespace HorizonCar
             float tubBottom = 0.16f;
             // Example: roof 1.5 → 1.5·0.62 = 0.93, within 0.55..1.15. The roof − 0.35 cap keeps
             // the tub under the roof box.
-            float tubTop = Mathf.Clamp(roofH * 0.62f, 0.55f, roofH - WallDigMargin);
+            float tubTop = Mathf.Clamp(roofH * 0.62f, 0.55f, roofH - 0.35f);
             cols.Add(MakeBox(parent, layer, new Vector3(0f, -ride + (tubBottom + tubTop) * 0.5f, 0f),
                 new Vector3(halfW * 2f, tubTop - tubBottom, length - 0.12f)));
 
@@ -1266,21 +1266,21 @@ namespace HorizonCar
                 else
                 {
                     // Example: MaxForwardSpeed 30, AiSpeedScale 1.8 → 54, capped to 30 + 18 = 48.
-                    float f = Profile.MaxForwardSpeed * (AutoDriving ? Mathf.Max(1f, Profile.AiSpeedScale) : 1f);
+                    float ceiling = Profile.MaxForwardSpeed * (AutoDriving ? Mathf.Max(1f, Profile.AiSpeedScale) : 1f);
                     // The AI's ceiling is capped a fixed margin above the player's top speed.
-                    if (AutoDriving) f = Mathf.Min(f, Profile.MaxForwardSpeed + 18f);
+                    if (AutoDriving) ceiling = Mathf.Min(ceiling, Profile.MaxForwardSpeed + 18f);
                     // During the launch window the ceiling is raised to the current speed plus 5,
                     // so holding throttle never clips speed gained from a hit.
-                    if (Time.time < _launchedUntil) f = Mathf.Max(f, Mathf.Abs(_speed) + 5f);
+                    if (Time.time < _launchedUntil) ceiling = Mathf.Max(ceiling, Mathf.Abs(_speed) + 5f);
                     float accel = Profile.Accel * (AutoDriving ? 1.4f : 1f);
                     _thrBuild = Mathf.MoveTowards(_thrBuild, 1f, Profile.ThrUpForward * dt);
                     // Top speed rolls off near the limit, so it creeps up to it only after committing to
-                    float pull = 1f - Profile.PullTaper * Mathf.Clamp01(_speed / f);
+                    float pull = 1f - Profile.PullTaper * Mathf.Clamp01(_speed / ceiling);
                     // Example: PullTaper 0.6 at half the ceiling → pull 0.7; at the ceiling → 0.4.
                     // A PullTaper of 1 stops acceleration exactly at the ceiling.
                     _speed += accel * pull * _thrBuild * dt;
                     // A hard clamp in case a large dt overshoots the ceiling.
-                    if (_speed > f) _speed = f;
+                    if (_speed > ceiling) _speed = ceiling;
                 }
             }
             else if (throttle < -0.5f)
@@ -1313,8 +1313,8 @@ namespace HorizonCar
             float speedN = Mathf.Clamp01(Mathf.Abs(_speed) / Profile.MaxForwardSpeed);
             // Speed is normalised against the player's top speed, so an AI car going faster than
             // that still steers at the high-speed angle.
-            float lock2 = Mathf.Lerp(Profile.SteerAngleLow, Profile.SteerAngleHigh, speedN);
-            _roadSteer = _steerVis * lock2;
+            float steerLock = Mathf.Lerp(Profile.SteerAngleLow, Profile.SteerAngleHigh, speedN);
+            _roadSteer = _steerVis * steerLock;
 
             // This is the bicycle-model yaw rate, v·tan(δ)/L. Example: 10 m/s, 20° road steer,
             // wheelbase 2.5 → 1.456 rad/s ≈ 83°/s.
@@ -1441,19 +1441,19 @@ namespace HorizonCar
                 _pitch = Mathf.Lerp(_pitch, srfPitch, tiltGrip);
                 _roll = Mathf.Lerp(_roll, srfRoll, tiltGrip);
 
-                float restY2 = meanSurf + Profile.RideHeight * PoseUp().y;
+                float restY = meanSurf + Profile.RideHeight * PoseUp().y;
                 // The surface rate is the change in rest height per second. Example: rest height
                 // rising 0.1 m over a 0.02 s frame → 5 m/s.
-                float surfaceVy = (restY2 - _lastRestY) / Mathf.Max(dt, 0.0001f);
+                float surfaceVy = (restY - _lastRestY) / Mathf.Max(dt, 0.0001f);
                 _surfaceVySm = Mathf.Lerp(_surfaceVySm, surfaceVy, Mathf.Clamp01(dt * 10f));
-                float err = restY2 - pos.y;
+                float err = restY - pos.y;
 
                 // Remember a quick climb for a short window, so a ramp whose floor
                 // then drops away can throw the car with that climb rate.
                 float climbRate = Mathf.Clamp(_surfaceVySm, 0f, LaunchMaxVy);
-                // The threshold here is ProbeDown's value, 1.5, read as m/s. A climb faster than
-                // that is remembered for RampWindow (0.25 s), capped at LaunchMaxVy (8.5 m/s).
-                if (climbRate > ProbeDown)
+                // A climb faster than 1.5 m/s is remembered for RampWindow (0.25 s), capped at
+                // LaunchMaxVy (8.5 m/s).
+                if (climbRate > 1.5f)
                 {
                     _rampVy = climbRate;
                     _rampTimer = RampWindow;
@@ -1462,7 +1462,7 @@ namespace HorizonCar
 
                 // Only hop once really moving and the floor has genuinely dropped away
                 // right after a climb.
-                if (pathLen > 6f && _rampTimer > 0f && _surfaceVySm < -6.5f)
+                if (pathLen > LaunchMinSpeed && _rampTimer > 0f && _surfaceVySm < -LaunchMinRate)
                 {
                     // The launch needs a horizontal speed over 6 m/s, a climb within the last 0.25
                     // s, and a smoothed surface rate below −6.5 m/s. The car leaves with the
@@ -1481,9 +1481,9 @@ namespace HorizonCar
                     _suspVy += force * dt;
                     // Asymmetric: squeeze into a dip further than the spring may stretch
                     // above contact.
-                    y = Mathf.Clamp(pos.y + _suspVy * dt, restY2 - MaxCompression, restY2 + ContactStretch);
+                    y = Mathf.Clamp(pos.y + _suspVy * dt, restY - MaxCompression, restY + ContactStretch);
                 }
-                _lastRestY = restY2;
+                _lastRestY = restY;
 
                 float grip = _handbrake ? Profile.DriftGrip : Profile.TireGrip;
                 // Side slip decays exponentially on the ground only, so the car keeps all of its
@@ -1548,12 +1548,12 @@ namespace HorizonCar
 
             // The trailer axle trails the hitch; its heading is the line from the
             // axle to the hitch, clamped to the articulation limit.
-            Vector3 axlePos = _trailerPivot.position;
+            Vector3 hitchPos = _trailerPivot.position;
 
-            // axlePos holds the hitch's world position. The trailer points from its stored axle
+            // hitchPos holds the hitch's world position. The trailer points from its stored axle
             // toward the hitch, like a towed tractrix. Example: the hitch moves 1 m sideways with
             // the axle 4 m back → the trailer heading turns about 14°.
-            Vector3 tFwd = axlePos - _trailerAxlePos; tFwd.y = 0f;
+            Vector3 tFwd = hitchPos - _trailerAxlePos; tFwd.y = 0f;
             if (tFwd.sqrMagnitude < 1e-6f)
             {
                 tFwd = _trailerPivot.forward; tFwd.y = 0f;
@@ -1573,7 +1573,7 @@ namespace HorizonCar
             }
 
             // The axle is kept exactly _trailerAxleDist behind the hitch on every frame.
-            _trailerAxlePos = axlePos - tFwd * _trailerAxleDist;
+            _trailerAxlePos = hitchPos - tFwd * _trailerAxleDist;
 
             // The rotation is local to _carRoot, so the trailer inherits the cab's pitch and roll
             // and adds only yaw.
@@ -1686,8 +1686,7 @@ namespace HorizonCar
                               + Vector3.up * UnityEngine.Random.Range(0.35f, 0.95f);
                 ep.startSize = UnityEngine.Random.Range(0.32f, rear ? 0.95f : 0.7f);
                 ep.startLifetime = UnityEngine.Random.Range(0.8f, 1.8f);
-                Color dc = new Color(0.66f, 0.58f, 0.42f, UnityEngine.Random.Range(0.28f, 0.46f));
-                ep.startColor = dc;
+                ep.startColor = new Color(0.66f, 0.58f, 0.42f, UnityEngine.Random.Range(0.28f, 0.46f));
                 _dust.Emit(ep, 1);
             }
         }
@@ -1889,8 +1888,8 @@ namespace HorizonCar
             // The trailer has a hull of its own, so it rams as itself.
             if (_trailerPivot != null)
             {
-                Vector3 c2 = _trailerPivot.TransformPoint(_trailerRamLocal);
-                RamBox(c2, _trailerRamHalf, _trailerPivot.rotation, impactSpeed);
+                Vector3 trailerCentre = _trailerPivot.TransformPoint(_trailerRamLocal);
+                RamBox(trailerCentre, _trailerRamHalf, _trailerPivot.rotation, impactSpeed);
             }
         }
 
@@ -2266,25 +2265,25 @@ namespace HorizonCar
 
             // Nothing can be assumed about how a panel's triangles sit inside the
             // shared buffer. Measure the used range, copy only that, and rebase.
-            int frag = int.MaxValue;
+            int first = int.MaxValue;
             // The panel takes the contiguous vertex range its indices span and rebases the
             // indices. Example: indices 120..311 → 192 vertices, each index minus 120.
             // Unreferenced vertices inside the range come along unused.
             int last = int.MinValue;
             for (int i = 0; i < tris.Length; i++)
             {
-                if (tris[i] < frag) frag = tris[i];
+                if (tris[i] < first) first = tris[i];
                 if (tris[i] > last) last = tris[i];
             }
-            int raw = last - frag + 1;
+            int count = last - first + 1;
             // Indices outside the vertex buffer produce no panel.
-            if (frag < 0 || last >= verts.Count || raw <= 0) return false;
+            if (first < 0 || last >= verts.Count || count <= 0) return false;
 
-            Vector3[] v = new Vector3[raw];
-            verts.CopyTo(frag, v, 0, raw);
+            Vector3[] v = new Vector3[count];
+            verts.CopyTo(first, v, 0, count);
 
             int[] t = new int[tris.Length];
-            for (int i = 0; i < tris.Length; i++) t[i] = tris[i] - frag;
+            for (int i = 0; i < tris.Length; i++) t[i] = tris[i] - first;
 
             Mesh pm = new Mesh();
             pm.name = "HZD_Panel";
@@ -2292,8 +2291,8 @@ namespace HorizonCar
             pm.SetTriangles(t, 0);
             if (hasN)
             {
-                Vector3[] n = new Vector3[raw];
-                norms.CopyTo(frag, n, 0, raw);
+                Vector3[] n = new Vector3[count];
+                norms.CopyTo(first, n, 0, count);
                 pm.SetNormals(n);
             }
             else pm.RecalculateNormals();
@@ -2303,8 +2302,8 @@ namespace HorizonCar
             Vector3 ctr = pm.bounds.center;
             // The vertices are shifted so the mesh origin is its own centre. The bounds size does
             // not change under the shift, so ext is the panel's true extent.
-            Vector3[] nv = new Vector3[raw];
-            for (int i = 0; i < raw; i++) nv[i] = v[i] - ctr;
+            Vector3[] nv = new Vector3[count];
+            for (int i = 0; i < count; i++) nv[i] = v[i] - ctr;
             pm.SetVertices(nv);
             Vector3 ext = pm.bounds.size;
             pm.RecalculateBounds();
