@@ -137,9 +137,8 @@ namespace HorizonCar
             // Canopy: a thin beam at the top with a short angled bar joining each side.
             Box(cpit.transform, "canopy_top_c", new Vector3(0f, 0.615f - 0.303f, 0.55f), new Vector3(0.1f, 0.016f, 0.03f), rimMat, len);
             Box(cpit.transform, "canopy_top_L", new Vector3(-0.16f, 0.3f, 0.55f), new Vector3(0.30f, 0.016f, 0.03f), rimMat, len, Quaternion.Euler(0f, 0f, 6f));
-            // Its x is SeatFwd (0.16), mirroring the left beam's −0.16, so changing SeatFwd also
-            // moves this beam and the sill width.
-            Box(cpit.transform, "canopy_top_R", new Vector3(SeatFwd, 0.3f, 0.55f), new Vector3(0.30f, 0.016f, 0.03f), rimMat, len, Quaternion.Euler(0f, 0f, -6f));
+            // Its x, 0.16, mirrors the left beam's −0.16.
+            Box(cpit.transform, "canopy_top_R", new Vector3(0.16f, 0.3f, 0.55f), new Vector3(0.30f, 0.016f, 0.03f), rimMat, len, Quaternion.Euler(0f, 0f, -6f));
             for (int i = 0; i < 2; i++)
             {
                 // i = 0 is the left side (side −1, yaw +20) and i = 1 is the right side.
@@ -152,7 +151,7 @@ namespace HorizonCar
                 // splay.
                 sill.localPosition = new Vector3(side * 0.27f, -0.085f, 0.12f) * len;
                 sill.localRotation = Quaternion.Euler(0f, yaw, 0f);  // bar lies along the splay axis
-                Box(sill, "body", Vector3.zero, new Vector3(SeatFwd, 0.022f, 0.34f), trimMat, len);
+                Box(sill, "body", Vector3.zero, new Vector3(0.16f, 0.022f, 0.34f), trimMat, len);
                 Box(sill, "lip", new Vector3(0f, 0.014f, 0.168f), new Vector3(0.17f, 0.005f, 0.006f), glowMatDim, len);
                 Box(sill, "rear_lip", new Vector3(0f, 0.014f, -0.162f), new Vector3(0.15f, 0.005f, 0.005f), glowMatDim, len);
                 // small tick marks on the sill
