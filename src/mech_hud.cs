@@ -94,30 +94,30 @@ namespace HorizonCar
             // Offsets are pixels at scale 1. Draw passes max(0.55, h / 1080) × SightScale, so at
             // 1080p and scale 1 the wings reach ±200 px. At 720p the scale is 0.667.
             float u = s;                 // overall size
-            float well = 2.4f * u;       // bar thickness
+            float thickness = 2.4f * u;  // bar thickness
             // wing chevrons angling out from the gap (slanted to read as one V)
-            Seg(rx - 200 * u, ry, rx - 158 * u, ry - 92 * u, well, c);   // left wing, upper
-            Seg(rx - 200 * u, ry, rx - 158 * u, ry + 92 * u, well, c);   // left wing, lower
-            Seg(rx + 200 * u, ry, rx + 158 * u, ry - 92 * u, well, c);   // right wing, upper
-            Seg(rx + 200 * u, ry, rx + 158 * u, ry + 92 * u, well, c);   // right wing, lower
+            Seg(rx - 200 * u, ry, rx - 158 * u, ry - 92 * u, thickness, c);   // left wing, upper
+            Seg(rx - 200 * u, ry, rx - 158 * u, ry + 92 * u, thickness, c);   // left wing, lower
+            Seg(rx + 200 * u, ry, rx + 158 * u, ry - 92 * u, thickness, c);   // right wing, upper
+            Seg(rx + 200 * u, ry, rx + 158 * u, ry + 92 * u, thickness, c);   // right wing, lower
             // top and bottom bars
-            Line(rx - 82 * u, ry - 166 * u - well * 0.5f, 164 * u, well, c);
-            Line(rx - 82 * u, ry + 166 * u - well * 0.5f, 164 * u, well, c);
-            Line(rx - well * 0.5f, ry - 132 * u, well, 54 * u, c);  // short top stub
-            Line(rx - well * 0.5f, ry + 78 * u, well, 54 * u, c);   // short bottom stub
-            Line(rx - 120 * u - well * 0.5f, ry - 40 * u, well, 80 * u, c);  // reference mark, left side
-            Line(rx + 120 * u - well * 0.5f, ry - 40 * u, well, 80 * u, c);  // reference mark, right side
-            Line(rx - 100 * u, ry - well * 0.5f, 56 * u, well, c);   // left arm
-            Line(rx + 44 * u, ry - well * 0.5f, 56 * u, well, c);    // right arm
+            Line(rx - 82 * u, ry - 166 * u - thickness * 0.5f, 164 * u, thickness, c);
+            Line(rx - 82 * u, ry + 166 * u - thickness * 0.5f, 164 * u, thickness, c);
+            Line(rx - thickness * 0.5f, ry - 132 * u, thickness, 54 * u, c);  // short top stub
+            Line(rx - thickness * 0.5f, ry + 78 * u, thickness, 54 * u, c);   // short bottom stub
+            Line(rx - 120 * u - thickness * 0.5f, ry - 40 * u, thickness, 80 * u, c);  // reference mark, left side
+            Line(rx + 120 * u - thickness * 0.5f, ry - 40 * u, thickness, 80 * u, c);  // reference mark, right side
+            Line(rx - 100 * u, ry - thickness * 0.5f, 56 * u, thickness, c);   // left arm
+            Line(rx + 44 * u, ry - thickness * 0.5f, 56 * u, thickness, c);    // right arm
             // small side ticks
             Line(rx - 154 * u, ry - 3 * u, 7 * u, 6 * u, c);
             Line(rx + 147 * u, ry - 3 * u, 7 * u, 6 * u, c);
             // centre lock diamond (hollow)
             float r = 16 * u;
-            Seg(rx, ry - r, rx + r, ry, well, c);
-            Seg(rx + r, ry, rx, ry + r, well, c);
-            Seg(rx, ry + r, rx - r, ry, well, c);
-            Seg(rx - r, ry, rx, ry - r, well, c);
+            Seg(rx, ry - r, rx + r, ry, thickness, c);
+            Seg(rx + r, ry, rx, ry + r, thickness, c);
+            Seg(rx, ry + r, rx - r, ry, thickness, c);
+            Seg(rx - r, ry, rx, ry - r, thickness, c);
         }
         public static void Draw(MechHudState s)
         {
