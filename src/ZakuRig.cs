@@ -232,7 +232,7 @@ namespace HorizonCar
         /// <summary>
         /// _boost is kept in 0..100, so this reads 0..1.
         /// </summary>
-        public float Boost01 { get { return _boost / 100f; } }
+        public float Boost01 { get { return _boost / ZakuProfile.BoostMax; } }
         public float Yaw { get { return _yaw; } }
 
         public Vector3 ZakuPosition => _rb != null ? _rb.position : transform.position;
@@ -586,8 +586,8 @@ namespace HorizonCar
             _legSplayB = (Mathf.Abs(_leg[0].Splay) + Mathf.Abs(_leg[1].Splay)) * 0.5f;
             _soleB = (_leg[0].Sole + _leg[1].Sole) * 0.5f;
 
-            float stepBWalk = 0.9f * k;
-            float stepBRun = 1.45f * k;
+            float stepBWalk = ZakuProfile.StrideWalk * k;
+            float stepBRun = ZakuProfile.StrideRun * k;
             float reachIdle = _legReach - 0.02f * k;
             float reachWalk = _legReach - 0.055f * k;
             float reachRun = _legReach - 0.09f * k;
@@ -598,7 +598,7 @@ namespace HorizonCar
             _hIdle = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, reachIdle * reachIdle - _legSplayB * _legSplayB));
             _hWalk = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, reachWalk * reachWalk - _legSplayB * _legSplayB - stepBWalk * stepBWalk));
             _hRun  = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, reachRun  * reachRun  - _legSplayB * _legSplayB - stepBRun * stepBRun));
-            _airSplayB = 0.35f * k;
+            _airSplayB = ZakuProfile.AirSplay * k;
             // Airborne legs hang with a fixed 0.35 splay, so they need their own drop height.
             _airDropB = Mathf.Sqrt(Mathf.Max(0.04f, reachIdle * reachIdle - _airSplayB * _airSplayB));
             _hAir = _soleB + _airDropB;
@@ -825,28 +825,26 @@ namespace HorizonCar
         {
             if (_switchT >= 0f || _gunCd > 0f || _muzzle == null || _dead) return;
             if (_gunRaise < 0.55f) return;
-            float mil = 1.1f;
+            float spread = ZakuProfile.GunSpread;
             Vector3 from = _muzzle.position;
             Vector3 dir = _aimDir.sqrMagnitude < 1e-4f ? fwdFlat() : _aimDir;
-            dir = Quaternion.Euler(UnityEngine.Random.Range(-mil, mil), UnityEngine.Random.Range(-mil, mil), 0f) * dir;
+            dir = Quaternion.Euler(UnityEngine.Random.Range(-spread, spread), UnityEngine.Random.Range(-spread, spread), 0f) * dir;
             SpawnTracer(from, dir);
             MuzzleFlash(from, dir);
-            _recoil = Mathf.Min(24f, _recoil + 7f);
+            _recoil = Mathf.Min(24f, _recoil + ZakuProfile.GunRecoil);
             Shake(0.1f, 0.05f);
-            _gunCd = 0.12f;
+            _gunCd = ZakuProfile.GunCadence;
             if (_audio != null) _audio.GunShot();
         }
 
         private void SpawnTracer(Vector3 origin, Vector3 dir)
         {
-            // Same speed that LeadPoint assumes when it aims at a locked target.
-            const float speed = 115f;
-            const float life = 1.6f;
             GameObject go = new GameObject("ZAK_Tracer");
             go.transform.position = origin;
             go.transform.rotation = Quaternion.LookRotation(dir);
             ZakuTracer t = go.AddComponent<ZakuTracer>();
-            t.Init(this, origin, dir, speed, life, 190f);
+            // Same speed that LeadPoint assumes when it aims at a locked target.
+            t.Init(this, origin, dir, ZakuProfile.GunSpeed, ZakuProfile.GunLife, ZakuProfile.GunRange);
         }
 
         public void TracerHit(DataHandler dh, Vector3 at)
@@ -854,7 +852,7 @@ namespace HorizonCar
             if (dh == null) return;
             // ApplyHit caps damage at 900 and then scales it by 0.8, so every tracer hit deals
             // 720.
-            ApplyHit(dh, at, UnityEngine.Random.Range(900f, 1200f), 3f, 0.12f);
+            ApplyHit(dh, at, UnityEngine.Random.Range(ZakuProfile.GunDamageMin, ZakuProfile.GunDamageMax), 3f, 0.12f);
             CarHooks.SpawnVisualBlast(at, 0.7f);
         }
 
@@ -919,7 +917,7 @@ namespace HorizonCar
             // Without a tip anchor, uses a point 1.6 ahead of the hand, or of the body if there is
             // no hand.
             Vector3 tipPos = _axeTip != null ? _axeTip.position : (_hand[_wSide] != null ? _hand[_wSide].position : _rb.position) + fwdFlat() * (1.6f * k);
-            Collider[] cols = Physics.OverlapSphere(tipPos, 2.4f * k, ~0, QueryTriggerInteraction.Ignore);
+            Collider[] cols = Physics.OverlapSphere(tipPos, ZakuProfile.AxeReach * k, ~0, QueryTriggerInteraction.Ignore);
             bool any = false;
             for (int i = 0; i < cols.Length; i++)
             {
@@ -928,7 +926,7 @@ namespace HorizonCar
                 if (c.transform.root == transform.root) continue;
                 DataHandler dh = c.GetComponentInParent<DataHandler>();
                 if (dh == null) continue;
-                ApplyHit(dh, tipPos, 900f, 11f * k * 0.55f, 0.5f);
+                ApplyHit(dh, tipPos, ZakuProfile.AxeDamage, 11f * k * 0.55f, 0.5f);
                 any = true;
             }
             // In flight the swing can pass over ground units, so a second sphere 1.8 lower is
@@ -936,14 +934,14 @@ namespace HorizonCar
             if (!any && _flightMode)
             {
                 Vector3 low = tipPos - Vector3.up * (1.8f * k);
-                Collider[] lowCols = Physics.OverlapSphere(low, 2.4f * k, ~0, QueryTriggerInteraction.Ignore);
+                Collider[] lowCols = Physics.OverlapSphere(low, ZakuProfile.AxeReach * k, ~0, QueryTriggerInteraction.Ignore);
                 for (int i = 0; i < lowCols.Length; i++)
                 {
                     var c = lowCols[i];
                     if (c.transform.root == transform.root) continue;
                     DataHandler dh = c.GetComponentInParent<DataHandler>();
                     if (dh == null) continue;
-                    ApplyHit(dh, low, 900f, 11f * k * 0.55f, 0.5f);
+                    ApplyHit(dh, low, ZakuProfile.AxeDamage, 11f * k * 0.55f, 0.5f);
                     any = true;
                 }
             }
@@ -1008,7 +1006,7 @@ namespace HorizonCar
             else if (_lockTarget != null && !_lockTarget.Dead && _lockTarget.mainRig != null)
             {
                 Vector3 from = _muzzle != null ? _muzzle.position : _rb.position;
-                Vector3 toAim = LeadPoint(_lockTarget, from, 1.2f * ZakuProfile.K, 115f) - from;
+                Vector3 toAim = LeadPoint(_lockTarget, from, 1.2f * ZakuProfile.K, ZakuProfile.GunSpeed) - from;
                 _aimDir = toAim.sqrMagnitude > 0.01f ? toAim.normalized : fwdFlat();
             }
             else
@@ -1036,11 +1034,11 @@ namespace HorizonCar
 
             // A switch takes 0.45 s. The weapons swap once at the halfway point, 0.225 s in, while
             // the arm dip in Animate is deepest.
-            if (_switchT >= 0f) { _switchT += dt / 0.45f; if (!_switchSwapped && _switchT >= 0.5f) { _switchSwapped = true; _gunOn = !_gunOn; ApplyWeaponVisuals(); } if (_switchT >= 1f) _switchT = -1f; }
+            if (_switchT >= 0f) { _switchT += dt / ZakuProfile.WeaponSwitchTime; if (!_switchSwapped && _switchT >= 0.5f) { _switchSwapped = true; _gunOn = !_gunOn; ApplyWeaponVisuals(); } if (_switchT >= 1f) _switchT = -1f; }
             if (_gunCd > 0f) _gunCd -= dt;
             if (_hitMarkerT > 0f) _hitMarkerT -= dt;
             if (_axeCd > 0f) _axeCd -= dt;
-            _recoil = Mathf.MoveTowards(_recoil, 0f, 9f * dt);
+            _recoil = Mathf.MoveTowards(_recoil, 0f, ZakuProfile.GunRecoilDamp * dt);
 
             if (Driving)
             {
@@ -1070,7 +1068,7 @@ namespace HorizonCar
             if (_axeT >= 0f)
             {
                 // The chop takes 0.65 s; its one hit lands at the halfway point, 0.325 s in.
-                _axeT += dt / 0.65f;
+                _axeT += dt / ZakuProfile.AxeSwingTime;
                 if (!_axeHit && _axeT >= 0.5f) { _axeHit = true; AxeImpact(); }
                 if (_axeT >= 1f) _axeT = -1f;
             }
@@ -1363,7 +1361,7 @@ namespace HorizonCar
             s.WeaponHint = "2 SWAP   LMB " + (_gunOn ? "FIRE" : "CHOP");
             // Shows remaining swap time during a switch and gun cooldown recovery with the gun
             // out. It is -1 for the axe.
-            s.Bar01 = _switchT >= 0f ? (1f - _switchT) : (_gunOn ? (1f - Mathf.Clamp01(_gunCd / 0.12f)) : -1f);
+            s.Bar01 = _switchT >= 0f ? (1f - _switchT) : (_gunOn ? (1f - Mathf.Clamp01(_gunCd / ZakuProfile.GunCadence)) : -1f);
             s.BarHot = _switchT < 0f;
             s.Boost01 = Boost01;
             s.Lock = _lockTarget;
@@ -1459,9 +1457,9 @@ namespace HorizonCar
                 float hd = (Input.GetKey(KeyCode.N) ? 1f : 0f) - (Input.GetKey(KeyCode.M) ? 1f : 0f);
                 // N tilts the head down up to 30°, M up to 24°. Released, it returns to level at
                 // 45° per second.
-                if (hd > 0f) _headAim = Mathf.Min(30f, _headAim + 65f * dt);
-                else if (hd < 0f) _headAim = Mathf.Max(-24f, _headAim - 65f * dt);
-                else _headAim = Mathf.MoveTowards(_headAim, 0f, 45f * dt);
+                if (hd > 0f) _headAim = Mathf.Min(ZakuProfile.HeadPitchDown, _headAim + ZakuProfile.HeadPitchRate * dt);
+                else if (hd < 0f) _headAim = Mathf.Max(-ZakuProfile.HeadPitchUp, _headAim - ZakuProfile.HeadPitchRate * dt);
+                else _headAim = Mathf.MoveTowards(_headAim, 0f, ZakuProfile.HeadPitchReturn * dt);
             }
             else _headAim = 0f;
             Simulate(dt);
@@ -1544,7 +1542,7 @@ namespace HorizonCar
             Vector3 fwd = Quaternion.Euler(0f, _yaw, 0f) * Vector3.forward;
             float ang = flat.sqrMagnitude > 1e-4f ? Vector3.SignedAngle(fwd, flat, Vector3.up) : 0f;
             float angAbs = Mathf.Abs(ang);
-            float k2 = ZakuProfile.K;
+            float k = ZakuProfile.K;
 
             // Flight toggles are spaced at least 4 s apart (5 s after landing). On the ground, it
             // takes off for targets more than 9 (scaled) above or more than 75 away. Outside the
@@ -1558,9 +1556,9 @@ namespace HorizonCar
                 }
                 else if (!_flightMode)
                 {
-                    if (to.y > 9f * k2 || dist > 75f) { _aiReqFlight = true; _aiFlightAt = now + 4f; }
+                    if (to.y > 9f * k || dist > 75f) { _aiReqFlight = true; _aiFlightAt = now + 4f; }
                 }
-                else if (!_flightExit && dist < 26f && to.y < 4f * k2 && DeckUnderMe()) { _aiReqFlight = true; _aiFlightAt = now + 5f; }
+                else if (!_flightExit && dist < 26f && to.y < 4f * k && DeckUnderMe()) { _aiReqFlight = true; _aiFlightAt = now + 5f; }
             }
 
             // 5° dead zone; full steer at 20°.
@@ -1571,7 +1569,7 @@ namespace HorizonCar
             if (now >= _aiStuckAt)
             {
                 _aiStuckAt = now + 0.6f;
-                if (Mathf.Abs(dist - _aiLastDist) < 1f && Mathf.Abs(_speed) < 1.5f && dist > 6f * k2 && dist < 30f) _aiReverseUntil = now + 1.3f;
+                if (Mathf.Abs(dist - _aiLastDist) < 1f && Mathf.Abs(_speed) < 1.5f && dist > 6f * k && dist < 30f) _aiReverseUntil = now + 1.3f;
                 _aiLastDist = dist;
             }
             if (now < _aiReverseUntil) { throttle = -1f; steer = -Mathf.Sign(ang); return; }
@@ -1579,17 +1577,17 @@ namespace HorizonCar
             // In air-phase flight, reach is measured flat (3.6) with up to 9 of height difference.
             // On the ground it is 2.7 of straight-line distance inside 45°.
             bool inReach = _aiAirPhase && _flightMode
-                ? (new Vector3(to.x, 0f, to.z).magnitude < 3.6f * k2 && Mathf.Abs(to.y) < 9f * k2 && angAbs < 55f)
-                : (dist < 2.7f * k2 && angAbs < 45f);
+                ? (new Vector3(to.x, 0f, to.z).magnitude < 3.6f * k && Mathf.Abs(to.y) < 9f * k && angAbs < 55f)
+                : (dist < 2.7f * k && angAbs < 45f);
 
-            bool farLeg = dist > 30f * k2;
-            bool midLeg = dist > 22f * k2;
+            bool farLeg = dist > 30f * k;
+            bool midLeg = dist > 22f * k;
             bool brkDip = _aiAirPhase && now < _aiDiveUntil;
             bool brkBreak = !brkDip && (_aiAirPhase && now < _aiBreakUntil);
 
             // A dive lasts 4 s, followed by a break until 5.5 s. The next dive waits 12 s plus up
             // to about 31 s from the seed.
-            if (!brkDip && !brkBreak && _aiAirPhase && _flightMode && dist > 16f * k2 && now > _aiDiveNext && now > _aiBreakUntil)
+            if (!brkDip && !brkBreak && _aiAirPhase && _flightMode && dist > 16f * k && now > _aiDiveNext && now > _aiBreakUntil)
             {
                 _aiDiveUntil = now + 4.0f;
                 _aiBreakUntil = now + 5.5f;
@@ -1610,13 +1608,13 @@ namespace HorizonCar
                     steer = Mathf.Clamp((ang + legW) / 18f, -1f, 1f);
                     if (brkBreak) steer = ang >= 0f ? -1f : 1f;
                     throttle = brkDip || brkBreak ? (brkBreak ? 0.7f : 1f)
-                        : (angAbs > 30f ? 0.06f : (midLeg && angAbs > 12f ? 0.15f : (dist > 4f * k2 ? 1f : 0.5f)));
-                    float ceil = _groundY + 10f * k2;
-                    float dive = _groundY + 26f * k2;
+                        : (angAbs > 30f ? 0.06f : (midLeg && angAbs > 12f ? 0.15f : (dist > 4f * k ? 1f : 0.5f)));
+                    float ceil = _groundY + 10f * k;
+                    float dive = _groundY + 26f * k;
                     float tgtY = target.mainRig.position.y;
-                    float maxAlt = _groundY + ZakuProfile.FlightMaxAlt - 0.5f * k2;
-                    bool highTarget = tgtY > _groundY + 27f * k2;
-                    if (highTarget) dive = Mathf.Min(tgtY + 1.2f * k2, maxAlt);
+                    float maxAlt = _groundY + ZakuProfile.FlightMaxAlt - 0.5f * k;
+                    bool highTarget = tgtY > _groundY + 27f * k;
+                    if (highTarget) dive = Mathf.Min(tgtY + 1.2f * k, maxAlt);
                     // 20 s altitude cycle. It eases up from ceil to dive over the first 70% and
                     // back down over the last 30%.
                     float phase = Mathf.Repeat(now * 0.05f + _aiWaveSeed, 1f);
@@ -1625,14 +1623,14 @@ namespace HorizonCar
                     // chaseW is 0 within 14 (scaled) and 1 beyond 26. Close in, altitude tracks
                     // the target's height, kept between land and dive.
                     float chaseW = brkDip || (farLeg && !brkBreak) ? 0f
-                        : Mathf.Clamp01((dist - 14f * k2) / (12f * k2));
-                    float land = _groundY + 2.6f * k2;
+                        : Mathf.Clamp01((dist - 14f * k) / (12f * k));
+                    float land = _groundY + 2.6f * k;
                     wantY = Mathf.Lerp(Mathf.Clamp(tgtY, land, dive), wantY, chaseW);
                     if (highTarget) wantY = Mathf.Max(wantY, Mathf.Min(tgtY, maxAlt));
                     _hoverY = Mathf.MoveTowards(_hoverY, wantY, (highTarget ? 16f : chaseW < 0.55f ? 24f : 10f) * Time.deltaTime);
                     // Close to the target with boost to spare, a 0.1 s jump pulse every 3.4..6.2
                     // s; in flight this triggers the spin.
-                    if (now >= _aiShowAt && dist < 16f * k2 && _boost >= 22f)
+                    if (now >= _aiShowAt && dist < 16f * k && _boost >= 22f)
                     {
                         _aiShowAt = now + UnityEngine.Random.Range(3.4f, 6.2f);
                         _aiSpacePulse = now + 0.1f;
@@ -1641,14 +1639,14 @@ namespace HorizonCar
                 }
                 else
                 {
-                    throttle = angAbs > 40f ? 0f : (dist > 9f * k2 ? 1f : 0f);
+                    throttle = angAbs > 40f ? 0f : (dist > 9f * k ? 1f : 0f);
                     if (!_flightExit)
                     {
-                        float land = _groundY + 9f * k2;
-                        float ceil = _groundY + 18f * k2;
+                        float land = _groundY + 9f * k;
+                        float ceil = _groundY + 18f * k;
                         float tgtY = target.mainRig.position.y;
-                        if (tgtY > ceil) ceil = Mathf.Min(tgtY + 1.2f * k2, _groundY + ZakuProfile.FlightMaxAlt - 0.5f * k2);
-                        _hoverY = Mathf.MoveTowards(_hoverY, Mathf.Clamp(tgtY + 1f * k2, land, ceil), (tgtY > ceil - 1f * k2 ? 12f : 8f) * Time.deltaTime);
+                        if (tgtY > ceil) ceil = Mathf.Min(tgtY + 1.2f * k, _groundY + ZakuProfile.FlightMaxAlt - 0.5f * k);
+                        _hoverY = Mathf.MoveTowards(_hoverY, Mathf.Clamp(tgtY + 1f * k, land, ceil), (tgtY > ceil - 1f * k ? 12f : 8f) * Time.deltaTime);
                         space = false;
                     }
                 }
@@ -1657,15 +1655,15 @@ namespace HorizonCar
             {
                 _runToggle = true;
                 if (angAbs > 32f) throttle = 0f;
-                else throttle = dist > 2.2f * k2 ? 1f : 0f;
+                else throttle = dist > 2.2f * k ? 1f : 0f;
             }
 
             if (now >= _aiWeaponAt && _switchT < 0f)
             {
                 // Hysteresis: go to the axe under 5 (scaled) and back to the gun beyond 7.5, so
                 // the choice does not flicker between the two. Always the axe during a dive.
-                bool wantAxe = brkDip || (!brkBreak && (_gunOn ? dist < 5f * k2 : dist < 7.5f * k2));
-                if (wantAxe != !_gunOn) { StartWeaponSwitch(); _aiWeaponAt = now + 0.45f + 0.5f; }
+                bool wantAxe = brkDip || (!brkBreak && (_gunOn ? dist < 5f * k : dist < 7.5f * k));
+                if (wantAxe != !_gunOn) { StartWeaponSwitch(); _aiWeaponAt = now + ZakuProfile.WeaponSwitchTime + 0.5f; }
                 else _aiWeaponAt = now + 0.4f;
             }
 
@@ -1735,10 +1733,10 @@ namespace HorizonCar
             float turn;
             // Turn rates in degrees per second: flight 92 to 66 with speed, airborne 26, standing
             // 84 (184.8 under AI), moving 48 to 28. The AI gets 1.5x when not standing.
-            if (_flightMode) turn = Mathf.Lerp(92f, 66f, speedN) * turnSens;
-            else if (!_grounded) turn = 26f * turnSens;
-            else if (Mathf.Abs(_speed) < 0.15f) turn = 84f * (AutoDriving ? 2.2f : 1f);
-            else turn = Mathf.Lerp(48f, 28f, speedN) * turnSens;
+            if (_flightMode) turn = Mathf.Lerp(ZakuProfile.FlightTurnRate, ZakuProfile.FlightTurnRateFast, speedN) * turnSens;
+            else if (!_grounded) turn = ZakuProfile.AirTurnRate * turnSens;
+            else if (Mathf.Abs(_speed) < 0.15f) turn = ZakuProfile.TurnRatePivot * (AutoDriving ? 2.2f : 1f);
+            else turn = Mathf.Lerp(ZakuProfile.TurnRateWalk, ZakuProfile.TurnRateRun, speedN) * turnSens;
             if (_grounded && !_flightMode && Mathf.Abs(_speed) >= 0.15f)
                 turn *= 1f - 0.35f * Mathf.Abs(Mathf.Sin(_phase));
             _yaw += steer * turn * dt;
@@ -1747,9 +1745,9 @@ namespace HorizonCar
 
             Vector3 pos0 = _rb.position;
             // The probe starts 1.6 (scaled) above the pivot and reaches 4 below it.
-            float downRayDist = 1.6f * ZakuProfile.K;
-            float downRayOutWalk = 5.6f * ZakuProfile.K;
-            bool groundHit = TryGroundFrom(new Vector3(pos0.x, pos0.y + downRayDist, pos0.z), downRayOutWalk, out _ground);
+            float probeUp = 1.6f * ZakuProfile.K;
+            float probeLen = 5.6f * ZakuProfile.K;
+            bool groundHit = TryGroundFrom(new Vector3(pos0.x, pos0.y + probeUp, pos0.z), probeLen, out _ground);
             float gy = groundHit ? _ground.Point.y : pos0.y;
 
             // Rising edge of jump, used for the boost jump and the flight spin.
@@ -1761,23 +1759,23 @@ namespace HorizonCar
                 FlightStep(dt, groundHit, gy, space, spaceEdge, throttle, steer, ref pos0);
             else
             {
-            if (_grounded && spaceEdge && _boost >= 24f)
+            if (_grounded && spaceEdge && _boost >= ZakuProfile.BoostJumpCost)
             {
                 // A jump costs 24 boost and needs that much in hand.
-                _vy = ZakuProfile.JumpVel; _boost -= 24f; _grounded = false;
+                _vy = ZakuProfile.JumpVel; _boost -= ZakuProfile.BoostJumpCost; _grounded = false;
                 BurstJets();
                 CarLog.Log("[Zaku] boost jump");
             }
             // On the ground, height eases to the ground at 18 per second and boost refills at 36
             // per second.
-            if (_grounded && groundHit) { _groundY = gy; _vy = 0f; pos0.y = Mathf.Lerp(pos0.y, gy, Mathf.Clamp01(dt * 18f)); _boost = Mathf.Min(100f, _boost + 36f * dt); }
+            if (_grounded && groundHit) { _groundY = gy; _vy = 0f; pos0.y = Mathf.Lerp(pos0.y, gy, Mathf.Clamp01(dt * 18f)); _boost = Mathf.Min(ZakuProfile.BoostMax, _boost + ZakuProfile.BoostRegen * dt); }
             else
             {
                 // Thrust adds 13 up against 19 of gravity, a net fall of 6 per second squared.
                 // Vertical speed is capped at 95% of JumpVel and boost drains at 17 per second.
                 if (space && _boost > 0.5f)
-                { _thrustOn = true; _vy += 13f * dt; if (_vy > ZakuProfile.JumpVel * 0.95f) _vy = ZakuProfile.JumpVel * 0.95f; if (throttle > 0.5f) _speed = Mathf.MoveTowards(_speed, ZakuProfile.AirMaxSpeed, ZakuProfile.AirDashAccel * dt); _boost = Mathf.Max(0f, _boost - 17f * dt); }
-                _vy -= 19f * dt; pos0.y += _vy * dt;
+                { _thrustOn = true; _vy += ZakuProfile.AirThrustUp * dt; if (_vy > ZakuProfile.JumpVel * 0.95f) _vy = ZakuProfile.JumpVel * 0.95f; if (throttle > 0.5f) _speed = Mathf.MoveTowards(_speed, ZakuProfile.AirMaxSpeed, ZakuProfile.AirDashAccel * dt); _boost = Mathf.Max(0f, _boost - ZakuProfile.BoostAirDrain * dt); }
+                _vy -= ZakuProfile.Gravity * dt; pos0.y += _vy * dt;
                 // Lands only while moving down within 0.02 of ground that was actually hit.
                 if (groundHit && pos0.y <= gy + 0.02f && _vy <= 0f)
                 {
@@ -1806,7 +1804,7 @@ namespace HorizonCar
             {
                 if (_punchT[s] < 0f) continue;
                 // A punch lasts 0.6 s and hits once at 46%, about 0.28 s in.
-                _punchT[s] += dt / 0.6f;
+                _punchT[s] += dt / ZakuProfile.MeleePunchTime;
                 if (!_punchHit[s] && _punchT[s] >= 0.46f) { _punchHit[s] = true; PunchImpact(s); }
                 if (_punchT[s] >= 1f) _punchT[s] = -1f;
             }
@@ -1818,7 +1816,7 @@ namespace HorizonCar
                 {
                 // A stomp lasts 1 s. The mech brakes hard until the slam at 56%, where the single
                 // hit lands.
-                _stompT += dt / 1.0f;
+                _stompT += dt / ZakuProfile.MeleeStompTime;
                 if (_stompT < 0.56f) _speed = Mathf.MoveTowards(_speed, 0f, ZakuProfile.Decel * 1.6f * dt);
                 if (!_stompHit && _stompT >= 0.56f) { _stompHit = true; StompImpact(); }
                 if (_stompT >= 1f) _stompT = -1f;
@@ -1831,7 +1829,7 @@ namespace HorizonCar
                 {
                 // A kick lasts 0.72 s, brakes until halfway, and hits once at 42%, about 0.30 s
                 // in.
-                _kickT += dt / 0.72f;
+                _kickT += dt / ZakuProfile.MeleeKickTime;
                 if (_kickT < 0.5f) _speed = Mathf.MoveTowards(_speed, 0f, ZakuProfile.Decel * dt);
                 if (!_kickHit && _kickT >= 0.42f) { _kickHit = true; KickImpact(); }
                 if (_kickT >= 1f) _kickT = -1f;
@@ -1911,10 +1909,10 @@ namespace HorizonCar
             {
                 // Boost raises the hover target at 13 per second and Ctrl lowers it at the same
                 // rate. A landing sinks it at 7.5 per second.
-                if (boosting) _hoverY += 13f * dt;
+                if (boosting) _hoverY += ZakuProfile.FlightClimbRate * dt;
                 if (Driving && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))) _hoverY -= 13f * dt;
             }
-            else _hoverY -= 7.5f * dt;
+            else _hoverY -= ZakuProfile.FlightDescentRate * dt;
 
             // With ground below, hover stays between 60% of the hover altitude (down to the ground
             // itself while landing) and the maximum altitude above it. With no ground hit it stays
@@ -1928,7 +1926,7 @@ namespace HorizonCar
             }
             // A landing eases more slowly, 0.22 s smooth time with a 10.125 per second cap,
             // against 0.17 s and 28.6 in flight.
-            pos.y = Mathf.SmoothDamp(pos.y, _hoverY, ref _vy, _flightExit ? 0.22f : 0.17f, _flightExit ? 10.125f : 28.6f, dt);
+            pos.y = Mathf.SmoothDamp(pos.y, _hoverY, ref _vy, _flightExit ? ZakuProfile.FlightLandSmooth : ZakuProfile.FlightSmooth, _flightExit ? 10.125f : 28.6f, dt);
 
             if (_flightExit && groundHit && pos.y <= gy + 1.15f * k)
             {
@@ -1953,24 +1951,24 @@ namespace HorizonCar
             _spinAngle = 0f;
             // The spin costs 14 boost and rolls a full turn in 0.75 s. It turns against the steer
             // direction, or to -1 with no steer.
-            if (spaceEdge && !_flightExit && _spinT < 0f && _boost >= 14f)
+            if (spaceEdge && !_flightExit && _spinT < 0f && _boost >= ZakuProfile.FlightSpinCost)
             {
                 _spinT = 0f;
                 _spinDir = Mathf.Abs(steer) > 0.1f ? -Mathf.Sign(steer) : -1f;
-                _boost -= 14f;
+                _boost -= ZakuProfile.FlightSpinCost;
                 BurstJets();
             }
             if (_spinT >= 0f)
             {
-                _spinT += dt / 0.75f;
+                _spinT += dt / ZakuProfile.FlightSpinTime;
                 if (_spinT >= 1f) { _spinT = -1f; _spinAngle = 0f; }
                 else _spinAngle = _spinDir * 360f * Mathf.SmoothStep(0f, 1f, _spinT);
             }
 
             // Boost drains at 11 per second while boosting and refills at 26 per second only with
             // jump released.
-            if (boosting) _boost = Mathf.Max(0f, _boost - 11f * dt);
-            else if (!space) _boost = Mathf.Min(100f, _boost + 26f * dt);
+            if (boosting) _boost = Mathf.Max(0f, _boost - ZakuProfile.FlightClimbDrain * dt);
+            else if (!space) _boost = Mathf.Min(ZakuProfile.BoostMax, _boost + ZakuProfile.FlightRegen * dt);
 
             Vector3 travelDir = Quaternion.Euler(0f, _yaw, 0f) * Vector3.forward;
             // A player holding forward flies along the camera's flat heading, and the mech turns
@@ -2021,12 +2019,12 @@ namespace HorizonCar
                 _phase = 0f;
                 ResetFeet();
             }
-            bool g0 = _grounded, t0 = _thrustOn; float sp = _speed;
+            bool wasGrounded = _grounded, wasThrust = _thrustOn; float wasSpeed = _speed;
             // Forces a standing state only for the duration of Animate, then restores it, so
             // placement leaves the simulation untouched.
             _grounded = true; _thrustOn = false; _speed = 0f;
             Animate(dt, 0f, 0f, 0f, _rb.transform.forward);
-            _grounded = g0; _thrustOn = t0; _speed = sp;
+            _grounded = wasGrounded; _thrustOn = wasThrust; _speed = wasSpeed;
         }
 
         /// <summary>
@@ -2047,19 +2045,19 @@ namespace HorizonCar
             float step, freq;
             if (sN > 0.01f)
             {
-                step = Mathf.Lerp(0.9f, 1.45f, sN);
+                step = Mathf.Lerp(ZakuProfile.StrideWalk, ZakuProfile.StrideRun, sN);
                 float spdK = Mathf.Abs(_speed) / k;
                 // Stride length in model units is picked from intensity, then cadence from speed.
                 // Cadence is clamped to 0.3..1.4 Hz and stride widened to cover the speed.
                 // Example: 6 units per second at full intensity gives 6 / 2.9 = 2.07 Hz, clamped
                 // to 1.4, so stride becomes 6 / 2.8 = 2.14.
                 freq = spdK / (2f * step);
-                freq = Mathf.Clamp(freq, 0.3f, 1.4f);
+                freq = Mathf.Clamp(freq, ZakuProfile.StepFreqMin, ZakuProfile.StepFreqRun);
                 step = Mathf.Max(step, spdK / (2f * freq));
             }
             else
             {
-                step = 0.9f;
+                step = ZakuProfile.StrideWalk;
                 freq = 0f;
             }
             bool cycling = freq > 0f;
@@ -2067,7 +2065,6 @@ namespace HorizonCar
             // Wrapped after 100 full turns to keep float precision. All phase uses are periodic.
             if (_phase > 628.31854f) _phase %= 2f * Mathf.PI;
 
-            float grounded01 = _grounded ? 0f : 1f;
             // Leg tuck target: 1 in flight or under thrust, 0.35 while simply airborne, 0 on the
             // ground.
             float airTarget = _flightMode ? 1f
@@ -2078,7 +2075,7 @@ namespace HorizonCar
             _airSpeedSmooth = Mathf.MoveTowards(_airSpeedSmooth, Mathf.Clamp01(Mathf.Abs(_speed) / ZakuProfile.RunSpeed), dt * 3f);
 
             float bob = cycling ? 0f : 0.012f * Mathf.Sin(Time.time * 1.7f) * k;
-            float sway = _grounded ? (cycling ? 0.10f * sN * Mathf.Sin(_phase) : 0.01f * Mathf.Sin(Time.time * 0.9f)) : 0f;
+            float sway = _grounded ? (cycling ? ZakuProfile.SwayAmp * sN * Mathf.Sin(_phase) : 0.01f * Mathf.Sin(Time.time * 0.9f)) : 0f;
 
             Quaternion yawRot = Quaternion.Euler(0f, _yaw, 0f);
             float torsoPitch = cycling ? Mathf.Lerp(2.5f, 9.0f, sN) : 0f;
@@ -2170,7 +2167,7 @@ namespace HorizonCar
             Vector3 pos = new Vector3(_rb.position.x, 0f, _rb.position.z);
 
             // Swing lift height in model units, 0.55 at a slow walk up to about 1.15 at full run.
-            float reach = Mathf.Lerp(0.55f, 0.85f, sN) * (1f + sN * 0.35f);
+            float swingLift = Mathf.Lerp(ZakuProfile.FootLiftWalk, ZakuProfile.FootLiftRun, sN) * (1f + sN * 0.35f);
 
             Vector3[] footTgt = new Vector3[2];
             float[] footPitch = new float[2];
@@ -2200,8 +2197,8 @@ namespace HorizonCar
                     Vector3 plnt = Vector3.Lerp(footBase, footBase + fwd.normalized * (0.9f * k), wind);
                     plnt = Vector3.Lerp(plnt, footBase + fwd.normalized * (2.2f * k), slam);
                     plnt = Vector3.Lerp(plnt, footBase, rec * 0.85f);
-                    float gy2 = FootGroundY(plnt, fwd, s, _groundY);
-                    Vector3 raw = new Vector3(plnt.x, gy2 + _leg[s].Sole + 1.6f * k * wind * (1f - slam), plnt.z);
+                    float gy = FootGroundY(plnt, fwd, s, _groundY);
+                    Vector3 raw = new Vector3(plnt.x, gy + _leg[s].Sole + 1.6f * k * wind * (1f - slam), plnt.z);
                     if (fs.HasBlend)
                     {
                         float bw = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(_stompT / 0.18f));
@@ -2226,10 +2223,10 @@ namespace HorizonCar
                     Vector3 plnt = Vector3.Lerp(footBase, footBase + fDir * (0.55f * k), wind);
                     plnt = Vector3.Lerp(plnt, footBase + fDir * (2.3f * k), strike);
                     plnt = Vector3.Lerp(plnt, footBase, rec * 0.9f);
-                    float gy2 = FootGroundY(plnt, fwd, s, _groundY);
+                    float gy = FootGroundY(plnt, fwd, s, _groundY);
                     float lift = 1.35f * wind * (1f - strike) + 1.05f * strike;
                     float hFac = (1f - rec);
-                    Vector3 raw = new Vector3(plnt.x, gy2 + _leg[s].Sole + lift * hFac, plnt.z);
+                    Vector3 raw = new Vector3(plnt.x, gy + _leg[s].Sole + lift * hFac, plnt.z);
                     if (fs.HasBlend)
                     {
                         float bw = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(_kickT / 0.20f));
@@ -2329,7 +2326,7 @@ namespace HorizonCar
                         float t = Mathf.Clamp01((ph - a0) / (a1 - a0));
                         float sm = Mathf.SmoothStep(0f, 1f, t);
                         zContact = Mathf.Lerp(-r * step, r * step, sm);
-                        lift = Mathf.Sin(t * Mathf.PI) * reach;
+                        lift = Mathf.Sin(t * Mathf.PI) * swingLift;
                         pitch = Mathf.Lerp(12f, -7f, Mathf.SmoothStep(0f, 1f, t));
                     }
 
@@ -2406,8 +2403,8 @@ namespace HorizonCar
                     if (pt < 0f) continue;
                     float env = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((pt - 0.2f) / 0.2f)) * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((1f - pt) / 0.22f));
                     guardHead += _arm[gs].OutSign * 9f * env;
-                    float tw2 = Mathf.Clamp01((pt - 0.46f) / 0.16f);
-                    if (pt > 0.46f) punchChin -= Mathf.Sin(tw2 * Mathf.PI) * 3.2f;
+                    float pTwk = Mathf.Clamp01((pt - 0.46f) / 0.16f);
+                    if (pt > 0.46f) punchChin -= Mathf.Sin(pTwk * Mathf.PI) * 3.2f;
                 }
                 _head.localPosition = _neckOff;
                 // Pitch adds chin dip to the player's head aim. The punching arm's side turns the
@@ -2431,9 +2428,9 @@ namespace HorizonCar
             if (!_grounded) counterAngle = 36f - 8f * _air01 - 7f * _flight01;
             for (int s = 0; s < 2; s++)
             {
-                ArmData A = _arm[s];
+                ArmData arm = _arm[s];
                 // Each arm swings against the leg on its side.
-                float legPhaseArm = _phase + (A.OutSign > 0f ? Mathf.PI : 0f);
+                float legPhaseArm = _phase + (arm.OutSign > 0f ? Mathf.PI : 0f);
                 float swing, armLead;
 
                 if (!_grounded)
@@ -2451,13 +2448,13 @@ namespace HorizonCar
                     swing = 2.2f * Mathf.Sin(Time.time * 1.3f + s);
                 }
                 // Arm lead is a fixed 0.22 s converted to phase at the current cadence.
-                armLead = cycling ? 0.22f * (2f * Mathf.PI * Mathf.Max(freq, 0.3f)) : 0f;
+                armLead = cycling ? 0.22f * (2f * Mathf.PI * Mathf.Max(freq, ZakuProfile.StepFreqMin)) : 0f;
                 float counter = cycling ? hookAngle * 0.55f * sN * Mathf.Sin(legPhaseArm - armLead) : 0f;
-                float fwdName = swing + counter - counterAngle * (cycling ? 1.0f : 0.9f);
+                float forePitch = swing + counter - counterAngle * (cycling ? 1.0f : 0.9f);
 
-                Quaternion styleTilt = Quaternion.AngleAxis(A.OutSign * (7f + 11f * _air01 + 5f * _flight01), Vector3.forward);
+                Quaternion styleTilt = Quaternion.AngleAxis(arm.OutSign * (7f + 11f * _air01 + 5f * _flight01), Vector3.forward);
                 Vector3 upWant = styleTilt * Quaternion.AngleAxis(swing, Vector3.right) * Vector3.down;
-                Vector3 foreWant = styleTilt * Quaternion.AngleAxis(fwdName, Vector3.right) * Vector3.down;
+                Vector3 foreWant = styleTilt * Quaternion.AngleAxis(forePitch, Vector3.right) * Vector3.down;
 
                 if (_punchT[s] >= 0f)
                 {
@@ -2492,9 +2489,9 @@ namespace HorizonCar
                     // Aim converted into the torso's space. Pitch -90 points straight ahead and 0
                     // straight down; it is clamped to -160..15 and smoothed at 240° per second.
                     Vector3 aimLocal = Quaternion.Inverse(localRot) * _aimDir;
-                    float gPitch, gRoll;
+                    float gUpperPitch, gForePitch;
                     Quaternion gTilt;
-                    float rollSign = A.OutSign * 4f;
+                    float gTiltAngle = arm.OutSign * 4f;
                     if (_gunOn)
                     {
                         float ap = aimLocal.sqrMagnitude > 1e-6f
@@ -2507,9 +2504,9 @@ namespace HorizonCar
                         float raise = Mathf.SmoothStep(0f, 1f, _gunRaise);
                         float upFin = _gunPitchSmooth - _recoil;
                         float fnFin = _gunPitchSmooth - _recoil * 0.85f;
-                        gPitch = Mathf.Lerp(3f, upFin, raise);
-                        gRoll = Mathf.Lerp(-9f, fnFin, raise);
-                        rollSign = A.OutSign * Mathf.Lerp(12f, 4f, raise);
+                        gUpperPitch = Mathf.Lerp(3f, upFin, raise);
+                        gForePitch = Mathf.Lerp(-9f, fnFin, raise);
+                        gTiltAngle = arm.OutSign * Mathf.Lerp(12f, 4f, raise);
                     }
                     else
                     {
@@ -2524,23 +2521,23 @@ namespace HorizonCar
                         const float axFollowP = 6f, axFollowR = -14f;
                         // Keyframes applied in sequence: guard, wind-up, chop, recover,
                         // follow-through. Follow-through returns to the guard values.
-                        gPitch = axGuardP; gRoll = axGuardR;
-                        gPitch = Mathf.Lerp(gPitch, axWindUpP, wind);
-                        gRoll  = Mathf.Lerp(gRoll,  axWindUpR,  wind);
-                        rollSign = Mathf.Lerp(rollSign, A.OutSign * 26f, wind);
-                        gPitch = Mathf.Lerp(gPitch, axChopP,    chop);
-                        gRoll  = Mathf.Lerp(gRoll,  axChopR,    chop);
-                        rollSign = Mathf.Lerp(rollSign, A.OutSign * -18f, chop);
-                        gPitch = Mathf.Lerp(gPitch, axRecoverP, rec);
-                        gRoll  = Mathf.Lerp(gRoll,  axRecoverR, rec);
-                        rollSign = Mathf.Lerp(rollSign, A.OutSign * -4f, rec);
-                        gPitch = Mathf.Lerp(gPitch, axFollowP, follow);
-                        gRoll  = Mathf.Lerp(gRoll,  axFollowR, follow);
-                        rollSign = Mathf.Lerp(rollSign, A.OutSign * 4f, follow);
+                        gUpperPitch = axGuardP; gForePitch = axGuardR;
+                        gUpperPitch = Mathf.Lerp(gUpperPitch, axWindUpP, wind);
+                        gForePitch  = Mathf.Lerp(gForePitch,  axWindUpR,  wind);
+                        gTiltAngle = Mathf.Lerp(gTiltAngle, arm.OutSign * 26f, wind);
+                        gUpperPitch = Mathf.Lerp(gUpperPitch, axChopP,    chop);
+                        gForePitch  = Mathf.Lerp(gForePitch,  axChopR,    chop);
+                        gTiltAngle = Mathf.Lerp(gTiltAngle, arm.OutSign * -18f, chop);
+                        gUpperPitch = Mathf.Lerp(gUpperPitch, axRecoverP, rec);
+                        gForePitch  = Mathf.Lerp(gForePitch,  axRecoverR, rec);
+                        gTiltAngle = Mathf.Lerp(gTiltAngle, arm.OutSign * -4f, rec);
+                        gUpperPitch = Mathf.Lerp(gUpperPitch, axFollowP, follow);
+                        gForePitch  = Mathf.Lerp(gForePitch,  axFollowR, follow);
+                        gTiltAngle = Mathf.Lerp(gTiltAngle, arm.OutSign * 4f, follow);
                     }
-                    gTilt = Quaternion.AngleAxis(rollSign, Vector3.forward);
-                    upWant = gTilt * Quaternion.AngleAxis(gPitch, Vector3.right) * Vector3.down;
-                    foreWant = gTilt * Quaternion.AngleAxis(gRoll, Vector3.right) * Vector3.down;
+                    gTilt = Quaternion.AngleAxis(gTiltAngle, Vector3.forward);
+                    upWant = gTilt * Quaternion.AngleAxis(gUpperPitch, Vector3.right) * Vector3.down;
+                    foreWant = gTilt * Quaternion.AngleAxis(gForePitch, Vector3.right) * Vector3.down;
 
                     // During a swap the arm dips, deepest at the midpoint, when the weapons swap.
                     if (_switchT >= 0f)
@@ -2552,11 +2549,11 @@ namespace HorizonCar
                 }
 
                 Vector3 shp = _pelvis.TransformPoint(_shoulderOff[s]);
-                Vector3 elb = shp + localRot * upWant * A.LU;
-                Vector3 wst = elb + localRot * foreWant * A.LF;
+                Vector3 elb = shp + localRot * upWant * arm.LU;
+                Vector3 wst = elb + localRot * foreWant * arm.LF;
 
-                if (_upper[s] != null) _upper[s].SetPositionAndRotation(shp, MapBone(A.UpperBindQ, upWant, localRot));
-                if (_fore[s] != null) _fore[s].SetPositionAndRotation(elb, MapBone(A.ForeBindQ, foreWant, localRot));
+                if (_upper[s] != null) _upper[s].SetPositionAndRotation(shp, MapBone(arm.UpperBindQ, upWant, localRot));
+                if (_fore[s] != null) _fore[s].SetPositionAndRotation(elb, MapBone(arm.ForeBindQ, foreWant, localRot));
                 if (_hand[s] != null)
                 {
                     Quaternion handRot = _fore[s] != null ? _fore[s].rotation : localRot;
@@ -2564,7 +2561,7 @@ namespace HorizonCar
                     {
                         float sw = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((_axeT - 0.34f) / 0.26f)) * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((1f - _axeT) / 0.28f));
                         // The wrist twists up to 24° through the chop.
-                        handRot = Quaternion.AngleAxis(A.OutSign * 24f * sw, localRot * Vector3.up) * handRot;
+                        handRot = Quaternion.AngleAxis(arm.OutSign * 24f * sw, localRot * Vector3.up) * handRot;
                     }
                     _hand[s].SetPositionAndRotation(wst, handRot);
                     if (s == _wSide && _axeGo != null && _axeT < 0f && _switchT < 0f && _axeGo.gameObject.activeInHierarchy)
@@ -2620,27 +2617,27 @@ namespace HorizonCar
         /// </summary>
         private void SolveLeg(int s, Vector3 targetWorld, Vector3 hipWorld, float footPitchDeg, Vector3 hingeAxis, Quaternion footAttitude)
         {
-            LegData a = _leg[s];
+            LegData leg = _leg[s];
             Vector3 hipL = _root.InverseTransformPoint(hipWorld);
             Vector3 tgtL = _root.InverseTransformPoint(targetWorld);
             Vector3 d = tgtL - hipL;
             float L = d.magnitude;
-            float maxL = a.L1 + a.L2 - 0.001f;
-            float minL = Mathf.Abs(a.L1 - a.L2) + 0.001f;
+            float maxL = leg.L1 + leg.L2 - 0.001f;
+            float minL = Mathf.Abs(leg.L1 - leg.L2) + 0.001f;
             float eff = Mathf.Clamp(L, minL, maxL);
             Vector3 dn = L > 1e-5f ? d / L : Vector3.down;
-            float cosKnee = Mathf.Clamp((a.L1 * a.L1 + eff * eff - a.L2 * a.L2) / (2f * a.L1 * eff), -1f, 1f);
+            float cosKnee = Mathf.Clamp((leg.L1 * leg.L1 + eff * eff - leg.L2 * leg.L2) / (2f * leg.L1 * eff), -1f, 1f);
             Vector3 tLocal = Quaternion.AngleAxis(-(Mathf.Acos(cosKnee) * Mathf.Rad2Deg), Vector3.right) * dn;
 
-            Vector3 kneeLocal = hipL + tLocal * a.L1;
+            Vector3 kneeLocal = hipL + tLocal * leg.L1;
             Vector3 calfNow = (tgtL - kneeLocal).normalized;
 
             Vector3 kneeW = _root.TransformPoint(kneeLocal);
             Quaternion parentRot = _root.rotation;
             // Feet are toed out 9°, outward by the leg's splay sign.
-            Quaternion footRot = Quaternion.AngleAxis(Mathf.Sign(a.Splay) * 9f, Vector3.up) * parentRot * Quaternion.AngleAxis(footPitchDeg, Vector3.right);
-            _thigh[s].SetPositionAndRotation(hipWorld, MapBone(a.ThighBindQ, tLocal, parentRot, hingeAxis));
-            _shin[s].SetPositionAndRotation(kneeW, MapBone(a.CalfBindQ, calfNow, parentRot, hingeAxis));
+            Quaternion footRot = Quaternion.AngleAxis(Mathf.Sign(leg.Splay) * ZakuProfile.ToeOut, Vector3.up) * parentRot * Quaternion.AngleAxis(footPitchDeg, Vector3.right);
+            _thigh[s].SetPositionAndRotation(hipWorld, MapBone(leg.ThighBindQ, tLocal, parentRot, hingeAxis));
+            _shin[s].SetPositionAndRotation(kneeW, MapBone(leg.CalfBindQ, calfNow, parentRot, hingeAxis));
             _foot[s].SetPositionAndRotation(targetWorld, footAttitude * footRot);
         }
 
@@ -3296,8 +3293,8 @@ namespace HorizonCar
             _corpseT = 0f;
             _corpseFrom = _rb.rotation;
             float yaw = _rb.rotation.eulerAngles.y;
-            float dir = UnityEngine.Random.Range(5f, 13f) * (UnityEngine.Random.value < 0.5f ? -1f : 1f);
-            _corpseTo = Quaternion.Euler(0f, yaw, 0f) * Quaternion.Euler(90f, 0f, dir);
+            float roll = UnityEngine.Random.Range(5f, 13f) * (UnityEngine.Random.value < 0.5f ? -1f : 1f);
+            _corpseTo = Quaternion.Euler(0f, yaw, 0f) * Quaternion.Euler(90f, 0f, roll);
 
             CarHooks.SpawnBlast(_rb.position + Vector3.up * (2.2f * ZakuProfile.K), 2.4f);
             if (_audio != null) _audio.Boom(0f);
@@ -3385,7 +3382,7 @@ namespace HorizonCar
         /// <summary>
         /// Boost starts full, at 100.
         /// </summary>
-        private float _boost = 100f;
+        private float _boost = ZakuProfile.BoostMax;
         private bool _grounded = true;
         /// <summary>
         /// -1 while alive; OnDied sets 0.
