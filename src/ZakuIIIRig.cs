@@ -57,7 +57,7 @@ namespace HorizonCar
         public bool Grounded { get { return _grounded; } }
         public float VerticalSpeed { get { return _vy; } }
         public bool Thrusting { get { return _thrustOn; } }
-        public float Boost01 { get { return _boost / 100f; } }
+        public float Boost01 { get { return _boost / ZakuIIIProfile.BoostMax; } }
         public float Yaw { get { return _yaw; } }
         /// <summary>
         /// Falls back to the transform until Convert has assigned _rb.
@@ -124,7 +124,7 @@ namespace HorizonCar
         /// Boost budget in the range 0..100. A jump costs 24 and a barrel roll 14. It refills at
         /// 36/s on the ground and at 26/s in flight while space is released.
         /// </summary>
-        private float _boost = 100f;
+        private float _boost = ZakuIIIProfile.BoostMax;
         private bool _grounded = true;
         private float _holdW;
         private float _throttle;
@@ -260,11 +260,10 @@ namespace HorizonCar
         private Material _boomMat;
         private Material _windMat;
         /// <summary>
-        /// The nozzle array and every nozzle loop use the literal 4, so they must stay equal to
-        /// this count.
+        /// Size of the nozzle array and the bound of every nozzle loop.
         /// </summary>
         private const int JetNozzleCount = 4;
-        private Transform[] _nozzle = new Transform[4];
+        private Transform[] _nozzle = new Transform[JetNozzleCount];
         private float _jetCarry;
         private float _windCarry;
         /// <summary>
@@ -874,8 +873,8 @@ namespace HorizonCar
             _legSplayB = (Mathf.Abs(_leg[0].Splay) + Mathf.Abs(_leg[1].Splay)) * 0.5f;
             _soleB = (_leg[0].Sole + _leg[1].Sole) * 0.5f;
 
-            float idleDy = 0.9f * k;
-            float runDy = 1.45f * k;
+            float walkDy = ZakuIIIProfile.StrideWalk * k;
+            float runDy = ZakuIIIProfile.StrideRun * k;
             float idleReach = legL - 0.02f * k;
             float walkReach = legL - 0.055f * k;
             float runReach = legL - 0.09f * k;
@@ -884,10 +883,10 @@ namespace HorizonCar
             // gives at least 0.2 above the sole. Example with K = 1: legL 3.0, splay 0.5, idle
             // reach 2.98 gives sqrt(8.88 - 0.25) ≈ 2.94, plus the sole.
             _hIdle = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, idleReach * idleReach - _legSplayB * _legSplayB));
-            _hWalk = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, walkReach * walkReach - _legSplayB * _legSplayB - idleDy * idleDy));
+            _hWalk = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, walkReach * walkReach - _legSplayB * _legSplayB - walkDy * walkDy));
             _hRun = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, runReach * runReach - _legSplayB * _legSplayB - runDy * runDy));
             // In the air each foot hangs 0.35K out from its hip, whatever the measured splay.
-            _airSplayB = 0.35f * k;
+            _airSplayB = ZakuIIIProfile.AirSplay * k;
             _airDropB = Mathf.Sqrt(Mathf.Max(0.04f, idleReach * idleReach - _airSplayB * _airSplayB));
             _hAir = _soleB + _airDropB;
             _hipHSmooth = _hIdle;
@@ -918,24 +917,24 @@ namespace HorizonCar
                 _gunGo.SetParent(_hand[_wSide], false);
                 _gunGo.localPosition = Vector3.zero;
                 _gunGo.localRotation = gunAlign;
-                GameObject m = new GameObject("ZAK_Muzzle");
-                m.transform.SetParent(_gunGo, false);
+                GameObject muzzle = new GameObject("ZAK_Muzzle");
+                muzzle.transform.SetParent(_gunGo, false);
                 // The weapon is placed with its grip at the hand origin, so the muzzle sits at
                 // muzzle minus grip in weapon space. The axe tip below works the same way.
-                m.transform.localPosition = Piv("muzzle") - Piv("gun_grip");
-                m.transform.localRotation = Quaternion.identity;
-                _muzzle = m.transform;
+                muzzle.transform.localPosition = Piv("muzzle") - Piv("gun_grip");
+                muzzle.transform.localRotation = Quaternion.identity;
+                _muzzle = muzzle.transform;
             }
             if (_axeGo != null && _hand[_wSide] != null)
             {
                 _axeGo.SetParent(_hand[_wSide], false);
                 _axeGo.localPosition = Vector3.zero;
                 _axeGo.localRotation = axeAlign;
-                GameObject t = new GameObject("ZAK_AxeTip");
-                t.transform.SetParent(_axeGo, false);
-                t.transform.localPosition = Piv("axe_tip") - Piv("axe_grip");
-                t.transform.localRotation = Quaternion.identity;
-                _axeTip = t.transform;
+                GameObject tip = new GameObject("ZAK_AxeTip");
+                tip.transform.SetParent(_axeGo, false);
+                tip.transform.localPosition = Piv("axe_tip") - Piv("axe_grip");
+                tip.transform.localRotation = Quaternion.identity;
+                _axeTip = tip.transform;
             }
             ApplyWeaponVisuals();
             CarLog.Log("[Zaku3] weapon parts: gun=" + (_gunGo != null) + " axe=" + (_axeGo != null)
@@ -1065,13 +1064,13 @@ namespace HorizonCar
                 int w = tex.width, h = tex.height;
                 // Example: a 1024 × 512 texture is sampled every 42 pixels across and every 21
                 // down.
-                int step = Mathf.Max(1, w / 24);
-                int sey = Mathf.Max(1, h / 24);
+                int stepX = Mathf.Max(1, w / 24);
+                int stepY = Mathf.Max(1, h / 24);
                 long total = 0, greenish = 0;
                 Color32[] px = tex.GetPixels32();
-                for (int y = 0; y < h; y += sey)
+                for (int y = 0; y < h; y += stepY)
                 {
-                    for (int x = 0; x < w; x += step)
+                    for (int x = 0; x < w; x += stepX)
                     {
                         Color32 c = px[y * w + x];
                         if (c.a < 20)
@@ -1189,7 +1188,7 @@ namespace HorizonCar
                 return;
             }
             // 0.12 s between shots, about 8.3 rounds per second while the trigger is held.
-            _gunCd = 0.12f;
+            _gunCd = ZakuIIIProfile.GunCadence;
             Vector3 origin = _muzzle.position;
             Vector3 dir = _aimDir;
             if (dir.sqrMagnitude < 0.0001f)
@@ -1197,13 +1196,13 @@ namespace HorizonCar
                 dir = fwdFlat();
             }
             // Up to ±1.1° of random pitch and yaw per shot.
-            float spread = 1.1f;
+            float spread = ZakuIIIProfile.GunSpread;
             dir = Quaternion.Euler(Random.Range(-spread, spread), Random.Range(-spread, spread), 0f) * dir;
             SpawnTracer(origin, dir);
             MuzzleFlash(origin, dir);
             // Each shot adds 7° of recoil, capped at 24°. UpdateWeapon bleeds it off at 9°/s, and
             // Animate uses it to tip the body and the rifle arm back.
-            _recoil = Mathf.Min(24f, _recoil + 7f);
+            _recoil = Mathf.Min(24f, _recoil + ZakuIIIProfile.GunRecoil);
             Shake(0.10f, 0.05f);
             if (_audio != null)
             {
@@ -1217,7 +1216,7 @@ namespace HorizonCar
             go.transform.position = origin;
             go.transform.rotation = Quaternion.LookRotation(dir);
             // 115 is the same round speed that LeadPoint is given when the AI aims.
-            go.AddComponent<ZakuIIITracer>().Init(this, origin, dir, 115f, 1.6f, 190f);
+            go.AddComponent<ZakuIIITracer>().Init(this, origin, dir, ZakuIIIProfile.GunSpeed, ZakuIIIProfile.GunLife, ZakuIIIProfile.GunRange);
         }
 
         // Called by the tracer when it connects.
@@ -1229,7 +1228,7 @@ namespace HorizonCar
             }
             // The random roll never matters: ApplyHit caps damage at 900 and then scales it by
             // 0.8, so every tracer hit deals 720.
-            ApplyHit(dh, at, Random.Range(900f, 1200f), 3f, 0.12f);
+            ApplyHit(dh, at, Random.Range(ZakuIIIProfile.GunDamageMin, ZakuIIIProfile.GunDamageMax), 3f, 0.12f);
             CarHooks.SpawnVisualBlast(at, 0.7f);
         }
 
@@ -1309,7 +1308,7 @@ namespace HorizonCar
             float k = ZakuIIIProfile.K;
             Vector3 tip = _axeTip != null ? _axeTip.position
                 : (_hand[_wSide] != null ? _hand[_wSide].position : _rb.position) + fwdFlat() * (1.6f * k);
-            Collider[] cols = Physics.OverlapSphere(tip, 2.4f * k, ~0, QueryTriggerInteraction.Ignore);
+            Collider[] cols = Physics.OverlapSphere(tip, ZakuIIIProfile.AxeReach * k, ~0, QueryTriggerInteraction.Ignore);
             bool any = false;
             for (int i = 0; i < cols.Length; i++)
             {
@@ -1326,17 +1325,17 @@ namespace HorizonCar
                     continue;
                 }
                 // 900 damage becomes 720 after ApplyHit's cap and 0.8 factor.
-                ApplyHit(dh, tip, 900f, 11f * k * 0.55f, 0.5f);
+                ApplyHit(dh, tip, ZakuIIIProfile.AxeDamage, 11f * k * 0.55f, 0.5f);
                 any = true;
             }
             // In flight a missed swing gets a second, lower sweep.
             if (!any && _flightMode)
             {
                 Vector3 low = tip - Vector3.up * (1.8f * k);
-                Collider[] cols2 = Physics.OverlapSphere(low, 2.4f * k, ~0, QueryTriggerInteraction.Ignore);
-                for (int i = 0; i < cols2.Length; i++)
+                Collider[] lowCols = Physics.OverlapSphere(low, ZakuIIIProfile.AxeReach * k, ~0, QueryTriggerInteraction.Ignore);
+                for (int i = 0; i < lowCols.Length; i++)
                 {
-                    Collider c = cols2[i];
+                    Collider c = lowCols[i];
                     if (c.transform.root == transform.root)
                     {
                         continue;
@@ -1346,7 +1345,7 @@ namespace HorizonCar
                     {
                         continue;
                     }
-                    ApplyHit(dh, low, 900f, 11f * k * 0.55f, 0.5f);
+                    ApplyHit(dh, low, ZakuIIIProfile.AxeDamage, 11f * k * 0.55f, 0.5f);
                     any = true;
                 }
             }
@@ -1398,7 +1397,7 @@ namespace HorizonCar
             else if (_lockTarget != null && !_lockTarget.Dead && _lockTarget.mainRig != null)
             {
                 Vector3 origin = _muzzle != null ? _muzzle.position : _rb.position;
-                Vector3 toEnemy = LeadPoint(_lockTarget, origin, 1.2f * ZakuIIIProfile.K, 115f) - origin;
+                Vector3 toEnemy = LeadPoint(_lockTarget, origin, 1.2f * ZakuIIIProfile.K, ZakuIIIProfile.GunSpeed) - origin;
                 _aimDir = toEnemy.sqrMagnitude > 0.01f ? toEnemy.normalized : fwdFlat();
             }
             else
@@ -1438,7 +1437,7 @@ namespace HorizonCar
             {
                 // A switch lasts 0.45 s. The weapon flips at the halfway mark (0.225 s), when the
                 // arm is lowest.
-                _switchT += dt / 0.45f;
+                _switchT += dt / ZakuIIIProfile.WeaponSwitchTime;
                 if (!_switchSwapped && _switchT >= 0.5f)
                 {
                     _switchSwapped = true;
@@ -1462,7 +1461,7 @@ namespace HorizonCar
             {
                 _axeCd -= dt;
             }
-            _recoil = Mathf.MoveTowards(_recoil, 0f, 9f * dt);
+            _recoil = Mathf.MoveTowards(_recoil, 0f, ZakuIIIProfile.GunRecoilDamp * dt);
 
             if (Driving)
             {
@@ -1513,7 +1512,7 @@ namespace HorizonCar
             {
                 // An axe swing lasts 0.65 s. Damage lands once, at the halfway mark (0.325 s),
                 // when the blade comes down.
-                _axeT += dt / 0.65f;
+                _axeT += dt / ZakuIIIProfile.AxeSwingTime;
                 if (!_axeHit && _axeT >= 0.50f)
                 {
                     _axeHit = true;
@@ -1955,7 +1954,7 @@ namespace HorizonCar
             // The bar shows swap progress during a switch, rifle cooldown recovery with the rifle
             // out, and is hidden (-1) with the axe out.
             hud.Bar01 = _switchT >= 0f ? 1f - _switchT
-                : _gunOn ? 1f - Mathf.Clamp01(_gunCd / 0.12f) : -1f;
+                : _gunOn ? 1f - Mathf.Clamp01(_gunCd / ZakuIIIProfile.GunCadence) : -1f;
             hud.BarHot = _switchT < 0f;
             hud.Boost01 = Boost01;
             hud.Lock = _lockTarget;
@@ -2122,15 +2121,15 @@ namespace HorizonCar
                 float look = (Input.GetKey(KeyCode.N) ? 1f : 0f) - (Input.GetKey(KeyCode.M) ? 1f : 0f);
                 if (look > 0f)
                 {
-                    _headAim = Mathf.Min(30f, _headAim + 65f * dt);
+                    _headAim = Mathf.Min(ZakuIIIProfile.HeadPitchDown, _headAim + ZakuIIIProfile.HeadPitchRate * dt);
                 }
                 else if (look < 0f)
                 {
-                    _headAim = Mathf.Max(-24f, _headAim - 65f * dt);
+                    _headAim = Mathf.Max(-ZakuIIIProfile.HeadPitchUp, _headAim - ZakuIIIProfile.HeadPitchRate * dt);
                 }
                 else
                 {
-                    _headAim = Mathf.MoveTowards(_headAim, 0f, 45f * dt);
+                    _headAim = Mathf.MoveTowards(_headAim, 0f, ZakuIIIProfile.HeadPitchReturn * dt);
                 }
             }
             else
@@ -2440,7 +2439,7 @@ namespace HorizonCar
                 {
                     StartWeaponSwitch();
                     // The next check waits for the 0.45 s switch plus 0.5 s.
-                    _aiWeaponAt = now + 0.45f + 0.5f;
+                    _aiWeaponAt = now + ZakuIIIProfile.WeaponSwitchTime + 0.5f;
                 }
                 else
                 {
@@ -2575,19 +2574,19 @@ namespace HorizonCar
             float turnRate;
             if (_flightMode)
             {
-                turnRate = Mathf.Lerp(92f, 66f, speedN) * turnMul;
+                turnRate = Mathf.Lerp(ZakuIIIProfile.FlightTurnRate, ZakuIIIProfile.FlightTurnRateFast, speedN) * turnMul;
             }
             else if (!_grounded)
             {
-                turnRate = 26f * turnMul;
+                turnRate = ZakuIIIProfile.AirTurnRate * turnMul;
             }
             else if (Mathf.Abs(_speed) < 0.15f)
             {
-                turnRate = 84f * (AutoDriving ? 2.2f : 1f);
+                turnRate = ZakuIIIProfile.TurnRatePivot * (AutoDriving ? 2.2f : 1f);
             }
             else
             {
-                turnRate = Mathf.Lerp(48f, 28f, speedN) * turnMul;
+                turnRate = Mathf.Lerp(ZakuIIIProfile.TurnRateWalk, ZakuIIIProfile.TurnRateRun, speedN) * turnMul;
             }
             if (_grounded && !_flightMode && Mathf.Abs(_speed) >= 0.15f)
             {
@@ -2624,10 +2623,10 @@ namespace HorizonCar
                 if (_grounded)
                 {
                     // A jump needs a fresh space press and at least 24 boost, which it spends.
-                    if (spaceEdge && _boost >= 24f)
+                    if (spaceEdge && _boost >= ZakuIIIProfile.BoostJumpCost)
                     {
                         _vy = ZakuIIIProfile.JumpVel;
-                        _boost -= 24f;
+                        _boost -= ZakuIIIProfile.BoostJumpCost;
                         _grounded = false;
                         BurstJets();
                         CarLog.Log("[Zaku3] boost jump");
@@ -2640,7 +2639,7 @@ namespace HorizonCar
                     // Height eases toward the ground at 18 per second, which smooths small steps.
                     // Boost refills at 36/s, empty to full in about 2.8 s.
                     pos.y = Mathf.Lerp(pos.y, groundY, Mathf.Clamp01(dt * 18f));
-                    _boost = Mathf.Min(100f, _boost + 36f * dt);
+                    _boost = Mathf.Min(ZakuIIIProfile.BoostMax, _boost + ZakuIIIProfile.BoostRegen * dt);
                 }
                 else
                 {
@@ -2650,7 +2649,7 @@ namespace HorizonCar
                         // Thrust adds 13 m/s² against 19 m/s² of gravity, so holding space only
                         // slows the fall, with upward speed capped at 95% of jump velocity. Boost
                         // drains at 17/s, so a full tank lasts about 5.9 s.
-                        _vy += 13f * dt;
+                        _vy += ZakuIIIProfile.AirThrustUp * dt;
                         if (_vy > ZakuIIIProfile.JumpVel * 0.95f)
                         {
                             _vy = ZakuIIIProfile.JumpVel * 0.95f;
@@ -2659,9 +2658,9 @@ namespace HorizonCar
                         {
                             _speed = Mathf.MoveTowards(_speed, ZakuIIIProfile.AirMaxSpeed, ZakuIIIProfile.AirDashAccel * dt);
                         }
-                        _boost = Mathf.Max(0f, _boost - 17f * dt);
+                        _boost = Mathf.Max(0f, _boost - ZakuIIIProfile.BoostAirDrain * dt);
                     }
-                    _vy -= 19f * dt;
+                    _vy -= ZakuIIIProfile.Gravity * dt;
                     pos.y += _vy * dt;
                     // Touches down only while descending, so a jump starting at ground level is
                     // not cancelled on its first frame.
@@ -2729,7 +2728,7 @@ namespace HorizonCar
                     continue;
                 }
                 // A punch lasts 0.6 s and connects once, at 0.46 of the way (about 0.28 s).
-                _punchT[s] += dt / 0.6f;
+                _punchT[s] += dt / ZakuIIIProfile.MeleePunchTime;
                 if (!_punchHit[s] && _punchT[s] >= 0.46f)
                 {
                     _punchHit[s] = true;
@@ -2751,7 +2750,7 @@ namespace HorizonCar
                 {
                     // A stomp lasts 1 s. The mech brakes at 1.6× Decel until the heel lands at
                     // 0.56 s.
-                    _stompT += dt / 1f;
+                    _stompT += dt / ZakuIIIProfile.MeleeStompTime;
                     if (_stompT < 0.56f)
                     {
                         _speed = Mathf.MoveTowards(_speed, 0f, ZakuIIIProfile.Decel * 1.6f * dt);
@@ -2777,7 +2776,7 @@ namespace HorizonCar
                 {
                     // A kick lasts 0.72 s and connects at 0.42 (about 0.3 s). The mech brakes
                     // until halfway.
-                    _kickT += dt / 0.72f;
+                    _kickT += dt / ZakuIIIProfile.MeleeKickTime;
                     if (_kickT < 0.5f)
                     {
                         _speed = Mathf.MoveTowards(_speed, 0f, ZakuIIIProfile.Decel * dt);
@@ -2902,7 +2901,7 @@ namespace HorizonCar
             {
                 if (burn)
                 {
-                    _hoverY += 13f * dt;
+                    _hoverY += ZakuIIIProfile.FlightClimbRate * dt;
                 }
                 if (Driving && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)))
                 {
@@ -2912,7 +2911,7 @@ namespace HorizonCar
             else
             {
                 // Landing lowers the hover target at 7.5 per second, regardless of input.
-                _hoverY -= 7.5f * dt;
+                _hoverY -= ZakuIIIProfile.FlightDescentRate * dt;
             }
             // Over ground the hover target stays between 0.6 × FlightHoverAlt (or the ground
             // itself while landing) and FlightMaxAlt.
@@ -2940,7 +2939,7 @@ namespace HorizonCar
             // SmoothDamp reuses _vy as its velocity. Top vertical speed is 28.6, or 10.125 while
             // landing.
             pos.y = Mathf.SmoothDamp(pos.y, _hoverY, ref _vy,
-                _flightExit ? 0.22f : 0.17f, _flightExit ? 10.125f : 28.6f, dt);
+                _flightExit ? ZakuIIIProfile.FlightLandSmooth : ZakuIIIProfile.FlightSmooth, _flightExit ? 10.125f : 28.6f, dt);
 
             // Touchdown needs the landing flag, ground within 1.15K and vertical speed under 8.
             if (_flightExit && groundHit && pos.y <= gy + 1.15f * k && Mathf.Abs(_vy) < 8f)
@@ -2966,19 +2965,19 @@ namespace HorizonCar
 
             // Barrel roll on a fresh space press.
             _spinAngle = 0f;
-            if (spaceEdge && !_flightExit && _spinT < 0f && _boost >= 14f)
+            if (spaceEdge && !_flightExit && _spinT < 0f && _boost >= ZakuIIIProfile.FlightSpinCost)
             {
                 _spinT = 0f;
                 // The roll turns opposite to the steer input, or in the default direction (-1)
                 // when not steering.
                 _spinDir = Mathf.Abs(steer) > 0.1f ? -Mathf.Sign(steer) : -1f;
-                _boost -= 14f;
+                _boost -= ZakuIIIProfile.FlightSpinCost;
                 BurstJets();
             }
             if (_spinT >= 0f)
             {
                 // A roll takes 0.75 s for a full 360°, eased in and out.
-                _spinT += dt / 0.75f;
+                _spinT += dt / ZakuIIIProfile.FlightSpinTime;
                 if (_spinT >= 1f)
                 {
                     _spinT = -1f;
@@ -2994,11 +2993,11 @@ namespace HorizonCar
             // space with an empty tank refills nothing.
             if (burn)
             {
-                _boost = Mathf.Max(0f, _boost - 11f * dt);
+                _boost = Mathf.Max(0f, _boost - ZakuIIIProfile.FlightClimbDrain * dt);
             }
             else if (!space)
             {
-                _boost = Mathf.Min(100f, _boost + 26f * dt);
+                _boost = Mathf.Min(ZakuIIIProfile.BoostMax, _boost + ZakuIIIProfile.FlightRegen * dt);
             }
 
             Vector3 dir = Quaternion.Euler(0f, _yaw, 0f) * Vector3.forward;
