@@ -84,15 +84,15 @@ namespace HorizonCar
             // the stride is then stretched to 5 / 2.8 ≈ 1.79 to keep up.
             if (n > 0.01f)
             {
-                stride = Mathf.Lerp(0.9f, 1.45f, n);
+                stride = Mathf.Lerp(ZakuIIIProfile.StrideWalk, ZakuIIIProfile.StrideRun, n);
                 float groundSpeed = Mathf.Abs(_speed) / k;
                 stepRate = groundSpeed / (2f * stride);
-                stepRate = Mathf.Clamp(stepRate, 0.3f, 1.4f);
+                stepRate = Mathf.Clamp(stepRate, ZakuIIIProfile.StepFreqMin, ZakuIIIProfile.StepFreqRun);
                 stride = Mathf.Max(stride, groundSpeed / (2f * stepRate));
             }
             else
             {
-                stride = 0.9f;
+                stride = ZakuIIIProfile.StrideWalk;
                 stepRate = 0f;
             }
             bool stepping = stepRate > 0f;
@@ -117,7 +117,7 @@ namespace HorizonCar
                 Mathf.Clamp01(Mathf.Abs(_speed) / ZakuIIIProfile.RunSpeed), dt * 3f);
             float bob = stepping ? 0f : 0.012f * Mathf.Sin(Time.time * 1.7f) * k;
             float hipSway = _grounded
-                ? (stepping ? 0.1f * n * Mathf.Sin(_phase) : 0.01f * Mathf.Sin(Time.time * 0.9f))
+                ? (stepping ? ZakuIIIProfile.SwayAmp * n * Mathf.Sin(_phase) : 0.01f * Mathf.Sin(Time.time * 0.9f))
                 : 0f;
 
             Quaternion heading = Quaternion.Euler(0f, _yaw, 0f);
@@ -224,7 +224,7 @@ namespace HorizonCar
             Vector3 pos = new Vector3(_rb.position.x, 0f, _rb.position.z);
             // Swing lift grows with speed, from 0.55 at rest to 1.35 × 0.85 ≈ 1.15 at full run,
             // before multiplying by K.
-            float swingMaxY = Mathf.Lerp(0.55f, 0.85f, n) * (1f + n * 0.35f);
+            float swingMaxY = Mathf.Lerp(ZakuIIIProfile.FootLiftWalk, ZakuIIIProfile.FootLiftRun, n) * (1f + n * 0.35f);
             Vector3[] tLeg = new Vector3[2];
             float[] tFootPitch = new float[2];
             Vector3[] plantXZ = new Vector3[2];
@@ -455,11 +455,11 @@ namespace HorizonCar
                     Vector3 offs = torsoFwd * _hipOff[s];
                     float dx = hipBase.x + offs.x - plantXZ[s].x;
                     float dz = hipBase.z + offs.z - plantXZ[s].z;
-                    float hh = Mathf.Sqrt(Mathf.Max(0f, dx * dx + dz * dz));
+                    float planar = Mathf.Sqrt(Mathf.Max(0f, dx * dx + dz * dz));
                     // h is the hip height at which this planted leg reaches exactly its ground
                     // point. The hip takes the highest such value, so no planted leg has to
                     // over-stretch.
-                    float h = onGroundY[s] - _rb.position.y - offs.y + Mathf.Sqrt(Mathf.Max(0.04f, reach * reach - hh * hh));
+                    float h = onGroundY[s] - _rb.position.y - offs.y + Mathf.Sqrt(Mathf.Max(0.04f, reach * reach - planar * planar));
                     if (h > hipTarget)
                     {
                         hipTarget = h;
@@ -541,7 +541,7 @@ namespace HorizonCar
                 }
                 // The forearm lags the upper arm by 0.22 of a step cycle, which makes the elbow
                 // whip.
-                float lagRad = stepping ? 0.22f * (2f * Mathf.PI * Mathf.Max(stepRate, 0.3f)) : 0f;
+                float lagRad = stepping ? 0.22f * (2f * Mathf.PI * Mathf.Max(stepRate, ZakuIIIProfile.StepFreqMin)) : 0f;
                 float foreSwing = stepping ? swingAmp * 0.55f * n * Mathf.Sin(ph - lagRad) : 0f;
                 float forePitch = upperPitch + foreSwing - elbowBend * (stepping ? 1f : 0.9f);
                 Quaternion splayQ = Quaternion.AngleAxis(a.OutSign * (7f + 11f * _air01 + 5f * _flight01), Vector3.forward);
@@ -736,21 +736,21 @@ namespace HorizonCar
                                                      / (2f * leg.L1 * reach), -1f, 1f);
             // Negative rotation about root X turns a downward reach forward, so the knee always
             // bends toward +Z in root space.
-            Vector3 thighDir2 = Quaternion.AngleAxis(-(Mathf.Acos(cosThighAngle) * Mathf.Rad2Deg), Vector3.right) * dirT;
+            Vector3 thighDir = Quaternion.AngleAxis(-(Mathf.Acos(cosThighAngle) * Mathf.Rad2Deg), Vector3.right) * dirT;
 
-            Vector3 kneeLocal = localHip + thighDir2 * leg.L1;
-            Vector3 calfDir1 = (localTarget - kneeLocal).normalized;
+            Vector3 kneeLocal = localHip + thighDir * leg.L1;
+            Vector3 calfDir = (localTarget - kneeLocal).normalized;
 
             Vector3 kneeWorldPos = _root.TransformPoint(kneeLocal);
             Quaternion pelvisRot = _root.rotation;
             // Each foot toes out 9° to its own side, follows the root heading, and pitches by the
             // roll angle.
-            Quaternion footWorld = Quaternion.AngleAxis(Mathf.Sign(leg.Splay) * 9f, Vector3.up)
+            Quaternion footWorld = Quaternion.AngleAxis(Mathf.Sign(leg.Splay) * ZakuIIIProfile.ToeOut, Vector3.up)
                                    * pelvisRot
                                    * Quaternion.AngleAxis(footPitchDeg, Vector3.right);
 
-            _thigh[s].SetPositionAndRotation(hipWorld, MapBone(leg.ThighBindQ, thighDir2, pelvisRot, hingeAxis));
-            _shin[s].SetPositionAndRotation(kneeWorldPos, MapBone(leg.CalfBindQ, calfDir1, pelvisRot, hingeAxis));
+            _thigh[s].SetPositionAndRotation(hipWorld, MapBone(leg.ThighBindQ, thighDir, pelvisRot, hingeAxis));
+            _shin[s].SetPositionAndRotation(kneeWorldPos, MapBone(leg.CalfBindQ, calfDir, pelvisRot, hingeAxis));
             _foot[s].SetPositionAndRotation(targetWorld, footAttitude * footWorld);
         }
 
