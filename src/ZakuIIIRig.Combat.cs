@@ -266,11 +266,11 @@ namespace HorizonCar
             _punchHit[side] = false;
             _punchCd = 0.20f;
             _punchAimDip[side] = 0f;
-            DataHandler lock2 = _lockTarget;
-            if (lock2 != null && !lock2.Dead && lock2.mainRig != null)
+            DataHandler target = _lockTarget;
+            if (target != null && !target.Dead && target.mainRig != null)
             {
                 Vector3 shoulder = _upper[side] != null ? _upper[side].position : _rb.position;
-                Vector3 to = lock2.mainRig.position - shoulder;
+                Vector3 to = target.mainRig.position - shoulder;
                 Vector3 flat = new Vector3(to.x, 0f, to.z);
                 float dist = flat.magnitude;
                 // A locked target within 12K horizontally can dip the strike. Above the shoulder
@@ -483,7 +483,7 @@ namespace HorizonCar
             float[] xs = new float[] { -0.565f, 0.565f, -0.28f, 0.28f };
             float[] ys = new float[] { 5.25f, 5.25f, 5.01f, 5.01f };
             float[] zs = new float[] { -1.175f, -1.175f, -1.23f, -1.23f };
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < JetNozzleCount; i++)
             {
                 GameObject n = new GameObject("HZD_ZNozzle" + i);
                 n.transform.SetParent(_root, false);
@@ -550,7 +550,7 @@ namespace HorizonCar
         private void BurstJets()
         {
             EnsureJetsExists();
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < JetNozzleCount; i++)
             {
                 Vector3 origin = _nozzle[i].position;
                 int count = i < 2 ? 20 : 12;
@@ -608,7 +608,7 @@ namespace HorizonCar
             _jetCarry -= n;
             for (int i = 0; i < n; i++)
             {
-                for (int j = 0; j < 4; j++)
+                for (int j = 0; j < JetNozzleCount; j++)
                 {
                     EmitJet(_nozzle[j].position, j < 2 ? 1.7f : 1.3f, j < 2 ? 0.75f : 0.52f,
                             j % 2 == 0 ? -1f : 1f);
@@ -826,10 +826,10 @@ namespace HorizonCar
             Shader best = additive ? _sAdd : _sAlpha;
             try
             {
-                ParticleSystemRenderer[] allMats = Resources.FindObjectsOfTypeAll<ParticleSystemRenderer>();
-                for (int i = 0; i < allMats.Length; i++)
+                ParticleSystemRenderer[] renderers = Resources.FindObjectsOfTypeAll<ParticleSystemRenderer>();
+                for (int i = 0; i < renderers.Length; i++)
                 {
-                    Material material = allMats[i].sharedMaterial;
+                    Material material = renderers[i].sharedMaterial;
                     if (material == null || material.shader == null)
                     {
                         continue;
@@ -940,7 +940,7 @@ namespace HorizonCar
                 m.SetColor("_BaseColor", Color.white);
             }
             // Transparent queue, so particles draw after opaque geometry.
-            m.renderQueue = 3000;
+            m.renderQueue = (int)RenderQueue.Transparent;
             return m;
         }
 
