@@ -48,7 +48,7 @@ namespace HorizonCar
                         // do not dilute the fraction.
                         if (c.a < 20) continue;
                         tot++;
-                        if (c.r > 120 && c.g < 70 && c.b < 70 && c.r > (int)c.g * 2 && c.r > (int)c.b * 2) red++;
+                        if (c.r > 120 && c.g < 70 && c.b < 70 && c.r > c.g * 2 && c.r > c.b * 2) red++;
                     }
                 }
                 // A texture with no opaque samples reports 0 instead of dividing by zero.
@@ -318,11 +318,11 @@ namespace HorizonCar
                             // OBJ indices are 1-based. Negative ones count back from the entries
                             // read so far, so -1 with 100 positions gives 99. A token that is not
                             // a number throws and fails the whole load.
-                            int a = int.Parse(sv);
-                            iv[i] = a > 0 ? a - 1 : p.Pos.Count + a;
+                            int vIdx = int.Parse(sv);
+                            iv[i] = vIdx > 0 ? vIdx - 1 : p.Pos.Count + vIdx;
                             ino[i] = -1; iu[i] = -1;
-                            if (sn != null && sn.Length > 0) { int a2 = int.Parse(sn); ino[i] = a2 > 0 ? a2 - 1 : p.Nrm.Count + a2; }
-                            if (su != null && su.Length > 0) { int a3 = int.Parse(su); iu[i] = a3 > 0 ? a3 - 1 : p.Uv.Count + a3; }
+                            if (sn != null && sn.Length > 0) { int nIdx = int.Parse(sn); ino[i] = nIdx > 0 ? nIdx - 1 : p.Nrm.Count + nIdx; }
+                            if (su != null && su.Length > 0) { int uIdx = int.Parse(su); iu[i] = uIdx > 0 ? uIdx - 1 : p.Uv.Count + uIdx; }
                         }
                         // This is fan triangulation around the first corner: a polygon with n
                         // corners yields n-2 triangles. A quad 0,1,2,3 becomes (0,1,2) and
@@ -440,10 +440,10 @@ namespace HorizonCar
                     for (int k = 0; k < s.V.Count; k++)
                     {
                         int vi = s.V[k];
-                        var rawV = bake(p.Pos[vi]);
+                        var baked = bake(p.Pos[vi]);
                         // Vertices are stored relative to the pivot, so the part rotates about its
                         // joint when placed there.
-                        verts.Add(rawV - pivot);
+                        verts.Add(baked - pivot);
 
                         int ni = s.N[k];
                         // Up is only a placeholder. When the file has no normals at all they are
@@ -494,7 +494,7 @@ namespace HorizonCar
                     {
                         for (int j = 0; j + 2 < idx.Length; j += 3)
                         {
-                            int tmp = idx[j + 1]; idx[j + 1] = idx[j + 2]; idx[j + 2] = tmp;
+                            int swap = idx[j + 1]; idx[j + 1] = idx[j + 2]; idx[j + 2] = swap;
                         }
                     }
                     // Bounds are skipped per submesh and recalculated once after all indices are
@@ -539,8 +539,8 @@ namespace HorizonCar
         static Vector3 PivotScaledRaw(Parsed p, string key)
         {
             // Each pivot needs at least three numbers. Any extra ones are ignored.
-            var a = p.RawPivots[key];
-            return new Vector3(a[0], a[1], a[2]);
+            var xyz = p.RawPivots[key];
+            return new Vector3(xyz[0], xyz[1], xyz[2]);
         }
 
 
