@@ -37,11 +37,11 @@ namespace HorizonCar
         public const float AirTurnRate = 26f;
         public static readonly float JumpHeight = 2.6f * K;
         /// <summary>
-        /// This is v = sqrt(2gh) with g written as 19, matching Gravity. The two must stay equal
-        /// for jumps to reach JumpHeight. JumpHeight is about 4.27, which gives about 12.74. Static
-        /// fields initialize in textual order, so this line must stay below JumpHeight.
+        /// This is v = sqrt(2gh) with g = Gravity, so jumps reach JumpHeight. JumpHeight is about
+        /// 4.27, which gives about 12.74. Static fields initialize in textual order, so this line
+        /// must stay below JumpHeight.
         /// </summary>
-        public static readonly float JumpVel = Mathf.Sqrt(2f * 19f * JumpHeight);
+        public static readonly float JumpVel = Mathf.Sqrt(2f * Gravity * JumpHeight);
         public static readonly float AirDashAccel = 15.0f * K;
         public static readonly float AirMaxSpeed = 12.0f * K;
 
