@@ -882,12 +882,12 @@ namespace HorizonCar
             // For example, moving at half of RunSpeed gives 0.5. Reversing counts the same as
             // going forward.
             float speed01 = Mathf.Clamp01(Mathf.Abs(_rig.CurrentSpeed) / ZakuProfile.RunSpeed);
-            bool flying = _rig.Driving || _rig.AutoDriving;
+            bool alive = _rig.Driving || _rig.AutoDriving;
 
             // servo loop — loud when walking/running, faint hum otherwise
             float servoTarget = (_rig.Grounded && Mathf.Abs(_rig.CurrentSpeed) > 0.15f)
                 ? 0.06f + speed01 * 0.18f
-                : (flying ? 0.03f : 0f);
+                : (alive ? 0.03f : 0f);
             // Recordings get a narrow pitch range and synth loops a wide one. At half run speed
             // without thrust that is 0.8 + 0.2 = 1.0 for a recording and 0.55 + 1.05 = 1.6 for the
             // synth.
@@ -897,7 +897,7 @@ namespace HorizonCar
 
             // jet loop — ambient hover only, a gentle lift; the burst is the ignition cue
             float jetTarget = 0f;
-            if (flying)
+            if (alive)
             {
                 if (_rig.Thrusting)
                 {
@@ -931,7 +931,7 @@ namespace HorizonCar
                 }
             }
             // This holds the last frame's state, so each thrust change fires exactly one start or
-            // stop cue. That happens whether or not the rig counts as flying.
+            // stop cue. That happens whether or not the rig counts as alive.
             _prevThrust = _rig.Thrusting;
 
             // Levels ramp with scaled deltaTime, so they also change more slowly in slow motion.
