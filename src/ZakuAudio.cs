@@ -861,7 +861,7 @@ namespace HorizonCar
             // between runs and between instances.
             System.Random rnd = new System.Random();
 
-            float lp1 = 0f;
+            float lp = 0f;
             for (int i = 0; i < n; i++)
             {
                 float t = i / (float)SR;
@@ -870,7 +870,7 @@ namespace HorizonCar
                 float env = Mathf.Exp(-t * (heavy ? 7.5f : 18f));
 
                 float nz = (float)(rnd.NextDouble() * 2.0 - 1.0);
-                lp1 = Mathf.Lerp(lp1, nz, 0.30f);
+                lp = Mathf.Lerp(lp, nz, 0.30f);
 
                 // Pitch drop like a real strike: thud slides from 92 Hz down to 26 Hz
                 float f0 = heavy ? 92f : 80f;
@@ -881,7 +881,7 @@ namespace HorizonCar
                 float over = Mathf.Sin(2f * Mathf.PI * (freq * 2.7f) * t + 0.4f) * 0.24f
                            + Mathf.Sin(2f * Mathf.PI * (freq * 5.1f) * t + 1.1f) * 0.10f;
 
-                s[i] = ((thud * 0.72f + lp1 * 0.55f + over) * env) * (heavy ? 1f : 0.68f);
+                s[i] = ((thud * 0.72f + lp * 0.55f + over) * env) * (heavy ? 1f : 0.68f);
             }
 
             AudioClip clip = AudioClip.Create(heavy ? "ZAK_land" : "ZAK_step", n, 1, SR, false);
