@@ -357,7 +357,7 @@ namespace HorizonCar
                         {
                             var tok = t[i + 1];
                             int s1 = tok.IndexOf('/');
-                            string a = s1 >= 0 ? tok.Substring(0, s1) : tok;
+                            string vTok = s1 >= 0 ? tok.Substring(0, s1) : tok;
                             string uvTok = null, nTok = null;
                             if (s1 >= 0)
                             {
@@ -370,7 +370,7 @@ namespace HorizonCar
                                 else uvTok = tok.Substring(s1 + 1);
                             }
                             // A malformed index throws here and fails the whole load.
-                            int idx = int.Parse(a);
+                            int idx = int.Parse(vTok);
                             // OBJ indices are 1-based. Negative ones count back from the vertices
                             // read so far, so -1 is the last one.
                             vi[i] = idx > 0 ? idx - 1 : p.Pos.Count + idx;
@@ -440,7 +440,7 @@ namespace HorizonCar
         private static ZakuBuild Build(Parsed p)
         {
             // Feet on the ground plane, X/Z centred on the model bounds.
-            float scale = 11.5f / p.ModelHeight;
+            float scale = ZakuProfile.TargetHeight / p.ModelHeight;
             float cx = (p.Min.x + p.Max.x) * 0.5f;
             float cz = (p.Min.z + p.Max.z) * 0.5f;
             float yOff = -p.Min.y * scale;
