@@ -12,11 +12,11 @@ namespace HorizonCar
     {
         private ZakuRig _rig;
         private Vector3 _dir = Vector3.forward;
-        private float _speed = 115f;
+        private float _speed = ZakuProfile.GunSpeed;
         private float _age;
-        private float _life = 1.6f;
+        private float _life = ZakuProfile.GunLife;
         // Max travel distance per round.
-        private float _range = 190f;
+        private float _range = ZakuProfile.GunRange;
         private float _travel;
         private static Material _coreMat;
         private static Material _glowMat;
