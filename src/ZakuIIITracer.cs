@@ -6,9 +6,9 @@ namespace HorizonCar
     {
         private ZakuIIIRig _rig;
         private Vector3 _dir = Vector3.forward;
-        private float _speed = 115f;
-        private float _life = 1.6f;
-        private float _range = 190f;
+        private float _speed = ZakuIIIProfile.GunSpeed;
+        private float _life = ZakuIIIProfile.GunLife;
+        private float _range = ZakuIIIProfile.GunRange;
         private float _age;
         private float _travel;
 
