@@ -25,10 +25,10 @@ namespace HorizonCar
             float freqKmh;
             if (runW > 0.01f)
             {
-                cadence = Mathf.Lerp(1.0f, 1.8f, runW);
+                cadence = Mathf.Lerp(StrikeFreedomProfile.StrideWalk, StrikeFreedomProfile.StrideRun, runW);
                 float stepKmh = Mathf.Abs(_speed) / K;
                 freqKmh = stepKmh / (2f * cadence);
-                freqKmh = Mathf.Clamp(freqKmh, 0.3f, 1.6f);
+                freqKmh = Mathf.Clamp(freqKmh, StrikeFreedomProfile.StepFreqMin, StrikeFreedomProfile.StepFreqRun);
                 // Cadence is the stride length in K units and freqKmh the step rate; when the rate
                 // clamps, cadence is only ever raised. Example: runW 1 gives cadence 1.8, and
                 // |_speed|/K = 7.2 gives 7.2/3.6 = 2.0, clamped to 1.6, so cadence becomes 7.2/3.2
@@ -37,7 +37,7 @@ namespace HorizonCar
             }
             else
             {
-                cadence = 1f;
+                cadence = StrikeFreedomProfile.StrideWalk;
                 freqKmh = 0f;
             }
             bool stepping = freqKmh > 0f;
@@ -78,7 +78,7 @@ namespace HorizonCar
                 ? -0.16f * runW * K * Mathf.Abs(Mathf.Cos(_phase))
                 : 0.012f * Mathf.Sin(Time.time * 1.7f) * K;
             float pelvisX = _grounded
-                ? (stepping ? 0.1f * runW * Mathf.Sin(_phase) : 0.01f * Mathf.Sin(Time.time * 0.9f))
+                ? (stepping ? StrikeFreedomProfile.SwayAmp * runW * Mathf.Sin(_phase) : 0.01f * Mathf.Sin(Time.time * 0.9f))
                 : 0f;
 
             Quaternion yawQ = Quaternion.Euler(0f, _yaw, 0f);
@@ -107,7 +107,7 @@ namespace HorizonCar
             }
             if (!_hasAim && _lockTarget != null && !_lockTarget.Dead && _lockTarget.mainRig != null)
             {
-                _aimPointW = _lockTarget.mainRig.position + Vector3.up * (LwRoot * K);
+                _aimPointW = _lockTarget.mainRig.position + Vector3.up * (1.4f * K);
                 Rigidbody trb = _lockTarget.mainRig.GetComponent<Rigidbody>();
                 if (trb == null) trb = _lockTarget.mainRig.GetComponentInParent<Rigidbody>();
                 if (trb != null)
@@ -134,21 +134,21 @@ namespace HorizonCar
             for (int a = 0; a < 2; a++) aimDir += _arm[a].OutSign * _armAim[a];
             float aimRawDeg = _hasAim ? Mathf.Atan2(_aimBody.x, _aimBody.z) * Mathf.Rad2Deg : 0f;
             float aimYawDeg = Mathf.Abs(aimRawDeg) > 6f ? Mathf.Clamp(aimRawDeg, -60f, 60f) * 0.46f : 0f;
-            float tiltPitch = _grounded ? 1.6f * stomp - 7f * aimDir * Mathf.Clamp01(1f - runW) : 0f;
-            tiltPitch += Mathf.Clamp(aimYawDeg, -28f, 28f);
+            float twistYaw = _grounded ? 1.6f * stomp - StrikeFreedomProfile.AimTwistDeg * aimDir * Mathf.Clamp01(1f - runW) : 0f;
+            twistYaw += Mathf.Clamp(aimYawDeg, -28f, 28f);
             float onGroundPitch = stepping ? Mathf.Lerp(4f, 19f, runW)
                 : 5.6f + 1.5f * Mathf.Sin(Time.time * 1.25f) + 0.9f * stomp;
-            float airYaw = _air01 * (12f + 12f * _airSpeedSmooth)
+            float airPitch = _air01 * (12f + 12f * _airSpeedSmooth)
                          + _flight01 * (3f + 28f * flightKmh);
-            airYaw += _flight01 * _diveAim01 * 26f;
+            airPitch += _flight01 * _diveAim01 * 26f;
             // キック/パンチのスピン中は空中伸びをキャンセル（スピン姿勢を保つ）
             float spinLean = _spinT >= 0f ? 1f : 0f;
             _spinLean01 = Mathf.MoveTowards(_spinLean01, spinLean, dt * (spinLean > 0.5f ? 6f : 3.5f));
             if (_spinLean01 > 0.001f)
-                airYaw = Mathf.Lerp(airYaw, Mathf.Max(airYaw, Mathf.Lerp(52f, 74f, flightKmh)), _spinLean01);
+                airPitch = Mathf.Lerp(airPitch, Mathf.Max(airPitch, Mathf.Lerp(52f, 74f, flightKmh)), _spinLean01);
             float strafeRoll = _air01 * (steer * 5f + 1.6f * Mathf.Sin(Time.time * 1.7f));
             // フワフワ感なく、左右フォワードで体をぐっと傾ける（アグレッシブなバンク）
-            _bankSmooth = Mathf.MoveTowards(_bankSmooth, -steer * (MissileCooldown + 6f * flightKmh) * _flight01, dt * 70f);
+            _bankSmooth = Mathf.MoveTowards(_bankSmooth, -steer * (16f + 6f * flightKmh) * _flight01, dt * 70f);
             _bankLag = Mathf.MoveTowards(_bankLag, _bankSmooth, dt * 26f);
 
             float actTilt = 0f, actRoll = 0f, actPitch = 0f, burstRoll = 0f;
@@ -220,8 +220,8 @@ namespace HorizonCar
                 actPitch += 0.09f * K * (impact + chest + 0.4f * sway);
             }
             float flightAim = _flight01 * steer * 5f;
-            Spring(ref _torsLean, ref _torsLeanV, onGroundPitch + airYaw, dt, 3f);
-            Spring(ref _torsTwist, ref _torsTwistV, (stepping ? 4.2f * runW * Mathf.Sin(_phase) : 0f) + tiltPitch + flightAim, dt, 2.8f);
+            Spring(ref _torsLean, ref _torsLeanV, onGroundPitch + airPitch, dt, 3f);
+            Spring(ref _torsTwist, ref _torsTwistV, (stepping ? 4.2f * runW * Mathf.Sin(_phase) : 0f) + twistYaw + flightAim, dt, 2.8f);
             Spring(ref _torsRoll, ref _torsRollV, (_grounded ? steer * runW * 2.6f : steer * 2.5f) + strafeRoll + _bankSmooth + 1.9f * stomp + (stepping ? 3.6f * runW * Mathf.Sin(_phase) : 0f), dt, 3.2f);
             // Action overlays are added after the springs, so punches, kicks and swings reach the
             // pose without spring lag. actRoll feeds pitch, actTilt feeds yaw and burstRoll feeds
@@ -248,7 +248,7 @@ namespace HorizonCar
             Quaternion dirQ = Quaternion.Inverse(yawQ) * pelvisQ;
             Vector3 pelvisRight = yawQ * Vector3.right;
             Vector3 pelvisFlat = new Vector3(_rb.position.x, 0f, _rb.position.z);
-            float anchorLen = Mathf.Lerp(0.6f, 0.9f, runW) * (1f + runW * 0.35f);
+            float anchorLen = Mathf.Lerp(StrikeFreedomProfile.FootLiftWalk, StrikeFreedomProfile.FootLiftRun, runW) * (1f + runW * 0.35f);
             Vector3[] footTarget = new Vector3[2];
             float[] groundFootPitch = new float[2];
             Vector3[] groundPos = new Vector3[2];
@@ -274,8 +274,8 @@ namespace HorizonCar
                     float back = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((_stompT - 0.58f) / 0.42f));
                     Vector3 rest = pelvisFlat + pelvisRight * splay;
                     Vector3 ground = Vector3.Lerp(rest, rest + fwd.normalized * (0.9f * K), windup);
-                    ground = Vector3.Lerp(ground, rest + fwd.normalized * (WingWebScanR0 * K), strike);
-                    ground = Vector3.Lerp(ground, rest, back * LwFlowSpeed);
+                    ground = Vector3.Lerp(ground, rest + fwd.normalized * (2.2f * K), strike);
+                    ground = Vector3.Lerp(ground, rest, back * 0.85f);
                     float groundY = GroundYAt(ground, _groundY);
                     Vector3 stompTarget = new Vector3(ground.x, groundY + _leg[i].Sole + 1.6f * K * windup * (1f - strike), ground.z);
                     // If the foot was idling, the stomp starts from the settled idle point and
@@ -335,7 +335,7 @@ namespace HorizonCar
                                    + flightOrbitZ;
                     // The gap between fast bank and lagged bank shifts the air feet sideways while
                     // the bank is changing.
-                    float bankRollDeg = Mathf.Clamp(_bankSmooth - _bankLag, -16f, MissileCooldown);
+                    float bankRollDeg = Mathf.Clamp(_bankSmooth - _bankLag, -16f, 16f);
                     float steerSplay = Mathf.Clamp(steer * 1.5f, -1f, 1f);
                     float sweptSign = Mathf.Sign(_leg[i].Splay);
                     splayX += -(_bankLag * 0.02f + bankRollDeg * 0.034f) * K;
@@ -508,7 +508,7 @@ namespace HorizonCar
                 {
                     float tS = _saberT[a];
                     if (tS < 0f || _punchT[a] >= 0f) continue;
-                    float env = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(tS / 0.22f)) * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((1f - tS) / LaserHoldTime));
+                    float env = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(tS / 0.22f)) * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((1f - tS) / 0.24f));
                     headYaw += _arm[a].OutSign * 7f * env;
                     float ht = Mathf.Clamp01((tS - 0.46f) / 0.18f);
                     if (tS > 0.46f) headTilt -= Mathf.Sin(ht * Mathf.PI) * 4.5f;
@@ -557,7 +557,7 @@ namespace HorizonCar
                 }
                 // The forearm trails the upper arm by 0.22 s of step time, with a rate floor of
                 // 0.3. Example: 1 step/s gives about 1.38 rad.
-                float foreLag = stepping ? 0.22f * (2f * Mathf.PI * Mathf.Max(freqKmh, 0.3f)) : 0f;
+                float foreLag = stepping ? 0.22f * (2f * Mathf.PI * Mathf.Max(freqKmh, StrikeFreedomProfile.StepFreqMin)) : 0f;
                 float foreSwing = stepping ? swingAmp * 0.55f * runW * Mathf.Sin(P - foreLag) : 0f;
                 float forePitch = swingAngle + foreSwing - wantOut * (stepping ? 1f : 0.9f);
 
@@ -595,7 +595,7 @@ namespace HorizonCar
                 if (_swingT >= 0f && a == 1 && _swingKind != 4 && _punchT[a] < 0f)
                 {
                     float sk = _swingT;
-                    float fireEnv = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(sk / AimSightLift)) * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((1f - sk) / 0.18f));
+                    float fireEnv = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(sk / 0.12f)) * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((1f - sk) / 0.18f));
                     float drive = Mathf.Pow(Mathf.Clamp01((sk - 0.3f) / 0.16f), 1.7f);
                     float follow = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((sk - 0.62f) / 0.38f));
                     float snap = drive * (1f - follow);
@@ -606,7 +606,7 @@ namespace HorizonCar
                 float wantAim = (swingReseat && a == _gunHand) || _laserOn[a] || _pressOn[a] ? 1f : 0f;
                 // The aim weight goes from 0 to 1 in 0.17 s. The gun hand stays aimed during a
                 // kind 4 swing.
-                _armAim[a] = Mathf.MoveTowards(_armAim[a], wantAim, dt / 0.17f);
+                _armAim[a] = Mathf.MoveTowards(_armAim[a], wantAim, dt / StrikeFreedomProfile.GunRaiseTime);
                 float aimW = _armAim[a];
                 Vector3 wantU = ad.UpperDir;
                 Vector3 wantF = ad.ForeDir;
@@ -656,7 +656,7 @@ namespace HorizonCar
                         // 照準なし: 既定の構え腕のみ設定角へ（IK を通さない）
                         Vector3 dir = _aimW > 0f ? _aimBody : Vector3.forward;
                         wantU = Vector3.Slerp(ad.UpperDir, SfAimU[a], aimST).normalized;
-                        wantF = Vector3.Slerp(ad.ForeDir, Vector3.Slerp(SfAimF[a], dir, LwFlowSpeed), aimST).normalized;
+                        wantF = Vector3.Slerp(ad.ForeDir, Vector3.Slerp(SfAimF[a], dir, 0.85f), aimST).normalized;
                     }
                 }
                 float tuckK = 1f - 0.05f * (stepping ? runW : 0f);
@@ -675,7 +675,7 @@ namespace HorizonCar
                     // 0.55 of the way.
                     float swingCar = Mathf.Sin(Mathf.Clamp01((_swingT - 0.44f) / 0.56f) * Mathf.PI);
                     wantBody = Vector3.Slerp(wantBody, (wantBody + new Vector3(0f, 0.14f, -0.22f)).normalized, swingCar * 0.55f);
-                    wantFore = Vector3.Slerp(wantFore, (wantFore + new Vector3(0f, LaserHoldTime, -0.12f)).normalized, swingCar * 0.55f);
+                    wantFore = Vector3.Slerp(wantFore, (wantFore + new Vector3(0f, 0.24f, -0.12f)).normalized, swingCar * 0.55f);
                 }
                 if (_saberT[a] >= 0f && _punchT[a] < 0f)
                 {
@@ -729,11 +729,11 @@ namespace HorizonCar
             _wingSpread = Mathf.MoveTowards(_wingSpread, wfTarget, dt * 3.4f);
             float wSp = _wingSpread;
             // Wings go from -26° folded to 72° spread. The spread takes about 0.3 s at 3.4/s.
-            float wingAngle = Mathf.Lerp(-26f, 72f, wSp);
-            float wingTilt = Mathf.Lerp(8f, 0f, wSp);
-            float swePos = Mathf.Lerp(0f, 0f, wSp);
+            float wingAngle = Mathf.Lerp(StrikeFreedomProfile.WingLiftStow, StrikeFreedomProfile.WingLiftDeploy, wSp);
+            float wingTilt = Mathf.Lerp(StrikeFreedomProfile.WingSplayStow, StrikeFreedomProfile.WingSplayDeploy, wSp);
+            float swePos = Mathf.Lerp(StrikeFreedomProfile.WingOutStow, StrikeFreedomProfile.WingOutDeploy, wSp);
             float wk = StrikeFreedomProfile.K;
-            float exGlow = Mathf.Lerp(0f, 1f, wSp);
+            float exGlow = Mathf.Lerp(StrikeFreedomProfile.WingBladeStow, StrikeFreedomProfile.WingBladeDeploy, wSp);
             for (int i = 0; i < _wingGO.Length; i++)
             {
                 Transform wtr = _wingGO[i];
