@@ -83,7 +83,7 @@ namespace HorizonCar
             _head.localRotation = Quaternion.identity;
             _cockpitGo = MechCockpitInterior.Build(
                 _root, _pelvis, neckOff,
-                new Color(0.5f, LwFlowSpeed, 1f));
+                new Color(0.5f, 0.85f, 1f));
 
             // ---- LIMBS: thigh/shin/foot and upper/fore/hand per side ----
             for (int i = 0; i < 2; i++)
@@ -147,7 +147,7 @@ namespace HorizonCar
                 ld.ThighBindQ = BindBoneFrame(thDir);
                 ld.CalfBindQ = BindBoneFrame(cfDir);
                 // Equal to hip.x · 1.66, so the splay keeps the side's sign.
-                ld.Splay = Mathf.Sign(hip.x) * Mathf.Abs(hip.x) * 1.66f;
+                ld.Splay = Mathf.Sign(hip.x) * Mathf.Abs(hip.x) * StrikeFreedomProfile.StanceWidth;
                 ld.Sole = sole;
                 ld.ToeFwd = toeFwd;
                 ld.HeelBack = heelBack;
@@ -194,7 +194,7 @@ namespace HorizonCar
                     _muzzleLocal[i] = mPiv - wPiv;
                 else
                     _muzzleLocal[i] = new Vector3(0f, 0f, 1f) *
-                                      (WingWebScanR0 * StrikeFreedomProfile.K);
+                                      (2.2f * StrikeFreedomProfile.K);
             }
 
             // ---- BEAM SABERS: one per hand, along the muzzle direction ----
@@ -211,7 +211,7 @@ namespace HorizonCar
                 Vector3 d = _muzzleLocal[i].sqrMagnitude > 1e-6f
                     ? _muzzleLocal[i].normalized : Vector3.forward;
                 if (_hand[i] != null) sab.SetParent(_hand[i], false);
-                sab.localPosition = d * 0.34f;
+                sab.localPosition = d * StrikeFreedomProfile.SaberGripSlide;
                 sab.localRotation = Quaternion.identity;
                 Material[] smats = sabPart.Materials;
                 Material shield = (smats != null && smats.Length > 0) ? smats[0] : null;
@@ -364,18 +364,18 @@ namespace HorizonCar
             _legReach = cleg;
             _legSplayB = (Mathf.Abs(_leg[0].Splay) + Mathf.Abs(_leg[1].Splay)) * 0.5f;
             _soleB = (_leg[0].Sole + _leg[1].Sole) * 0.5f;
-            float bladeH = 1.0f * K, advH = 1.8f * K;
+            float walkStride = StrikeFreedomProfile.StrideWalk * K, runStride = StrikeFreedomProfile.StrideRun * K;
             float hLoIdle = cleg - 0.006f * K, hLoWalk = cleg - 0.055f * K, hLoRun = cleg - 0.09f * K;
             // Pythagoras: a leg of length hLo spanning the hip splay sideways drops sqrt(hLo² −
             // splay²) vertically, plus the sole height. Example with K=1, cleg=4, splay=1,
             // sole=0.3: sqrt(3.994² − 1) ≈ 3.867, so hIdle ≈ 4.167.
             _hIdle = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, hLoIdle * hLoIdle - _legSplayB * _legSplayB));
-            // Walk and run also take out a forward stride, bladeH or advH, in the same square sum.
+            // Walk and run also take out a forward stride, walkStride or runStride, in the same square sum.
             // The 0.04 floor keeps the root non-negative, so the drop is never below 0.2.
-            _hWalk = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, hLoWalk * hLoWalk - _legSplayB * _legSplayB - bladeH * bladeH));
-            _hRun = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, hLoRun * hLoRun - _legSplayB * _legSplayB - advH * advH));
+            _hWalk = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, hLoWalk * hLoWalk - _legSplayB * _legSplayB - walkStride * walkStride));
+            _hRun = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, hLoRun * hLoRun - _legSplayB * _legSplayB - runStride * runStride));
             // Airborne: legs hang with a narrower splay.
-            _airSplayB = 0.35f * K;
+            _airSplayB = StrikeFreedomProfile.AirSplay * K;
             // Airborne drop uses the idle leg length with the narrower air splay, so hAir sits
             // above hIdle whenever airSplayB is smaller than the standing splay.
             _airDropB = Mathf.Sqrt(Mathf.Max(0.04f, hLoIdle * hLoIdle - _airSplayB * _airSplayB));
@@ -577,7 +577,7 @@ namespace HorizonCar
             for (int volley = 0; volley < 6; volley++)
             {
                 for (int k = 0; k < 5; k++) LaunchOne(volley * 5 + k);
-                if (Driving) Shake(0.18f, AimSightLift);
+                if (Driving) Shake(0.18f, 0.12f);
                 yield return wait;
             }
             _barrageCo = null;
@@ -590,7 +590,7 @@ namespace HorizonCar
             // is integer division, giving rows 0–3. Example: idx 13 → col 5 → right side, row 2.
             int col = idx % 8;
             float mx = (col % 2 == 0 ? -0.42f : 0.42f) * K; // port/stbd alternating
-            float my = (4.05f + col / 2 * LaserHoldTime) * K;   // stacked rows
+            float my = (4.05f + col / 2 * 0.24f) * K;   // stacked rows
             float mz = -0.62f * K;
             Vector3 from = _root.TransformPoint(mx, my, mz);
             // Horizontal ground directions (forward/right flattened onto the XZ plane).
@@ -599,7 +599,7 @@ namespace HorizonCar
             Vector3 origin = _rb.position;
             // Random landing points spread ahead of the ground position.
             float fwdD = UnityEngine.Random.Range(22f, 46f) *
-                         (WingWebOpacity + 0.16f * K);
+                         (0.72f + 0.16f * K);
             Vector3 land = origin + fwd * fwdD + rt * UnityEngine.Random.Range(-10f, 10f) +
                            fwd * UnityEngine.Random.Range(-6f, 6f);
             Vector3 hit;
@@ -672,7 +672,7 @@ namespace HorizonCar
             Gradient g = new Gradient();
             g.SetKeys(new[]
             {
-                new GradientColorKey(new Color(1f, LwFlowSpeed, 0.4f), 0f),   // golden hot
+                new GradientColorKey(new Color(1f, 0.85f, 0.4f), 0f),   // golden hot
                 new GradientColorKey(new Color(1f, 0.42f, 0.08f), 0.5f),
                 new GradientColorKey(new Color(0.35f, 0.08f, 0.02f), 1f),
             },
