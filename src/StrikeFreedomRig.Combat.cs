@@ -96,7 +96,7 @@ namespace HorizonCar
             float K = Sf.K;
             // The ground probe starts above the body's current height and reaches 8 K downward. If
             // it hits nothing, the caller's fallback height is used.
-            Vector3 from = new Vector3(xz.x, _rb.position.y + WingWebScanR0 * K, xz.z);
+            Vector3 from = new Vector3(xz.x, _rb.position.y + 2.2f * K, xz.z);
             GroundInfo info;
             if (TryGroundFrom(from, 8f * K, out info)) return info.Point.y;
             return fallback;
@@ -105,7 +105,7 @@ namespace HorizonCar
         private bool DeckUnderMe()
         {
             GroundInfo info;
-            return TryDeckFrom(_rb.position + Vector3.up * (2f * Sf.K), Sf.FlightMaxAlt + MissileCooldown * Sf.K, out info);
+            return TryDeckFrom(_rb.position + Vector3.up * (2f * Sf.K), Sf.FlightMaxAlt + 16f * Sf.K, out info);
         }
 
         private void SolveLeg(int s, Vector3 targetWorld, Vector3 hipWorld, float footPitchDeg, Vector3 hingeAxis, bool rigidFoot)
@@ -129,7 +129,7 @@ namespace HorizonCar
             Vector3 hingeW = _root.TransformPoint(hingeL);
             Quaternion rootRot = _root.rotation;
             // Foot splay is full at rest and drops to 28% at full normalized speed.
-            float splay = Mathf.Sign(L.Splay) * MissileCooldown * Mathf.Lerp(1f, 0.28f, Mathf.Clamp01(_speedNSmooth));
+            float splay = Mathf.Sign(L.Splay) * Sf.ToeOut * Mathf.Lerp(1f, 0.28f, Mathf.Clamp01(_speedNSmooth));
             Quaternion calfWorld = MapBone(L.CalfBindQ, footDirL, rootRot, hingeAxis);
             // A rigid foot inherits the calf rotation. Otherwise the foot keeps the root
             // orientation with splay and pitch applied.
@@ -159,7 +159,7 @@ namespace HorizonCar
                 // The modified copy is written back so the cooldown is stored in the array.
                 _footState[s] = fs;
                 StompBox(fp, new Vector3(1f, 0.45f, 1.25f) * K, 40f + speedN * 120f, (5f + speedN * 5f) * K * 0.7f);
-                Shake(Mathf.Lerp(0.1f, 0.16f, speedN), Mathf.Lerp(AimSightLift, 0.28f, speedN));
+                Shake(Mathf.Lerp(0.1f, 0.16f, speedN), Mathf.Lerp(0.12f, 0.28f, speedN));
             }
         }
 
@@ -198,7 +198,7 @@ namespace HorizonCar
 
         private void HitMark()
         {
-            _hitMarkerT = LaserHoldTime;
+            _hitMarkerT = 0.24f;
             if (_audio != null) _audio.CueHit();
             Shake(0.1f, 0.1f);
         }
@@ -225,10 +225,10 @@ namespace HorizonCar
             if (_camPull == target) return;
             // The dash pull takes 0.4 s to go fully in or out. At full pull, depth grows by 1.5×
             // and height by 1.18×.
-            _camPull = Mathf.MoveTowards(_camPull, target, dt / 0.4f);
+            _camPull = Mathf.MoveTowards(_camPull, target, dt / CamPullTime);
             Vector3 off = _camBaseOffset;
-            off.z *= 1f + 0.5f * _camPull;
-            off.y *= 1f + 0.18f * _camPull;
+            off.z *= 1f + CamPullBack * _camPull;
+            off.y *= 1f + CamPullRise * _camPull;
             _possCam.thirdPersonOffset = off;
         }
 
@@ -293,7 +293,7 @@ namespace HorizonCar
             float K = Sf.K;
             Vector3 c = _rb.position;
             for (int i = -1; i <= 1; i++)
-                EmitDust(new Vector3(c.x + i * 0.9f * K, _groundY + 0.1f * K, c.z + 0.3f * K * i), 22f, WingWebScanR0 * K);
+                EmitDust(new Vector3(c.x + i * 0.9f * K, _groundY + 0.1f * K, c.z + 0.3f * K * i), 22f, 2.2f * K);
             float t = Mathf.Clamp01(impact / Sf.JumpVel);
             // Only hard landings deal damage. At t = 1 this is 720 damage.
             if (impact > 3.5f)
@@ -330,8 +330,8 @@ namespace HorizonCar
                 DataHandler dh = col.GetComponentInParent<DataHandler>();
                 if (dh == null) continue;
                 // Damage grows by 55 per unit of speed above the ram minimum. Knockback is capped
-                // at MissileCooldown.
-                ApplyHit(dh, c, (spd - Sf.RamMinSpeed) * 55f + 40f, Mathf.Min(MissileCooldown, spd * 0.9f), 0.3f);
+                // at 16.
+                ApplyHit(dh, c, (spd - Sf.RamMinSpeed) * 55f + 40f, Mathf.Min(16f, spd * 0.9f), 0.3f);
             }
         }
 
@@ -368,7 +368,7 @@ namespace HorizonCar
             dir.Normalize();
             // Damage is capped at 900 before the 1.75× multiplier, so at most 1575 lands. For
             // example, the saber's 1400 also lands as 1575.
-            float dmg = Mathf.Min(900f, damage) * 1.75f;
+            float dmg = Mathf.Min(900f, damage) * Sf.DamageScale;
             if (dh.healthHandler != null) dh.healthHandler.TakeDamage(dmg, dir, Unit, DamageType.Impact);
             Rigidbody r = dh.mainRig;
             // VelocityChange ignores the target's mass. The vertical part is up × knock.
@@ -453,10 +453,10 @@ namespace HorizonCar
             float K = Sf.K;
             Vector3 fist = _hand[s] != null
                 ? _hand[s].position
-                : _root.TransformPoint(new Vector3(0.7f * K, WingWebScanR0 * K, 1.6f * K));
+                : _root.TransformPoint(new Vector3(0.7f * K, 2.2f * K, 1.6f * K));
             float dmg = _punchHook[s] ? 460f : 380f;
             float knock = (_punchHook[s] ? 15f : 12f) * K * 0.55f;
-            float up = _punchHook[s] ? LwFlowSpeed : 0.55f;
+            float up = _punchHook[s] ? 0.85f : 0.55f;
             // At the full 42° dip, the hit sphere is lowered by 0.6 K.
             Vector3 aimed = fist + Vector3.down * (0.6f * K) * (_punchAimDip[s] / 42f);
             Collider[] hits = Physics.OverlapSphere(aimed, 1.35f * K, ~0, QueryTriggerInteraction.Ignore);
@@ -484,7 +484,7 @@ namespace HorizonCar
             Vector3 c = new Vector3(foot.x, _groundY + 0.3f * K, foot.z);
             StompBox(c, new Vector3(2.4f, 0.9f, 2.4f) * K, 620f, 14f * K * 0.6f);
             for (int i = -1; i <= 1; i++)
-                EmitDust(new Vector3(c.x + i * 1.2f * K, _groundY + AimSightLift * K, c.z + 0.6f * K * i), 26f, 2.6f * K);
+                EmitDust(new Vector3(c.x + i * 1.2f * K, _groundY + 0.12f * K, c.z + 0.6f * K * i), 26f, 2.6f * K);
             Shake(0.35f, 0.32f);
         }
 
@@ -501,10 +501,10 @@ namespace HorizonCar
                 if (col.transform.root == transform.root) continue;
                 DataHandler dh = col.GetComponentInParent<DataHandler>();
                 if (dh == null) continue;
-                ApplyHit(dh, c, 520f, MissileCooldown * K * 0.55f, 0.42f);
+                ApplyHit(dh, c, 520f, 16f * K * 0.55f, 0.42f);
                 any = true;
             }
-            if (any) Shake(0.22f, LaserHoldTime);
+            if (any) Shake(0.22f, 0.24f);
             // The kick impact sound always plays. The shake only happens when something was
             // touched.
             if (_audio != null) _audio.KickImpact();
@@ -529,7 +529,7 @@ namespace HorizonCar
             _saberT[1] = -1f;
             _saberHit[0] = true;
             _saberHit[1] = true;
-            _gunCd = Mathf.Max(_gunCd, 0.2f);
+            _gunCd = Mathf.Max(_gunCd, Sf.GunCooldown);
             for (int h = 0; h < 2; h++)
             {
                 _pressOn[h] = false;
@@ -555,9 +555,9 @@ namespace HorizonCar
 
         private static Vector3 Mirror(Vector3 v) { return new Vector3(-v.x, v.y, v.z); }
 
-        private static float SwingDuration(int kind) { return kind == 4 ? 0.3f : WingWebOpacity; }
+        private static float SwingDuration(int kind) { return kind == 4 ? Sf.GunRecoilTime : Sf.MeleeSwingTime; }
 
-        private static Material SaberCoreMat() { return LaserLineMat(new Color(1f, WingWebOpacity, 0.9f, 1f)); }
+        private static Material SaberCoreMat() { return LaserLineMat(new Color(1f, 0.72f, 0.9f, 1f)); }
         private static Material SaberHaloMat() { return LaserLineMat(new Color(1f, 0.2f, 0.62f, 0.45f)); }
 
         private void StartSaberCut(int hand)
@@ -604,7 +604,7 @@ namespace HorizonCar
                     DataHandler dh = col.GetComponentInParent<DataHandler>();
                     if (dh == null || dh.Dead || done.Contains(dh)) continue;
                     done.Add(dh);
-                    ApplyHit(dh, p, 1400f, 17f * K * 0.55f, 0.45f);
+                    ApplyHit(dh, p, Sf.SaberDamage, 17f * K * 0.55f, 0.45f);
                     any = true;
                     hit = p;
                 }
@@ -628,7 +628,7 @@ namespace HorizonCar
             _trailMesh.MarkDynamic();
             mf.sharedMesh = _trailMesh;
             _trailMr = go.AddComponent<MeshRenderer>();
-            _trailMr.material = LaserLineMat(new Color(1f, 0.34f, 0.7f, LwFlowSpeed));
+            _trailMr.material = LaserLineMat(new Color(1f, 0.34f, 0.7f, 0.85f));
             _trailMr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             _trailMr.receiveShadows = false;
             // The trail starts hidden until a cut produces points.
