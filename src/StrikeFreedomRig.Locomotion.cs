@@ -59,10 +59,10 @@ namespace HorizonCar
             // ---------------- turning (站立 / 歩行 / 走行 / 飛行; A/D) ----------------
             float scanMul = AutoDriving ? 1.5f : 1f;
             float turn;
-            if (_flightMode) turn = Mathf.Lerp(100f, 74f, runN) * scanMul;
-            else if (!_grounded) turn = 28f * scanMul;
-            else if (Mathf.Abs(_speed) < 0.15f) turn = 94f * (AutoDriving ? WingWebScanR0 : 1f);
-            else turn = Mathf.Lerp(52f, 32f, runN) * scanMul;
+            if (_flightMode) turn = Mathf.Lerp(StrikeFreedomProfile.FlightTurnRate, StrikeFreedomProfile.FlightTurnRateFast, runN) * scanMul;
+            else if (!_grounded) turn = StrikeFreedomProfile.AirTurnRate * scanMul;
+            else if (Mathf.Abs(_speed) < 0.15f) turn = StrikeFreedomProfile.TurnRatePivot * (AutoDriving ? 2.2f : 1f);
+            else turn = Mathf.Lerp(StrikeFreedomProfile.TurnRateWalk, StrikeFreedomProfile.TurnRateRun, runN) * scanMul;
             // Turn rate dips by up to 35% at the peaks of the gait phase. At |sin| = 1 it is 0.65
             // of the base rate.
             if (_grounded && !_flightMode && Mathf.Abs(_speed) >= 0.15f)
@@ -93,10 +93,10 @@ namespace HorizonCar
             else
             {
                 // boost jump
-                if (_grounded && spaceEdge && _boost >= 22f)
+                if (_grounded && spaceEdge && _boost >= StrikeFreedomProfile.BoostJumpCost)
                 {
                     _vy = StrikeFreedomProfile.JumpVel;
-                    _boost -= 22f;
+                    _boost -= StrikeFreedomProfile.BoostJumpCost;
                     _grounded = false;
                     BurstJets();
                     CarLog.Log("[StrikeFreedom] boost jump");
@@ -111,7 +111,7 @@ namespace HorizonCar
                     p.y = Mathf.Lerp(p.y, gy, Mathf.Clamp01(dt * 18f));
                     // Boost refills at 40 per second on the ground, 0 to 100 in 2.5 s, capped at
                     // 100.
-                    _boost = Mathf.Min(100f, _boost + 40f * dt);
+                    _boost = Mathf.Min(StrikeFreedomProfile.BoostMax, _boost + StrikeFreedomProfile.BoostRegen * dt);
                 }
                 else
                 {
@@ -121,14 +121,14 @@ namespace HorizonCar
                         // Thrust (13.5/s) is weaker than gravity (19/s), so holding space only
                         // slows the fall by a net 5.5/s and cannot climb. Upward speed is capped
                         // at 95% of JumpVel.
-                        _vy += 13.5f * dt;
+                        _vy += StrikeFreedomProfile.AirThrustUp * dt;
                         if (_vy > StrikeFreedomProfile.JumpVel * 0.95f) _vy = StrikeFreedomProfile.JumpVel * 0.95f;
                         if (fwd > 0.5f)
                             _speed = Mathf.MoveTowards(_speed, StrikeFreedomProfile.AirMaxSpeed, StrikeFreedomProfile.AirDashAccel * dt);
                         // Hover drains 15 boost per second, so a full 100 lasts about 6.7 s.
-                        _boost = Mathf.Max(0f, _boost - 15f * dt);
+                        _boost = Mathf.Max(0f, _boost - StrikeFreedomProfile.BoostAirDrain * dt);
                     }
-                    _vy -= 19f * dt;
+                    _vy -= StrikeFreedomProfile.Gravity * dt;
                     p.y += _vy * dt;
                     // Landing needs a ground hit, feet within 0.02 of it and no upward velocity. A
                     // grounded frame with no hit also lands here and becomes airborne.
@@ -189,12 +189,12 @@ namespace HorizonCar
                     else
                     {
                         // Releasing after the laser came on only ends it and raises the gun
-                        // cooldown to at least AimSightLift; a release before LaserHoldTime counts
+                        // cooldown to at least 0.12; a release before LaserHoldTime counts
                         // as a tap instead.
                         if (_laserOn[h])
                         {
                             _laserOn[h] = false;
-                            _gunCd = Mathf.Max(_gunCd, AimSightLift);
+                            _gunCd = Mathf.Max(_gunCd, 0.12f);
                             Shake(0.10f, 0.16f);
                         }
                         else if ((Driving || AutoDriving) && !_dead)
@@ -216,7 +216,7 @@ namespace HorizonCar
             {
                 if (_punchT[h] < 0f) continue;
                 // Punch runs over 0.58 s and hits once at 46%, about 0.27 s in.
-                _punchT[h] += dt / 0.58f;
+                _punchT[h] += dt / StrikeFreedomProfile.MeleePunchTime;
                 if (!_punchHit[h] && _punchT[h] >= 0.46f) { _punchHit[h] = true; PunchImpact(h); }
                 if (_punchT[h] >= 1f) _punchT[h] = -1f;
             }
@@ -227,7 +227,7 @@ namespace HorizonCar
                 if (!_grounded) _stompT = -1f;
                 else
                 {
-                    _stompT += dt / 0.98f;
+                    _stompT += dt / StrikeFreedomProfile.MeleeStompTime;
                     if (_stompT < 0.56f)
                         _speed = Mathf.MoveTowards(_speed, 0f, StrikeFreedomProfile.Decel * 1.6f * dt);
                     if (!_stompHit && _stompT >= 0.56f) { _stompHit = true; StompImpact(); }
@@ -240,7 +240,7 @@ namespace HorizonCar
                 else
                 {
                     // Kick runs over 0.70 s and hits at 42%, about 0.29 s in.
-                    _kickT += dt / 0.70f;
+                    _kickT += dt / StrikeFreedomProfile.MeleeKickTime;
                     if (_kickT < 0.5f) _speed = Mathf.MoveTowards(_speed, 0f, StrikeFreedomProfile.Decel * dt);
                     if (!_kickHit && _kickT >= 0.42f) { _kickHit = true; KickImpact(); }
                     if (_kickT >= 1f) _kickT = -1f;
@@ -254,14 +254,14 @@ namespace HorizonCar
             for (int h = 0; h < 2; h++)
             {
                 if (_saberT[h] < 0f) continue;
-                _saberT[h] += dt / 0.78f;
+                _saberT[h] += dt / StrikeFreedomProfile.SaberSwingTime;
                 if (!_saberHit[h] && _saberT[h] >= 0.46f) { _saberHit[h] = true; SaberImpact(h); }
                 if (_saberT[h] >= 1f) _saberT[h] = -1f;
             }
 
             if (_switchT >= 0f)
             {
-                _switchT += dt / 0.55f;
+                _switchT += dt / SwitchDuration;
                 if (_switchT >= 1f) { _switchT = -1f; _switchFrom = -1; }
             }
             if (_swingT >= 0f)
@@ -287,7 +287,7 @@ namespace HorizonCar
             Vector3 cur = nextPos;
             nextPos = CarHooks.ClampMove(
                 _rb.transform, p, nextPos,
-                LwFlowSpeed * k,
+                0.85f * k,
                 3.2f * k);
             // A move changed by more than about 0.141 units (sqrt 0.02) is treated as a collision:
             // ground speed drops to 35% and flight velocity to 55%.
@@ -395,28 +395,28 @@ namespace HorizonCar
 
             if (!_flightExit)
             {
-                if (boosting) _hoverY += 14f * dt;
-                if (Driving && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))) _hoverY -= 14f * dt;
+                if (boosting) _hoverY += StrikeFreedomProfile.FlightClimbRate * dt;
+                if (Driving && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))) _hoverY -= StrikeFreedomProfile.FlightClimbRate * dt;
                 // pitch past the dead zone climbs / dives
-                float needP = throttle > 0.5f ? Mathf.Clamp(pitch / 45f, -1f, 1f) : 0f;
-                // Pitch is scaled to ±1 at 45°. Past the AimSightLift dead zone, depth rescales to
+                float needP = throttle > 0.5f ? Mathf.Clamp(pitch / StrikeFreedomProfile.FlightAimPitchFull, -1f, 1f) : 0f;
+                // Pitch is scaled to ±1 at 45°. Past the FlightAimPitchDead dead zone, depth rescales to
                 // 0..1. Looking up makes needP positive and diveAim negative, which raises _hoverY
                 // by up to 18 per second.
-                if (Mathf.Abs(needP) > AimSightLift)
+                if (Mathf.Abs(needP) > StrikeFreedomProfile.FlightAimPitchDead)
                 {
-                    float depth = (Mathf.Abs(needP) - AimSightLift) / (1f - AimSightLift);
+                    float depth = (Mathf.Abs(needP) - StrikeFreedomProfile.FlightAimPitchDead) / (1f - StrikeFreedomProfile.FlightAimPitchDead);
                     diveAim = -Mathf.Sign(needP) * depth;
-                    _hoverY -= diveAim * 18f * dt;
+                    _hoverY -= diveAim * StrikeFreedomProfile.FlightAimPitchRate * dt;
                 }
             }
             else
-                _hoverY -= 8f * dt; // settle down
+                _hoverY -= StrikeFreedomProfile.FlightDescentRate * dt; // settle down
 
             _diveAim01 = Mathf.MoveTowards(_diveAim01, diveAim, dt * 2.4f);
 
             // terrain partition: flying low holds the altitude over the ground; rising back up is always free
             if (groundHit)
-                _hoverY = Mathf.Clamp(_hoverY, _flightExit ? gy : gy + 1.2f * k, gy + StrikeFreedomProfile.FlightMaxAlt);
+                _hoverY = Mathf.Clamp(_hoverY, _flightExit ? gy : gy + StrikeFreedomProfile.FlightSkimAlt * k, gy + StrikeFreedomProfile.FlightMaxAlt);
             else
             {
                 // With no ground hit, the floor is 3.2 × K above the last known ground.
@@ -426,7 +426,7 @@ namespace HorizonCar
             }
 
             // move toward hoverY with a settling vy
-            pos.y = Mathf.SmoothDamp(pos.y, _hoverY, ref _vy, _flightExit ? 0.22f : 0.17f, _flightExit ? 10.8f : 30.8f, dt);
+            pos.y = Mathf.SmoothDamp(pos.y, _hoverY, ref _vy, _flightExit ? StrikeFreedomProfile.FlightLandSmooth : StrikeFreedomProfile.FlightSmooth, _flightExit ? 10.8f : 30.8f, dt);
 
             // landing
             if (_flightExit && groundHit && pos.y <= gy + 1.15f * k && Mathf.Abs(_vy) < 8f)
@@ -446,16 +446,16 @@ namespace HorizonCar
             _spinAngle = 0f;
             // Only one spin at a time, costing 13 boost. It turns opposite the steer input, or -1
             // with no steer, through 360° over 0.7 s with SmoothStep easing.
-            if (spaceEdge && !_flightExit && _spinT < 0f && _boost >= 13f)
+            if (spaceEdge && !_flightExit && _spinT < 0f && _boost >= StrikeFreedomProfile.FlightSpinCost)
             {
                 _spinT = 0f;
                 _spinDir = Mathf.Abs(steer) > 0.1f ? -Mathf.Sign(steer) : -1f;
-                _boost -= 13f;
+                _boost -= StrikeFreedomProfile.FlightSpinCost;
                 BurstJets();
             }
             if (_spinT >= 0f)
             {
-                _spinT += dt / 0.7f;
+                _spinT += dt / StrikeFreedomProfile.FlightSpinTime;
                 if (_spinT >= 1f)
                 {
                     _spinT = -1f;
@@ -467,9 +467,9 @@ namespace HorizonCar
 
             // thrust gauge
             if (boosting)
-                _boost = Mathf.Max(0f, _boost - 10f * dt);
+                _boost = Mathf.Max(0f, _boost - StrikeFreedomProfile.FlightClimbDrain * dt);
             else if (!space)
-                _boost = Mathf.Min(100f, _boost + 28f * dt);
+                _boost = Mathf.Min(StrikeFreedomProfile.BoostMax, _boost + StrikeFreedomProfile.FlightRegen * dt);
 
             // ---- ride: W = flat cruise / dash along the camera heading ----
             Vector3 aim = Quaternion.Euler(0f, _yaw, 0f) * Vector3.forward;
