@@ -79,7 +79,7 @@ namespace HorizonCar
             if (_trailMesh != null && _trailMesh.vertexCount > 0) _trailMesh.Clear(false);
             _funnelPhase = 0f; _funnelT = 0f; _funnelTuck = 0f; _funnelCd = 0f;
             _funnelAutoT = 0f;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < StrikeFreedomProfile.FunnelCount; i++)
             {
                 if (_funnelPodRend != null && _funnelPodRend[i] != null)
                     for (int j = 0; j < _funnelPodRend[i].Length; j++)
@@ -203,7 +203,7 @@ namespace HorizonCar
                 _funnelPhase = 1f; _funnelCd = 0.2f;
                 if (_audio != null) _audio.CueFunnelDeploy(true);
                 var qp = Quaternion.Euler(0f, _yaw, 0f);
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < StrikeFreedomProfile.FunnelCount; i++)
                 {
                     if (_funnelPod[i] == null) continue;
                     // Pods 0-3 belong to wing 0 and 4-7 to wing 1, matching k = I*4 + J in
@@ -224,7 +224,7 @@ namespace HorizonCar
                 _funnelPhase = 2f; _funnelT = 0f; _funnelCd = 0.2f;
                 // Zeroing the ticks makes the first beam frame apply damage and a blast at once
                 // instead of waiting out leftover timers.
-                for (int i = 0; i < 8; i++) { _funnelTick[i] = 0f; _funnelBoomT[i] = 0f; }
+                for (int i = 0; i < StrikeFreedomProfile.FunnelCount; i++) { _funnelTick[i] = 0f; _funnelBoomT[i] = 0f; }
                 Shake(0.22f, 0.2f);
                 if (_audio != null) _audio.CueFunnelShot();
                 CarLog.Log("[StrikeFreedom] DRAGOON volley");
@@ -273,7 +273,7 @@ namespace HorizonCar
                     pod.SetParent(_funnelRoot, false);
                     pod.localScale = Vector3.one;
                     BuildFunnelPod(pod);
-                    if (_funnelPodRend == null) _funnelPodRend = new MeshRenderer[8][];
+                    if (_funnelPodRend == null) _funnelPodRend = new MeshRenderer[StrikeFreedomProfile.FunnelCount][];
                     _funnelPodRend[k] = pod.GetComponentsInChildren<MeshRenderer>();
                     _funnelPod[k] = pod;
 
@@ -298,7 +298,7 @@ namespace HorizonCar
                     nl.intensity = 0f;
                     _funnelLamp[k] = nl;
 
-                    _funnelBeamG[k] = MakeFunnelBeam("G" + I + "_" + J, new Color(LaserHoldTime, 1f, 0.4f, 0.5f), 0.2f * K);
+                    _funnelBeamG[k] = MakeFunnelBeam("G" + I + "_" + J, new Color(0.24f, 1f, 0.4f, 0.5f), 0.2f * K);
                     _funnelBeamC[k] = MakeFunnelBeam("C" + I + "_" + J, new Color(0.78f, 1f, 0.8f, 1f), 0.075f * K);
                     _funnelQLocal[k] = Quaternion.identity;
                 }
@@ -368,7 +368,7 @@ namespace HorizonCar
             _funnelBodyMat.SetFloat("_Glossiness", 0.58f);
             _funnelBodyMat.SetFloat("_Metallic", 0.45f);
             _funnelNoseMat = new Material(sh);
-            _funnelNoseMat.color = new Color(0.8f, 0.82f, LwFlowSpeed);
+            _funnelNoseMat.color = new Color(0.8f, 0.82f, 0.85f);
             _funnelNoseMat.SetFloat("_Glossiness", 0.55f);
             _funnelNoseMat.SetFloat("_Metallic", 0.25f);
             _funnelFinMat = new Material(sh);
@@ -409,7 +409,7 @@ namespace HorizonCar
             // _funnelTuck is 0 when stowed and 1 when fully out, and moves at 1/0.55 per second,
             // so a full deploy or recall takes 0.55 s whatever the frame rate.
             _funnelTuck = Mathf.MoveTowards(_funnelTuck, _funnelPhase > 0.5f ? 1f : 0f,
-                dt / Mathf.Max(0.05f, 0.55f));
+                dt / Mathf.Max(0.05f, StrikeFreedomProfile.FunnelDeployTime));
             bool deployed = _funnelTuck > 0.02f;
             var q = Quaternion.Euler(0f, _yaw, 0f);
             Vector3 fwd = q * Vector3.forward;
@@ -424,8 +424,8 @@ namespace HorizonCar
             float formPhase = 0f;
             if (firing)
             {
-                movePhase = Mathf.Clamp01(_funnelT / Mathf.Max(0.05f, 0.7f));
-                formPhase = Mathf.Clamp01((_funnelT - 0.7f) / Mathf.Max(0.05f, 1.3f));
+                movePhase = Mathf.Clamp01(_funnelT / Mathf.Max(0.05f, StrikeFreedomProfile.FunnelChargeTime));
+                formPhase = Mathf.Clamp01((_funnelT - StrikeFreedomProfile.FunnelChargeTime) / Mathf.Max(0.05f, StrikeFreedomProfile.FunnelFireTime));
             }
             bool firing2 = firing && formPhase > 0f && _funnelT < 2f;
             // 1.99 rather than 2 gives a margin for float error, so auto-bolts resume once the
@@ -442,14 +442,14 @@ namespace HorizonCar
                 _funnelAutoT -= dt;
                 if (_funnelAutoT <= 0f)
                 {
-                    _funnelAutoT = 2f;
+                    _funnelAutoT = StrikeFreedomProfile.FunnelAutoPeriod;
                     autoFire = true;
-                    autoId = UnityEngine.Random.Range(0, 8);
+                    autoId = UnityEngine.Random.Range(0, StrikeFreedomProfile.FunnelCount);
                 }
             }
-            else _funnelAutoT = 2f;
+            else _funnelAutoT = StrikeFreedomProfile.FunnelAutoPeriod;
 
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < StrikeFreedomProfile.FunnelCount; i++)
             {
                 var pod = _funnelPod[i];
                 if (pod == null) continue;
@@ -480,7 +480,7 @@ namespace HorizonCar
                 // formation completes.
                 float pulse = Mathf.Clamp01(movePhase) * (1f - 0.75f * formPhase);
                 if (_funnelOrb[i] != null)
-                    _funnelOrb[i].localScale = Vector3.one * (Mathf.Lerp(0.03f, LwFlowSpeed * K, Mathf.SmoothStep(0f, 1f, pulse)) / lossy);
+                    _funnelOrb[i].localScale = Vector3.one * (Mathf.Lerp(0.03f, 0.85f * K, Mathf.SmoothStep(0f, 1f, pulse)) / lossy);
                 if (_funnelLamp[i] != null)
                     _funnelLamp[i].intensity = 8.5f * pulse * (0.6f + 0.4f * Mathf.Sin(Time.time * 30f));
 
@@ -492,7 +492,7 @@ namespace HorizonCar
                 // grows as the formation forms. For example J=3 gives 3.2*4*0.55 = 7.04° at
                 // formPhase 0 and 12.8° at formPhase 1. Yaw mirrors per wing through side; pitch
                 // alternates by J parity at half the yaw angle.
-                float mag = 3.2f * (1f + J) * (0.55f + 0.45f * formPhase);
+                float mag = StrikeFreedomProfile.FunnelSpreadDeg * (1f + J) * (0.55f + 0.45f * formPhase);
                 toTarget = Quaternion.AngleAxis(mag * side, Vector3.up) * toTarget;
                 toTarget = Quaternion.AngleAxis(((J & 1) == 0 ? -1f : 1f) * mag * 0.5f, right) * toTarget;
                 var dir = firing2 ? toTarget : wingNormal;
@@ -558,11 +558,11 @@ namespace HorizonCar
                 if (_funnelTick[i] <= 0f)
                 {
                     // Damage is applied at most every 0.3 s per pod, independent of frame rate.
-                    _funnelTick[i] = 0.3f;
+                    _funnelTick[i] = StrikeFreedomProfile.FunnelHitTick;
                     if (any)
                     {
                         var d = bhit.collider != null ? bhit.collider.GetComponentInParent<DataHandler>() : null;
-                        if (d != null && !d.Dead) { ApplyHit(d, bhit.point, 150f, 6f * K * 0.5f, AimSightLift); _hitMarkerT = 0.22f; }
+                        if (d != null && !d.Dead) { ApplyHit(d, bhit.point, StrikeFreedomProfile.FunnelDamage, 6f * K * 0.5f, 0.12f); _hitMarkerT = 0.22f; }
                     }
                 }
                 // The blast timer runs down even without a hit, so the first contact after a gap
@@ -570,7 +570,7 @@ namespace HorizonCar
                 _funnelBoomT[i] -= dt;
                 if (any && _funnelBoomT[i] <= 0f)
                 {
-                    _funnelBoomT[i] = 0.45f;
+                    _funnelBoomT[i] = StrikeFreedomProfile.FunnelBoomEvery;
                     EmitVanillaBlast(bhit.point, K);
                 }
             }
