@@ -64,7 +64,7 @@ namespace HorizonCar
                 if (m.HasProperty("_TintColor")) m.SetColor("_TintColor", c);
                 if (_lwBlade[i] != null)
                     _lwBlade[i].localRotation = Quaternion.Euler(
-                        0f, 0f, _lwAng[i] + 0.9f * Mathf.Sin(Time.time * WingWebScanR0 + _lwPhase[i]));
+                        0f, 0f, _lwAng[i] + 0.9f * Mathf.Sin(Time.time * 2.2f + _lwPhase[i]));
                 // The uvs are rebuilt from the untouched base each frame, so the offset never
                 // accumulates. uv must be at least as long as baseUv.
                 Vector2[] uv = _lwUv[i]; Vector2[] baseUv = _lwBaseUv[i];
@@ -177,9 +177,7 @@ namespace HorizonCar
                 UnityEngine.Random.Range(-1.3f, 1.3f)) * k;
             var ep = new ParticleSystem.EmitParams();
             ep.position = origin + rot * local;
-            // The lower speed bound reuses LwFlowSpeed, so changing the wing flow rate also
-            // changes mote speed.
-            ep.velocity = -move * UnityEngine.Random.Range(LwFlowSpeed, 1.35f) * speed
+            ep.velocity = -move * UnityEngine.Random.Range(0.85f, 1.35f) * speed
                 + Vector3.up * UnityEngine.Random.Range(-0.6f, 0.6f) * k;
             ep.startSize = UnityEngine.Random.Range(0.42f, 1.05f) * k;
             ep.startLifetime = UnityEngine.Random.Range(0.28f, 0.55f);
