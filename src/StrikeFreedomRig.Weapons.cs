@@ -18,7 +18,7 @@ namespace HorizonCar
                 {
                     if (_saberT[si] < 0f || _saberGo[si] == null) { continue; }
                     var a = _trailA[si]; var b = _trailB[si];
-                    a.Add(SaberPoint(si, 0.11f));
+                    a.Add(SaberPoint(si, StrikeFreedomProfile.SaberTrailBaseFrac));
                     b.Add(SaberPoint(si, 1f));
                     // a and b always grow and shrink together, so index k in both belongs to the
                     // same saber sample.
@@ -112,7 +112,7 @@ namespace HorizonCar
             if (_dead) { return; }
             if (_switchT >= 0f) { return; }           // drawing/stowing the weapon — couple the attack to the handoff
             if (_gunCd > 0f) { return; }
-            _gunCd = 0.2f;
+            _gunCd = StrikeFreedomProfile.GunCooldown;
             // Any hand value other than 1 maps to 0.
             _gunHand = hand == 1 ? 1 : 0;
             // Kind 4 has no case in WeaponImpact or in the direction tables, so it always takes
@@ -431,7 +431,7 @@ namespace HorizonCar
             float[] ny = { -0.19f, 0.19f, -0.08f, 0.08f };
             float[] nx = { 5.74f, 5.74f, 5.58f, 5.58f };
             float[] nz = { -1.42f, -1.42f, -1.54f, -1.54f };
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < JetNozzleCount; i++)
             {
                 var n = new GameObject("HZD_GNozzle" + i);
                 n.transform.SetParent(_root, false);
@@ -488,7 +488,7 @@ namespace HorizonCar
         private void BurstJets()
         {
             EnsureJetsExists();
-            for (int n = 0; n < 4; n++)
+            for (int n = 0; n < JetNozzleCount; n++)
             {
                 var origin = _nozzle[n].position;
                 int nb = n < 2 ? 20 : 12;
@@ -549,7 +549,7 @@ namespace HorizonCar
             int cnt = Mathf.Min(8, (int)_jetCarry);
             _jetCarry -= cnt;
             for (int i = 0; i < cnt; i++)
-                for (int n = 0; n < 4; n++)
+                for (int n = 0; n < JetNozzleCount; n++)
                     EmitJet(_nozzle[n].position, n < 2 ? 1.5f : 1.1f, n < 2 ? 0.62f : 0.44f, (n % 2 == 0) ? -1f : 1f);
             // Dash: an extra rapid burst along the four thrusters.
             if (_dashOn)
@@ -562,7 +562,7 @@ namespace HorizonCar
                 Vector3 back = _root.TransformDirection(Vector3.back);
                 for (int i = 0; i < bc; i++)
                 {
-                    Vector3 at = _nozzle[i % 4].position
+                    Vector3 at = _nozzle[i % JetNozzleCount].position
                                + _root.TransformDirection(new Vector3(UnityEngine.Random.Range(-0.34f, 0.34f),
                                                                       UnityEngine.Random.Range(-0.28f, 0.28f),
                                                                       UnityEngine.Random.Range(-0.6f, 0.1f))) * StrikeFreedomProfile.K;
@@ -593,7 +593,7 @@ namespace HorizonCar
             {
                 // Nothing shows until the button has been held for 0.09 s, so a quick tap never
                 // flashes the orb.
-                bool live = _pressOn[w] && (Driving || AutoDriving) && !_laserOn[w] && !_dead && _pressT[w] >= 0.09f;
+                bool live = _pressOn[w] && (Driving || AutoDriving) && !_laserOn[w] && !_dead && _pressT[w] >= StrikeFreedomProfile.ChargeGlowStart;
                 if (!live)
                 {
                     // Hidden objects are kept for reuse rather than destroyed.
@@ -623,7 +623,7 @@ namespace HorizonCar
                 }
                 // Charge ramps from 0 to 1 between 0.09 s and 0.24 s of holding. At 0.165 s, ch =
                 // 0.5 and size = 0.445 * k.
-                float ch = Mathf.Clamp01(Mathf.InverseLerp(0.09f, 0.24f, _pressT[w]));
+                float ch = Mathf.Clamp01(Mathf.InverseLerp(StrikeFreedomProfile.ChargeGlowStart, LaserHoldTime, _pressT[w]));
                 float size = Mathf.Lerp(0.07f, 0.82f, Mathf.SmoothStep(0f, 1f, ch)) * k;
                 // Pulse stays between 0.24 and 1, and its rate grows from 13 to 47 rad/s as charge
                 // fills.
