@@ -133,10 +133,10 @@ namespace HorizonCar
                 {
                     float u = x / 127f;
                     float pulse = Mathf.Pow(Mathf.Max(0f, Mathf.Sin(Mathf.PI * u)), 2.2f);
-                    // At the centre column the pulse is 1 and val clamps to 1; at the ends it
+                    // At the centre column the pulse is 1 and shade clamps to 1; at the ends it
                     // drops to 0.35 times rowFade.
-                    float val = Mathf.Clamp01((0.35f + 0.8f * pulse) * rowFade);
-                    tex.SetPixel(x, y, new Color(val, val, val, val));
+                    float shade = Mathf.Clamp01((0.35f + 0.8f * pulse) * rowFade);
+                    tex.SetPixel(x, y, new Color(shade, shade, shade, shade));
                 }
             }
             // Making the texture non-readable frees its CPU copy, so it cannot be edited after
@@ -165,7 +165,7 @@ namespace HorizonCar
             _wingWebRoot = root;
             Texture2D tex = WingWebTexture();
 
-            for (int web = 0; web < 6; web++)
+            for (int web = 0; web < WingWebGaps; web++)
             {
                 // Webs 0-2 sit on the right; 3-5 reuse the same seeds mirrored by negating x.
                 float sign = web < 3 ? 1f : -1f;
@@ -223,9 +223,9 @@ namespace HorizonCar
 
                 // The 16 rows become 5 strips of 3 quads, strip k using rows 3k to 3k+3;
                 // neighbouring strips share their boundary row.
-                for (int strip = 0; strip < 5; strip++)
+                for (int strip = 0; strip < WingWebSlats; strip++)
                 {
-                    int idx = web * 5 + strip;
+                    int idx = web * WingWebSlats + strip;
                     Vector3[] verts = new Vector3[8];
                     Vector2[] uvs = new Vector2[8];
                     int[] tris = new int[18];
@@ -378,7 +378,7 @@ namespace HorizonCar
 
             // Flow wraps in [0,1) and repeats every 1/0.55, about 1.8 s; subtracting it from u
             // scrolls the repeating texture along the web.
-            _wingWebFlow = Mathf.Repeat(_wingWebFlow + dt * 0.55f, 1f);
+            _wingWebFlow = Mathf.Repeat(_wingWebFlow + dt * WingWebFlowSpeed, 1f);
             float alpha = _wingWebGlow * WingWebOpacity;
             for (int i = 0; i < _wingWebMat.Length; i++)
             {
@@ -501,18 +501,18 @@ namespace HorizonCar
             if (gaps == null || _lwRoot == null) return;
 
             Texture2D tex = LightWingTexture();
-            int cols = 7;
+            int cols = LwCols;
             float len = LwLen;
-            float width = len * 0.22f;
+            float width = len * LwWidthRatio;
             int built = 0;
 
             for (int side = 0; side < 2; side++)
             {
                 float[] sideGaps = gaps[side];
                 if (sideGaps == null) continue;
-                for (int g = 0; g < sideGaps.Length && g < 7; g++)
+                for (int g = 0; g < sideGaps.Length && g < LwMaxPerSide; g++)
                 {
-                    int idx = (set * 2 + side) * 7 + g;
+                    int idx = (set * 2 + side) * LwMaxPerSide + g;
                     float ang = sideGaps[g];
                     int vertCount = (LwRows + 1) * cols;
                     Vector3[] verts = new Vector3[vertCount];
@@ -526,12 +526,12 @@ namespace HorizonCar
                         // The blade runs outward from LwRoot to len along local x and bends back
                         // in z by up to 18% of len at the tip.
                         float reach = LwRoot + (len - LwRoot) * t;
-                        float sweep = -0.18f * len * t * t;
+                        float sweep = -LwBow * len * t * t;
                         // Half-width is 0.225 of width at the root and narrows to a point at t=1.
                         float half = 0.5f * width * Mathf.Pow(1f - t, 0.55f) * (0.45f + 0.55f * Mathf.Sin(Mathf.PI * Mathf.Min(1f, t * 1.06f)));
                         // Alpha starts at 0.32 at the root and reaches 0 at the tip.
                         float alpha = Mathf.Clamp01((0.32f + 0.8f * Mathf.Sin(Mathf.PI * Mathf.Clamp01(t * 1.18f))) * Mathf.Pow(1f - t, 0.35f));
-                        for (int c = 0; c < 7; c++)
+                        for (int c = 0; c < LwCols; c++)
                         {
                             int v = row * cols + c;
                             verts[v] = new Vector3(reach, half * LwColOff[c], sweep);
@@ -642,7 +642,7 @@ namespace HorizonCar
 
             // The seven widest gaps are kept, then reordered by angle.
             gaps.Sort((a, b) => b.y.CompareTo(a.y));
-            if (gaps.Count > 7) gaps.RemoveRange(7, gaps.Count - 7);
+            if (gaps.Count > LwMaxPerSide) gaps.RemoveRange(LwMaxPerSide, gaps.Count - LwMaxPerSide);
             gaps.Sort((a, b) => a.x.CompareTo(b.x));
 
             if (gaps.Count == 0)
