@@ -16,7 +16,7 @@ namespace HorizonCar {
         LegData[] _leg = new LegData[2];
         ArmData[] _arm = new ArmData[2];
         FootState[] _footState = new FootState[2];
-        float _boost = 100f;
+        float _boost = StrikeFreedomProfile.BoostMax;
         bool _grounded = true;
 
         // ---------------- action state ----------------
@@ -47,7 +47,7 @@ namespace HorizonCar {
         readonly List<Vector3>[] _trailB = { new List<Vector3>(), new List<Vector3>() };
         float _poseLogT = 1f;
         float _lastWDownTime = -1f;
-        Transform[] _nozzle = new Transform[4];
+        Transform[] _nozzle = new Transform[JetNozzleCount];
 
         static readonly Vector3[] SfAimU = { new Vector3(0.2f, -0.3f, 0.93f), new Vector3(-0.2f, -0.3f, 0.93f) };
         static readonly Vector3[] SfAimF = { new Vector3(-0.03f, 0.05f, 0.998f), new Vector3(0.03f, 0.05f, 0.998f) };
@@ -74,7 +74,7 @@ namespace HorizonCar {
 		  readonly Vector2[][] _wingWebBaseUv = new Vector2[30][];
 		  readonly Vector2[][] _wingWebUv = new Vector2[30][];
 		  readonly Color[] _wingWebCol = new Color[30];
-                readonly float[] _lwGlowSet = new float[2];
+                readonly float[] _lwGlowSet = new float[LightWingSets];
                 readonly List<Material> _eyeMats = new List<Material>();
                 Light[] _eyeLights = new Light[2];
 		  readonly Transform[] _wingGO = new Transform[2];
@@ -90,16 +90,16 @@ namespace HorizonCar {
         readonly Transform[] _chargeOrb = new Transform[2];
         readonly MeshRenderer[] _chargeOrbMr = new MeshRenderer[2];
         readonly Light[] _chargeLamp = new Light[2];
-        readonly Transform[] _funnelPod = new Transform[8];
-        readonly Transform[] _funnelOrb = new Transform[8];
-        readonly Material[] _funnelOrbMat = new Material[8];
-        readonly Light[] _funnelLamp = new Light[8];
-        readonly LineRenderer[] _funnelBeamG = new LineRenderer[8],
-                                 _funnelBeamC = new LineRenderer[8];
-        readonly Vector3[] _funnelFrom = new Vector3[8];
-        readonly Quaternion[] _funnelQLocal = new Quaternion[8];
-        readonly float[] _funnelTick = new float[8];
-        readonly float[] _funnelBoomT = new float[8];
+        readonly Transform[] _funnelPod = new Transform[StrikeFreedomProfile.FunnelCount];
+        readonly Transform[] _funnelOrb = new Transform[StrikeFreedomProfile.FunnelCount];
+        readonly Material[] _funnelOrbMat = new Material[StrikeFreedomProfile.FunnelCount];
+        readonly Light[] _funnelLamp = new Light[StrikeFreedomProfile.FunnelCount];
+        readonly LineRenderer[] _funnelBeamG = new LineRenderer[StrikeFreedomProfile.FunnelCount],
+                                 _funnelBeamC = new LineRenderer[StrikeFreedomProfile.FunnelCount];
+        readonly Vector3[] _funnelFrom = new Vector3[StrikeFreedomProfile.FunnelCount];
+        readonly Quaternion[] _funnelQLocal = new Quaternion[StrikeFreedomProfile.FunnelCount];
+        readonly float[] _funnelTick = new float[StrikeFreedomProfile.FunnelCount];
+        readonly float[] _funnelBoomT = new float[StrikeFreedomProfile.FunnelCount];
 
         private readonly Dictionary<DataHandler, float> _hitCd = new Dictionary<DataHandler, float>();
         /// <summary>
