@@ -32,7 +32,7 @@ namespace HorizonCar
         /// <summary>
         /// Boost is kept on a 0–100 scale, so 50 reads as 0.5.
         /// </summary>
-        public float Boost01 => _boost / 100f;
+        public float Boost01 => _boost / StrikeFreedomProfile.BoostMax;
         public float Yaw => _yaw;
         /// <summary>
         /// Before conversion _rb is null, so this falls back to the component's own transform.
@@ -409,7 +409,7 @@ namespace HorizonCar
                 _chargeOrbMr[h] = null;
             }
             // Eight pods. Each slot's beam objects are destroyed and its references cleared.
-            for (int p = 0; p < 8; p++)
+            for (int p = 0; p < StrikeFreedomProfile.FunnelCount; p++)
             {
                 Kill(_funnelBeamG[p]); _funnelBeamG[p] = null;
                 Kill(_funnelBeamC[p]); _funnelBeamC[p] = null;
