@@ -8,8 +8,7 @@ namespace HorizonCar
     public class StrikeFreedomAudio : MonoBehaviour
     {
         /// <summary>
-        /// Sample rate for every synth clip. The builders also divide by the literal 44100, so
-        /// sample times and clip rate agree only while this stays 44100.
+        /// Sample rate for every synth clip.
         /// </summary>
         private const int SR = 44100;
 
@@ -423,7 +422,7 @@ namespace HorizonCar
         {
             const float durS = 0.28f;
             // 0.28 s at 44100 Hz is 12348 samples.
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             // Fixed seed, so the noise layer, and with it the clip, comes out the same every time
             // it is built.
@@ -431,7 +430,7 @@ namespace HorizonCar
             float lp = 0f;
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 float body = Mathf.Sin(2f * Mathf.PI * 74f * t) * Mathf.Exp(-t * 15f);
                 float partials = Mathf.Sin(2f * Mathf.PI * 168f * t) * Mathf.Exp(-t * 19f) * 0.55f
                     + Mathf.Sin(2f * Mathf.PI * 247f * t) * Mathf.Exp(-t * 24f) * 0.3f;
@@ -476,13 +475,13 @@ namespace HorizonCar
         private static AudioClip MakeKickClip()
         {
             const float durS = 0.32f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             System.Random rnd = new System.Random(3377);
             float lp = 0f;
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 // a deeper, slower body than the punch, with the same partial-and-noise layout
                 float body = Mathf.Sin(2f * Mathf.PI * 56f * t) * Mathf.Exp(-t * 13f);
                 float partials = Mathf.Sin(2f * Mathf.PI * 142f * t) * Mathf.Exp(-t * 17f) * 0.5f
@@ -567,8 +566,8 @@ namespace HorizonCar
             {
                 // Phases are counted in cycles, in double, and turned into radians only inside
                 // Sin.
-                p1 += f0 / 44100.0; p2 += (2.0 * f0) / 44100.0; p3 += (3.0 * f0) / 44100.0;
-                st1 += f1 / 44100.0; st2 += (2.0 * f1) / 44100.0;
+                p1 += f0 / SR; p2 += (2.0 * f0) / SR; p3 += (3.0 * f0) / SR;
+                st1 += f1 / SR; st2 += (2.0 * f1) / SR;
                 // three harmonics plus a slightly detuned pair that beats against them
                 float ph = Mathf.Sin((float)(p1 * Mathf.PI * 2.0)) * 0.5f
                          + Mathf.Sin((float)(p2 * Mathf.PI * 2.0)) * 0.13f
@@ -623,20 +622,20 @@ namespace HorizonCar
         private static AudioClip MakeChargeClip()
         {
             const float durS = 0.26f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             double p = 0, p2 = 0;
             float smooth = 0f;
             System.Random rnd = new System.Random(8362);
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 // The pitch rises from 150 to 430 Hz along u², slowly at first and fast near 0.22
                 // s, then holds.
                 float u = Mathf.Clamp01(t / 0.22f);
                 float f = Mathf.Lerp(150f, 430f, u * u);
-                p += f * Mathf.PI * 2.0 / 44100.0;
-                p2 += (f * 2.0) * Mathf.PI * 2.0 / 44100.0;
+                p += f * Mathf.PI * 2.0 / SR;
+                p2 += (f * 2.0) * Mathf.PI * 2.0 / SR;
                 // The second harmonic, like the noise below, scales with u, so both grow with the
                 // rise.
                 float tone = Mathf.Sin((float)p) * 0.62f + Mathf.Sin((float)p2) * 0.13f * u;
@@ -656,13 +655,13 @@ namespace HorizonCar
         private static AudioClip MakeDeployClip()
         {
             const float durS = 0.72f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             System.Random rnd = new System.Random(7331);
             float a = 0f, b = 0f;
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 float raw = (float)(rnd.NextDouble() * 2.0 - 1.0);
                 a = Mathf.Lerp(a, raw, 0.1f);
                 // Low-passed noise minus a slower low-pass, then smoothed again, gives a
@@ -711,17 +710,17 @@ namespace HorizonCar
         private static AudioClip MakeFunnelShotClip()
         {
             const float durS = 0.52f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             System.Random rnd = new System.Random(9199);
             double p = 0;
             float smooth = 0f;
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 // Falls from 300 to 130 Hz over 0.34 s, then holds.
                 float f = Mathf.Lerp(300f, 130f, Mathf.Clamp01(t / 0.34f));
-                p += f * Mathf.PI * 2.0 / 44100.0;
+                p += f * Mathf.PI * 2.0 / SR;
                 float tone = Mathf.Sin((float)p) * Mathf.Exp(-t * 6.5f);
                 float raw = (float)(rnd.NextDouble() * 2.0 - 1.0);
                 smooth = Mathf.Lerp(smooth, raw, 0.18f);
@@ -796,17 +795,17 @@ namespace HorizonCar
         private static AudioClip MakeThumpClip()
         {
             const float durS = 0.17f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             System.Random rnd = new System.Random(2711);
             double p = 0;
             float smooth = 0f;
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 // A low muzzle body with a noise burst on top.
                 float f = Mathf.Lerp(118f, 62f, Mathf.Clamp01(t / 0.12f));
-                p += f * Mathf.PI * 2.0 / 44100.0;
+                p += f * Mathf.PI * 2.0 / SR;
                 float body = Mathf.Sin((float)p);
                 float raw = (float)(rnd.NextDouble() * 2.0 - 1.0);
                 smooth = Mathf.Lerp(smooth, raw, 0.12f);
@@ -823,11 +822,11 @@ namespace HorizonCar
         private static AudioClip MakeHitClip()
         {
             const float durS = 0.09f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 float a = Mathf.Sin(t * 2400f * Mathf.PI * 2f);
                 float b = Mathf.Sin(t * 3600f * Mathf.PI * 2f) * 0.55f;
                 // The wash is a positive offset, not a tone. It starts at 0.5 and is almost gone
@@ -863,19 +862,19 @@ namespace HorizonCar
         private static AudioClip MakeBeamClip()
         {
             const float durS = 0.24f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             System.Random rnd = new System.Random(6161);
             double p = 0;
             float smooth = 0f;
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 // a falling sweep with a quickly fading square edge and a noise buzz on the attack
                 float syn = Mathf.Clamp01(t / 0.085f);
                 {
                     float f = Mathf.Lerp(2200f, 400f, syn);
-                    p += f * Mathf.PI * 2.0 / 44100.0;
+                    p += f * Mathf.PI * 2.0 / SR;
                     float tone = Mathf.Sin((float)p);
                     // A square wave taken from the sign of the tone, fading fast.
                     float edge = (tone >= 0f ? 1f : -1f) * 0.18f * Mathf.Exp(-t * 26f);
@@ -904,17 +903,17 @@ namespace HorizonCar
         private static AudioClip MakeBoomClip()
         {
             const float durS = 0.5f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             System.Random rnd = new System.Random(4242);
             float s1 = 0f, s2 = 0f;
             float p = 0f;
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 // Falls from 64 to 40 Hz over 0.22 s, then holds.
                 float f = Mathf.Lerp(64f, 40f, Mathf.Clamp01(t / 0.22f));
-                p += f * Mathf.PI * 2f / 44100f;
+                p += f * Mathf.PI * 2f / SR;
                 float core = Mathf.Sin(p) * Mathf.Exp(-t * 8.5f);
                 float raw = (float)(rnd.NextDouble() * 2.0 - 1.0);
                 s1 = Mathf.Lerp(s1, raw, 0.1f);
@@ -1055,10 +1054,10 @@ namespace HorizonCar
             float smooth = 0f;
             for (int i = 0; i < n; i++)
             {
-                double t = i / 44100.0;
-                p1 += f1 / 44100.0;
-                p2 += f2 / 44100.0;
-                p3 += f3 / 44100.0;
+                double t = i / (double)SR;
+                p1 += f1 / SR;
+                p2 += f2 / SR;
+                p3 += f3 / SR;
                 float tone = Mathf.Sin((float)(p1 * Mathf.PI * 2.0)) * 0.62f
                            + Mathf.Sin((float)(p2 * Mathf.PI * 2.0)) * 0.28f
                            + Mathf.Sin((float)(p3 * Mathf.PI * 2.0)) * 0.10f;
@@ -1089,8 +1088,8 @@ namespace HorizonCar
                 float raw = (float)(rnd.NextDouble() * 2.0 - 1.0);
                 smooth = Mathf.Lerp(smooth, raw, 0.45f);
                 lap = Mathf.Lerp(lap, raw, 0.04f);
-                float swell = Mathf.Sin((float)(Mathf.PI * 2.0 * 38.0 * i / 44100.0)) * 0.42f;
-                float grit = Mathf.Sin((float)(Mathf.PI * 2.0 * 1240.0 * i / 44100.0)) * 0.055f;
+                float swell = Mathf.Sin((float)(Mathf.PI * 2.0 * 38.0 * i / SR)) * 0.42f;
+                float grit = Mathf.Sin((float)(Mathf.PI * 2.0 * 1240.0 * i / SR)) * 0.055f;
                 float v = (smooth - lap) * 1.9f + swell + grit;
                 // Clamping before the 0.52 scale caps the jet wash at ±0.52, however the noise
                 // terms add up.
@@ -1104,13 +1103,13 @@ namespace HorizonCar
         private static AudioClip MakeSpoolClip()
         {
             const float durS = 0.42f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             System.Random rnd = new System.Random(2468);
             float smooth = 0f;
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 float u = t / durS;
                 // Half a sine across the clip, so it starts and ends at zero.
                 float env = Mathf.Sin(u * Mathf.PI);
@@ -1130,13 +1129,13 @@ namespace HorizonCar
         private static AudioClip MakeHissClip()
         {
             const float durS = 0.22f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             System.Random rnd = new System.Random(9753);
             float smooth = 0f;
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 // Not normalized. The peak stays within ±0.9.
                 float env = Mathf.Exp(-t * 14f);
                 float raw = (float)(rnd.NextDouble() * 2.0 - 1.0);
@@ -1153,7 +1152,7 @@ namespace HorizonCar
             // A pitch-dropping body with two inharmonic partials and a gravel noise layer;
             // the heavy variant is the landing: longer, lower and slower to decay.
             float durS = heavy ? 0.7f : 0.3f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             // Unseeded, unlike the other builders, so the gravel layer differs from session to
             // session.
@@ -1161,7 +1160,7 @@ namespace HorizonCar
             float lp = 0f;
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 float env = Mathf.Exp(-t * (heavy ? 7.5f : 18f));
                 float raw = (float)(rnd.NextDouble() * 2.0 - 1.0);
                 lp = Mathf.Lerp(lp, raw, 0.3f);
@@ -1246,7 +1245,7 @@ namespace HorizonCar
         private static AudioClip MakeSaberSwitchClip(bool ignite)
         {
             const float durS = 0.5f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             // Separate seeds, so ignition and retraction do not share the same noise.
             System.Random rnd = new System.Random(ignite ? 5150 : 6130);
@@ -1254,7 +1253,7 @@ namespace HorizonCar
             float smooth = 0f;
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 float syn = Mathf.Clamp01(t / 0.38f);
                 // k is the blade's length at t: the emitter lengthening one way, retracting the other
                 float k = ignite ? syn : (1f - syn);
@@ -1262,7 +1261,7 @@ namespace HorizonCar
                     // Rises from 170 to 980 Hz along k², so ignition sweeps up and retraction
                     // sweeps down.
                     float f = Mathf.Lerp(170f, 980f, k * k);
-                    ph += f * Mathf.PI * 2.0 / 44100.0;
+                    ph += f * Mathf.PI * 2.0 / SR;
                     float tone = Mathf.Sin((float)ph) * 0.66f + Mathf.Sin((float)ph * 2f) * 0.16f * k;
                     float raw = (float)(rnd.NextDouble() * 2.0 - 1.0);
                     smooth = Mathf.Lerp(smooth, raw, 0.35f);
@@ -1285,14 +1284,14 @@ namespace HorizonCar
         private static AudioClip MakeSaberSwingClip()
         {
             const float durS = 0.44f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             System.Random rnd = new System.Random(7723);
             float lp = 0f, lp2 = 0f;
             double phase = 0;
             for (int i = 0; i < n; i++)
             {
-                float u = (i / 44100f) / durS;
+                float u = (i / (float)SR) / durS;
                 // Noise that brightens toward the middle of the swing
                 float density = 0.3f + 0.55f * Mathf.Sin(u * Mathf.PI);
                 float raw = (float)(rnd.NextDouble() * 2.0 - 1.0);
@@ -1300,7 +1299,7 @@ namespace HorizonCar
                 lp2 = Mathf.Lerp(lp2, raw, 0.035f);
                 // a low rising sine under the noise
                 float f = 60f + 40f * u;
-                phase += f * Mathf.PI * 2.0 / 44100.0;
+                phase += f * Mathf.PI * 2.0 / SR;
                 float body = Mathf.Sin((float)phase) * 0.28f;
                 // The 0.7 exponent moves the envelope peak earlier, to u ≈ 0.37, about 0.16 s into
                 // the 0.44 s clip.
@@ -1318,17 +1317,17 @@ namespace HorizonCar
         private static AudioClip MakeSaberHitClip()
         {
             const float durS = 0.55f;
-            int n = (int)(44100f * durS);
+            int n = (int)(SR * durS);
             float[] d = new float[n];
             System.Random rnd = new System.Random(3388);
             double ph = 0;
             float lp = 0f;
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SR;
                 // The crack sweeps from 2600 to 520 Hz in the first 100 ms.
                 float f = Mathf.Lerp(2600f, 520f, Mathf.Clamp01(t / 0.1f));
-                ph += f * Mathf.PI * 2.0 / 44100.0;
+                ph += f * Mathf.PI * 2.0 / SR;
                 float crack = Mathf.Sin((float)ph) * Mathf.Exp(-t * 20f);
                 float raw = (float)(rnd.NextDouble() * 2.0 - 1.0);
                 lp = Mathf.Lerp(lp, raw, 0.5f);
