@@ -308,7 +308,7 @@ namespace HorizonCar
         private static StrikeFreedomBuild Build(Parsed p)
         {
             // scale the model to 13 units tall, lowest vertex at y = 0
-            float scale = 13f / p.ModelHeight;
+            float scale = StrikeFreedomProfile.TargetHeight / p.ModelHeight;
             float yOff = -p.Min.y * scale;
             // x and z are centred on these fixed values, not on the vertex bounds.
             const float cx = 2955f, cz = 95f;   // model x/z center
