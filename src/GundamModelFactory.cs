@@ -383,7 +383,7 @@ namespace HorizonCar
         {
             // Uniform scale so the rigdef height maps to 13 units. Example: height 18 gives scale
             // 0.7222, and without a rigdef the height is 1, so the scale is 13.
-            float scale = 13f / p.ModelHeight;
+            float scale = GundamProfile.TargetHeight / p.ModelHeight;
             float cx = (p.Min.x + p.Max.x) * 0.5f;
             float cz = (p.Min.z + p.Max.z) * 0.5f;
             // Lifts the lowest raw vertex to y = 0. Example: Min.y -0.5 at scale 0.7222 gives yOff
