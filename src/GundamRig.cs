@@ -55,7 +55,7 @@ namespace HorizonCar
         public bool Grounded { get { return _grounded; } }
         public float VerticalSpeed { get { return _vy; } }
         public bool Thrusting { get { return _thrustOn; } }
-        public float Boost01 { get { return _boost / 100f; } }
+        public float Boost01 { get { return _boost / GundamProfile.BoostMax; } }
         public float Yaw { get { return _yaw; } }
         public Vector3 GundamPosition { get { return _rb != null ? _rb.position : transform.position; } }
         /// <summary>
@@ -110,7 +110,7 @@ namespace HorizonCar
         private float _speed;
         private float _vy;
         private float _throttle;
-        private float _boost = 100f;
+        private float _boost = GundamProfile.BoostMax;
         private bool _grounded = true;
         private float _phase;
         private float _hipHSmooth;
@@ -187,7 +187,7 @@ namespace HorizonCar
         private Quaternion _shakeLocalRot;
         private Vector3 _shakePos;
         private Quaternion _shakeRot = Quaternion.identity;
-        private Transform[] _nozzle = new Transform[4];
+        private Transform[] _nozzle = new Transform[JetNozzleCount];
         private Landfall.TABS.GameState.GameStateManager _gsm;
         private float _prevSpace;
         private ParticleSystem _jets, _dust, _booms, _wind;
@@ -478,8 +478,8 @@ namespace HorizonCar
             _legReach = reach;
             _legSplayB = (Mathf.Abs(_leg[0].Splay) + Mathf.Abs(_leg[1].Splay)) * 0.5f;
             _soleB = (_leg[0].Sole + _leg[1].Sole) * 0.5f;
-            float walkStride = 0.9f * k;
-            float runStride = 1.45f * k;
+            float walkStride = GundamProfile.StrideWalk * k;
+            float runStride = GundamProfile.StrideRun * k;
             float idleLeg = reach - 0.02f * k;
             float walkLeg = reach - 0.055f * k;
             float runLeg = reach - 0.09f * k;
@@ -492,7 +492,7 @@ namespace HorizonCar
             // The same example with stride 0.9 gives 0.2 + √(3.945² − 0.25 − 0.81) ≈ 4.01.
             _hWalk = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, walkLeg * walkLeg - _legSplayB * _legSplayB - walkStride * walkStride));
             _hRun = _soleB + Mathf.Sqrt(Mathf.Max(0.04f, runLeg * runLeg - _legSplayB * _legSplayB - runStride * runStride));
-            _airSplayB = 0.35f * k;
+            _airSplayB = GundamProfile.AirSplay * k;
             _airDropB = Mathf.Sqrt(Mathf.Max(0.04f, idleLeg * idleLeg - _airSplayB * _airSplayB));
             _hAir = _soleB + _airDropB;
             _hipHSmooth = _hIdle;
@@ -768,8 +768,7 @@ namespace HorizonCar
                 ep.startColor = (Color32)Color.Lerp(new Color(1f, 0.95f, 0.6f), new Color(1f, 0.35f, 0.05f), UnityEngine.Random.value);
                 _booms.Emit(ep, 1);
             }
-            // MissileCooldown doubles as the particle count here, giving 16 dust particles.
-            EmitDust(pos, MissileCooldown, 2.3f * k);
+            EmitDust(pos, 16f, 2.3f * k);
             GameObject flash = new GameObject("GND_MFlash");
             flash.transform.position = pos + Vector3.up * 0.6f;
             flash.AddComponent<GundamMissileFlash>().Run(0.35f, 9f * k, new Color(1f, 0.65f, 0.3f));
@@ -1156,9 +1155,9 @@ namespace HorizonCar
                 float want = (Input.GetKey(KeyCode.N) ? 1f : 0f) - (Input.GetKey(KeyCode.M) ? 1f : 0f);
                 // Positive aim pitches the head down: N moves it to at most 30°, M to −24°, both
                 // at 65°/s. Released, it returns to level at 45°/s.
-                if (want > 0f) _headAim = Mathf.Min(30f, _headAim + 65f * dt);
-                else if (want < 0f) _headAim = Mathf.Max(-24f, _headAim - 65f * dt);
-                else _headAim = Mathf.MoveTowards(_headAim, 0f, 45f * dt);
+                if (want > 0f) _headAim = Mathf.Min(GundamProfile.HeadPitchDown, _headAim + GundamProfile.HeadPitchRate * dt);
+                else if (want < 0f) _headAim = Mathf.Max(-GundamProfile.HeadPitchUp, _headAim - GundamProfile.HeadPitchRate * dt);
+                else _headAim = Mathf.MoveTowards(_headAim, 0f, GundamProfile.HeadPitchReturn * dt);
             }
             else _headAim = 0f;
             Simulate(dt);
@@ -1441,10 +1440,10 @@ namespace HorizonCar
             float maxTurn;
             // The AI gets 1.5× the turn rate, or 2.2× when standing.
             float bdiv = AutoDriving ? 1.5f : 1f;
-            if (_flightMode) maxTurn = Mathf.Lerp(92f, 66f, speedN) * bdiv;
-            else if (!_grounded) maxTurn = 24f * bdiv;
-            else if (Mathf.Abs(_speed) < 0.15f) maxTurn = 82f * (AutoDriving ? 2.2f : 1f);
-            else maxTurn = Mathf.Lerp(46f, 26f, speedN) * bdiv;
+            if (_flightMode) maxTurn = Mathf.Lerp(GundamProfile.FlightTurnRate, GundamProfile.FlightTurnRateFast, speedN) * bdiv;
+            else if (!_grounded) maxTurn = GundamProfile.AirTurnRate * bdiv;
+            else if (Mathf.Abs(_speed) < 0.15f) maxTurn = GundamProfile.TurnRatePivot * (AutoDriving ? 2.2f : 1f);
+            else maxTurn = Mathf.Lerp(GundamProfile.TurnRateWalk, GundamProfile.TurnRateRun, speedN) * bdiv;
             // While walking, turning is cut by up to 35% at the peaks of sin(phase).
             if (_grounded && !_flightMode && Mathf.Abs(_speed) >= 0.15f) maxTurn *= 1f - 0.35f * Mathf.Abs(Mathf.Sin(_phase));
             _yaw += steer * maxTurn * dt;
@@ -1463,10 +1462,10 @@ namespace HorizonCar
             if (_flightMode) FlightStep(dt, gHit, gy, space, spaceEdge, throttle, steer, ref pos);
             else
             {
-                if (_grounded && spaceEdge && _boost >= 24f)
+                if (_grounded && spaceEdge && _boost >= GundamProfile.BoostJumpCost)
                 {
                     _vy = GundamProfile.JumpVel;
-                    _boost -= 24f;
+                    _boost -= GundamProfile.BoostJumpCost;
                     _grounded = false;
                     BurstJets();
                     CarLog.Log("[Gundam] boost jump");
@@ -1478,7 +1477,7 @@ namespace HorizonCar
                     _groundY = gy;
                     _vy = 0f;
                     pos.y = Mathf.Lerp(pos.y, gy, Mathf.Clamp01(dt * 18f));
-                    _boost = Mathf.Min(100f, _boost + 36f * dt);
+                    _boost = Mathf.Min(GundamProfile.BoostMax, _boost + GundamProfile.BoostRegen * dt);
                 }
                 else
                 {
@@ -1488,12 +1487,12 @@ namespace HorizonCar
                         // Thrust adds 13 against gravity's 19, so holding space only slows the
                         // fall (net 6 per s² downward). Upward speed is capped at 95% of JumpVel.
                         // The 17/s drain empties a full tank in about 5.9 s.
-                        _vy += 13.0f * dt;
+                        _vy += GundamProfile.AirThrustUp * dt;
                         if (_vy > GundamProfile.JumpVel * 0.95f) _vy = GundamProfile.JumpVel * 0.95f;
                         if (throttle > 0.5f) _speed = Mathf.MoveTowards(_speed, GundamProfile.AirMaxSpeed, GundamProfile.AirDashAccel * dt);
-                        _boost = Mathf.Max(0f, _boost - 17f * dt);
+                        _boost = Mathf.Max(0f, _boost - GundamProfile.BoostAirDrain * dt);
                     }
-                    _vy -= 19f * dt;
+                    _vy -= GundamProfile.Gravity * dt;
                     pos.y += _vy * dt;
                     // Touchdown requires falling (vy ≤ 0), so rising past a ledge edge does not
                     // snap onto it.
@@ -1528,7 +1527,7 @@ namespace HorizonCar
             {
                 if (_punchT[s] < 0f) continue;
                 // A punch lasts 0.6 s; its hit test runs once at 0.46, about 0.28 s in.
-                _punchT[s] += dt / 0.6f;
+                _punchT[s] += dt / GundamProfile.MeleePunchTime;
                 if (!_punchHit[s] && _punchT[s] >= 0.46f)
                 {
                     _punchHit[s] = true;
@@ -1543,7 +1542,7 @@ namespace HorizonCar
                 if (!_grounded) { _stompT = -1f; }
                 else
                 {
-                    _stompT += dt / 1.0f;
+                    _stompT += dt / GundamProfile.MeleeStompTime;
                     if (_stompT < 0.56f) _speed = Mathf.MoveTowards(_speed, 0f, GundamProfile.Decel * 1.6f * dt);
                     if (!_stompHit && _stompT >= 0.56f)
                     {
@@ -1559,7 +1558,7 @@ namespace HorizonCar
                 else
                 {
                     // A kick lasts 0.72 s; the hit at 0.42 comes about 0.30 s in.
-                    _kickT += dt / 0.72f;
+                    _kickT += dt / GundamProfile.MeleeKickTime;
                     if (_kickT < 0.5f) _speed = Mathf.MoveTowards(_speed, 0f, GundamProfile.Decel * 1.0f * dt);
                     if (!_kickHit && _kickT >= 0.42f)
                     {
@@ -1639,10 +1638,10 @@ namespace HorizonCar
             bool boosting = space && !_flightExit && _boost > 0.5f;
             if (!_flightExit)
             {
-                if (boosting) _hoverY += 13f * dt;
-                if (Driving && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))) _hoverY -= 13f * dt;
+                if (boosting) _hoverY += GundamProfile.FlightClimbRate * dt;
+                if (Driving && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))) _hoverY -= GundamProfile.FlightClimbRate * dt;
             }
-            else _hoverY -= 7.5f * dt;
+            else _hoverY -= GundamProfile.FlightDescentRate * dt;
             // With ground below, hover stays between ground + 60% of FlightHoverAlt (the ground
             // itself while landing) and ground + FlightMaxAlt. With no hit, the last ground height
             // plus 3.2K is a floor for both the target and the body.
@@ -1650,7 +1649,7 @@ namespace HorizonCar
             else { float dry = _groundY + 3.2f * k; if (_hoverY < dry) _hoverY = dry; if (pos.y < dry) { pos.y = dry; _vy = Mathf.Max(_vy, 0f); } }
             // _vy serves as SmoothDamp's velocity. Maximum vertical speed is 28.6, or 10.125 while
             // landing.
-            pos.y = Mathf.SmoothDamp(pos.y, _hoverY, ref _vy, _flightExit ? 0.22f : 0.17f, _flightExit ? 10.125f : 28.6f, dt);
+            pos.y = Mathf.SmoothDamp(pos.y, _hoverY, ref _vy, _flightExit ? GundamProfile.FlightLandSmooth : GundamProfile.FlightSmooth, _flightExit ? 10.125f : 28.6f, dt);
             // Touchdown happens within 1.15K of the ground at a vertical speed under 8. The impact
             // is floored at 4.5, above Landing's 3.5 threshold, so every flight touchdown produces
             // the landing shockwave.
@@ -1674,23 +1673,23 @@ namespace HorizonCar
             _spinAngle = 0f;
             // Barrel roll: costs 14 boost and takes 0.75 s for one full turn eased by smoothstep.
             // It rolls against the steer direction, or −1 with no steer.
-            if (spaceEdge && !_flightExit && _spinT < 0f && _boost >= 14f)
+            if (spaceEdge && !_flightExit && _spinT < 0f && _boost >= GundamProfile.FlightSpinCost)
             {
                 _spinT = 0f;
                 _spinDir = Mathf.Abs(steer) > 0.1f ? -Mathf.Sign(steer) : -1f;
-                _boost -= 14f;
+                _boost -= GundamProfile.FlightSpinCost;
                 BurstJets();
             }
             if (_spinT >= 0f)
             {
-                _spinT += dt / 0.75f;
+                _spinT += dt / GundamProfile.FlightSpinTime;
                 if (_spinT >= 1f) { _spinT = -1f; _spinAngle = 0f; }
                 else _spinAngle = _spinDir * 360f * Mathf.SmoothStep(0f, 1f, _spinT);
             }
             // Holding space on an empty tank neither drains nor refills it. Refill at 26/s needs
             // space released.
-            if (boosting) _boost = Mathf.Max(0f, _boost - 11f * dt);
-            else if (!space) _boost = Mathf.Min(100f, _boost + 26f * dt);
+            if (boosting) _boost = Mathf.Max(0f, _boost - GundamProfile.FlightClimbDrain * dt);
+            else if (!space) _boost = Mathf.Min(GundamProfile.BoostMax, _boost + GundamProfile.FlightRegen * dt);
             Vector3 want = Quaternion.Euler(0f, _yaw, 0f) * Vector3.forward;
             if (throttle > 0.5f && Driving && Camera.main != null)
             {
@@ -1780,7 +1779,7 @@ namespace HorizonCar
             float strideRatio, freqHz;
             if (sp > 0.01f)
             {
-                strideRatio = Mathf.Lerp(0.9f, 1.45f, sp);
+                strideRatio = Mathf.Lerp(GundamProfile.StrideWalk, GundamProfile.StrideRun, sp);
                 float absVfwd = Mathf.Abs(_speed) / k;
                 // Each stance phase moves the foot from +stride to −stride, so one cycle covers
                 // two strides and frequency = speed / (2 × stride). If the 0.3–1.4 Hz clamp bites,
@@ -1788,12 +1787,12 @@ namespace HorizonCar
                 // Example with K = 1, speed 4, sp 0.5: stride 1.175 gives 1.70 Hz, clamped to 1.4,
                 // and the stride becomes 4 / 2.8 ≈ 1.43.
                 freqHz = absVfwd / (2f * strideRatio);
-                freqHz = Mathf.Clamp(freqHz, 0.3f, 1.4f);
+                freqHz = Mathf.Clamp(freqHz, GundamProfile.StepFreqMin, GundamProfile.StepFreqRun);
                 strideRatio = Mathf.Max(strideRatio, absVfwd / (2f * freqHz));
             }
             else
             {
-                strideRatio = 0.9f;
+                strideRatio = GundamProfile.StrideWalk;
                 freqHz = 0f;
             }
             bool stepping = freqHz > 0f;
@@ -1809,7 +1808,7 @@ namespace HorizonCar
             float vN = Mathf.Clamp01(Mathf.Abs(_speed) / GundamProfile.FlightCruiseSpeed);
             _airSpeedSmooth = Mathf.MoveTowards(_airSpeedSmooth, Mathf.Clamp01(Mathf.Abs(_speed) / GundamProfile.RunSpeed), dt * 3f);
             float aG = stepping ? 0f : 0.012f * Mathf.Sin(Time.time * 1.7f) * k;
-            float breathe = _grounded ? (stepping ? 0.10f * sp * Mathf.Sin(_phase) : 0.010f * Mathf.Sin(Time.time * 0.9f)) : 0f;
+            float breathe = _grounded ? (stepping ? GundamProfile.SwayAmp * sp * Mathf.Sin(_phase) : 0.010f * Mathf.Sin(Time.time * 0.9f)) : 0f;
             Quaternion rot = Quaternion.Euler(0f, _yaw, 0f);
             float pitch = stepping ? Mathf.Lerp(2.5f, 9f, sp) : 0f;
             float airPitch = _air01 * (12f + 12f * _airSpeedSmooth) + _flight01 * (3f + 28f * vN);
@@ -1887,7 +1886,7 @@ namespace HorizonCar
             Quaternion pelvisInv = Quaternion.Inverse(rot) * pelvis;
             Vector3 axRight = rot * Vector3.right;
             Vector3 root = new Vector3(_rb.position.x, 0f, _rb.position.z);
-            float stance = Mathf.Lerp(0.55f, 0.85f, sp) * (1f + sp * 0.35f);
+            float stance = Mathf.Lerp(GundamProfile.FootLiftWalk, GundamProfile.FootLiftRun, sp) * (1f + sp * 0.35f);
             Vector3[] plants = new Vector3[2];
             float[] pitchT = new float[2];
             Vector3[] planted = new Vector3[2];
@@ -2126,7 +2125,7 @@ namespace HorizonCar
                 }
                 else if (stepping) air0 = armPitch0 * sp * Mathf.Sin(relAngle);
                 else air0 = 2.2f * Mathf.Sin(Time.time * 1.3f + s);
-                fly0 = (stepping ? (6.2831855f * Mathf.Max(freqHz, 0.3f)) * 0.22f : 0f);
+                fly0 = (stepping ? (6.2831855f * Mathf.Max(freqHz, GundamProfile.StepFreqMin)) * 0.22f : 0f);
                 flyA = stepping ? armPitch0 * 0.55f * sp * Mathf.Sin(relAngle - fly0) : 0f;
                 flyP = air0 + flyA - armPitch1 * (stepping ? 1f : 0.9f);
                 Quaternion splay = Quaternion.AngleAxis(ad.OutSign * (7f + 11f * _air01 + 5f * _flight01), Vector3.forward);
@@ -2216,8 +2215,8 @@ namespace HorizonCar
             float k = GundamProfile.K;
             Vector3 top = _rb.position + Vector3.up * (2f * k);
             GroundInfo g;
-            // Ray length is FlightMaxAlt + MissileCooldown × K, that is FlightMaxAlt + 16K.
-            return TryDeckFrom(top, GundamProfile.FlightMaxAlt + MissileCooldown * k, out g);
+            // Ray length is FlightMaxAlt + 16K.
+            return TryDeckFrom(top, GundamProfile.FlightMaxAlt + 16f * k, out g);
         }
 
         private void SolveLeg(int s, Vector3 targetWorld, Vector3 hipWorld, float footPitchDeg, Vector3 hingeAxis, Quaternion footAttitude)
@@ -2245,7 +2244,7 @@ namespace HorizonCar
             Quaternion rootRot = _root.rotation;
             // The foot is toed outward 9° toward its own side (the sign of Splay), then pitched
             // about its own X by footPitchDeg.
-            Quaternion footRot = Quaternion.AngleAxis(Mathf.Sign(L.Splay) * 9f, Vector3.up) * rootRot * Quaternion.AngleAxis(footPitchDeg, Vector3.right);
+            Quaternion footRot = Quaternion.AngleAxis(Mathf.Sign(L.Splay) * GundamProfile.ToeOut, Vector3.up) * rootRot * Quaternion.AngleAxis(footPitchDeg, Vector3.right);
             _thigh[s].SetPositionAndRotation(hipWorld, MapBone(L.ThighBindQ, thighDirL, rootRot, hingeAxis));
             _shin[s].SetPositionAndRotation(kneeW, MapBone(L.CalfBindQ, calfDirL, rootRot, hingeAxis));
             _foot[s].SetPositionAndRotation(targetWorld, footAttitude * footRot);
