@@ -399,7 +399,7 @@ namespace HorizonCar
 
             // The rigdef must contain hip_L, hip_R, ankle_L and ankle_R. A missing key throws, and
             // PumpBuild then marks the load failed.
-            Vector3 rawPelvis = (PivotScaledRaw(p, "hip_L") + PivotScaledRaw(p, "hip_R")) * 0.5f;
+            Vector3 rawPelvis = (RawPivot(p, "hip_L") + RawPivot(p, "hip_R")) * 0.5f;
 
             // per-region baked AABB, used to redefine the knee pivots
             var regionMinB = new Dictionary<string, Vector3>(StringComparer.Ordinal);
@@ -424,8 +424,8 @@ namespace HorizonCar
             var kneePivotBaked = new Dictionary<string, Vector3>(StringComparer.Ordinal);
             foreach (string side in new[] { "L", "R" })
             {
-                Vector3 hip = bake(PivotScaledRaw(p, "hip_" + side));
-                Vector3 ankle = bake(PivotScaledRaw(p, "ankle_" + side));
+                Vector3 hip = bake(RawPivot(p, "hip_" + side));
+                Vector3 ankle = bake(RawPivot(p, "ankle_" + side));
                 Vector3 kp;
                 if (regionMaxB.ContainsKey("thigh_" + side))
                 {
@@ -477,7 +477,7 @@ namespace HorizonCar
                     // Parts without a mapped pivot keep the zero pivot, so their vertices stay in
                     // baked model space.
                     pivotLocal = (pk != null && p.RawPivots.ContainsKey(pk))
-                        ? bake(PivotScaledRaw(p, pk)) : Vector3.zero;
+                        ? bake(RawPivot(p, pk)) : Vector3.zero;
                 }
 
                 // expand the shared-vertex topology into a unique (per-corner: pos/normal/uv) vertex
@@ -585,7 +585,7 @@ namespace HorizonCar
                 // Part names and joint names share this dictionary, so a rigdef key equal to a
                 // part name overwrites that part's pivot. Knee entries take the redefined pivots.
                 build.Pivots[pv.Key] = kneePivotBaked.TryGetValue(pv.Key, out kneeBaked)
-                    ? kneeBaked : bake(PivotScaledRaw(p, pv.Key));
+                    ? kneeBaked : bake(RawPivot(p, pv.Key));
             }
             // pelvis anchor
             build.Pivots["pelvis"] = bake(rawPelvis);
@@ -624,7 +624,7 @@ namespace HorizonCar
             return build;
         }
 
-        private static Vector3 PivotScaledRaw(Parsed p, string key)
+        private static Vector3 RawPivot(Parsed p, string key)
         {
             // The key must exist and its array needs at least 3 values, otherwise this throws.
             float[] f = p.RawPivots[key];

@@ -322,7 +322,7 @@ namespace HorizonCar
             };
             // Build reads hip_L and hip_R from RawPivots, plus elbow_L and elbow_R when a body
             // object exists. A missing key throws, and PumpBuild records the failure.
-            Vector3 pelvis = (PivotScaledRaw(p, "hip_L") + PivotScaledRaw(p, "hip_R")) * 0.5f;
+            Vector3 pelvis = (RawPivot(p, "hip_L") + RawPivot(p, "hip_R")) * 0.5f;
 
             var build = new StrikeFreedomBuild();
             build.Scale = scale;
@@ -359,7 +359,7 @@ namespace HorizonCar
                     }
                     else
                     {
-                        pivot = bake(PivotScaledRaw(p, pk));
+                        pivot = bake(RawPivot(p, pk));
                     }
                 }
                 var vlist = new List<Vector3>(tris * 3);
@@ -398,7 +398,7 @@ namespace HorizonCar
             BuildWingBlades(p, build, matCache, shader, cx, cz, scale, yOff, hasN, hasU);
             // every rigdef pivot, including joints with no OBJ geometry of their own
             foreach (KeyValuePair<string, float[]> kv in p.RawPivots)
-                build.Pivots[kv.Key] = bake(PivotScaledRaw(p, kv.Key));
+                build.Pivots[kv.Key] = bake(RawPivot(p, kv.Key));
             build.Pivots["pelvis"] = bake(pelvis);
             return build;
         }
@@ -628,7 +628,7 @@ namespace HorizonCar
         }
 
         // Raw rigdef pivot in model units.
-        private static Vector3 PivotScaledRaw(Parsed p, string key)
+        private static Vector3 RawPivot(Parsed p, string key)
         {
             // Throws KeyNotFoundException for a missing key; only the first three numbers are
             // used.

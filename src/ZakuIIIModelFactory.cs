@@ -391,7 +391,7 @@ namespace HorizonCar
 
             // Both hip_L and hip_R must be in the rigdef. Otherwise the lookup throws and the
             // whole build fails.
-            Vector3 rigHip = (PivotScaledRaw(p, "hip_L") + PivotScaledRaw(p, "hip_R")) * 0.5f;
+            Vector3 rigHip = (RawPivot(p, "hip_L") + RawPivot(p, "hip_R")) * 0.5f;
 
 
             var build = new ZakuBuild { Scale = scale };
@@ -421,7 +421,7 @@ namespace HorizonCar
                     if (pk == null || !p.RawPivots.ContainsKey(pk))
                         pivot = Vector3.zero;
                     else
-                        pivot = bake(PivotScaledRaw(p, pk));
+                        pivot = bake(RawPivot(p, pk));
                 }
 
                 // Corners are not shared, so every triangle owns three vertices and the index
@@ -529,14 +529,14 @@ namespace HorizonCar
             // joint key match, and the value is the same.
             foreach (var kv in p.RawPivots)
             {
-                build.Pivots[kv.Key] = bake(PivotScaledRaw(p, kv.Key));
+                build.Pivots[kv.Key] = bake(RawPivot(p, kv.Key));
             }
             build.Pivots["pelvis"] = bake(rigHip);
 
             return build;
         }
 
-        static Vector3 PivotScaledRaw(Parsed p, string key)
+        static Vector3 RawPivot(Parsed p, string key)
         {
             // Each pivot needs at least three numbers. Any extra ones are ignored.
             var xyz = p.RawPivots[key];

@@ -454,7 +454,7 @@ namespace HorizonCar
             }
 
             // Anchor the body mesh to the hip midpoint.
-            Vector3 pelvisRaw = (PivotScaledRaw(p, "hip_L") + PivotScaledRaw(p, "hip_R")) * 0.5f;
+            Vector3 pelvisRaw = (RawPivot(p, "hip_L") + RawPivot(p, "hip_R")) * 0.5f;
             Vector3 pelvisBaked = Bake(pelvisRaw);
 
             var build = new ZakuBuild { Scale = scale };
@@ -480,7 +480,7 @@ namespace HorizonCar
                 {
                     string key = PivotKeyFor(kv.Key);
                     if (key == null || !p.RawPivots.ContainsKey(key)) pivot = Vector3.zero;
-                    else pivot = Bake(PivotScaledRaw(p, key));
+                    else pivot = Bake(RawPivot(p, key));
                 }
 
                 var verts = new List<Vector3>(total * 3);
@@ -583,14 +583,14 @@ namespace HorizonCar
 
             // Animation pivots for every rig joint.
             foreach (var kv in p.RawPivots)
-                build.Pivots[kv.Key] = Bake(PivotScaledRaw(p, kv.Key));
+                build.Pivots[kv.Key] = Bake(RawPivot(p, kv.Key));
             // This overrides any rig joint named pelvis.
             build.Pivots["pelvis"] = Bake(pelvisRaw);
 
             return build;
         }
 
-        private static Vector3 PivotScaledRaw(Parsed p, string key)
+        private static Vector3 RawPivot(Parsed p, string key)
         {
             float[] xyz = p.RawPivots[key];
             return new Vector3(xyz[0], xyz[1], xyz[2]);
