@@ -326,7 +326,6 @@ namespace HorizonCar
             {
                 _stompHiss.PlayOneShot(_hissClip, 0.35f);
             }
-            _oneShot.pitch = 1f;
         }
 
         private static AudioClip MakeBoomClip()

@@ -68,10 +68,12 @@ namespace HorizonCar
             _stomp = NewVoice("GND_V_stomp", null, 20000f, out _);
             _stomp.loop = false;
             _stomp.volume = 1f;
+            _stomp.pitch = 0.62f;
 
             _stompHiss = NewVoice("GND_V_stompHiss", null, 20000f, out _);
             _stompHiss.loop = false;
             _stompHiss.volume = 1f;
+            _stompHiss.pitch = 0.5f;
 
             _stepClip = MakeStepClip(false);
             _landClip = MakeStepClip(true);
@@ -515,15 +517,12 @@ namespace HorizonCar
             bool realOn = _landClip != null;
             if (realOn)
             {
-                _stomp.pitch = 0.62f;
                 _stomp.PlayOneShot(_landClip, 1f);
             }
             if (_hissClip != null)
             {
-                _stompHiss.pitch = 0.5f;
                 _stompHiss.PlayOneShot(_hissClip, 0.35f);
             }
-            _oneShot.pitch = 1f;
         }
 
         private static AudioClip _synthBeam;

@@ -415,8 +415,6 @@ namespace HorizonCar
             {
                 _stompHiss.PlayOneShot(_hissClip, 0.35f);
             }
-
-            _oneShot.pitch = 1f;
         }
 
         static readonly string[] VanillaGunRefs =

@@ -479,7 +479,6 @@ namespace HorizonCar
             {
                 _stompHiss.PlayOneShot(_hissClip, 0.35f);
             }
-            _oneShot.pitch = 1f;
         }
 
         // --- gun (synthesized) -------------------------------------------------
