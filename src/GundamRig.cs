@@ -2542,6 +2542,7 @@ namespace HorizonCar
             for (int i = -1; i <= 1; i++)
                 EmitDust(new Vector3(c.x + i * 1.2f * k, _groundY + 0.12f * k, c.z + i * 0.6f * k), 26f, 2.6f * k);
             Shake(0.35f, 0.32f);
+            if (_audio != null) _audio.StompImpact();
         }
 
         private void KickImpact()

@@ -486,6 +486,7 @@ namespace HorizonCar
             for (int i = -1; i <= 1; i++)
                 EmitDust(new Vector3(c.x + i * 1.2f * K, _groundY + 0.12f * K, c.z + 0.6f * K * i), 26f, 2.6f * K);
             Shake(0.35f, 0.32f);
+            if (_audio != null) _audio.StompImpact();
         }
 
         private void KickImpact()

@@ -426,6 +426,10 @@ namespace HorizonCar
                          26f, 2.6f * k);
             }
             Shake(0.35f, 0.32f);
+            if (_audio != null)
+            {
+                _audio.StompImpact();
+            }
         }
 
         private void KickImpact()

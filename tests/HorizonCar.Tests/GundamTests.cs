@@ -172,6 +172,7 @@ public class GundamTests : GameTest
         Run("wait 1", "press X", "wait 1");
         Assert.True(UnitAt(2).data.Dead);
         Assert.True(UnitAt(3).data.Dead);
+        Assert.NotNull(Playing("GND_V_stompLand"));
     }
 
     [Fact]

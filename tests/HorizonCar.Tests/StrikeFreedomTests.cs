@@ -190,6 +190,7 @@ public class StrikeFreedomTests : GameTest
         Assert.True(Health(3) < 400f);
         Run("place Knight 1 8 blue", "press X", "wait 1.1");
         Assert.True(Health(4) < 400f);
+        Assert.NotNull(Playing("GND_V_stomp"));
         Run("press Alpha1");
         Assert.True(Logged("[StrikeFreedom] weapon -> RIFLE"));
     }

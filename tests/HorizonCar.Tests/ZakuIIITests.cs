@@ -153,6 +153,7 @@ public class ZakuIIITests : GameTest
         Assert.True(Health(2) < 0f);
         Run("place Knight 0 10 blue", "wait 0.1", "press X", "wait 1");
         Assert.True(Health(3) < 0f);
+        Assert.NotNull(Playing("ZAK_V_stomp"));
 
         Run("gui");
         Assert.Contains("RF  LONG RIFLE  [2]", Host.GuiLines);

@@ -195,6 +195,7 @@ public class ZakuTests : GameTest
         Assert.Equal(400f - 416f, Health(2));
         Run("place Knight 0 9 blue", "wait 1.8", "press X", "wait 1.5");
         Assert.True(Health(3) < 400f, "stomp");
+        Assert.NotNull(Playing("ZAK_V_stomp"));
     }
 
     [Fact]
